@@ -1,0 +1,10 @@
+namespace RALVALIA.Core.Diagnostics;
+
+/// <summary>
+/// Result of asking about a crash report.
+/// </summary>
+public enum CrashReportOutcome
+{
+    Kept,
+    Refused,
+}

@@ -1,0 +1,11 @@
+namespace RALVALIA.Core.Licensing;
+
+/// <summary>
+/// State of the local free-time record.
+/// </summary>
+public enum FreeTimeCopyState
+{
+    Absent,
+    Damaged,
+    Intact,
+}

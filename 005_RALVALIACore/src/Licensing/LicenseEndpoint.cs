@@ -1,0 +1,11 @@
+namespace RALVALIA.Core.Licensing;
+
+/// <summary>
+/// License server operations.
+/// </summary>
+public enum LicenseEndpoint
+{
+    Activate,
+    Validate,
+    Deactivate,
+}

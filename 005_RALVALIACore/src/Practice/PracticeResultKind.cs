@@ -1,0 +1,11 @@
+namespace RALVALIA.Core.Practice;
+
+/// <summary>
+/// Summary result of a practice run.
+/// </summary>
+public enum PracticeResultKind
+{
+    Finished,
+    Ready,
+    CheckLines,
+}

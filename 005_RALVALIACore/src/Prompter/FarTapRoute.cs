@@ -1,0 +1,9 @@
+namespace RALVALIA.Core.Prompter;
+
+/// <summary>
+/// Routes for a far tap.
+/// </summary>
+public enum FarTapRoute
+{
+    BandClick,
+}

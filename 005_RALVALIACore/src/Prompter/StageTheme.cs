@@ -1,0 +1,10 @@
+namespace RALVALIA.Core.Prompter;
+
+/// <summary>
+/// Stage colour themes.
+/// </summary>
+public enum StageTheme
+{
+    Night,
+    Paper,
+}

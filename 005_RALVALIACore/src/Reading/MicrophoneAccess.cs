@@ -1,0 +1,12 @@
+namespace RALVALIA.Core.Reading;
+
+/// <summary>
+/// Microphone permission state.
+/// </summary>
+public enum MicrophoneAccess
+{
+    Allowed,
+    Denied,
+    Restricted,
+    Unknown,
+}

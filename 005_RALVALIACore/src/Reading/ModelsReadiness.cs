@@ -1,0 +1,13 @@
+namespace RALVALIA.Core.Reading;
+
+/// <summary>
+/// Whether the speech models are usable.
+/// </summary>
+public enum ModelsReadiness
+{
+    Ready,
+    Preparing,
+    NotActivated,
+    RestoreNeeded,
+    RestoreFailed,
+}

@@ -1,0 +1,10 @@
+namespace RALVALIA.Core.Reading;
+
+/// <summary>
+/// Where the reading status is shown.
+/// </summary>
+public enum ReadingStatusHost
+{
+    Stage,
+    Home,
+}

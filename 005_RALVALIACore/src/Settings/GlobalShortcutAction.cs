@@ -1,0 +1,10 @@
+namespace RALVALIA.Core.Settings;
+
+/// <summary>
+/// Actions global shortcuts can trigger.
+/// </summary>
+public enum GlobalShortcutAction
+{
+    PauseResume,
+    StopReading,
+}

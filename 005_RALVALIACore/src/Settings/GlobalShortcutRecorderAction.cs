@@ -1,0 +1,14 @@
+namespace RALVALIA.Core.Settings;
+
+/// <summary>
+/// Steps the shortcut recorder can take.
+/// </summary>
+public enum GlobalShortcutRecorderAction
+{
+    StartRecording,
+    Record,
+    Cancel,
+    Clear,
+    Refuse,
+    Ignore,
+}

@@ -1,0 +1,10 @@
+namespace RALVALIA.Core.Settings;
+
+/// <summary>
+/// Prompter placement styles.
+/// </summary>
+public enum PrompterStyle
+{
+    UnderTheCamera,
+    FullScreen,
+}

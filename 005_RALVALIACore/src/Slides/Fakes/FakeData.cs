@@ -1,0 +1,111 @@
+namespace RALVALIA.Core.Slides.Fakes;
+
+internal sealed class FakeSlide
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("D").ToUpperInvariant();
+    public string Title { get; set; } = "Untitled slide";
+    public string Script { get; set; } = "";
+    public List<string> Points { get; } = new();
+    public bool Hidden { get; set; }
+    public string? BackgroundHex { get; set; }
+
+    /// <summary>
+    /// With newId false the clone keeps the same id, so lookups by id match both copies; points are
+    /// copied into a new list.
+    /// </summary>
+    public FakeSlide Clone(bool newId = false)
+    {
+        var clone = new FakeSlide
+        {
+            Id = newId ? Guid.NewGuid().ToString("D").ToUpperInvariant() : Id,
+            Title = Title,
+            Script = Script,
+            Hidden = Hidden,
+            BackgroundHex = BackgroundHex,
+        };
+        clone.Points.AddRange(Points);
+        return clone;
+    }
+}
+
+internal sealed class FakeDeckState
+{
+    public string Title { get; set; } = "Untitled lecture";
+    public double Width { get; set; } = 1280;
+    public double Height { get; set; } = 720;
+    public string? Look { get; set; }
+    public double? TargetMinutes { get; set; }
+    public int SelectedIndex { get; set; }
+    public List<FakeSlide> Slides { get; } = new();
+
+    public FakeDeckState Clone()
+    {
+        var clone = new FakeDeckState
+        {
+            Title = Title,
+            Width = Width,
+            Height = Height,
+            Look = Look,
+            TargetMinutes = TargetMinutes,
+            SelectedIndex = SelectedIndex,
+        };
+        // Slides are cloned individually so edits to the copy do not reach this state.
+        clone.Slides.AddRange(Slides.Select(slide => slide.Clone()));
+        return clone;
+    }
+
+    public static FakeDeckState Welcome(Contracts.NewDeckOptions? options) => new()
+    {
+        Title = options?.Title ?? "Untitled lecture",
+        Width = options?.Width ?? 1280,
+        Height = options?.Height ?? 720,
+        Look = options?.Look,
+        Slides = { new FakeSlide { Title = "Welcome" } },
+    };
+
+    public static FakeDeckState FromTitles(string title, IEnumerable<(string Title, string Script)> slides)
+    {
+        var state = new FakeDeckState { Title = title };
+        foreach (var (slideTitle, script) in slides)
+            state.Slides.Add(new FakeSlide { Title = slideTitle, Script = script });
+        // A deck always has at least one slide; an empty sequence yields a single welcome slide.
+        if (state.Slides.Count == 0)
+            state.Slides.Add(new FakeSlide { Title = "Welcome" });
+        return state;
+    }
+
+    /// <summary>
+    /// Ids are compared ignoring case because they are generated in upper case but may arrive in
+    /// any case; a null id gives -1.
+    /// </summary>
+    public int IndexOf(string? slideId) => slideId is null
+        ? -1
+        : Slides.FindIndex(slide => string.Equals(slide.Id, slideId, StringComparison.OrdinalIgnoreCase));
+}
+
+internal static class FakeLooks
+{
+    public static readonly (string Id, string Name, string Background, string Text, string Accent, int AccentBand)[] All =
+    {
+        ("lectureLight", "Lecture Light", "FFFFFF", "202124", "C9A45C", 1),
+        ("lectureDark", "Lecture Dark", "1B1C1F", "F2F2F2", "E0BD78", 1),
+        ("ralvaliaGold", "RALVALIA Gold", "14120E", "F5E6C4", "E0BD78", 1),
+        ("minimal", "Minimal", "FAFAFA", "111111", "555555", 1),
+        ("academicSerif", "Academic Serif", "FBF8F1", "2B2118", "7A3E2E", 1),
+        ("boldColour", "Bold Colour", "2E5BFF", "FFFFFF", "FFD23F", 3),
+    };
+
+    public static (string Id, string Name, string Background, string Text, string Accent, int AccentBand) Find(string? id)
+    {
+        var found = Array.Find(All, look => string.Equals(look.Id, id, StringComparison.OrdinalIgnoreCase));
+        // An unknown or null id falls back to the first look, since a missing match yields a
+        // default tuple whose id is null.
+        return found.Id is null ? All[0] : found;
+    }
+
+    /// <summary>
+    /// A template set id is returned as given; anything else is mapped to a known look id, so the
+    /// result is never null.
+    /// </summary>
+    public static string Resolve(string? id) => FakeTemplateSets.Contains(id) ? id! : Find(id).Id;
+}
