@@ -585,7 +585,7 @@ public sealed partial class ImageCache : IDisposable
             // Repaints only after a build that did not throw, so the next paint can find the
             // proxy.
             if (built)
-                PaintScope.Invoke(repaint);
+                PaintScope.Invoke([repaint]);
         });
     }
 

@@ -60,7 +60,7 @@ internal static class LiveSlideEffects
             if (effect.IsStatic || effect.State == LiveRevealState.Hidden) continue;
             switch (effect.Kind)
             {
-                case LiveEffectKind.Outline:
+                case LiveEffectKind.HighlightCurrent:
                 case LiveEffectKind.Callout:
                 case LiveEffectKind.Zoom:
                 {
@@ -96,7 +96,7 @@ internal static class LiveSlideEffects
                         (float)((region.X + region.Width) * frame.Width), (float)((region.Y + region.Height) * frame.Height));
                     using var halo = new SKPaint { Color = SKColors.Black.WithAlpha(150), Style = SKPaintStyle.Stroke, StrokeWidth = 5, IsAntialias = true };
                     using var paint = new SKPaint { Color = live.FocusColor is null ? Accent : ColorMath.ToSkia(live.FocusColor), Style = SKPaintStyle.Stroke, StrokeWidth = 2.5f, IsAntialias = true };
-                    if (effect.Kind == LiveEffectKind.Outline)
+                    if (effect.Kind == LiveEffectKind.HighlightCurrent)
                     {
                         // The dark halo is drawn only behind the default accent colour.
                         if (live.FocusColor is null) canvas.DrawRoundRect(rect, 4, 4, halo);

@@ -59,9 +59,9 @@ public static class LiveSlideProjection
     internal static double Lifetime(LiveEffectPresentation effect)
         => effect.Kind switch
         {
-            LiveEffectKind.Blink or LiveEffectKind.Scan
+            LiveEffectKind.HighlightCurrent or LiveEffectKind.Callout
                 => Math.Max(0, effect.DurationSeconds) + Math.Max(0, effect.HoldSeconds),
-            LiveEffectKind.Reroll => 2 * Math.Max(0, effect.DurationSeconds) + Math.Max(0, effect.HoldSeconds),
+            LiveEffectKind.Zoom => 2 * Math.Max(0, effect.DurationSeconds) + Math.Max(0, effect.HoldSeconds),
             _ => Math.Max(0, effect.DurationSeconds)
         };
 
@@ -123,7 +123,7 @@ public static class LiveSlideProjection
         if (result.Chart is { } chart)
         {
             var effects = live.Effects.Where(effect => !effect.IsStatic &&
-                effect.Kind == LiveEffectKind.Scale &&
+                effect.Kind == LiveEffectKind.ChartBuild &&
                 (Same(effect.ElementId, element.SourceId) || Same(effect.ElementId, element.Id))).ToArray();
             if (effects.Length > 0)
             {
@@ -194,7 +194,7 @@ public static class LiveSlideProjection
         {
             LiveRevealState.Hidden => 0,
             LiveRevealState.Entering => Progress(Math.Max(0, (live.ObservedAt - item.ChangedAt).TotalSeconds + elapsed), EntranceSeconds, reduceMotion),
-            LiveRevealState.Disappearing when live.FocusPastItems => Math.Clamp(live.PastOpacity, 0, 1),
+            LiveRevealState.Past when live.FocusPastItems => Math.Clamp(live.PastOpacity, 0, 1),
             _ => 1
         };
     }

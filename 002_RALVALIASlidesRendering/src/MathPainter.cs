@@ -485,7 +485,7 @@ internal static class MathPainter
 
         private Box Glyph(string text, double size)
         {
-            var font = _context.TextStyles.Get(_family, size);
+            var font = _context.TextStyles.Get(_family, size, 400, false);
             var width = font.Measure(text);
             return new Box
             {
@@ -545,7 +545,7 @@ internal static class MathPainter
             foreach (var glyph in box.Glyphs)
             {
                 TextPainter.DrawRun(canvas, textPaint, glyph.Text,
-                    new TextRunStyle(glyph.Font, ink, false), false,
+                    new TextRunStyle(glyph.Font, ink, false, 0, 0), false,
                     (float)glyph.X, (float)glyph.Baseline);
             }
         }

@@ -12,12 +12,12 @@ public sealed class SharedImage : IDisposable
     private int _references = 1;
     private int _opaque = -1;
 
-    internal SharedImage(SKImage image, bool isProxy = false, bool isExact = false)
+    internal SharedImage(SKImage image, bool measureable = false, bool exact = false)
     {
         _image = image;
         // An exact image is also counted as a proxy.
-        IsProxy = isProxy || isExact;
-        IsExact = isExact;
+        IsProxy = measureable || exact;
+        IsExact = exact;
     }
 
     internal bool IsProxy { get; }

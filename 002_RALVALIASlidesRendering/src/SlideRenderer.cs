@@ -88,7 +88,7 @@ public sealed class SlideRenderer : IDisposable
             var natural = Images.KnownSize(picture.AssetId);
             if (natural is not null)
             {
-                var size = natural.Value;
+                (int Width, int Height) size = natural.Value;
                 var exact = ExactCell(element, picture, size, scale);
                 if (exact is { } cell)
                 {
@@ -147,7 +147,7 @@ public sealed class SlideRenderer : IDisposable
             var natural = Images.NaturalSize(picture.AssetId, Assets);
             if (natural is not null)
             {
-                var size = natural.Value;
+                (int Width, int Height) size = natural.Value;
                 var exact = ExactCell(element, picture, size, scale);
                 if (exact is { } cell)
                 {
@@ -469,8 +469,7 @@ public sealed class SlideRenderer : IDisposable
         list = LiveSlideProjection.Apply(list, live, elapsedSeconds, reduceMotion);
         var liveOnSlide = live is not null &&
                           string.Equals(live.SlideId, list.SlideId, StringComparison.OrdinalIgnoreCase);
-        using var context = new RenderContext(Fonts, Assets, Pdf, Images, scale);
-        context.PixelGrid = pixelGrid;
+        using var context = new RenderContext(Fonts, Assets, Pdf, Images, scale) { PixelGrid = pixelGrid };
         var save = canvas.Save();
         try
         {
@@ -785,7 +784,7 @@ public sealed class SlideRenderer : IDisposable
             case "text":
                 if (element.Text is { } text)
                 {
-                    TextPainter.Draw(canvas, text, bounds, context, ink: null);
+                    TextPainter.Draw(canvas, text, bounds, context, shadow: null);
                 }
 
                 break;

@@ -54,7 +54,7 @@ internal static class TablePainter
         // All fills are painted before any border, so a neighbouring cell's fill never covers a
         // stroke.
         foreach (var item in cells)
-            DrawCellBorders(canvas, item, item.Cell.Borders ?? fallbackBorders, xs, ys, strokePaint, paintedEdges);
+            DrawCellBorders(canvas, item, (IEnumerable<DisplayTableBorder>?)item.Cell.Borders ?? fallbackBorders, xs, ys, strokePaint, paintedEdges);
         // Text goes last, in cell-local coordinates; RestoreToCount undoes the translation even if
         // the drawing code leaves extra saves.
         foreach (var item in cells) {

@@ -246,7 +246,7 @@ internal static class TextLayoutEngine
 
             // A start of -1 marks the fragment as belonging to no character of the text, so bidi
             // reordering leaves it where it is.
-            marker = new TextFragment(markerText, markerStyle, firstIndent, markerWidth, Start: -1, RightToLeft: false);
+            marker = new TextFragment(markerText, markerStyle, firstIndent, markerWidth, start: -1, rightToLeft: false);
             contentLeft = textLeft;
             // Wrapped lines of a marked paragraph hang under the first line's text, so the head
             // indent is replaced by the text's start.
@@ -807,7 +807,7 @@ internal static class TextLayoutEngine
                 var width = fragment.Style.Measure(text, rightToLeft: false);
                 // Rebuilt word fragments lose their character offset and direction; that is only
                 // acceptable because right-to-left lines are never justified.
-                rebuilt.Add(new TextFragment(text, fragment.Style, wordStart, width, Start: -1, RightToLeft: false));
+                rebuilt.Add(new TextFragment(text, fragment.Style, wordStart, width, start: -1, rightToLeft: false));
                 cursor = wordStart + width;
                 word.Clear();
             }

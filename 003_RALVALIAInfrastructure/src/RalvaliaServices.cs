@@ -91,7 +91,7 @@ public static class RalvaliaServices
                 provider.GetRequiredService<IMicrophoneCatalog>(),
                 post,
                 provider.GetRequiredService<Microsoft.Extensions.Logging.ILogger<EngineHost>>(),
-                warmCacheDirectory: warmCache)
+                cacheFolder: warmCache)
             {
                 LicenseToken = () => license.EngineToken
             };

@@ -10,6 +10,19 @@ public sealed partial class NativeEngineV0 : IEngine
     private GCHandle _self;
     private IntPtr _engine;
 
+    /// <summary>
+    /// The handle is pinned before create, since the callback receives it from then on; a
+    /// refused create frees it again.
+    /// </summary>
+    public unsafe NativeEngineV0(string configJson)
+    {
+        _self = GCHandle.Alloc(this);
+        _engine = ralvalia_engine_create(configJson, &OnEvent, (void*)GCHandle.ToIntPtr(_self));
+        if (_engine != IntPtr.Zero) return;
+        _self.Free();
+        throw new EngineException(-1, "ralvalia_engine_create returned no engine.");
+    }
+
     [UnmanagedCallersOnly(CallConvs = [typeof(CallConvCdecl)])]
     private static unsafe void OnEvent(byte* eventJson, void* user)
     {

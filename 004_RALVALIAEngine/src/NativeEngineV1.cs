@@ -164,6 +164,30 @@ public sealed partial class NativeEngineV1 : IEngine, IDisposable, ITakeStartEng
     [UnmanagedCallConv(CallConvs = [typeof(CallConvCdecl)])]
     private static partial int ralvalia_engine_command(nint engine, string commandJson);
 
+    /// <summary>
+    /// Creates the engine, loads its model (the model JSON names its directory) and hands it the
+    /// licence token, if any; a refused create or load throws.
+    /// </summary>
+    public unsafe NativeEngineV1(string createConfiguration, string modelJson, string? licenseToken)
+    {
+        _loaded = new ScriptLoadCache();
+        _self = GCHandle.Alloc(this);
+        int status = ralvalia_engine_create(createConfiguration, &OnEvent, (void*)GCHandle.ToIntPtr(_self), out _engine);
+        if (status != 0 || _engine == 0)
+        {
+            _engine = 0;
+            _self.Free();
+            Check(status != 0 ? status : ErrorState);
+        }
+        status = ralvalia_engine_load_model(_engine, null, 0, modelJson);
+        if (status != 0)
+        {
+            Dispose();
+            Check(status);
+        }
+        if (licenseToken is not null) SetLicense(licenseToken);
+    }
+
     internal nint Handle => _engine;
 
     /// <inheritdoc />

@@ -57,7 +57,7 @@ public static partial class SlidesNativeCore {
     /// Returns false with a readable reason instead of throwing when the engine is absent, cannot
     /// load, or lacks the Slides exports.
     /// </summary>
-    public static bool TryLoad(string directory, out string reason) {
+    public static bool TryLoad(string directory, ref string reason) {
         // A null directory falls back to the application's base directory.
         var path = System.IO.Path.Combine(directory ?? AppContext.BaseDirectory, "ralvalia_engine.dll");
         if (!System.IO.File.Exists(path)) { reason = "ralvalia_engine.dll is not beside the app (" + path + ")."; return false; }
@@ -93,7 +93,7 @@ public static partial class SlidesNativeCore {
         return new SlidesDocHandle(raw);
     }
 
-    public static unsafe SlidesDocHandle Open(string path, ReadOnlySpan<byte> optionsJson, out byte[] report) {
+    public static unsafe SlidesDocHandle Open(string path, ReadOnlySpan<byte> optionsJson, ref byte[] report) {
         var options = NulTerminated(optionsJson, "{}"u8);
         // The open report is written into a 256 KiB rented buffer; unlike CallCore there is no
         // retry, so a larger report is dropped.
@@ -130,6 +130,18 @@ public static partial class SlidesNativeCore {
     public static void Save(SlidesDocHandle document, string path) => WithHandle(document, nameof(ralvalia_slides_save), raw => ralvalia_slides_save(raw, path));
     public static void ExportPptx(SlidesDocHandle document, string path) => WithHandle(document, nameof(ralvalia_slides_export_pptx), raw => ralvalia_slides_export_pptx(raw, path));
     internal static void Close(nint handle) => ralvalia_slides_close(handle);
+
+    /// <summary>
+    /// One named function with a JSON request, on a document or, with none, on the engine
+    /// itself; returns the answer's bytes. An empty request is sent as "{}".
+    /// </summary>
+    public static byte[] Call(SlidesDocHandle? document, string fn, byte[] requestJson) {
+        var request = NulTerminated(requestJson, "{}"u8);
+        if (document is null) return CallCore(0, fn, request);
+        byte[] answer = [];
+        WithHandle(document, fn, raw => { answer = CallCore(raw, fn, request); return 0; });
+        return answer;
+    }
 
     /// <summary>Retries once with a buffer of the size the engine asked for when the first one is too small.</summary>
     private static unsafe byte[] CallCore(nint handle, string fn, byte[] request) {

@@ -26,6 +26,24 @@ public sealed class SlidesPlatformBridge : IDisposable {
         _self = GCHandle.Alloc(this);
     }
 
+    /// <summary>
+    /// Installs this bridge's callbacks as the engine's platform table; the last bridge
+    /// registered is the one the engine calls. A refused table throws.
+    /// </summary>
+    public unsafe void Register() {
+        lock (Gate) {
+            SlidesNativeCore.NativePlatform table = new() {
+                MeasureText = &MeasureTextEntry,
+                ImageInfo = &ImageInfoEntry,
+                Rasterize = &RasterizeEntry,
+                User = (void*)GCHandle.ToIntPtr(_self),
+            };
+            var rc = SlidesNativeCore.SetPlatform(&table);
+            if (rc != 0) throw new SlidesNativeException(rc, "", string.Create(System.Globalization.CultureInfo.InvariantCulture, $"ralvalia_slides_set_platform returned {rc}."), "ralvalia_slides_set_platform");
+            s_registered = this;
+        }
+    }
+
     public unsafe void Dispose() {
         // Gate serializes this with registration, so the engine's table is cleared only by the
         // bridge that owns it.

@@ -110,8 +110,8 @@ public enum SettingsSection
 public enum FreeTimeChoice
 {
     EnterKey,
-    Buy,
-    Close,
+    SeePricing,
+    Cancel,
 }
 
 /// <summary>

@@ -37,7 +37,7 @@ public sealed class FreeTimeGate(
         _asking = true;
         try
         {
-            if (await confirmation.ShowFreeTimeUsedAsync() == MessageAction.Primary)
+            if (await confirmation.ShowFreeTimeUsedAsync() == FreeTimeChoice.EnterKey)
             {
                 navigator.Open(SettingsSection.License);
             }

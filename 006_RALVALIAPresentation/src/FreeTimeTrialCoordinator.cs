@@ -50,7 +50,7 @@ public sealed class FreeTimeTrialCoordinator : IDisposable
         license.Status.Claims?.FreeSeconds is not null)) && !ledger.IsDamaged && !ServerEndedTrial;
 
     public bool HasCurrentTrial =>
-        license.Status is { State: LicenseState.Free, Claims.FreeSeconds: not null } &&
+        license.Status is { State: LicenseState.None, Claims.FreeSeconds: not null } &&
         ledger.Calendar?.NeedsOnline != true;
 
     public void StartAtLaunch()
@@ -78,7 +78,7 @@ public sealed class FreeTimeTrialCoordinator : IDisposable
     /// request as the launch loop.</summary>
     public Task<ActivationOutcome> RequestAfterTalkAsync() =>
         ledger.IsDamaged || talkIsOpen()
-            ? Task.FromResult(ActivationOutcome.OutOfFreeTime)
+            ? Task.FromResult(ActivationOutcome.Superseded)
             : RequestAsync();
 
     private async Task LaunchLoopAsync()
@@ -106,7 +106,7 @@ public sealed class FreeTimeTrialCoordinator : IDisposable
         {
             // A refused request reports OutOfFreeTime without contacting the server.
             if (_disposed || talkIsOpen() || ledger.IsDamaged)
-                return Task.FromResult(ActivationOutcome.OutOfFreeTime);
+                return Task.FromResult(ActivationOutcome.Superseded);
             // A running request is returned to every caller rather than started twice.
             if (_inFlight is { IsCompleted: false }) return _inFlight;
             // Sends whole seconds used; the fraction is truncated, e.g. 90.9 s sends 90. The

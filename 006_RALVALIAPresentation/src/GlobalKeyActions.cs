@@ -8,8 +8,8 @@ public sealed class GlobalKeyActions(
     Func<GlobalShortcutSet> shortcuts, Action<string?> showStopHint)
     : IDisposable
 {
-    public static bool IsLive(TalkStage stage) => stage is TalkStage.Playing or TalkStage.Paused
-        or TalkStage.Streaming;
+    public static bool IsLive(TalkStage stage) => stage is TalkStage.Reading or TalkStage.Paused
+        or TalkStage.Opening;
 
     /// <summary>The pause/resume key's label, or null when no talk is live or the
     /// key was refused.</summary>
@@ -30,21 +30,21 @@ public sealed class GlobalKeyActions(
         if (!IsLive(stage)) return;
         // Maps the raw binding id to an action; any other id yields null.
         GlobalShortcutAction? action = bindingId == GlobalShortcutSet.BindingId(GlobalShortcutAction.PauseResume) ? GlobalShortcutAction.PauseResume :
-            bindingId == GlobalShortcutSet.BindingId(GlobalShortcutAction.Stop) ? GlobalShortcutAction.Stop : null;
+            bindingId == GlobalShortcutSet.BindingId(GlobalShortcutAction.StopReading) ? GlobalShortcutAction.StopReading : null;
         if (action is not { } reaction) return;        // an id this build never bound
         var current = shortcuts();
         if (current[reaction] is null) return;         // the binding was cleared
 
         // Pause/resume acts on a single press in every live stage.
         if (reaction == GlobalShortcutAction.PauseResume) { transport.PlayPause(); return; }
-        // Stop is honoured only while paused or streaming, so a press during playback neither
+        // Stop is honoured only while paused or opening, so a press during reading neither
         // stops nor arms the double press.
-        if (stage is not (TalkStage.Paused or TalkStage.Streaming)) return;
+        if (stage is not (TalkStage.Paused or TalkStage.Opening)) return;
         // The first press only arms the double press and shows a hint naming the stop key; a
         // second press that the model accepts stops the talk.
         if (!_doublePress.Press(Now()))
         {
-            ShowHint(GlobalShortcutCopy.StopPressAgain(current.LabelOf(GlobalShortcutAction.Stop)));
+            ShowHint(GlobalShortcutCopy.StopPressAgain(current.LabelOf(GlobalShortcutAction.StopReading)));
             return;
         }
         ClearHint();

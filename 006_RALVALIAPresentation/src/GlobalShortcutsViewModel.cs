@@ -56,6 +56,14 @@ public sealed partial class GlobalShortcutsViewModel(
         }
     }
 
+    /// <summary>A click on a row ("Click, then type a shortcut") starts its recording; the host hears recording(true).</summary>
+    public void BeginRecording(GlobalShortcutAction action)
+    {
+        _recordingAction = action;
+        recording(true);
+        Refresh();
+    }
+
     /// <summary>Idempotent.</summary>
     public void EndRecording()
     {
@@ -86,7 +94,7 @@ public sealed partial class GlobalShortcutsViewModel(
                 EndRecording(); return true;
             case GlobalShortcutRecorderAction.Clear:
                 Clear(focused); return true;
-            case GlobalShortcutRecorderAction.Bind:
+            case GlobalShortcutRecorderAction.Record:
                 // Binding saves the shortcut before ending recording, so the row refreshes with
                 // the new label.
                 Apply(focused, interpretation.Shortcut); EndRecording(); return true;

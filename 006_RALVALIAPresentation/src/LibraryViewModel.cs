@@ -133,6 +133,8 @@ public sealed partial class LibraryViewModel : ObservableObject, IDisposable
 
     /// <summary>Actual selected script record.</summary>
     public ScriptRecord? Selected => SelectedId is { } id ? Find(id) : null;
+    /// <summary>Whether a script is selected.</summary>
+    public bool HasSelection => Selected is not null;
     /// <summary>True once the launch-store load has finished.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(IsLibraryEmpty))]
@@ -200,7 +202,7 @@ public sealed partial class LibraryViewModel : ObservableObject, IDisposable
         if (!CanChangeScript) return;
         // The lock check comes first, so a refused change while reading aloud never consults the
         // Pro gate.
-        if (!_proWork.Admits(ProWorkDoor.NewScript, ProWorkPlace.Home)) return;
+        if (!_proWork.Admits(ProWorkDoor.CreateScript, ProWorkPlace.Home)) return;
         ScriptRecord created = _library.Create(
             LibraryTidy.NewTitle(_library.Scripts.Select(existing => existing.Title)),
             "");
@@ -213,13 +215,13 @@ public sealed partial class LibraryViewModel : ObservableObject, IDisposable
     public void TrySample()
     {
         if (!CanChangeScript) return;
-        if (!_proWork.Admits(ProWorkDoor.NewScript, ProWorkPlace.Home)) return;
+        if (!_proWork.Admits(ProWorkDoor.CreateScript, ProWorkPlace.Home)) return;
         var (title, content) = _text.FirstReadSample();
         Select(_library.Create(title, content).Id);
     }
 
     /// <summary>The Home calling the Import command's Permitted says: whether the command is unlocked.</summary>
-    public bool AdmitsImport() => _proWork.Admits(ProWorkDoor.Import, ProWorkPlace.Home);
+    public bool AdmitsImport() => _proWork.Admits(ProWorkDoor.ImportFile, ProWorkPlace.Home);
 
     /// <summary>
     /// Opens each imported document as one of its own scripts and selects the last. The caller
@@ -246,7 +248,7 @@ public sealed partial class LibraryViewModel : ObservableObject, IDisposable
     public void Duplicate(Guid id)
     {
         if (!CanChangeScript) return;
-        if (!_proWork.Admits(ProWorkDoor.NewScript, ProWorkPlace.Home)) return;
+        if (!_proWork.Admits(ProWorkDoor.CreateScript, ProWorkPlace.Home)) return;
         if (Find(id) is not { } script)
         {
             return;
@@ -332,7 +334,7 @@ public sealed partial class LibraryViewModel : ObservableObject, IDisposable
 
         return new DeletePrompt(
             id,
-            CopyFinishing.MoveToTrashTitle(RowTitleOf(script)),
+            Copy912.MoveToTrashTitle(RowTitleOf(script)),
             FullName(script) + "\nYou can undo this, or put it back from Recently Deleted within 30 days.");
     }
 
@@ -403,7 +405,7 @@ public sealed partial class LibraryViewModel : ObservableObject, IDisposable
     /// <summary>Shows the named offer for <see cref="UndoTime"/>, replacing any earlier offer's lifetime.</summary>
     private void OfferUndo(Guid id, string name)
     {
-        UndoOffer = new TrashUndoOffer(id, CopyFinishing.MovedToTrash(name));
+        UndoOffer = new TrashUndoOffer(id, Copy912.MovedToTrash(name));
         // Disposing the old timer may not stop a callback that was already posted. The generation
         // check lets only the newest offer clear itself.
         int generation = ++_undoGeneration;
@@ -520,6 +522,24 @@ public sealed partial class LibraryViewModel : ObservableObject, IDisposable
             null,
             AskTime,
             Timeout.InfiniteTimeSpan);
+    }
+
+    /// <summary>
+    /// Once, while nothing is selected: the last selected script when it is still there, else the
+    /// first shown one, scrolled into view.
+    /// </summary>
+    private void RestoreInitialSelection()
+    {
+        if (!LibraryOrder.NeedsInitialSelection(SelectedId is not null, _initialSelectionResolved)
+            || LibraryOrder.RestoredSelection(ShownScripts(), script => IdText(script.Id),
+                _library.LastSelectedId is { } last ? IdText(last) : null) is not { } restored)
+        {
+            return;
+        }
+
+        _initialSelectionResolved = true;
+        _scrollToSelection = true;
+        SelectedId = restored.Id;
     }
 
     private void LeaveScript(Guid id)
@@ -673,7 +693,7 @@ public sealed partial class LibraryViewModel : ObservableObject, IDisposable
         // "Today" is judged in the clock's local zone for both times. For example, a script made
         // late last night shows date and time, while one made this morning shows time only.
         bool today = created.Date == TimeZoneInfo.ConvertTime(_clock.GetUtcNow(), zone).Date;
-        return CopyFinishing.EmptyScriptMadeAt(created.ToString(today ? "t" : "g", CultureInfo.CurrentCulture));
+        return Copy912.EmptyScriptMadeAt(created.ToString(today ? "t" : "g", CultureInfo.CurrentCulture));
     }
 
     private void RunDurations()

@@ -123,23 +123,23 @@ public sealed partial class LicenseViewModel : ObservableObject
     /// </summary>
     private bool NeedsTrialSetup => _license.NeedsDeviceTrial && !_freeTime.IsUsedUp && !_freeTime.IsDamaged;
 
-    public bool IsLicensed => _license.Status.State is LicenseState.Checking or LicenseState.Licensed
-        or LicenseState.Expired or LicenseState.SubscriptionCancelled or LicenseState.SubscriptionFailed;
+    public bool IsLicensed => _license.Status.State is LicenseState.Active or LicenseState.Grace
+        or LicenseState.OfflineTooLong or LicenseState.Expired or LicenseState.Courtesy or LicenseState.CourtesyAhead;
 
     public bool ShowKeyEntry => !IsLicensed;
-    public bool CanCheck => IsLicensed && _license.Status.State != LicenseState.Checking;
+    public bool CanCheck => IsLicensed;
     public LicenseFix Fix => LicenseCopy.Fix(_license.Status);
     public bool ShowRenew => Fix == LicenseFix.Renew && IsLicensed;
     public bool ShowTryAgain => Fix == LicenseFix.TryAgain;
-    public bool ShowReset => _license.Status is { State: LicenseState.Damaged, Resettable: true };
+    public bool ShowReset => _license.Status is { State: LicenseState.Unreadable, Resettable: true };
 
     // What you have to DO, not the outcome: after an offline attempt the look-up is unreachable but
     // the right answer changes from "check your key" to "try again once you are back online".
     public string ActivateLabel =>
-        _activationResult is ActivationOutcome.WrongProduct or ActivationOutcome.NetworkError
-            or ActivationOutcome.ServerError or ActivationOutcome.RateLimited or ActivationOutcome.StoreUnavailable
+        _activationResult is ActivationOutcome.Unverified or ActivationOutcome.Unreachable
+            or ActivationOutcome.StorageFailed
             ? "Try Again"
-            : LicenseCopy.FixLabel(Fix == LicenseFix.BuyNewKey ? LicenseFix.BuyNewKey : LicenseFix.Activate);
+            : LicenseCopy.FixLabel(Fix == LicenseFix.Renew ? LicenseFix.Renew : LicenseFix.Activate);
 
     public async Task OpenCheckoutAsync(Func<Uri, Task<bool>> openBrowser)
     {
@@ -155,13 +155,13 @@ public sealed partial class LicenseViewModel : ObservableObject
             // Cleared before assigning so the checkout message is not mistaken for a check
             // warning.
             Result = new Notice(string.Empty, LicenseCopy.Message(outcome),
-                outcome == CheckoutOutcome.Opened ? NoticeKind.Info : NoticeKind.Warning, announce: true);
+                outcome == CheckoutOutcome.Opened ? NoticeKind.Informational : NoticeKind.Warning, Announce: true);
         }
         finally { IsWorking = false; }
     }
 
     public async Task CompleteDirectAsync(string uri) =>
-        ShowResult(await _license.CompleteDirectAsync(uri), needsNewRestoreLink: true);
+        ShowResult(await _license.CompleteDirectAsync(uri, CancellationToken.None), needsNewRestoreLink: true);
 
     /// <summary>Renders one outcome as the note the text entry panel reads.</summary>
     /// <param name="needsNewRestoreLink">The restore link expires on first use; this action cannot retry it.</param>
@@ -178,18 +178,18 @@ public sealed partial class LicenseViewModel : ObservableObject
         var kind = outcome == ActivationOutcome.Activated ? NoticeKind.Success : NoticeKind.Warning;
         var action = outcome switch
         {
-            ActivationOutcome.WrongProduct => NoticeAction.ContactSupport,
-            ActivationOutcome.UpdateRequired or ActivationOutcome.ClientTooOld => NoticeAction.UpdateRalvalia,
+            ActivationOutcome.Unverified => NoticeAction.ContactSupport,
+            ActivationOutcome.UpdateRequired or ActivationOutcome.LinkUpdateRequired => NoticeAction.UpdateRalvalia,
             _ => NoticeAction.None,
         };
-        Result = new Notice(string.Empty, message, kind, announce: true, action);
+        Result = new Notice(string.Empty, message, kind, Announce: true, Action: action);
     }
 
     private void OfferTheRecordedKey()
     {
         // Refills the field only when it is blank, so a key the user is typing is never
         // overwritten by the revoked key's claims.
-        if (_license.Status is { State: LicenseState.CurrentKeyRevoked, Claims: { } claims } &&
+        if (_license.Status is { State: LicenseState.Revoked, Claims: { } claims } &&
             KeyText.Trim().Length == 0)
         {
             KeyText = claims.LicenseKey;
@@ -225,7 +225,7 @@ public sealed partial class LicenseViewModel : ObservableObject
     /// Shown only off a calendar, and only while the licence status allows free time or new trials are limited.
     /// </summary>
     public bool ShowFreeTime => _freeTime.Calendar is null &&
-                                (_license.Status.CanUseFreeTime || _license.Status.State == LicenseState.NewTrialsLimited);
+                                (_license.Status.CanUseFreeTime || _license.NewTrialsLimited);
 
     /// <summary>
     /// The ledger is not observable and does not know the PC's licence changed, so the one code
@@ -248,7 +248,7 @@ public sealed partial class LicenseViewModel : ObservableObject
         // the label does not show "Try Again" while the new attempt runs.
         Result = null;
         IsWorking = true;
-        var outcome = await _license.ActivateAsync(KeyText);
+        var outcome = await _license.ActivateAsync(KeyText, CancellationToken.None);
         // Cleared before ShowResult so CanOpenCheckout and the command states are current when the
         // outcome note is announced.
         IsWorking = false;
@@ -256,7 +256,7 @@ public sealed partial class LicenseViewModel : ObservableObject
         // Only a successful activation empties the field; on failure the key stays for correction
         // or retry.
         if (outcome == ActivationOutcome.Activated) KeyText = "";
-        else if (outcome == ActivationOutcome.DeviceLimitReached) KeyFocusRequested?.Invoke();
+        else if (outcome == ActivationOutcome.SeatsFull) KeyFocusRequested?.Invoke();
     }
 
     /// <summary>
@@ -268,7 +268,7 @@ public sealed partial class LicenseViewModel : ObservableObject
     private async Task SendLinkAsync()
     {
         IsWorking = true;
-        var sent = await _license.RequestRestoreLinkAsync(EmailText);
+        var sent = await _license.RequestRestoreLinkAsync(EmailText, CancellationToken.None);
         IsWorking = false;
         _verifyResult = null;
         Result = new Notice(
@@ -276,8 +276,8 @@ public sealed partial class LicenseViewModel : ObservableObject
             sent
                 ? "If a subscription matches that email, a sign-in link is on its way. Open it on this PC and keep RALVALIA open."
                 : "The restore link could not be requested. Try again, or paste your license key.",
-            sent ? NoticeKind.Info : NoticeKind.Warning,
-            announce: true);
+            sent ? NoticeKind.Informational : NoticeKind.Warning,
+            Announce: true);
     }
 
     /// <summary>
@@ -289,14 +289,14 @@ public sealed partial class LicenseViewModel : ObservableObject
     private async Task CheckAsync()
     {
         ClearVerifyResult();
-        var outcome = await _license.VerifyAsync();
+        var outcome = await _license.VerifyAsync(CancellationToken.None);
         var message = LicenseCopy.Message(outcome);
         // A null message means the check needs no note, and no verify warning is recorded.
         if (message is null) return;
         // Snapshot of the status text this warning belongs to, compared in OnStatusChanged.
         _verifyWarning = (Headline, Detail);
-        Result = new Notice(string.Empty, message, NoticeKind.Warning, announce: true,
-            action: outcome == CheckOutcome.ContactSupport ? NoticeAction.ContactSupport : NoticeAction.None);
+        Result = new Notice(string.Empty, message, NoticeKind.Warning, Announce: true,
+            Action: outcome == CheckOutcome.NotActivated ? NoticeAction.ContactSupport : NoticeAction.None);
         // Recorded by reference after assignment, because OnResultChanged drops the marker
         // whenever Result holds any other instance.
         _verifyResult = Result;
@@ -315,11 +315,11 @@ public sealed partial class LicenseViewModel : ObservableObject
     {
         // Declining the confirmation leaves the current note and licence untouched.
         if (!await _confirmation.ConfirmDeactivateAsync()) return;
-        var message = LicenseCopy.Message(await _license.DeactivateAsync());
+        var message = LicenseCopy.Message(await _license.DeactivateAsync(CancellationToken.None));
         if (message is not null)
         {
             _verifyResult = null;
-            Result = new Notice(string.Empty, message, NoticeKind.Warning, announce: true);
+            Result = new Notice(string.Empty, message, NoticeKind.Warning, Announce: true);
         }
     }
 

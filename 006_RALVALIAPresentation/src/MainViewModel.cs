@@ -205,8 +205,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 // The line shows only for a free or clock-unavailable licence with a known
                 // remaining time. Claims that explicitly lack FreeSeconds hide it; a null Claims
                 // does not.
-                available = (state == LicenseState.Free
-                        || state == LicenseState.TrialClockUnavailable)
+                available = (state == LicenseState.None
+                        || state == LicenseState.TrialNeedsRenewal)
                     && license?.Claims is not { FreeSeconds: null };
             }
 
@@ -309,10 +309,10 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         ? TalkStage.Opening
         : phase switch
         {
-            ReadingPhase.Loading => TalkStage.Opening,
+            ReadingPhase.Starting => TalkStage.Opening,
             ReadingPhase.Reading => TalkStage.Reading,
             ReadingPhase.Paused => TalkStage.Paused,
-            ReadingPhase.Finished => TalkStage.Finished,
+            ReadingPhase.Ended => TalkStage.Finished,
             _ => TalkStage.Idle,
         };
 
@@ -446,7 +446,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _chosenMicrophone = _settings.Current.MicrophoneId;
 
         SelectedMicrophone = MicrophoneChoice.Resolve(
-            listed, _chosenMicrophone, _devices).Selected;
+            listed, _chosenMicrophone, _devices).Chosen;
 
         _listing = false;
     }
@@ -476,7 +476,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         _chosenMicrophone = settings.MicrophoneId;
         var resolved = MicrophoneChoice.Resolve(
-            MicrophoneList, _chosenMicrophone, _devices).Selected;
+            MicrophoneList, _chosenMicrophone, _devices).Chosen;
         // When the new preference is not present, or is already selected, nothing changes. The
         // stored id stays as it is until the device appears.
         if (resolved is null || SelectedMicrophone?.Id == resolved.Id)
@@ -657,8 +657,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
                 return false;
             }
             var license = _license.Status;
-            if (license is null || license.AllowsReading ||
-                license.State == LicenseState.NotConfigured)
+            if (license is null || license.AllowsReading)
             {
                 return false;
             }
@@ -684,8 +683,8 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         {
             var license = _license.Status;
             var state = license.State;
-            if (state is not (LicenseState.Free or LicenseState.Subscription
-                or LicenseState.Perpetual or LicenseState.TrialClockUnavailable))
+            if (state is not (LicenseState.None or LicenseState.Active
+                or LicenseState.Grace or LicenseState.TrialNeedsRenewal))
             {
                 return false;
             }
@@ -709,7 +708,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
 
         // A spent trial stays ended while the trial clock can't be read:
         // reopening it here would be a way around the 7 days.
-        if (license.State == LicenseState.TrialClockUnavailable && _ledger.IsUsedUp)
+        if (license.State == LicenseState.TrialNeedsRenewal && _ledger.IsUsedUp)
         {
             return LicenceDecision.TrialEnded;
         }
@@ -852,19 +851,16 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
             // The word measure rides the same provider load as voice following, so
             // a pause on "can't hear your words" normally lands together with the
             // message about voice following.
-            voiceFollowingNeedsSetup: !_engineSettled,
-            licenseRefusesStart: LicenseRefusesStart,
-            shortNotice: null,
-            usedUp: false,
+            waitsForModel: !_engineSettled,
+            licenseRefuses: LicenseRefusesStart,
             // A counting-down reading is exactly what Start has to stop offering:
             // a second press would start a second prompter. A closed start that
             // is still settling holds it too.
-            talkLive: _starting || _trialWait != null || _session != null
+            talkOpen: _starting || _trialWait != null || _session != null
                 || !_startSettling.IsCompleted,
             // An open setup reading owns the shared engine.
-            otherReadingInSetup: VoiceSetupReading?.Invoke() ?? false,
-            enoughTimeForANewTalk: true,
-            engineFailure: _engineFailure);
+            setupReading: VoiceSetupReading?.Invoke() ?? false,
+            preparationFailure: _engineFailure);
     }
 
     private void RefreshGate()
@@ -1459,11 +1455,11 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     private void ShowPhase()
     {
         var phase = _session?.Phase;
-        IsLive = phase is ReadingPhase.Loading or ReadingPhase.Reading or ReadingPhase.Paused;
+        IsLive = phase is ReadingPhase.Starting or ReadingPhase.Reading or ReadingPhase.Paused;
         PhaseText = phase switch
         {
-            ReadingPhase.Loading => "Getting ready…",
-            ReadingPhase.Reading or ReadingPhase.Paused or ReadingPhase.Finished
+            ReadingPhase.Starting => "Getting ready…",
+            ReadingPhase.Reading or ReadingPhase.Paused or ReadingPhase.Ended
                 => _session!.Status.Title,
             _ => "",
         };
@@ -1518,7 +1514,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
     }
 
     [RelayCommand]
-    private void OpenSettings() => _navigator.Open();
+    private void OpenSettings() => _navigator.Open(null);
 
     [RelayCommand]
     private void OpenVoiceSettings() => _navigator.Open(SettingsSection.Voice);
@@ -1568,7 +1564,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         _license.Refresh();
         if (_session is null && _license.NeedsCheck)
         {
-            await _license.CheckAsync();
+            await _license.CheckAsync(CancellationToken.None);
         }
     }
 
@@ -1603,7 +1599,7 @@ public sealed partial class MainViewModel : ObservableObject, IDisposable
         // The result is built once, only for an auto-stopping practice run that has finished with
         // a review and a summary. The flag stops repeated evidence events from queuing it again.
         if (session is not { IsPractice: true, PracticeAutoStop: true } ||
-            session.Phase != ReadingPhase.Finished ||
+            session.Phase != ReadingPhase.Ended ||
             !session.HasPracticeReview ||
             session.PracticeSummary is null ||
             _practiceResultQueued)

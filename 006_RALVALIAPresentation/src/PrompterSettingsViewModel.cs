@@ -68,7 +68,7 @@ public sealed class PrompterSettingsViewModel : ObservableObject, System.IDispos
     /// <summary>
     /// Only Full style allows mirroring; the help line below follows the same test.
     /// </summary>
-    public bool MirrorEnabled => _settings.Current.Style == PrompterStyle.Full;
+    public bool MirrorEnabled => _settings.Current.Style == PrompterStyle.FullScreen;
 
     public string MirrorHelp => MirrorEnabled
         ? "For teleprompter glass: flips the text left to right."

@@ -143,7 +143,7 @@ public sealed partial class ScriptEditorViewModel : ObservableObject, IDisposabl
     public string LicenceLockAction => "See Plans…";
 
     public void ShowLicenceOptions()
-        => _proWork.Admits(RALVALIA.Core.Licensing.ProWorkDoor.Editing, ProWorkPlace.Home);
+        => _proWork.Admits(RALVALIA.Core.Licensing.ProWorkDoor.EditScript, ProWorkPlace.Home);
 
     private void OnProWorkChanged() => _post(() =>
     {
@@ -184,6 +184,8 @@ public sealed partial class ScriptEditorViewModel : ObservableObject, IDisposabl
     /// <c>ScriptStats</c>; empty until the stats have computed.
     /// </summary>
     public IReadOnlyList<SpeechFormSuggestion> SpeechForms => _lastStats?.SpeechForms ?? Array.Empty<SpeechFormSuggestion>();
+
+    public bool HasScript => ScriptId is not null;
 
     public bool CanEdit => HasScript && !IsLocked;
     public bool HasDuration => DurationText.Length > 0;
@@ -616,7 +618,7 @@ public sealed partial class ScriptEditorViewModel : ObservableObject, IDisposabl
         // The licence gate is consulted only when there is something to create. An empty plan
         // creates nothing and asks no question.
         if (parts.Count > 0
-            && !_proWork.Admits(RALVALIA.Core.Licensing.ProWorkDoor.Create, ProWorkPlace.Home)) return;
+            && !_proWork.Admits(RALVALIA.Core.Licensing.ProWorkDoor.CreateScript, ProWorkPlace.Home)) return;
         Guid? first = null;
         foreach (var (title, content) in parts)
         {

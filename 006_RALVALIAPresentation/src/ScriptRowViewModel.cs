@@ -12,9 +12,9 @@ public sealed partial class ScriptRowViewModel(Guid id) : ObservableObject
     public Guid Id { get; } = id;
 
     /// <summary>
-    /// The set this row was sorted into.
+    /// The content revision and title the row's text was built from.
     /// </summary>
-    internal (Guid Id, string Name)? Basis { get; set; }
+    internal (Guid Revision, string Title)? Basis { get; set; }
 
     /// <summary>
     /// Each field that feeds AutomationName also raises it, so the screen reader text stays

@@ -26,7 +26,7 @@ public static class ShortcutRecorderInput
     /// </summary>
     public static bool Takes(uint virtualKey, uint modifiers, string character, bool recording)
         => RALVALIA.Core.Settings.GlobalShortcutRecorderKey.Interpret(virtualKey, modifiers, character, recording).Action
-            != RALVALIA.Core.Settings.GlobalShortcutRecorderAction.Reject;
+            != RALVALIA.Core.Settings.GlobalShortcutRecorderAction.Refuse;
 
     /// <summary>
     /// A window's own name plus its recorder's current text, e.g. "New global hotkey: Ctrl+Alt+Space".

@@ -13,6 +13,9 @@ public sealed class StopConfirmModel
 
     private double? _askedAt;
 
+    /// <summary>Whether a question stands.</summary>
+    public bool IsAsking => _askedAt is not null;
+
     /// <summary>
     /// A press: the question stands, and the clock starts then. A question already standing keeps its time.
     /// </summary>

@@ -259,7 +259,7 @@ public sealed class AnnotationSceneGeometryBuilder
         var starts = new int[segments.Count];
         // Starts hold the prefix sums of segment lengths. Segments of lengths 3 and 5 give starts
         // 0 and 3.
-        for (var i = 1; i < starts.Length; i++) starts[i] = starts[i - 1] + segments[i - 1].Source.Length;
+        for (var i = 1; i < starts.Length; i++) starts[i] = starts[i - 1] + segments[i - 1].Segment.Length;
         var cursor = 0.0;
         for (var step = 0; step < segments.Count; step++)
         {

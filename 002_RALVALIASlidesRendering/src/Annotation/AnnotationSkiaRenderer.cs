@@ -204,7 +204,7 @@ public sealed class AnnotationSkiaRenderer : IDisposable
                 for (int p = 0; p < mark.Paths.Count; p++)
                 {
                     AnnotationPath path = mark.Paths[p];
-                    if (mark.Kind == AnnotationMarkKind.Highlighter && path.Closed && !path.Filled)
+                    if (mark.Kind == AnnotationMarkKind.Highlight && path.Closed && !path.Filled)
                         DrawHighlight(canvas, path.Points, mark.Color, opacity);
                     else if (!path.Filled) DrawPoints(canvas, path.Points, path.Closed, ref segments, mark.Halo, mark.HaloWidth, opacity);
                 }
@@ -219,7 +219,7 @@ public sealed class AnnotationSkiaRenderer : IDisposable
                 }
                 // Highlighter wet ink is drawn without a halo; other kinds get the opposing-colour
                 // halo, cached until the wet colour changes.
-                AnnotationColor? halo = frame.WetKind == AnnotationMarkKind.Highlighter ? null : _wetHalo;
+                AnnotationColor? halo = frame.WetKind == AnnotationMarkKind.Highlight ? null : _wetHalo;
                 SetStroke(frame.WetColor, frame.WetWidth, 1);
                 DrawPoints(canvas, frame.WetPoints, false, ref segments, halo, halo.HasValue ? 1.5 : 0);
                 // The predicted tip extends the live stroke at 55% of its alpha; width and alpha
@@ -458,7 +458,7 @@ public sealed class AnnotationSkiaRenderer : IDisposable
     {
         AnnotationBounds bounds = effect.Bounds;
         if (effect.Kind is AnnotationPlayfulKind.Tear or AnnotationPlayfulKind.Crumple or
-            AnnotationPlayfulKind.Sweep or AnnotationPlayfulKind.Carry)
+            AnnotationPlayfulKind.ScratchOff or AnnotationPlayfulKind.PeelCorner)
         {
             // Reveal effects draw nothing unless an underlay exists and the reveal is authorised;
             // keyed reveals are then clipped to the declared or authored region.
@@ -482,7 +482,7 @@ public sealed class AnnotationSkiaRenderer : IDisposable
         {
             switch (effect.Kind)
             {
-                case AnnotationPlayfulKind.Sweep:
+                case AnnotationPlayfulKind.ScratchOff:
                     if (underlay is null) return;
                     int boundary = 0;
                     for (int i = 0; i < effect.Path.Count; i++)
@@ -581,7 +581,7 @@ public sealed class AnnotationSkiaRenderer : IDisposable
                         canvas.RestoreToCount(pieceSave);
                     }
                     return;
-                case AnnotationPlayfulKind.Carry:
+                case AnnotationPlayfulKind.PeelCorner:
                     if (underlay is null) return;
                     for (int i = 0; i < 64; i++)
                     {
@@ -595,7 +595,7 @@ public sealed class AnnotationSkiaRenderer : IDisposable
                         canvas.RestoreToCount(pieceSave);
                     }
                     return;
-                case AnnotationPlayfulKind.Sticky:
+                case AnnotationPlayfulKind.StickyNote:
                     _fill.Color = new SKColor(255, 234, 126);
                     canvas.DrawRoundRect(aperture, 3, 3, _fill);
                     _fill.Color = new SKColor(28, 26, 24);
@@ -644,7 +644,7 @@ public sealed class AnnotationSkiaRenderer : IDisposable
         var kind = mark.Kind;
         var bounds = mark.Bounds;
         SKRect marker = SKRect.Create((float)bounds.X, (float)bounds.Y, (float)bounds.Width, (float)bounds.Height);
-        if (!AnnotationPreparedMarkIndex.HasFilled(mark) && (kind == AnnotationMarkKind.Maliit || AnnotationVisualMath.IsKeyPoint(mark)))
+        if (!AnnotationPreparedMarkIndex.HasFilled(mark) && (kind == AnnotationMarkKind.StickyNote || AnnotationVisualMath.IsKeyPoint(mark)))
         { _fill.Color = new SKColor(mark.Color.R, mark.Color.G, mark.Color.B, (byte)Math.Clamp(mark.Color.A * opacity, 0, 255)); canvas.DrawRoundRect(marker, 3, 3, _fill); }
         int labelSave = canvas.Save();
         AnnotationBounds textBounds = AnnotationTextPreparationIndex.MarkBounds(mark);
@@ -797,7 +797,7 @@ public sealed class AnnotationSkiaRenderer : IDisposable
                                 (float)(verticalStart + line.Top + line.Baseline)));
                         // The pen advances by the measured segment width, not the shaped advances,
                         // so positions follow the layout widths.
-                        pen += (float)resources.Width(segmentText, fragment.RightToLeft, true);
+                        pen += (float)resources.Width(segmentText, fragment.RightToLeft, true, 0);
                     }
                 }
             }

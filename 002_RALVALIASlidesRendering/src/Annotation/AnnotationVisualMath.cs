@@ -211,7 +211,7 @@ public sealed class AnnotationTextPreparationIndex
 				AnnotationPlayfulEffect effect = effects[i];
 				// Only stamp and annotation effects carry text. Effect text is always prepared
 				// uncentered with default geometry.
-				if (effect.Kind is AnnotationPlayfulKind.Stamp or AnnotationPlayfulKind.Annotation
+				if (effect.Kind is AnnotationPlayfulKind.Stamp or AnnotationPlayfulKind.StickyNote
 					&& !PrepareOne(effect.Id, EffectText(effect), effect.Bounds, prepare)) return false;
 			}
 		return true;
@@ -228,7 +228,7 @@ public sealed class AnnotationTextPreparationIndex
 			for (int i = 0; i < effects.Count; i++)
 			{
 				AnnotationPlayfulEffect effect = effects[i];
-				if (effect.Kind is AnnotationPlayfulKind.Stamp or AnnotationPlayfulKind.Annotation
+				if (effect.Kind is AnnotationPlayfulKind.Stamp or AnnotationPlayfulKind.StickyNote
 					&& Find(effect.Id, EffectText(effect), effect.Bounds) < 0) return false;
 			}
 		return true;
@@ -276,9 +276,9 @@ public sealed class AnnotationTextPreparationIndex
 		_latestInk = _precedingInk = null; _version = 0;
 	}
 	public static string MarkText(AnnotationMark mark) =>
-		mark.Kind == AnnotationMarkKind.Text ? mark.Text ?? "" : mark.Text ?? "Key point";
+		mark.Kind == AnnotationMarkKind.StickyNote ? mark.Text ?? "" : mark.Text ?? "Key point";
 	public static bool NeedsText(AnnotationMark mark) =>
-		mark.Kind == AnnotationMarkKind.Text || AnnotationVisualMath.IsKeyPoint(mark);
+		mark.Kind == AnnotationMarkKind.StickyNote || AnnotationVisualMath.IsKeyPoint(mark);
 	public static AnnotationBounds MarkBounds(AnnotationMark mark)
 	{
 		AnnotationTextGeometry? geometry = mark.TextGeometry;
@@ -287,7 +287,7 @@ public sealed class AnnotationTextPreparationIndex
 		return geometry is null ? mark.Bounds : new(0, 0, geometry.Width, geometry.Height);
 	}
 	public static string EffectText(AnnotationPlayfulEffect effect) =>
-		effect.Kind == AnnotationPlayfulKind.Annotation ? effect.Text ?? "" : effect.Text ?? "✓";
+		effect.Kind == AnnotationPlayfulKind.StickyNote ? effect.Text ?? "" : effect.Text ?? "✓";
 }
 
 public static class AnnotationVisualMath
@@ -309,7 +309,7 @@ public static class AnnotationVisualMath
 	{
 		int remaining = ScratchPointCapacity;
 		for (int i = 0; i < effects.Count; i++)
-			if (effects[i].Kind == AnnotationPlayfulKind.Scratch)
+			if (effects[i].Kind == AnnotationPlayfulKind.ScratchOff)
 			{
 				// Any single scratch path over 4096 points fails the whole set. For example, eight
 				// paths of 4096 points exactly use the 32,768 budget.
@@ -353,8 +353,8 @@ public static class AnnotationVisualMath
 	{
 		ArgumentNullException.ThrowIfNull(effect);
 		// A scratch always needs a source key. Reveal and peel must never carry one.
-		if (effect.Kind == AnnotationPlayfulKind.Scratch && effect.UnderlayKey is null) return false;
-		if (effect.Kind is AnnotationPlayfulKind.Reveal or AnnotationPlayfulKind.Peel && effect.UnderlayKey is not null)
+		if (effect.Kind == AnnotationPlayfulKind.ScratchOff && effect.UnderlayKey is null) return false;
+		if (effect.Kind is AnnotationPlayfulKind.Crumple or AnnotationPlayfulKind.PeelCorner && effect.UnderlayKey is not null)
 			return false;
 		if (effect.UnderlayKey is string source)
 		{
@@ -367,7 +367,7 @@ public static class AnnotationVisualMath
 		}
 		// A source-less scratch is presentation-local Next-edge animation. Admitting it
 		// to the no-Next-source boundary would request an ignored Native/Web sample.
-		return effect.Kind != AnnotationPlayfulKind.Scratch && nextSlide && preparedKey is null;
+		return effect.Kind != AnnotationPlayfulKind.ScratchOff && nextSlide && preparedKey is null;
 	}
 	public static AnnotationBounds IntersectBounds(AnnotationBounds a, AnnotationBounds b)
 	{
@@ -390,7 +390,7 @@ public static class AnnotationVisualMath
 		float anchored = (float)Math.Clamp(double.IsFinite(effect.Progress) ? effect.Progress : 0, 0, 1);
 		// Before finishing, reduced motion snaps any nonzero progress to 1.
 		if (effect.FinishedAt is not double started) return reduceMotion ? (anchored > 0 ? 1 : 0) : anchored;
-		if (reduceMotion) return effect.Kind != AnnotationPlayfulKind.Peel ? 1 : 0;
+		if (reduceMotion) return effect.Kind != AnnotationPlayfulKind.PeelCorner ? 1 : 0;
 		// The duration is clamped to 1 ms–0.6 s. A non-finite value becomes 0.6 s.
 		double duration = Math.Clamp(double.IsFinite(effect.Duration) ? effect.Duration : 0.6, .001, .6);
 		float elapsed = (float)Math.Clamp((timestamp - started) / duration, 0, 1);
@@ -398,8 +398,8 @@ public static class AnnotationVisualMath
 		// give 0.7.
 		return effect.Kind switch
 		{
-			AnnotationPlayfulKind.Reveal => elapsed,
-			AnnotationPlayfulKind.Peel => anchored * (1 - elapsed),
+			AnnotationPlayfulKind.Crumple => elapsed,
+			AnnotationPlayfulKind.PeelCorner => anchored * (1 - elapsed),
 			_ => anchored + (1 - anchored) * elapsed
 		};
 	}

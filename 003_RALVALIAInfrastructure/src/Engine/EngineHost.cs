@@ -120,14 +120,14 @@ public sealed partial class EngineHost : IReadingEngine, IModelTierEngineHost, I
             "RALVALIA", "cache", "engine-warm");
         string product = typeof(EngineHost).Assembly.GetName().Version?.ToString() ?? "unknown";
         _warm = new EngineWarmUp(
-            createEngine: CreateNativeEngine,
+            create: CreateNativeEngine,
             key: () => WarmKey(library),
             marker: new FileWarmMarker(cache, product, Environment.OSVersion.VersionString),
             clock: clock ?? TimeProvider.System,
             post: post,
             null,
-            diagnostic: (name, detail) => LogWarmRow(_log, name, detail),
-            shouldRetryError: null);
+            row: (name, detail) => LogWarmRow(_log, name, detail),
+            isTransient: null);
         _warm.Changed += OnWarmChanged;
     }
 
@@ -186,7 +186,7 @@ public sealed partial class EngineHost : IReadingEngine, IModelTierEngineHost, I
     {
         get
         {
-            if (_kind is not EngineKind.Real)
+            if (_kind is not EngineKind.Native)
                 return _fixed.Value;
 
             _warm.Start();
@@ -201,7 +201,7 @@ public sealed partial class EngineHost : IReadingEngine, IModelTierEngineHost, I
     /// <summary>How far creating the real engine has got.</summary>
     public WarmUpState WarmState => _kind switch
     {
-        EngineKind.StandIn => WarmUpState.Loaded,
+        EngineKind.StandIn => WarmUpState.Ready,
         EngineKind.Missing => WarmUpState.Failed,
         _ => _licenseFailure is not null ? WarmUpState.Failed : _warm.State,
     };
@@ -217,7 +217,7 @@ public sealed partial class EngineHost : IReadingEngine, IModelTierEngineHost, I
     /// The real engine's creation has failed for a reason other than the licence.
     /// </summary>
     public bool LoadFailed =>
-        _kind == EngineKind.Real && _licenseFailure is null && _warm.State == WarmUpState.Failed;
+        _kind == EngineKind.Native && _licenseFailure is null && _warm.State == WarmUpState.Failed;
 
     /// <summary>
     /// Raised on every warm-up transition and whenever the licence refusal
@@ -237,7 +237,7 @@ public sealed partial class EngineHost : IReadingEngine, IModelTierEngineHost, I
     /// </summary>
     public bool TryAgain()
     {
-        if (_kind != EngineKind.Real) return false;
+        if (_kind != EngineKind.Native) return false;
         if (_licenseFailure is not null)
         {
             ForwardLicense();
@@ -260,7 +260,7 @@ public sealed partial class EngineHost : IReadingEngine, IModelTierEngineHost, I
         // default rather than refusing recognition.
         string chosen = _settings.Current.MicrophoneId;
         string? requested = inputs.Any(m => m.Id == chosen) ? chosen : null;
-        RouteReporter?.Report(chosen, explicitSelection: false);
+        RouteReporter?.Report(chosen, force: false);
 
         if (engine is not NativeEngineV1)
             return new WasapiAudioSource(requested);
@@ -285,7 +285,7 @@ public sealed partial class EngineHost : IReadingEngine, IModelTierEngineHost, I
     {
         if (_warm.State == WarmUpState.Failed)
             LogEngineFailed(_log, _warm.Failure ?? "unknown");
-        if (_warm.State == WarmUpState.Loaded)
+        if (_warm.State == WarmUpState.Ready)
             ForwardLicense();
         WarmStateChanged?.Invoke();
     }
@@ -297,7 +297,7 @@ public sealed partial class EngineHost : IReadingEngine, IModelTierEngineHost, I
     /// </summary>
     private void ForwardLicense()
     {
-        if (_kind != EngineKind.Real || !_warm.Engine.IsCompletedSuccessfully
+        if (_kind != EngineKind.Native || !_warm.Engine.IsCompletedSuccessfully
             || _warm.Engine.Result is not NativeEngineV1 engine)
         {
             return;
@@ -409,7 +409,7 @@ public sealed partial class EngineHost : IReadingEngine, IModelTierEngineHost, I
     /// </summary>
     public bool TryFlushForTermination()
     {
-        if (_kind != EngineKind.Real || !_warm.Started)
+        if (_kind != EngineKind.Native || !_warm.Started)
             return true;
 
         if (_warm.HasPendingCreation)
@@ -438,7 +438,7 @@ public sealed partial class EngineHost : IReadingEngine, IModelTierEngineHost, I
 
     /// <summary>
     /// Parses engine.json in the app folder: resolves the model paths, takes the
-    /// light model source, drops "replay_wav", and takes the optional
+    /// light model source, takes "replay_wav" in the internal build only (dropping it otherwise), the optional
     /// "far_script" and "far_click_log" keys (the stand-in far-click fixture) and
     /// the "stand_in" request. The remaining keys are the configuration the
     /// engine is built with.
@@ -456,7 +456,10 @@ public sealed partial class EngineHost : IReadingEngine, IModelTierEngineHost, I
         JsonObject values = JsonNode.Parse(File.ReadAllText(path))!.AsObject();
         EngineConfiguration.ResolveModelPaths(values, Path.GetDirectoryName(Path.GetFullPath(path))!);
         lightSource = EngineConfiguration.TakeLightModelSource(values);
-        values.Remove("replay_wav");
+        // A replayed recording passes the licence like the stand-in, so only the internal build
+        // takes "replay_wav"; any other build drops it.
+        if (values.Remove("replay_wav", out JsonNode? replay) && InternalBuild)
+            replayWav = replay?.GetValue<string>();
         if (values.Remove("far_script", out JsonNode? script))
             farScript = script?.GetValue<string>();
         if (values.Remove("far_click_log", out JsonNode? clickLog))

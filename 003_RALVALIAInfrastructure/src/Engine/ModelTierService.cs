@@ -400,7 +400,7 @@ public sealed partial class ModelTierService : IModelTierHost, IModelTierSetting
     {
         lock (_gate)
             return _engineTier is ModelTier.Light
-                && _preference is not ModelTierPreference.LightModel
+                && _preference is not ModelTierPreference.Light
                 && MeasureIsStale();
     }
 

@@ -49,11 +49,11 @@ public sealed class DpapiLicenseStore(string path, string registryPath = @"Softw
             var text = System.Text.Encoding.UTF8.GetString(System.Security.Cryptography.ProtectedData.Unprotect(
                 encrypted, Entropy, System.Security.Cryptography.DataProtectionScope.CurrentUser));
             // An empty decrypted token is reported as a protection fault, not as a stored licence.
-            return text.Length > 0 ? StoredLicense.Of(text) : StoredLicense.Failed(StoreFault.Protected);
+            return text.Length > 0 ? StoredLicense.Of(text) : StoredLicense.Failed(StoreFault.Corrupt);
         }
         catch (System.Security.Cryptography.CryptographicException)
         {
-            return StoredLicense.Failed(StoreFault.Protected);
+            return StoredLicense.Failed(StoreFault.Corrupt);
         }
     }
 

@@ -29,7 +29,7 @@ public sealed class EngineSlideSyncHost : ISlideSyncHost, IDisposable
     private static readonly SlideVoiceRefusal UnverifiedAccess = new(
         "Voice access could not be checked.",
         "Check your connection and the License page in Settings, then try again.",
-        Retryable: true);
+        OffersLicenseSettings: true);
 
     private ReadingSession? _session;
     private IEngine? _engine;
@@ -240,17 +240,17 @@ public sealed class EngineSlideSyncHost : ISlideSyncHost, IDisposable
     }
 
     /// <summary>
-    /// With no session the host reports Listening. An engine that never reports first audio counts
-    /// as Heard, so the display does not wait on a signal that will not come.
+    /// With no session the host reports Starting. An engine that never reports first audio counts
+    /// as Hearing, so the display does not wait on a signal that will not come.
     /// </summary>
     public SlideHearing Hearing =>
         _session is not { } session
-            ? SlideHearing.Listening
+            ? SlideHearing.Starting
             : !session.EngineSendsFirstAudio || session.HeardFirstAudio
-                ? SlideHearing.Heard
+                ? SlideHearing.Hearing
                 : session.FirstAudioMissing
-                    ? SlideHearing.NotHeard
-                    : SlideHearing.Listening;
+                    ? SlideHearing.NotHearing
+                    : SlideHearing.Starting;
 
     public event Action? HearingChanged;
 

@@ -24,31 +24,30 @@ public sealed class PdfExport : IPdfExport
     public async Task<PdfExportReport> ExportAsync(ISlidesDocument document, string path, PdfExportOptions? options = null, CancellationToken cancellationToken = default)
     {
         options ??= new PdfExportOptions();
-        DeckSummary summary = await document.SummaryAsync(cancellationToken).ConfigureAwait(false);
+        DeckSummary summary = await document.DeckSummaryAsync(cancellationToken).ConfigureAwait(false);
         List<SlideSummary> selected = [.. summary.Slides.Where(slide => options.IncludeHidden || !slide.Hidden)];
         string temporary = path + ".export.tmp";
         try
         {
             int pages;
-            if (options.Kind == PdfExportKind.Slides)
+            if (!options.IncludeScript)
             {
                 // With builds off the map stays empty, so each slide gets exactly one page.
                 Dictionary<string, int> clickSteps = options.IncludeBuilds ? (await document.PresentPlanAsync(cancellationToken).ConfigureAwait(false)).Slides.ToDictionary(slide => slide.SlideId, slide => slide.ClickSteps, StringComparer.Ordinal) : [];
                 pages = await WriteSlidesAsync(document, summary, selected, clickSteps, options.IncludeBuilds, temporary, cancellationToken).ConfigureAwait(false);
             }
-            else if (options.Kind == PdfExportKind.Notes)
+            else
             {
                 Dictionary<string, string> scripts = new(StringComparer.Ordinal);
                 foreach (IGrouping<string, string> group in (await document.TalkProjectionAsync(cancellationToken).ConfigureAwait(false)).Paragraphs.ToLookup(paragraph => paragraph.SlideId, paragraph => paragraph.Text, StringComparer.Ordinal))
                     scripts[group.Key] = string.Join("\n\n", group);
                 pages = await WriteNotesAsync(document, summary, selected, scripts, temporary, cancellationToken).ConfigureAwait(false);
             }
-            else throw new SlidesException(SlidesErrorCode.UnsupportedFeature, "This presentation could not be exported: The requested PDF export kind is not supported.", "unsupportedFeature", operation: "pdf.export");
             // The PDF is written to a side file and moved over the target only after every page
             // succeeds, so a failed or cancelled export leaves any existing file at the path
             // untouched.
             File.Move(temporary, path, overwrite: true);
-            return new PdfExportReport(options.Kind, pages, selected.Count(slide => slide.Hidden));
+            return new PdfExportReport(pages, []);
         }
         catch (IOException exception) { throw new SlidesException(SlidesErrorCode.WriteFailure, "File could not be written: The PDF could not be finished.", "writeFailure", 0, "pdf.export", exception); }
         finally
@@ -64,7 +63,7 @@ public sealed class PdfExport : IPdfExport
     {
         // The cap counts pages before any drawing, so an over-limit deck fails without writing a
         // PDF; a slide with N click steps yields N + 1 pages, and never fewer than one.
-        if (selected.Sum(slide => includeBuilds && clickSteps.TryGetValue(slide.Id, out int click) ? Math.Max(1, click + 1) : 1) > MaxPages) throw new SlidesException(SlidesErrorCode.UnsafeArchive, "This presentation was rejected: PDF export exceeds 20,000 build-stage pages.", "unsafeArchive", operation: "pdf.export");
+        if (selected.Sum(slide => includeBuilds && clickSteps.TryGetValue(slide.Id, out int click) ? Math.Max(1, click + 1) : 1) > MaxPages) throw new SlidesException(SlidesErrorCode.UnsafeArchive, "This presentation was rejected: PDF export exceeds 20,000 build-stage pages.", "unsafeArchive", function: "pdf.export");
         float width = (float)summary.Width;
         float height = (float)summary.Height;
         int pages = 0;
@@ -78,7 +77,7 @@ public sealed class PdfExport : IPdfExport
                 cancellationToken.ThrowIfCancellationRequested();
                 // A single-page slide passes no click step, which asks for the slide in its
                 // default state rather than a specific build stage.
-                DisplayList list = await document.SlideDisplayListAsync(slide.Id, clickStep: steps <= 1 ? null : (int?)step, cancellationToken: cancellationToken).ConfigureAwait(false);
+                DisplayList list = await document.SlideDisplayListAsync(slide.Id, buildStep: steps <= 1 ? null : (int?)step, cancellationToken: cancellationToken).ConfigureAwait(false);
                 SKCanvas canvas = pdf.BeginPage(width, height);
                 drawSlide(canvas, list, 1f);
                 AddLinks(canvas, list);
@@ -123,7 +122,7 @@ public sealed class PdfExport : IPdfExport
                 cancellationToken.ThrowIfCancellationRequested();
                 // Notes pages depend on wrapped script length, so the cap is checked as pages are
                 // produced rather than counted in advance.
-                if (pageCount >= MaxPages) throw new SlidesException(SlidesErrorCode.UnsafeArchive, "This presentation was rejected: Notes PDF export exceeds 20,000 pages.", "unsafeArchive", operation: "pdf.export");
+                if (pageCount >= MaxPages) throw new SlidesException(SlidesErrorCode.UnsafeArchive, "This presentation was rejected: Notes PDF export exceeds 20,000 pages.", "unsafeArchive", function: "pdf.export");
                 bool first = offset == 0;
                 SKCanvas canvas = pdf.BeginPage(NotesPageWidth, NotesPageHeight);
                 if (first)
@@ -149,7 +148,7 @@ public sealed class PdfExport : IPdfExport
                 }
                 // If a page starts and not even one line fits, the outer loop would never advance;
                 // failing here prevents an endless run of empty pages.
-                if (offset == before) throw new SlidesException(SlidesErrorCode.InvalidDocument, "This presentation could not be opened: The speaker script could not be laid out for PDF export.", "invalidDocument", operation: "pdf.export");
+                if (offset == before) throw new SlidesException(SlidesErrorCode.InvalidDocument, "This presentation could not be opened: The speaker script could not be laid out for PDF export.", "invalidDocument", function: "pdf.export");
                 pdf.EndPage();
                 pageCount++;
             }

@@ -35,7 +35,7 @@ public static class RecentDeckThumbnail {
             ?? summary.Slides.FirstOrDefault()
             ?? throw new SlidesException(SlidesErrorCode.EmptyDocument,
                 "This presentation could not be opened: The deck has no slides.",
-                "invalidDocument", operation: "recent.thumbnail");
+                "invalidDocument", function: "recent.thumbnail");
         // SlidesService.SlideRenderScaleForTarget's fit, with the target pinned at the thumbnail:
         // generationWidth = 384 * scale = 428 * 384 / slideWidth (384 mirrors HtmlRenderer.Width).
         double scale = ThumbnailWidth / Math.Max(1, summary.Width);

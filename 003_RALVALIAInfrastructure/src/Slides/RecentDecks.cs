@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using RALVALIA.Core.Slides;
-using RALVALIA.Infrastructure.Persistence;
 
 namespace RALVALIA.Infrastructure.Slides;
 

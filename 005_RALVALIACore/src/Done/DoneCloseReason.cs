@@ -9,4 +9,6 @@ public enum DoneCloseReason
     Escape,
     Close,
     Phase,
+    /// <summary>The home window came back and the page gives way to it.</summary>
+    Returning,
 }

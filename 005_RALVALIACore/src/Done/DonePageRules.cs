@@ -19,7 +19,7 @@ public sealed record DonePageModel(
 /// <summary>
 /// Builds the page's text from the review status; the shown part only supplies the status line.
 /// </summary>
-public static class DonePageModelBuilder
+public static partial class DonePageModelBuilder
 {
     /// <summary>
     /// Pending, Unavailable and Idle each yield a line, and Unavailable gives the same no-score

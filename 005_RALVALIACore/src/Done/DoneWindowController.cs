@@ -77,6 +77,9 @@ public sealed partial class DoneWindowController : IDisposable
 
     public ReviewStatus ReviewStatus => _review.Status;
 
+    /// <summary>Whether a page is showing now.</summary>
+    private bool IsShown => _shownLayout is not null;
+
     public void PhaseChanged(DonePhase phase)
     {
         var previous = _phase;
@@ -104,7 +107,7 @@ public sealed partial class DoneWindowController : IDisposable
     public void ReviewArrived(ReviewEvent review)
     {
         // Only the result lands on the page; the notification is a rail.
-        if (review.Kind is not ReviewEventKind.Result) return;
+        if (review.Event is not ReviewEventKind.Result) return;
         var ticket = _ticket;
         // A result that lands before the page has opened is held, and Open publishes it against
         // the new ticket; a later early result replaces an earlier one.

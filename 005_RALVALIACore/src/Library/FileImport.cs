@@ -7,6 +7,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using RALVALIA.Core.Copy;
+using RALVALIA.Core.Script;
 using RALVALIA.Engine;
 using IO = System.IO;
 

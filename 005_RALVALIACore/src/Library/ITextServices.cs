@@ -1,3 +1,5 @@
+using RALVALIA.Core.Markup;
+
 namespace RALVALIA.Core.Library;
 
 /// <summary>
@@ -46,12 +48,12 @@ public interface ITextServices
     /// <summary>
     /// Returns sample scripts as title and body pairs, plus the title to open first.
     /// </summary>
-    IReadOnlyList<(string, string)> Samples(out string firstOpenTitle);
+    IReadOnlyList<(string Title, string Content)> Samples(out string firstOpenTitle);
 
-    (string, string) FirstReadSample();
+    (string Title, string Content) FirstReadSample();
 
     /// <summary>
     /// Splits one script into parts, returned as title and body pairs.
     /// </summary>
-    IReadOnlyList<(string, string)> SplitParts(string title, string content, string titleTyped);
+    IReadOnlyList<(string Title, string Content)> SplitParts(string title, string content, string titleTyped);
 }

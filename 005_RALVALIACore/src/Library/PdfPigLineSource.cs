@@ -16,7 +16,7 @@ namespace RALVALIA.Core.Library
     /// </summary>
     /// <remarks>
     /// An encrypted document is a distinct outcome, <see cref="PdfReadResult.Protected"/>;
-    /// any other unreadable document parses as <see cref="PdfReadStatus.NotReadable"/>.
+    /// any other unreadable document parses as <see cref="PdfReadResult.NotReadable"/>.
     /// </remarks>
     public sealed class PdfPigLineSource : IPdfLineSource
     {

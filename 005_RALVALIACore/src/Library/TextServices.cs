@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using RALVALIA.Core.Markup;
 using RALVALIA.Engine;
 
 namespace RALVALIA.Core.Library;

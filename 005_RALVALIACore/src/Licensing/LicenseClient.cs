@@ -314,7 +314,7 @@ public sealed class LicenseClient
 
     /// <summary>A 426, or a body whose error is the update reason, is a mandatory update; the
     /// minimum version is kept only when it is a non-empty, short string.</summary>
-    private static LicenseUpdateRequirement? ReadUpdateRequirement(int status, byte[] json)
+    private static LicenseReply.UpdateRequired? ReadUpdateRequirement(int status, byte[] json)
     {
         string? error = null;
         string? minimum = null;
@@ -340,7 +340,7 @@ public sealed class LicenseClient
         return status != 426 &&
                error != UpdateReason
             ? null
-            : new LicenseUpdateRequirement(
+            : new LicenseReply.UpdateRequired(
                 minimum is { Length: > 0 } && Encoding.UTF8.GetByteCount(minimum) <= MaxMinimumVersionBytes
                     ? minimum
                     : null);

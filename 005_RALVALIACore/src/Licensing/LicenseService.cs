@@ -155,8 +155,8 @@ public sealed class LicenseService
                     // and then it is due at once, without waiting for _nextCheck.
                     return _record.Release is not null;
                 }
-                bool checkable = DeriveLocked().State is LicenseState.CheckDue
-                    or LicenseState.Stale
+                bool checkable = DeriveLocked().State is LicenseState.Grace
+                    or LicenseState.OfflineTooLong
                     or LicenseState.Expired
                     or LicenseState.CourtesyAhead
                     or LicenseState.Courtesy;
@@ -613,7 +613,7 @@ public sealed class LicenseService
         // only means the server has not confirmed yet.
         return Enqueue(async () => await ReleaseSeatAsync(release, cancel) == ReleaseResult.Confirmed
             ? DeactivationOutcome.Released
-            : DeactivationOutcome.Pending);
+            : DeactivationOutcome.ReleasePending);
     }
 
     private bool EngineMayHoldLocked()
@@ -625,7 +625,7 @@ public sealed class LicenseService
         return DeriveLocked().State switch
         {
             LicenseState.None => !(_freeTime is { IsUsedUp: true }),
-            LicenseState.Licensed or LicenseState.CheckDue or LicenseState.CourtesyAhead or LicenseState.Courtesy => true,
+            LicenseState.Active or LicenseState.Grace or LicenseState.CourtesyAhead or LicenseState.Courtesy => true,
             _ => false,
         };
     }

@@ -17,4 +17,8 @@ public enum LicenseState
     Courtesy,
     CourtesyAhead,
     TrialNeedsRenewal,
+    TrialActive,
+    TrialLastDay,
+    TrialGrace,
+    TrialEnded,
 }

@@ -1,5 +1,3 @@
-using RALVALIA.Core.Warnings;
-
 namespace RALVALIA.Core.Licensing;
 
 /// <summary>The outcome of the second, online entitlement check.</summary>

@@ -2,16 +2,6 @@ using System;
 
 namespace RALVALIA.Core.Licensing
 {
-    public sealed record CalendarTrialRecord(
-        System.DateTimeOffset Started,
-        System.DateTimeOffset Seen,
-        string Boot,
-        long Tick,
-        bool Confirmed = false,
-        bool NeedsOnline = false,
-        bool Damaged = false);
-
-
     public sealed class CalendarTrial
     {
         public static readonly System.TimeSpan Duration = System.TimeSpan.FromDays(7);

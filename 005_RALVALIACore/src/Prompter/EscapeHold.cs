@@ -13,7 +13,9 @@ public sealed partial class EscapeHold
     private bool _stopped;
     public EscapeHold(Func<bool> escapeIsDown, TimeProvider? clock = null) { _escapeIsDown = escapeIsDown; _clock = clock ?? TimeProvider.System; }
     public bool PressOwned { get; private set; }
-    public static bool HoldsIn(ReadingPhase phase) => phase is ReadingPhase.Reading or ReadingPhase.Waiting;
+    /// <summary>Whether a hold is anchored and not yet released.</summary>
+    public bool IsHolding => _heldSince is not null;
+    public static bool HoldsIn(ReadingPhase phase) => phase is ReadingPhase.Reading or ReadingPhase.Starting;
     /// <summary>Handles a KeyDown of Escape. Auto-repeat advances an existing hold.</summary>
     public bool KeyDown(bool isRepeat, bool holdPhase, out EscapeHoldAction action)
     {

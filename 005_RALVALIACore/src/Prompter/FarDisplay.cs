@@ -91,12 +91,17 @@ public sealed class FarDisplay
     public event Action<WordRun?, WordRun?>? MainSkipDiffered;
     /// <summary>Raised with the count the skip record confirms.</summary>
     public event Action<int>? FollowedSkipConfirmed;
+    /// <summary>Whether the far region has a band to show: one is current and not suppressed, fading or not.</summary>
+    public bool RegionVisible => !_suppressed && Presentation.Band is not null;
+    /// <summary>Routes a panel-relative tap; true when it landed on the shown band and the click was sent.</summary>
+    public bool Tap(double x, double y, double width, double height) =>
+        _tap.Handle(x, y, width, height) == FarTapRoute.BandClick;
     /// <summary>Activates the place through the access handler.</summary>
     public bool Activate() => _access.Activate();
     /// <summary>Handles Tab: sends a far click when the keys resolve to a click.</summary>
     public FarTabResult Tab(bool command, bool isRepeat)
     {
-        var reading = _session.Phase is ReadingPhase.Reading or ReadingPhase.Waiting;
+        var reading = _session.Phase is ReadingPhase.Reading or ReadingPhase.Starting;
         var result = FarKeys.Tab(reading, command, isRepeat, ControllerBand is not null && !_suppressed);
         if (result == FarTabResult.Click) { SendClick(FarClickOrigin.Tab); }
         return result;

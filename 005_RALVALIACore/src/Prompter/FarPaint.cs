@@ -102,7 +102,7 @@ public static class FarPaint
     /// Skipped alpha per theme, raised under increased contrast.
     /// </summary>
     public static double SkippedAlpha(StageTheme theme, bool increasedContrast = false) =>
-        theme == StageTheme.SignatureExperience
+        theme == StageTheme.Night
             ? (increasedContrast ? 0.26 : 0.16)
             : (increasedContrast ? 0.30 : 0.20);
 

@@ -60,13 +60,13 @@ public sealed class FollowedSkipRecord(Action<int>? confirmed = null)
     /// </summary>
     public void PhaseChanged(ReadingPhase from, ReadingPhase to)
     {
-        // Only Idle or Ended starts a fresh take; a Resuming that comes out of Paused keeps the
+        // Only Idle or Ended starts a fresh take; a Reading that comes out of Paused keeps the
         // count.
         var fresh = from is ReadingPhase.Idle or ReadingPhase.Ended;
         switch (to)
         {
-            // The when guard covers both Taking and Resuming.
-            case ReadingPhase.Taking or ReadingPhase.Resuming when fresh:
+            // The when guard covers both Starting and Reading.
+            case ReadingPhase.Starting or ReadingPhase.Reading when fresh:
                 TakeBegan();
                 break;
             case ReadingPhase.Paused:

@@ -56,7 +56,11 @@ public readonly record struct FullScreenReadingLayout(
     double StageTop,
     double ContinuationTop,
     double ContinuationHeight,
-    double EffectivePointSize);
+    double EffectivePointSize)
+{
+    /// <summary>The stage's own height in unscaled source units: stage top to continuation top, over the scale.</summary>
+    public double ViewportHeight => (ContinuationTop - StageTop) / Scale;
+}
 
 /// <summary>
 /// The full-screen pane's geometry, as functions of their inputs and nothing else.

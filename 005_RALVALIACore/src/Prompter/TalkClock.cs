@@ -24,6 +24,8 @@ public sealed class TalkClock
     public double Banked { get; private set; }
     public double? RunningSince { get; private set; }
     public bool Started { get; private set; }
+    // Whether prompter time is counting now.
+    public bool IsRunning => RunningSince is not null;
     public double ScrollBanked { get; private set; }
     public double? ScrollingSince { get; private set; }
     public bool Scrolled { get; private set; }

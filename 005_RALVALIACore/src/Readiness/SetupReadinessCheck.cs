@@ -121,7 +121,7 @@ public static class SetupReadinessRules
 
         // Unknown access, or a null microphone, shows nothing at all, not even disk or battery
         // rows.
-        if (microphone is not { Access: MicrophoneAccess.Granted })
+        if (microphone is not { Access: MicrophoneAccess.Allowed })
         {
             return [];
         }

@@ -130,7 +130,7 @@ public sealed class EngineWarmUp(
                 var engine = _create();
                 // The key is marked warm only after a successful create, so the next load of the
                 // same key is treated as warm.
-                try { _marker.Mark(key); }
+                try { _marker.NoteWarm(key); }
                 catch
                 {
                     // A warm load is still a recognizer. The lost marker must not discard the handle.

@@ -96,6 +96,16 @@ public sealed partial class KeepTalkPresser : IDisposable
         if (State == KeepTalkRecovery.Held || HoldCause is not null) Reset();
     }
 
+    /// <summary>Back to no recovery: the settle window, the cause and any hold are dropped.</summary>
+    public void Reset()
+    {
+        CancelSettle();
+        State = KeepTalkRecovery.Idle;
+        Cause = null;
+        HoldCause = null; HoldReason = null;
+        Changed?.Invoke();
+    }
+
     public void Dispose() => CancelSettle();
 
     /// <summary>

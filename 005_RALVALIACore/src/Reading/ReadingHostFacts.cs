@@ -1,5 +1,3 @@
-using RALVALIA.Core.Listening;
-
 namespace RALVALIA.Core.Reading;
 
 /// <summary>

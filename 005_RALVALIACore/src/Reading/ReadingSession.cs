@@ -98,7 +98,7 @@ public sealed partial class ReadingSession : IDisposable
         WatchesFirstAudio && EngineSendsFirstAudio && !ReadyStartEnabled &&
         Phase == ReadingPhase.Reading && !_firstAudioSeen && !FirstAudioMissing &&
         Progress.Cursor <= 0 && !_accessDenied &&
-        _host.Permission is not (MicrophoneAccess.Undetermined or MicrophoneAccess.Requesting);
+        _host.Permission is not MicrophoneAccess.Unknown;
 
     /// <summary>
     /// The keep-talk presser, exposed so the host can show its hold and its recovery.
@@ -484,6 +484,24 @@ public sealed partial class ReadingSession : IDisposable
     public void Resume() => Resume(RALVALIA.Engine.ResumeCause.User);
 
     /// <summary>
+    /// Resumes a paused reading: the engine first, then the capture on the pinned device. Every
+    /// cause but the session's own keep-talk repair asks the licence gate first.
+    /// </summary>
+    public void Resume(RALVALIA.Engine.ResumeCause cause)
+    {
+        if (cause == RALVALIA.Engine.ResumeCause.User)
+        {
+            NoteTransportPress();
+            _keepTalk.NoteUserResume();
+        }
+        if (Phase != ReadingPhase.Paused || _stop is not null) return;
+        if (cause != RALVALIA.Engine.ResumeCause.KeepTalk && ResumeRefusedByLicence()) return;
+        _engine.Resume(cause);
+        SetPhase(ReadingPhase.Reading);
+        FinishLaneRebuildResume(Volatile.Read(ref _captureGeneration), null);
+    }
+
+    /// <summary>
     /// The licence gate consulted before a resume, or null where no licence applies.
     /// </summary>
     public Func<bool>? ResumeAllowed { get; set; }
@@ -507,8 +525,8 @@ public sealed partial class ReadingSession : IDisposable
         if (Phase != ReadingPhase.Paused || _stop is not null) return;
         // A failed, timed-out or stale recovery resumes the engine off the UI thread and
         // reopens the capture afterwards; any other cause resumes directly.
-        if (_keepTalk.Cause is not (KeepTalkCause.RecoveryFailed
-            or KeepTalkCause.RecoveryTimeout or KeepTalkCause.RecoveryStale))
+        if (_keepTalk.Cause is not (KeepTalkCause.RecognizerFailed
+            or KeepTalkCause.RecognizerHung or KeepTalkCause.RecognizerSilent))
         {
             Resume(RALVALIA.Engine.ResumeCause.KeepTalk);
             return;
@@ -587,6 +605,31 @@ public sealed partial class ReadingSession : IDisposable
     public float TakeInputPeak() => _audio.TakePeak();
 
     public void Stop() => StopAsync();
+
+    /// <summary>
+    /// Stops the reading: the capture closes at once and the engine stops off the UI thread, so a
+    /// wedged daemon never holds the UI. A stop pressed while Starting is honoured once the engine
+    /// has started; a second press returns the running stop.
+    /// </summary>
+    public Task StopAsync()
+    {
+        if (_stop is { } running) return running.Done.Task;
+        if (Phase == ReadingPhase.Starting)
+        {
+            _stopWhenStarted = true;
+            return _startSettled;
+        }
+        if (Phase is not (ReadingPhase.Reading or ReadingPhase.Paused)) return Task.CompletedTask;
+        if (Phase == ReadingPhase.Reading) StopAudio();
+        var run = new StopRun();
+        _stop = run;
+        _stopSettled = run.Done.Task;
+        _stopping = true;
+        Evaluate();
+        run.Worker = Task.Run(StopEngine);
+        run.Worker.ContinueWith(_ => _post(() => CompleteStop(run, false)), TaskScheduler.Default);
+        return run.Done.Task;
+    }
 
     // The UI press owns the same run whether the daemon stops in one second or forty
     // or wedges forever. It must never wait for someone to press Stop a second time.
@@ -1227,7 +1270,7 @@ public sealed partial class ReadingSession : IDisposable
             {
                 ReadingPhase.Starting => ReadingStatusPhase.Starting,
                 ReadingPhase.Reading => ReadyStart.IsLoading && !FirstAudioMissing || AwaitsFirstAudio
-                    ? ReadingStatusPhase.Awaiting : ReadingStatusPhase.Reading,
+                    ? ReadingStatusPhase.Starting : ReadingStatusPhase.Reading,
                 ReadingPhase.Paused => ReadingStatusPhase.Paused,
                 ReadingPhase.Ended => ReadingStatusPhase.Finished,
                 _ => ReadingStatusPhase.Idle
@@ -1250,7 +1293,7 @@ public sealed partial class ReadingSession : IDisposable
         {
             Phase = phase,
             StartingTitle = "Getting ready…",
-            Permission = _host.Permission == MicrophoneAccess.Granted && _accessDenied
+            Permission = _host.Permission == MicrophoneAccess.Allowed && _accessDenied
                 ? MicrophoneAccess.Denied
                 : _host.Permission,
             DisplayIssue = _host.DisplayIssue,

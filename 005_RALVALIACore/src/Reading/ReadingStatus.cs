@@ -13,11 +13,10 @@ public sealed record ReadingStatus(
 {
     /// <summary>Whether a change to this status is announced.</summary>
     public bool Announces =>
-        Kind is ReadingStatusKind.Blocked
+        Kind is ReadingStatusKind.MicrophoneOff
             or ReadingStatusKind.Interrupted
             or ReadingStatusKind.Reconnecting
-            or ReadingStatusKind.UncertainInput
-            or ReadingStatusKind.NoAudio
+            or ReadingStatusKind.CheckingAudio
             or ReadingStatusKind.DisplayIssue
             or ReadingStatusKind.VoiceRevoked;
 
@@ -28,7 +27,7 @@ public sealed record ReadingStatus(
         {
             // Only these kinds speak their detail; uncertain input and no audio announce with the
             // title alone.
-            var withDetail = Kind is ReadingStatusKind.Blocked
+            var withDetail = Kind is ReadingStatusKind.MicrophoneOff
                 or ReadingStatusKind.Interrupted
                 or ReadingStatusKind.Reconnecting
                 or ReadingStatusKind.DisplayIssue

@@ -48,12 +48,10 @@ public sealed record ReadingStatusInput
         var pausedLine = key != null ? ReadingStatusCopy.ListeningPaused(key) : "Listening paused — choose Resume in RALVALIA.";
         switch (cause)
         {
-            // These four causes mean the audio stream itself stopped, so the line points at the
+            // These two causes mean the audio stream itself stopped, so the line points at the
             // microphone and the Pause-then-Resume step instead of a silent retry.
-            case KeepTalkCause.Fault:
-            case KeepTalkCause.SourceFailed:
-            case KeepTalkCause.TooLong:
-            case KeepTalkCause.StreamOpenFailure:
+            case KeepTalkCause.EngineStopped:
+            case KeepTalkCause.AudioInputSilent:
                 return paused ? pausedLine : key != null ? ReadingStatusCopy.AudioStopped(key) : "The microphone stopped sending audio — choose Pause, then Resume in RALVALIA.";
             // Any other cause, including a null one, is treated as a retry RALVALIA recovers from
             // without the user acting.

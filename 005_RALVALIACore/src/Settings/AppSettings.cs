@@ -98,9 +98,9 @@ public sealed record AppSettings
     public bool AutomaticCrashReports { get; set; }
 
     /// <summary>
-    /// Settings files that lack this value load as Compact.
+    /// Settings files that lack this value load as Light, the compact model.
     /// </summary>
-    public ModelTierPreference SpeechModel { get; set; } = ModelTierPreference.Compact;
+    public ModelTierPreference SpeechModel { get; set; } = ModelTierPreference.Light;
 
     /// <summary>Returns a copy with every size pulled into its allowed range and window bounds
     /// that are too small dropped.</summary>
@@ -128,4 +128,13 @@ public sealed record AppSettings
     /// <summary>Mirroring affects only the full-screen display.</summary>
     [JsonIgnore]
     public bool MirrorActive => Mirror && Style == PrompterStyle.FullScreen;
+}
+
+/// <summary>
+/// The home window's restored position and size in pixels, with the monitor scale they were
+/// saved at; a Scale of 0 means the scale is unknown.
+/// </summary>
+public sealed record WindowBounds(int X, int Y, int Width, int Height)
+{
+    public double Scale { get; init; }
 }

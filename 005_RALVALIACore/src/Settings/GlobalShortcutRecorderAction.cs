@@ -11,4 +11,6 @@ public enum GlobalShortcutRecorderAction
     Clear,
     Refuse,
     Ignore,
+    /// <summary>Not the recorder's key: the host's own keyboard navigation takes it.</summary>
+    DeferToFocusTraversal,
 }

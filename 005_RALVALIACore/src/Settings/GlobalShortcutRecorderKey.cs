@@ -23,15 +23,15 @@ public readonly record struct GlobalShortcutRecorderKey(
             return virtualKey switch
             {
                 Vk.Return or Vk.Space => new(recording
-                    ? GlobalShortcutRecorderAction.RecordIntent
-                    : GlobalShortcutRecorderAction.CloseNoChange),
+                    ? GlobalShortcutRecorderAction.Ignore
+                    : GlobalShortcutRecorderAction.DeferToFocusTraversal),
                 Vk.Escape => new(recording
-                    ? GlobalShortcutRecorderAction.CancelChange
-                    : GlobalShortcutRecorderAction.EscapeClosesWithoutChange),
+                    ? GlobalShortcutRecorderAction.Cancel
+                    : GlobalShortcutRecorderAction.DeferToFocusTraversal),
                 Vk.Back or Vk.Delete => new(GlobalShortcutRecorderAction.Clear),
                 _ => new(recording
-                    ? GlobalShortcutRecorderAction.RecordIntent
-                    : GlobalShortcutRecorderAction.EscapeClosesWithoutChange)
+                    ? GlobalShortcutRecorderAction.Ignore
+                    : GlobalShortcutRecorderAction.DeferToFocusTraversal)
             };
         // Outside recording, a modified press does nothing, so it cannot close the recorder by
         // accident.

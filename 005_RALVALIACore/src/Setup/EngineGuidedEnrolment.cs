@@ -138,7 +138,7 @@ public sealed class EngineMicCalibrationSession : IMicCalibrationSession, IDispo
             // finish only for that same device id.
             var stored = MicCalibration.ProfileOf(result, request.Device, id => devices.NameOf(id) ?? (id == request.Device ? request.Name : null), clock.GetUtcNow());
             // A null profile stores nothing.
-            if (stored is not null) store.Store(stored.Value.Profile, stored.Value.Device);
+            if (stored is not null) store.Store(stored.Value.Profile, stored.Value.Id);
         });
     }
 

@@ -242,8 +242,8 @@ public sealed class FirstReadModel : IDisposable
                 : permission ? "Turn it on in Settings › Privacy & security › Microphone, then come back."
                 : inputLoss ? "Choose Read Again to start the read over, or Check My Setup… to choose another microphone."
                 : "Check My Setup shows what needs attention. You can continue to your scripts and try My Voice later.";
-            var action = permission ? FirstReadFailureAction.OpenMicrophoneSettings
-                : ready ? FirstReadFailureAction.Retry : FirstReadFailureAction.CheckSetup;
+            var action = permission ? FirstReadFailureAction.OpenSettings
+                : ready ? FirstReadFailureAction.ReadAgain : FirstReadFailureAction.CheckMySetup;
             return new FirstReadFailureView(headline, detail, action,
                 inputLoss && !ready && VoiceAccess == VoiceAccess.Ready);
         }
@@ -266,7 +266,7 @@ public sealed class FirstReadModel : IDisposable
         // Only from the intro, and only when the matcher is ready; otherwise the Next button is
         // not meant to be live.
         if (IsFinished || MicrophoneSetupOnly
-            || Step != FirstRunStep.Intro || VoiceAccess != VoiceAccess.Ready) return;
+            || Step != FirstRunStep.Welcome || VoiceAccess != VoiceAccess.Ready) return;
         ReadingRequested = true;
         // Access already granted skips the permission screen entirely.
         if (Microphone == FirstReadMicrophone.Granted) { AdvanceFirstRead(); return; }
@@ -278,7 +278,7 @@ public sealed class FirstReadModel : IDisposable
 
     public void BeginMicrophoneSetup()
     {
-        if (!IsFinished && MicrophoneSetupOnly && Step == FirstRunStep.Intro)
+        if (!IsFinished && MicrophoneSetupOnly && Step == FirstRunStep.Welcome)
             Go(FirstRunStep.Microphone);
     }
 
@@ -375,7 +375,7 @@ public sealed class FirstReadModel : IDisposable
         if ((Step == FirstRunStep.Microphone
                 && Microphone is FirstReadMicrophone.Denied or FirstReadMicrophone.Restricted
                                  or FirstReadMicrophone.Unavailable)
-            || Step == FirstRunStep.Intro
+            || Step == FirstRunStep.Welcome
             || (Step == FirstRunStep.Preparing && ReadingRequested))  // closing before the real first read.
         {
             ReadingRequested = false;

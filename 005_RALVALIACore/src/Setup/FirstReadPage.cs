@@ -1,7 +1,6 @@
 using RALVALIA.Core.Licensing;
 using RALVALIA.Core.Reading;
 using RALVALIA.Core.Settings;
-using RALVALIA.Core.Speech;
 
 namespace RALVALIA.Core.Setup
 {

@@ -87,7 +87,7 @@ public sealed class FirstReadTakeHost : IFirstReadTakeHost, IMicCalibrationSessi
 
             // A practice session with no settings; the host configures device and gain through the
             // engine instead.
-            _session = new ReadingSession(engine, audio, post, settings: null)
+            _session = new ReadingSession(engine, audio, post)
             {
                 IsPractice = true,
             };
@@ -213,7 +213,7 @@ public sealed class FirstReadTakeHost : IFirstReadTakeHost, IMicCalibrationSessi
             (int First, int End)[] span = heard.First >= 0 && heard.End > heard.First
                 ? [(heard.First, heard.End)]
                 : [];
-            progress.SetHeard(HeardChannel.Voice, span);
+            progress.SetHeard(HeardChannel.Voice, span, 1.0);
         }
 
         private void Publish()
@@ -246,9 +246,9 @@ public sealed class FirstReadTakeHost : IFirstReadTakeHost, IMicCalibrationSessi
             // stopped. Any other phase change is a pause or a resume.
             if (_session.Phase == ReadingPhase.Ended)
             {
-                // Completed needs the last word in the published set. With zero words the index is
+                // LastWord needs the last word in the published set. With zero words the index is
                 // -1, never present, so an empty script always ends as Stopped.
-                End(_lit.Contains(CountedWords - 1) ? FirstReadTakeEnd.Completed : FirstReadTakeEnd.Stopped);
+                End(_lit.Contains(CountedWords - 1) ? FirstReadTakeEnd.LastWord : FirstReadTakeEnd.Stopped);
                 return;
             }
 
@@ -346,7 +346,7 @@ public sealed class FirstReadTakeHost : IFirstReadTakeHost, IMicCalibrationSessi
                 // next start.
                 startEngine.ConfigureNextStart(new TakeStart(
                     TakeKind.OrdinaryRead,
-                    TrustInputEcho: null,
+                    LearnsFromPractice: null,
                     device,
                     device is null ? null : _store.SetupGainProfile(device)));
             }

@@ -4,6 +4,4 @@ namespace RALVALIA.Core.Updates
     /// InstallOnQuit means an update is staged and waits for the app to close.
     /// </summary>
     public enum UpdateCheckStatus { Idle, Checking, UpToDate, Unavailable, Ready, InstallOnQuit }
-
-    public enum UpdateOffer { AskOnce, ShowInPlace, ArmWithoutAsking }
 }

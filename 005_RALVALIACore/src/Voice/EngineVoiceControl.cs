@@ -1,4 +1,3 @@
-using RALVALIA.Core.Wire;
 using RALVALIA.Engine;
 
 namespace RALVALIA.Core.Voice;

@@ -102,9 +102,9 @@ public sealed class GuidedReadingFeed : IGuidedReadingFeed
             if (engine is ITakeStartEngine takeStart)
                 takeStart.ConfigureNextStart(new TakeStart(
                     TakeKind.Practice,
-                    SuppressFinalGate: null,
-                    InputDeviceId: _inputDevice,
-                    SetupGain: _profiles?.SetupGainProfile(_inputDevice)));
+                    LearnsFromPractice: null,
+                    InputDevice: _inputDevice,
+                    SetupProfile: _profiles?.SetupGainProfile(_inputDevice)));
         }
         catch (EngineException)
         {

@@ -60,7 +60,7 @@ public sealed record GuidedReadingResult(int WordsTotal, int WordsOnTime, double
 ///     <see cref="GuidedVerdictKind.Late"/> (lit and spoken, but past the deadline),
 ///     <see cref="GuidedVerdictKind.Premature"/> (lit too long before its speech started),
 ///     <see cref="GuidedVerdictKind.NotLit"/> (not lit), or
-///     <see cref="GuidedVerdictKind.Unsure"/> (lit, but its speech could not be measured).
+///     <see cref="GuidedVerdictKind.LitUnheard"/> (lit, but its speech could not be measured).
 ///     Only <see cref="GuidedVerdictKind.OnTime"/> counts toward a sentence's on-time words.
 /// </summary>
 /// <param name="Kind">How the word ended up: on time, late, premature, not lit, or unsure.</param>
@@ -111,7 +111,7 @@ public sealed class GuidedScorer
     ///     <see cref="GuidedWordLight.LitAt"/> is <see cref="GuidedVerdictKind.NotLit"/>; a lit word
     ///     without a finite <see cref="GuidedWordLight.SpokenEnd"/> counts
     ///     <see cref="GuidedVerdictKind.OnTime"/> where <see cref="LitCountsAsOnTime"/>, otherwise
-    ///     <see cref="GuidedVerdictKind.Unsure"/>; <see cref="GuidedVerdictKind.Premature"/> when its
+    ///     <see cref="GuidedVerdictKind.LitUnheard"/>; <see cref="GuidedVerdictKind.Premature"/> when its
     ///     <see cref="GuidedWordLight.SpokenStart"/> follows its <see cref="GuidedWordLight.LitAt"/>
     ///     by more than <see cref="PrematureToleranceSeconds"/>; otherwise the latency
     ///     <c>max(0, LitAt − SpokenEnd)</c> classifies it against
@@ -126,7 +126,7 @@ public sealed class GuidedScorer
             return new GuidedVerdict(GuidedVerdictKind.NotLit);
         // Without a measured speech end the word is taken as spoken only where the platform allows it.
         if (light.SpokenEnd is not { } end || !double.IsFinite(end))
-            return new GuidedVerdict(LitCountsAsOnTime ? GuidedVerdictKind.OnTime : GuidedVerdictKind.Unsure);
+            return new GuidedVerdict(LitCountsAsOnTime ? GuidedVerdictKind.OnTime : GuidedVerdictKind.LitUnheard);
         // This check runs only when a finite speech start is known. For example, a light at 2.0 s
         // with a start at 2.15 s differs by 0.15, which is more than 0.1 plus the tolerance, so
         // the word is Premature. A start at 2.1 s stays within the tolerance, so it falls through

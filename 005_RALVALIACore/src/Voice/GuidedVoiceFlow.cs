@@ -157,7 +157,7 @@ public sealed class GuidedVoiceFlow : IDisposable
 
     public string IntroCaption => VoiceAccess switch
     {
-        GuidedVoiceAccess.Available => "Optional sample · 30 s · English",
+        GuidedVoiceAccess.Ready => "Optional sample · 30 s · English",
         _ => "Your voice stays on this PC.",
     };
 
@@ -186,9 +186,9 @@ public sealed class GuidedVoiceFlow : IDisposable
     public void ReadinessChanged()
     {
         // A start requested while the voice was still preparing resumes here once access turns
-        // Available; otherwise only listeners are told.
+        // Ready; otherwise only listeners are told.
         if (_readingRequested && Step == GuidedStep.VoiceIntro
-            && VoiceAccess == GuidedVoiceAccess.Available)
+            && VoiceAccess == GuidedVoiceAccess.Ready)
         {
             StartReading();
             return;
@@ -361,7 +361,7 @@ public sealed class GuidedVoiceFlow : IDisposable
     private void StartReading()
     {
         var access = VoiceAccess;
-        if (access != GuidedVoiceAccess.Available)
+        if (access != GuidedVoiceAccess.Ready)
         {
             // Only a voice that is still preparing is remembered for a later start; any other
             // unavailable access drops the request.
@@ -471,7 +471,7 @@ public sealed class GuidedVoiceFlow : IDisposable
 
         // With no access or no session, the caller's handler gets a failure directly, so the step
         // shows Failed instead of waiting.
-        if (VoiceAccess != GuidedVoiceAccess.Available)
+        if (VoiceAccess != GuidedVoiceAccess.Ready)
         {
             onState(new GuidedFailed("unavailable"));
             return;

@@ -45,7 +45,7 @@ public sealed class InputRouteReporter
             return false;
 
         var accepted = control.SetInputRoute(route);
-        if (accepted != VoiceControlResult.Ok)
+        if (accepted != VoiceCommandStatus.Ok)
             return false;
 
         _last = route;

@@ -43,7 +43,7 @@ public static class VoiceEffectiveMode
                 case VoiceRecognitionSetting.On:
                     // Held to automatic while the floor holds it.
                     mode = onHeldByFloor && floorHoldsAutomatic
-                        ? VoiceGateMode.Automatic : VoiceGateMode.On;
+                        ? VoiceGateMode.Shadow : VoiceGateMode.On;
                     source = VoiceModeSource.Setting;
                     break;
                 case VoiceRecognitionSetting.Off:
@@ -52,7 +52,7 @@ public static class VoiceEffectiveMode
                 default:
                     // Automatic, gated on readiness.
                     mode = ready && !floorHoldsAutomatic
-                        ? VoiceGateMode.On : VoiceGateMode.Automatic;
+                        ? VoiceGateMode.On : VoiceGateMode.Shadow;
                     // Only this branch reports Rule; the home note depends on that source.
                     source = VoiceModeSource.Rule;
                     break;

@@ -31,9 +31,15 @@ public sealed class VoiceHub : IDisposable
         _engines = engines;
         // Posts work to the UI thread.
         _post = post;
-        // By default the engine itself is the voice control when it offers one.
+        // By default the engine itself is the voice control when it offers one, and the native
+        // engine is one over its command hinge.
         _controlFor = controlFor
-            ?? (engine => engine as IVoiceControl);
+            ?? (engine => engine switch
+            {
+                IVoiceControl control => control,
+                NativeEngineV1 native => new EngineVoiceControl(new NativeVoiceTransport(native)),
+                _ => null,
+            });
     }
 
     /// <summary>
@@ -103,24 +109,24 @@ public sealed class VoiceHub : IDisposable
     }
 
     /// <summary>
-    /// Without a control, reports Internal.
+    /// Without a control, reports Failed.
     /// </summary>
     public VoiceCommandStatus SetRecognition(VoiceRecognitionSetting setting)
     {
         // Refreshes even on a refusal, so Current matches the control either way.
         var status = _control?.SetRecognition(setting)
-            ?? VoiceCommandStatus.Internal;
+            ?? VoiceCommandStatus.Failed;
         Refresh();
         return status;
     }
 
     /// <summary>
-    /// Without a control, reports Internal, exactly as SetRecognition does.
+    /// Without a control, reports Failed, exactly as SetRecognition does.
     /// </summary>
     public VoiceCommandStatus ForgetVoice()
     {
         var status = _control?.ForgetVoice()
-            ?? VoiceCommandStatus.Internal;
+            ?? VoiceCommandStatus.Failed;
         Refresh();
         return status;
     }

@@ -21,13 +21,13 @@ namespace RALVALIA.Presentation.FirstRun {
     public FirstReadModel Model { get; }
 
     //  Which card is showing
-    public bool ShowWelcome => Model.MicrophoneSetupOnly && Model.Step == FirstRunStep.Invitation;
+    public bool ShowWelcome => Model.MicrophoneSetupOnly && Model.Step == FirstRunStep.Welcome;
     /// <summary>
     /// In microphone-only setup the welcome card takes the invitation step, and the invitation card
     /// is never shown.
     /// </summary>
     public bool ShowInvitation => !Model.MicrophoneSetupOnly
-                                  && Model.Step is FirstRunStep.Invitation or FirstRunStep.Setup;
+                                  && Model.Step is FirstRunStep.Welcome or FirstRunStep.Preparing;
     public bool ShowMicrophone => Model.Step == FirstRunStep.Microphone;
     /// <summary>
     /// A failed read swaps the reading card for the failure card on the same step.
@@ -36,19 +36,19 @@ namespace RALVALIA.Presentation.FirstRun {
                                && Model.Reading != FirstReadReading.Failed;
     public bool ShowFailure => Model.Step == FirstRunStep.Reading
                                && Model.Reading == FirstReadReading.Failed;
-    public bool ShowNowYours => Model.Step == FirstRunStep.NowYours;
+    public bool ShowNowYours => Model.Step == FirstRunStep.Done;
 
     //  Invitation
     public string InvitationTitle => Model.VoiceAccess switch {
       VoiceAccess.Preparing => "Getting your voice ready.",
-      VoiceAccess.Attention => "Let’s get voice following ready.",
+      VoiceAccess.NeedsRepair => "Let’s get voice following ready.",
       _                      => "A voice to remember.",
     };
 
     public string InvitationSub => Model.VoiceAccess switch {
       VoiceAccess.Preparing =>
         "RALVALIA is preparing voice following on this PC. You can continue to your scripts while it finishes.",
-      VoiceAccess.Attention =>
+      VoiceAccess.NeedsRepair =>
         "Voice following needs attention before you can read. Check My Setup shows the next step. Your scripts are ready to use.",
       _                      =>
         "RALVALIA learns your voice during your first reading in the prompter. You can also try a short sample now.",
@@ -62,37 +62,37 @@ namespace RALVALIA.Presentation.FirstRun {
 
     public bool InvitationIsReady => Model.VoiceAccess == VoiceAccess.Ready;
     public bool InvitationIsPreparing => Model.VoiceAccess == VoiceAccess.Preparing;
-    public bool InvitationNeedsRepair => Model.VoiceAccess == VoiceAccess.Attention;
+    public bool InvitationNeedsRepair => Model.VoiceAccess == VoiceAccess.NeedsRepair;
 
     //  The quiet alternative that can ask for no voice at all
     public bool InvitationQuietContinue => Model.VoiceAccess != VoiceAccess.Ready;
 
     //  Microphone
     public string MicrophoneTitle => Model.Microphone switch {
-      FirstReadMicrophone.Unknown     => "Let’s hear you.",
+      FirstReadMicrophone.Asking     => "Let’s hear you.",
       FirstReadMicrophone.Denied      => "Allow your microphone.",
-      FirstReadMicrophone.BlockedByPolicy => "Microphone access is managed on this PC.",
-      FirstReadMicrophone.NoDevice    => "No microphone found.",
+      FirstReadMicrophone.Restricted => "Microphone access is managed on this PC.",
+      FirstReadMicrophone.Unavailable    => "No microphone found.",
       _                               => "Let’s hear you.",
     };
 
     public string MicrophoneSub => Model.Microphone switch {
-      FirstReadMicrophone.Unknown     => "Your voice stays here.",
+      FirstReadMicrophone.Asking     => "Your voice stays here.",
       FirstReadMicrophone.Denied      => "Turn it on in Settings › Privacy & security › Microphone, then come back.",
-      FirstReadMicrophone.BlockedByPolicy => "Ask your administrator to allow RALVALIA to use the microphone, then come back.",
-      FirstReadMicrophone.NoDevice    => "Connect a microphone to continue.",
+      FirstReadMicrophone.Restricted => "Ask your administrator to allow RALVALIA to use the microphone, then come back.",
+      FirstReadMicrophone.Unavailable    => "Connect a microphone to continue.",
       _                               => "Your voice stays here.",
     };
 
     public bool MicrophoneShowsOpenSettings => Model.Microphone == FirstReadMicrophone.Denied;
-    public bool MicrophoneShowsTryAgain => Model.Microphone == FirstReadMicrophone.NoDevice;
-    public bool MicrophoneShowsAllow => Model.Microphone == FirstReadMicrophone.Unknown;
+    public bool MicrophoneShowsTryAgain => Model.Microphone == FirstReadMicrophone.Unavailable;
+    public bool MicrophoneShowsAllow => Model.Microphone == FirstReadMicrophone.Asking;
     /// <summary>
     /// Continue only appears in microphone-only setup; in the full flow a ready microphone moves on
     /// another way.
     /// </summary>
     public bool MicrophoneShowsContinue => Model.MicrophoneSetupOnly
-                                           && Model.Microphone == FirstReadMicrophone.Ready;
+                                           && Model.Microphone == FirstReadMicrophone.Granted;
 
     /// <summary>
     /// Every blocked state offers a way onward without the microphone, so setup is never a dead
@@ -100,15 +100,15 @@ namespace RALVALIA.Presentation.FirstRun {
     /// </summary>
     public bool MicrophoneShowsContinueWithout =>
         Model.Microphone is FirstReadMicrophone.Denied
-                         or FirstReadMicrophone.BlockedByPolicy
-                         or FirstReadMicrophone.NoDevice;
+                         or FirstReadMicrophone.Restricted
+                         or FirstReadMicrophone.Unavailable;
 
     //  Reading
     public string ReadingHintLine => Model.Hint switch {
       FirstReadHint.Listening => Model.ReadingRestartedAfterGrant
                                      ? "Microphone access is back on. The read starts again from the top."
                                      : "Listening…",
-      FirstReadHint.Deaf       => "RALVALIA hasn’t heard you yet.",
+      FirstReadHint.NotHeard       => "RALVALIA hasn’t heard you yet.",
       FirstReadHint.Paused     => "Paused",
       _                        => "",
     };
@@ -118,7 +118,7 @@ namespace RALVALIA.Presentation.FirstRun {
 
     public bool ReadingShowsHint => Model.Hint != FirstReadHint.None;
     public bool ReadingShowsSecondLine => Model.Hint == FirstReadHint.Paused;
-    public bool ReadingShowsCheckSetup => Model.Hint == FirstReadHint.Deaf;
+    public bool ReadingShowsCheckSetup => Model.Hint == FirstReadHint.NotHeard;
 
     //  The status fact RALVALIA announces on read, never the excerpt
     public string ReadingAnnouncement =>
@@ -129,7 +129,7 @@ namespace RALVALIA.Presentation.FirstRun {
     public string FailureSub => Model.FailureView.Sub;
     public bool FailurePrimaryIsSettings => Model.FailureView.Primary == FirstReadFailureAction.OpenSettings;
     public bool FailurePrimaryIsReadAgain => Model.FailureView.Primary == FirstReadFailureAction.ReadAgain;
-    public bool FailurePrimaryIsCheckSetup => Model.FailureView.Primary == FirstReadFailureAction.CheckSetup;
+    public bool FailurePrimaryIsCheckSetup => Model.FailureView.Primary == FirstReadFailureAction.CheckMySetup;
     public bool FailureShowsQuietReadAgain => Model.FailureView.QuietReadAgain;
 
     //  Opt-in voice line

@@ -42,8 +42,8 @@ namespace RALVALIA.Presentation.LearnWords {
     /// </summary>
     public string StatusText => Status switch {
       LearnedWordStatus.Learned     => "learned",
-      LearnedWordStatus.ReTeach     => "re-teach",
-      LearnedWordStatus.VariesByTheme => "varies",
+      LearnedWordStatus.Reteach     => "re-teach",
+      LearnedWordStatus.Variable => "varies",
       _                              => "",
     };
   }

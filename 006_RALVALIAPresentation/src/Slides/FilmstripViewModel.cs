@@ -597,5 +597,5 @@ public sealed partial class FilmstripViewModel : ObservableObject
         _editor.CopySlideAsync(slideId, publish, cancellationToken);
 
     public Task<bool> PasteSlideAsync(string slideId, Func<CancellationToken, Task<string>> read, CancellationToken cancellationToken = default) =>
-        _editor.PasteNativeAsync(slideId, wholeSlide: true, read, cancellationToken);
+        _editor.PasteNativeAsync(slideId, slideScope: true, read, cancellationToken);
 }

@@ -26,7 +26,7 @@ public interface IRecordDeck
     IRecordFrameSource? FrameSource { get; }
 
     /// <summary>The presentation plan of the open deck.</summary>
-    Task<PresentPlan?> GetPresentPlanAsync(CancellationToken cancellationToken = default);
+    Task<PresentPlan> GetPresentPlanAsync(CancellationToken cancellationToken = default);
 
     /// <summary>The recording plan of the open deck at the requested size.</summary>
     Task<RecordPlan?> GetRecordPlanAsync(int width, int height, CancellationToken cancellationToken = default);

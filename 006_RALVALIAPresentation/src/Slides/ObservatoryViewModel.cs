@@ -1,13 +1,8 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using RALVALIA.Core;
-using RALVALIA.Core.Errors;
+using RALVALIA.Core.Slides;
 using RALVALIA.Core.Slides.Contracts;
-using RALVALIA.Core.Slides.Display;
-using RALVALIA.Core.Slides.Palette;
-using RALVALIA.Core.Slides.Render;
-using RALVALIA.Core.Slides.Theme;
-using RALVALIA.Core.Slides.Validation;
-using RALVALIA.Engine.Concurrency;
+using RALVALIA.Presentation.Slides.Record;
 
 namespace RALVALIA.Presentation.Slides;
 
@@ -171,7 +166,7 @@ public sealed class PresenterFrameSource : IRecordFrameSource, IDisposable
         DisplayList resolved = null;
         for (var attempt = 0; attempt <= RetryDelays.Length; attempt++)
         {
-            resolved = await _displays.ResolveAsync(slideId, build, (LiveDisplaySchemes.Mono, false), token)
+            resolved = await _displays.GetAsync(slideId, build, 1.0, token)
                 .ConfigureAwait(false);
             // There are at most four resolve attempts, with 1.2 s of total waiting. Cancellation
             // during a delay ends the task by exception, so nothing is published.
@@ -206,7 +201,7 @@ public sealed class PresenterFrameSource : IRecordFrameSource, IDisposable
             // e.g. 0.4 s duration and 1 s hold gives 1.8 s.
             var animating = !_reduceMotion && live != null && !live.Frozen
                 && (live.Elements.Any(element => !element.IsStatic && element.State == LiveRevealState.Activating && (now - element.ChangedAt).TotalSeconds < 0.167)
-                    || live.Effects.Any(effect => !effect.IsStatic && effect.State != LiveEffectState.Settled && (now - effect.StartedAt).TotalSeconds < effect.Kind switch
+                    || live.Effects.Any(effect => !effect.IsStatic && effect.State != LiveRevealState.Past && (now - effect.StartedAt).TotalSeconds < effect.Kind switch
                     {
                         LiveEffectKind.FocusIn or LiveEffectKind.FocusOut => effect.DurationSeconds + effect.HoldSeconds,
                         LiveEffectKind.Focus => 2 * effect.DurationSeconds + effect.HoldSeconds,

@@ -5,9 +5,8 @@ using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using RALVALIA.Core.Slides.Contracts;
-using RALVALIA.Engine.Slides;
-using RALVALIA.Presentation.Abstarctions;
-using RALVALIA.Presentation.Routing;
+using RALVALIA.Core.Slides;
+using RALVALIA.Presentation.Slides.Services;
 
 namespace RALVALIA.Presentation.Slides;
 

@@ -2,7 +2,7 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
 using RALVALIA.Core.Slides.Contracts;
-using RALVALIA.Engine.Slides.Share;
+using RALVALIA.Presentation.Slides.Record;
 using RALVALIA.Presentation.Slides.Share;
 
 namespace RALVALIA.Presentation.Slides;
@@ -410,13 +410,13 @@ public sealed class RecordViewModel : ObservableObject, IDisposable
         {
             _recorder.StartRecording(new RecordStart(
                 MoviePath: moviePath,
-                FrameSource: _deck.FrameSource,
+                Frames: _deck.FrameSource,
                 Width: 1280,
                 Height: 720,
-                SystemAudio: true,
+                IncludeMicrophone: true,
                 MicrophoneId: _deck.MicrophoneId,
-                CaptionText: "RALVALIA recording; captions use script text with estimated slide timing",
-                CameraLayout: RecordCameraLayout.Bubble,
+                Title: "RALVALIA recording; captions use script text with estimated slide timing",
+                Layout: RecordCameraLayout.Bubble,
                 CaptionMode: RecordCaptionMode.EstimatedScript));
         }
         // Starting ends when the recorder raises RecordStarted; if that never comes within the
@@ -761,7 +761,7 @@ public sealed class RecordViewModel : ObservableObject, IDisposable
                 Announce("Your recording is saved.");
                 // The toast only counts down by itself when there is no note to read and results
                 // are not set to wait for the person.
-                _toast.Show(sleeping: final.Saved?.Note is null && !_resultsWait());
+                _toast.Show(goesByItself: final.Saved?.Note is null && !_resultsWait());
                 break;
             case RecordPhaseKind.Failed when final.Problem is { } problem:
                 Announce(RecordCopy.Title(problem));

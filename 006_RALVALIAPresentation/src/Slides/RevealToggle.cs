@@ -59,7 +59,7 @@ public sealed class RevealToggle
         // Fewest words, earliest in the element word order, only then proximity to the target's beat. A nearer repeated sentence must not hide an exactly matching run sooner in the bullet.
         for (var count = MinimumPhraseWords; count <= Math.Min(MaximumPhraseWords, displayed.Count); count++)
             if (UniqueOffset(displayed.Take(count).Select(word => word.Normalized).ToArray(), narration) is int unique)
-                return new(Display(displayed.Take(count).Select(word => word.Text)), unique);
+                return new(Display(displayed.Take(count).Select(word => word.Display)), unique);
 
         // Objects are read top to bottom, then left to right. Both coordinates are each object's
         // smallest frame corner.

@@ -37,6 +37,83 @@ public sealed record LiveEngineSnapshot(LiveEngineIdentity Identity, string Slid
 
 public static class SlideLiveProtocol
 {
+    private static readonly HashSet<string> EventTypes = new(StringComparer.Ordinal) { "element_reveal", "effect_start", "item_state" };
+
+    /// <summary>A live snapshot: <c>"type":"live_snapshot"</c> with its identity, slide and items.</summary>
+    public static bool TryParseSnapshot(string json, out LiveEngineSnapshot snapshot)
+    {
+        snapshot = null!;
+        try
+        {
+            using var document = JsonDocument.Parse(json);
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object || Text(root, "type") != "live_snapshot") return false;
+            snapshot = new LiveEngineSnapshot(Identity(root), Id(root, "slideId"))
+            {
+                ManualEpoch = root.TryGetProperty("manualEpoch", out var epoch) ? epoch.GetUInt64() : 0,
+                AutomationPaused = root.TryGetProperty("automationPaused", out var paused) && paused.GetBoolean(),
+                ReduceMotion = root.TryGetProperty("reduceMotion", out var reduce) && reduce.GetBoolean(),
+                FocusMode = root.TryGetProperty("focusMode", out var focus) && focus.GetBoolean(),
+                PastOpacity = Math.Clamp(Number(root, "pastOpacity", 0.65), 0, 1),
+                Items = root.TryGetProperty("items", out var items)
+                    ? items.EnumerateArray().Select(item => Item(item, Id(item, "itemId"))).ToArray()
+                    : [],
+            };
+            return true;
+        }
+        catch (Exception ex) when (ex is JsonException or FormatException or InvalidOperationException or KeyNotFoundException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>One live item change: <c>"type"</c> element_reveal, effect_start or item_state.</summary>
+    public static bool TryParseEvent(string json, out LiveEngineEvent item)
+    {
+        item = null!;
+        try
+        {
+            using var document = JsonDocument.Parse(json);
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object || !EventTypes.Contains(Text(root, "type"))) return false;
+            item = new LiveEngineEvent(Identity(root), Id(root, "slideId"), Item(root, Id(root, "itemId")))
+            {
+                Sequence = root.TryGetProperty("sequence", out var sequence) ? sequence.GetUInt64() : 0,
+                ManualEpoch = root.TryGetProperty("manualEpoch", out var epoch) ? epoch.GetUInt64() : 0,
+                TimestampNanos = root.TryGetProperty("timestampNanos", out var time) ? time.GetUInt64() : 0,
+                Type = Text(root, "type"),
+                Reason = OptionalText(root, "reason") ?? "",
+                ReduceMotion = root.TryGetProperty("reduceMotion", out var reduce) && reduce.GetBoolean(),
+            };
+            return true;
+        }
+        catch (Exception ex) when (ex is JsonException or FormatException or InvalidOperationException or KeyNotFoundException)
+        {
+            return false;
+        }
+    }
+
+    /// <summary>A slide move from the engine: <c>"t":"slide"</c> with its index, build step and reason.</summary>
+    public static bool TryParseSlide(string json, out SlideEvent slide)
+    {
+        slide = default;
+        try
+        {
+            using var document = JsonDocument.Parse(json);
+            var root = document.RootElement;
+            if (root.ValueKind != JsonValueKind.Object || OptionalText(root, "t") != "slide") return false;
+            slide = new SlideEvent(
+                root.GetProperty("index").GetInt32(),
+                root.TryGetProperty("build", out var build) ? build.GetInt32() : 0,
+                OptionalText(root, "reason") switch { "manual" => SlideEventReason.Manual, "auto" => SlideEventReason.Auto, _ => SlideEventReason.Voice });
+            return true;
+        }
+        catch (Exception ex) when (ex is JsonException or FormatException or InvalidOperationException or KeyNotFoundException)
+        {
+            return false;
+        }
+    }
+
     private static LiveEngineIdentity Identity(JsonElement root) => new(
         Id(root, "deck_id"),
         Id(root, "revision"),

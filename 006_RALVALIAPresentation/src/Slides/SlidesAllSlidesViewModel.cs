@@ -162,7 +162,7 @@ public sealed partial class SlidesAllSlidesViewModel(ISlidesDocument document, S
         string slideId,
         Func<CancellationToken, Task<string?>> read,
         CancellationToken cancellationToken = default)
-        => editor.PasteNativeAsync(slideId, after: true, read, cancellationToken);
+        => editor.PasteNativeAsync(slideId, slideScope: true, read, cancellationToken);
 
     /// <summary>
     /// Call when editor busy state changes; CanInteract is computed and raises nothing by itself.

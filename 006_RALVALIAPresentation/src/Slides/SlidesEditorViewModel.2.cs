@@ -168,7 +168,7 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
         {
             var summary = await ReadNativeSummaryAsync(cancellationToken);
             RequireCurrentSlide(summary, slideId, cancellationToken);
-            var snapshot = await SlideModelReader.ReadAsync(_document, cancellationToken);
+            var snapshot = await CurrentSlideSnapshotReader.ReadAsync(_document, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
             ObjectDisposedException.ThrowIf(_disposed, this);
             // A changed slide or primary selection reports false instead of failing, since this
@@ -246,10 +246,11 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
             // gesture began cancels the commit.
             var before = await ReadNativeSummaryAsync(cancellationToken);
             var after = await ReadNativeSummaryAsync(cancellationToken);
-            RequireCanvasSnapshot(before, gesture.SlideId, gesture.Revision, gesture.Ids, cancellationToken);
-            RequireCanvasSnapshot(after, gesture.SlideId, gesture.Revision, gesture.Ids, cancellationToken);
-            var current = await ReadCanvasMovableAsync(gesture.SlideId, gesture.Ids, cancellationToken);
-            if (!SameCanvasLayout(gesture.Layout, current))
+            RequireCanvasSnapshot(before, gesture.SlideId, gesture.Revision, gesture.SelectedIds, cancellationToken);
+            RequireCanvasSnapshot(after, gesture.SlideId, gesture.Revision, gesture.SelectedIds, cancellationToken);
+            var current = await ReadCanvasMovableAsync(gesture.SlideId, gesture.SelectedIds, cancellationToken);
+            if (!SameSelection(gesture.OriginalFrames.Keys, current.Ids)
+                || current.Elements.Any(element => !gesture.OriginalFrames.TryGetValue(element.Id, out var origin) || origin != element.Frame))
             {
                 throw CanvasPreparationFailure();
             }
@@ -275,14 +276,10 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
                 }
             }
 
-            var request = gesture.Layout.CreateRequest(committed);
             await _document.EditApplyAsync(new EditCommand
             {
                 Op = "element.set_frames",
-                SlideId = request.SlideId,
-                ParentRevision = request.ParentRevision,
-                Elements = request.Elements.ToList(),
-                AllowPartial = false,
+                Frames = committed,
             }, cancellationToken);
         }, true, true, true, true, false, cancellationToken);
     }
@@ -349,7 +346,7 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
 
             var before = await ReadNativeSummaryAsync(cancellationToken);
             RequireCurrentSlide(before, slideId, cancellationToken);
-            var snapshot = await SlideModelReader.ReadAsync(_document, cancellationToken);
+            var snapshot = await CurrentSlideSnapshotReader.ReadAsync(_document, cancellationToken);
             var after = await ReadNativeSummaryAsync(cancellationToken);
             RequireCanvasSnapshot(after, slideId, before.Revision, before.Selection.ElementIds, cancellationToken);
             if (snapshot.SlideId != slideId || snapshot.PrimaryId != elementId)
@@ -383,8 +380,6 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
             session = new SlidesCanvasTextSession(
                 this,
                 slideId,
-                after.Revision,
-                selected[0].Clone(),
                 model);
         }, true, true, false, true, false, cancellationToken);
         return opened ? session : null;

@@ -49,7 +49,7 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
     public bool CanEditDeck => !_licenceLocked;
     public string LicenceLockLine => "Editing needs RALVALIA Pro. You can still open and export your work.";
     public string LicenceLockAction => "See Plans…";
-    [RelayCommand] private void ShowLicenceOptions() => _navigator.AdmitsProWork(ProWorkDoor.Studio);
+    [RelayCommand] private void ShowLicenceOptions() => _navigator.AdmitsProWork(ProWorkDoor.SlidesEdit);
     public string? RecoveryError => _recoveryError;
     public bool IsDetailsOpen
     {

@@ -779,7 +779,7 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
                 snapshot,
                 property,
                 value);
-            stage = mutation.Command is not null ||
+            stage = mutation.Edit is not null ||
                 mutation.Text is not null;
         }
         catch (SlidesException)

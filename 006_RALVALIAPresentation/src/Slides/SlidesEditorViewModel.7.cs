@@ -351,46 +351,10 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
 		// Non-finite deltas or a blank slide id are rejected before any work, returning false.
 		if (!double.IsFinite(dx) || !double.IsFinite(dy) || string.IsNullOrWhiteSpace(slideId))
 			return Task.FromResult(false);
-		return RunAsync(async () =>
-		{
-			var summary = await ReadNudgeSummaryCoreAsync(cancellationToken).ConfigureAwait(true);
-			RequireCurrentSlide(summary, slideId, cancellationToken);
-			var authored = await AuthoredSlideFramesReader.ReadAsync(_document, slideId,
-				cancellationToken).ConfigureAwait(true);
-			summary = await ReadNudgeSummaryCoreAsync(cancellationToken).ConfigureAwait(true);
-			RequireCurrentSlide(summary, slideId, cancellationToken);
-			// Frames must come from the same revision as the summary, otherwise the draft could
-			// mix two deck states.
-			if (authored.Revision != summary.Revision)
-				throw CanvasPreparationFailure();
-			var snapshot = new CanvasNudgeSnapshot(summary, authored);
-			var selected = snapshot.EditableFrames;
-			if (selected.Count == 0)
-				return;
-			var started = _canvasNudgeDraft;
-			if (started is null)
-			{
-				started = new CanvasNudgeDraft(snapshot);
-				_canvasNudgeDraft = started;
-			}
-			else
-				RequireNudgeSnapshot(summary, started, cancellationToken);
-			// A new nudge after a failed flush clears the failure and retries with the accumulated
-			// frames.
-			if (started.Failed)
-			{
-				started.Failed = false;
-				started.VisualOnly = false;
-				_recoveryError = null;
-			}
-			// Deltas accumulate in the draft. Nothing is written until the idle timer or
-			// FinishCanvasNudgeAsync flushes.
-			started.Frames = SlidesEditorViewModel.NudgeFrames.Move(started.Frames,
-				selected.Keys.Except(started.Frames.Keys, StringComparer.Ordinal), dx, dy);
-			_refreshRequested = true;
-			ArmCanvasNudgeTimer(cancellationToken);
-			NotifyCanvasNudge();
-		}, false, true, false, false, false, cancellationToken);
+		// The draft is prepared by the one nudge path the editor keeps (PrepareCanvasNudgeAsync);
+		// it accumulates the offsets and arms the idle timer that writes them.
+		return RunAsync(() => PrepareCanvasNudgeAsync(slideId, dx, dy, cancellationToken),
+			false, true, false, false, false, cancellationToken);
 	}
 
 	/// <summary>Forces pending-edit convergence and writeback-first durable closure.</summary>
@@ -580,7 +544,7 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
 				_refreshRequested |= summary.Revision > _completedSnapshotRevision;
 				_summary = summary;
 			}
-			result = SlidesSlideAppearanceSnapshot.FromSummary(this, summary);
+			result = await ReadSlideAppearanceCoreAsync(cancellationToken);
 		}, false, true, false, false, false, cancellationToken) ? result : null;
 	}
 

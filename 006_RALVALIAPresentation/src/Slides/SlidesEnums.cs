@@ -26,6 +26,7 @@ public enum FilmstripPick
     Replace,
     Toggle,
     Extend,
+    Plain = Replace,
 }
 
 /// <summary>
@@ -37,6 +38,7 @@ public enum RecordAccess
     Undetermined,
     Denied,
     Unavailable,
+    Allowed = Granted,
 }
 
 public enum RecordCameraOutcome
@@ -44,6 +46,8 @@ public enum RecordCameraOutcome
     Ready,
     Denied,
     Unavailable,
+    Live = Ready,
+    Started = Ready,
 }
 
 public enum RecordDiskLevel
@@ -62,6 +66,8 @@ public enum RecordNote
     StoppedForMicrophone,
     StoppedEarly,
     FramesSkipped,
+    StoppedCameraLost = StoppedEarly,
+    StoppedMicrophoneLost = StoppedForMicrophone,
 }
 
 /// <summary>
@@ -77,6 +83,13 @@ public enum RecordPhaseKind
     Saving,
     Saved,
     Failed,
+    Paused,
+    Stopping,
+    Counting = Countdown,
+    Arming = Starting,
+    Authorizing = Preparing,
+    Finishing = Saving,
+    Finished = Saved,
 }
 
 public enum RecordProblem
@@ -112,6 +125,9 @@ public enum SlideContextAction
     MoveUp,
     MoveDown,
     Delete,
+    NewAfter = New,
+    Up = MoveUp,
+    Down = MoveDown,
 }
 
 public enum SlideEventReason
@@ -185,8 +201,8 @@ public enum SlidesChartProperty
 public enum SlidesDeckDropChoice
 {
     Cancel,
-    Save,
-    Drop,
+    SaveAndProceed,
+    DiscardAndProceed,
 }
 
 public enum SlidesDeckDropReason
@@ -250,6 +266,9 @@ public enum SlidesFormatProperty
     SlideTitle,
     SlideHidden,
     SlideTargetSeconds,
+    FillHex,
+    LineHex,
+    LineWidth,
 }
 
 public enum SlidesInspectorKind
@@ -319,6 +338,7 @@ public enum SlidesTableNavigation
     Right,
     Down,
     Up,
+    NextOrPrevious = Tab,
 }
 
 /// <summary>

@@ -270,7 +270,7 @@ public sealed class SlidesHomeViewModel : ObservableObject, IDisposable
 		if (IsBusy || _disposed || _lifetime.IsCancellationRequested)
 			return;
 		// When an open callback is supplied, the pro check is left to that callback.
-		if (_openDesign is null && !_navigator.AdmitsProWork(ProWorkDoor.Start))
+		if (_openDesign is null && !_navigator.AdmitsProWork(ProWorkDoor.SlidesCreate))
 			return;
 		IsBusy = true;
 		SetError("");
@@ -379,7 +379,7 @@ public sealed class SlidesHomeViewModel : ObservableObject, IDisposable
 			|| _lifetime.IsCancellationRequested || !AcceptsPath(path))
 			return;
 		// Imported decks are the metered motion; Slides' own file stays free.
-		if (!IsNativeDeck(path) && !_navigator.AdmitsProWork(ProWorkDoor.Import))
+		if (!IsNativeDeck(path) && !_navigator.AdmitsProWork(ProWorkDoor.ImportFile))
 			return;
 		IsBusy = true;
 		SetError("");
@@ -400,7 +400,7 @@ public sealed class SlidesHomeViewModel : ObservableObject, IDisposable
 				await _navigator.ShowImportReviewAsync(opened.Document, opened.Report);
 			// Remembered only after the editor opened, so a failed open never enters the recents
 			// list.
-			await _recents.RememberAsync(path, token: _lifetime.Token);
+			await _recents.RememberAsync(path, cancellationToken: _lifetime.Token);
 		}
 		catch (SlidesException error) when (error.Code is SlidesErrorCode.KeynoteGuideRequired)
 		{

@@ -88,7 +88,7 @@ public interface ISlideDisplaySource
     /// <summary>
     /// buildStep is null when no build step is chosen; scale sizes the display list.
     /// </summary>
-    ValueTask<DisplayList> GetAsync(string slideId, int? buildStep, double scale, CancellationToken cancellationToken = default);
+    ValueTask<DisplayList> GetAsync(string slideId, int? buildStep = null, double scale = 1.0, CancellationToken cancellationToken = default);
 }
 
 public interface ISlideLiveSessionHost

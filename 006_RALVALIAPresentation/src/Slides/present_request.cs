@@ -14,7 +14,7 @@ public sealed record PresentRequest
     /// Defaults to -1 rather than 0, so a negative index is the marker for no chosen start slide.
     /// </summary>
     public int StartSlideIndex { get; init; } = -1;
-    public PresentRoute Route { get; init; } = PresentRoute.FromPlan();
+    public PresentRoute Route { get; init; } = PresentRoute.Projector;
     public string? DisplayId { get; init; }
     public bool ShowAudienceWindow { get; init; } = true;
     public bool Rehearse { get; init; }

@@ -12,15 +12,6 @@ public enum StatusLightShape
     GappedRing,
 }
 
-public enum StatusLightState
-{
-    Idle,
-    Following,
-    Waiting,
-    Paused,
-    CantHearMic,
-}
-
 public enum TrayItemKind
 {
     Header,

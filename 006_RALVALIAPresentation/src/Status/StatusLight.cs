@@ -123,38 +123,38 @@ public static class StatusLight
     public static StatusLightState Light(RALVALIA.Core.Reading.ReadingStatusKind kind) =>
         kind switch
         {
-            RALVALIA.Core.Reading.ReadingStatusKind.CurrentPrimary
-         or RALVALIA.Core.Reading.ReadingStatusKind.WatchingForMore
-         or RALVALIA.Core.Reading.ReadingStatusKind.ComputerFollowing
-         or RALVALIA.Core.Reading.ReadingStatusKind.Remembered
+            RALVALIA.Core.Reading.ReadingStatusKind.Listening
+         or RALVALIA.Core.Reading.ReadingStatusKind.Scrolling
+         or RALVALIA.Core.Reading.ReadingStatusKind.CatchingUp
+         or RALVALIA.Core.Reading.ReadingStatusKind.LightModel
+         or RALVALIA.Core.Reading.ReadingStatusKind.InputKept
+         or RALVALIA.Core.Reading.ReadingStatusKind.DisplayIssue
+         or RALVALIA.Core.Reading.ReadingStatusKind.LinesCovered
                 => StatusLightState.Following,
 
-            RALVALIA.Core.Reading.ReadingStatusKind.ResolveAutomatic
-         or RALVALIA.Core.Reading.ReadingStatusKind.ResolveVad
-         or RALVALIA.Core.Reading.ReadingStatusKind.ResolveLong
-         or RALVALIA.Core.Reading.ReadingStatusKind.ResolveAsking
-         or RALVALIA.Core.Reading.ReadingStatusKind.ResolveNotHeardWords
-         or RALVALIA.Core.Reading.ReadingStatusKind.ResolveEveryChoice
-         or RALVALIA.Core.Reading.ReadingStatusKind.RestoringAfterSleep
-         or RALVALIA.Core.Reading.ReadingStatusKind.WatchingWrongRoute
-         or RALVALIA.Core.Reading.ReadingStatusKind.NotConnected
-         or RALVALIA.Core.Reading.ReadingStatusKind.NetworkDifferentProject
+            RALVALIA.Core.Reading.ReadingStatusKind.Waiting
+         or RALVALIA.Core.Reading.ReadingStatusKind.FindingPlace
+         or RALVALIA.Core.Reading.ReadingStatusKind.Reconnecting
+         or RALVALIA.Core.Reading.ReadingStatusKind.CheckingAudio
+         or RALVALIA.Core.Reading.ReadingStatusKind.VoiceRevoked
                 => StatusLightState.Waiting,
 
             RALVALIA.Core.Reading.ReadingStatusKind.Paused
                 => StatusLightState.Paused,
 
-            RALVALIA.Core.Reading.ReadingStatusKind.CantHearMic
+            RALVALIA.Core.Reading.ReadingStatusKind.MicrophoneOff
+         or RALVALIA.Core.Reading.ReadingStatusKind.Interrupted
                 => StatusLightState.CantHearMic,
 
-            RALVALIA.Core.Reading.ReadingStatusKind.GettingReady
+            RALVALIA.Core.Reading.ReadingStatusKind.Starting
                 => StatusLightState.Waiting,
 
-            RALVALIA.Core.Reading.ReadingStatusKind.NotReading
-         or RALVALIA.Core.Reading.ReadingStatusKind.Preparing
-         or RALVALIA.Core.Reading.ReadingStatusKind.Stopped
-         or RALVALIA.Core.Reading.ReadingStatusKind.ModelCouldNotStart
-         or RALVALIA.Core.Reading.ReadingStatusKind.Failed
+            RALVALIA.Core.Reading.ReadingStatusKind.Ready
+         or RALVALIA.Core.Reading.ReadingStatusKind.Stopping
+         or RALVALIA.Core.Reading.ReadingStatusKind.Done
+         or RALVALIA.Core.Reading.ReadingStatusKind.UnableToStart
+         or RALVALIA.Core.Reading.ReadingStatusKind.NeedsPro
+         or RALVALIA.Core.Reading.ReadingStatusKind.VoiceNotSetUp
                 => StatusLightState.Idle,
 
             _ => throw new ArgumentOutOfRangeException(nameof(kind)),

@@ -26,12 +26,12 @@ public static class TrayModel
 	{
 		ArgumentNullException.ThrowIfNull(inputs);
 		return new(
-			isReading: Reading(inputs.Stage),
-			paused: inputs.Paused,
-			micSilent: inputs.MicSilent,
-			waitingSince: waitingSince,
-			gettingReady: inputs.GettingReady || inputs.Stage == TalkStage.Opening,
-			now: now);
+			Reading: Reading(inputs.Stage),
+			Paused: inputs.Paused,
+			MicSilent: inputs.MicSilent,
+			WaitingSince: waitingSince,
+			GettingReady: inputs.GettingReady || inputs.Stage == TalkStage.Opening,
+			Now: now);
 	}
 
 	/// <summary>State.Word.</summary>

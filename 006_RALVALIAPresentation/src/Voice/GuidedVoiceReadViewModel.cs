@@ -29,19 +29,19 @@ public sealed class GuidedVoiceReadViewModel : ObservableObject, IDisposable
     /// </summary>
     private bool Failed => _flow.Step switch
     {
-        GuidedStep.Read => _flow.Reading.Kind == GuidedReadingKind.Failed,
-        GuidedStep.Trial => _flow.TrialState.Kind == GuidedReadingKind.Failed,
+        GuidedStep.VoiceReading => _flow.Reading.Kind == GuidedReadingKind.Failed,
+        GuidedStep.VoiceTrial => _flow.TrialState.Kind == GuidedReadingKind.Failed,
         _ => false,
     };
 
-    private bool NeedsPro => _flow.VoiceAccess == GuidedVoiceAccess.Account;
+    private bool NeedsPro => _flow.VoiceAccess == GuidedVoiceAccess.RequiresPro;
 
     /// <summary>FF-FOUND-0027: the header shows only on the read and trial steps, and not
     /// in a failure state.</summary>
     public bool ShowsHeader
     {
         // `is` binds tighter than &&, so this reads as !Failed && (Step is Read or Trial).
-        get => !Failed && _flow.Step is GuidedStep.Read or GuidedStep.Trial;
+        get => !Failed && _flow.Step is GuidedStep.VoiceReading or GuidedStep.VoiceTrial;
     }
 
     public static string Header => "My Voice";
@@ -51,8 +51,8 @@ public sealed class GuidedVoiceReadViewModel : ObservableObject, IDisposable
     /// <summary>True while the read or the trial is listening.</summary>
     public bool IsListening => _flow.Step switch
     {
-        GuidedStep.Read => _flow.Reading.Kind == GuidedReadingKind.Listening,
-        GuidedStep.Trial => _flow.TrialState.Kind == GuidedReadingKind.Listening,
+        GuidedStep.VoiceReading => _flow.Reading.Kind == GuidedReadingKind.Listening,
+        GuidedStep.VoiceTrial => _flow.TrialState.Kind == GuidedReadingKind.Listening,
         _ => false,
     };
 
@@ -60,17 +60,17 @@ public sealed class GuidedVoiceReadViewModel : ObservableObject, IDisposable
 
     public string Title => _flow.Step switch
     {
-        GuidedStep.Pitch => _flow.IntroTitle,
-        GuidedStep.Read => Failed ? FailureTitle : "",
-        GuidedStep.Trial => Failed ? FailureTitle : "Give it a try.",
+        GuidedStep.VoiceIntro => _flow.IntroTitle,
+        GuidedStep.VoiceReading => Failed ? FailureTitle : "",
+        GuidedStep.VoiceTrial => Failed ? FailureTitle : "Give it a try.",
         _ => _flow.DoneTitle,
     };
 
     public string Subtitle => _flow.Step switch
     {
-        GuidedStep.Pitch => _flow.IntroSubtitle,
-        GuidedStep.Read => Failed ? FailureSubtitle : "",
-        GuidedStep.Trial => Failed ? FailureSubtitle : _flow.TrialOutcomeLine,
+        GuidedStep.VoiceIntro => _flow.IntroSubtitle,
+        GuidedStep.VoiceReading => Failed ? FailureSubtitle : "",
+        GuidedStep.VoiceTrial => Failed ? FailureSubtitle : _flow.TrialOutcomeLine,
         _ => _flow.DoneSubtitle,
     };
 
@@ -82,14 +82,14 @@ public sealed class GuidedVoiceReadViewModel : ObservableObject, IDisposable
 
     public string Caption => _flow.Step switch
     {
-        GuidedStep.Pitch => _flow.IntroCaption,
-        GuidedStep.Read when !Failed => _flow.AsksToKeepReading
+        GuidedStep.VoiceIntro => _flow.IntroCaption,
+        GuidedStep.VoiceReading when !Failed => _flow.AsksToKeepReading
             ? "Keep reading a little longer." : "Read at your own pace.",
         _ => "",
     };
 
     /// <summary>The progress bar shows while reading.</summary>
-    public bool ShowsProgress => _flow.Step == GuidedStep.Read && !Failed;
+    public bool ShowsProgress => _flow.Step == GuidedStep.VoiceReading && !Failed;
 
     /// <summary>
     /// Capped at 1.0 because the lit count can go past the sample word count; 30 lit of 25 words
@@ -98,18 +98,18 @@ public sealed class GuidedVoiceReadViewModel : ObservableObject, IDisposable
     public double Progress => Math.Min(
         1.0, (double)_flow.ReadingLit / GuidedVoiceFlow.SampleWords.Count);
 
-    public bool ShowsPreparing => _flow.Step == GuidedStep.Pitch
+    public bool ShowsPreparing => _flow.Step == GuidedStep.VoiceIntro
         && _flow.VoiceAccess == GuidedVoiceAccess.Preparing;
 
     public static string PreparingLine => "Setting up voice following…";
 
     public string PrimaryText => _flow.Step switch
     {
-        GuidedStep.Pitch => NeedsPro ? "Get or Activate RALVALIA Pro…" : "Read in the Prompter",
-        GuidedStep.Read => Failed
+        GuidedStep.VoiceIntro => NeedsPro ? "Get or Activate RALVALIA Pro…" : "Read in the Prompter",
+        GuidedStep.VoiceReading => Failed
             ? (NeedsPro ? "Get or Activate RALVALIA Pro…" : "Read Again")
             : "Try It",
-        GuidedStep.Trial => Failed ? "Read Again" : "Continue",
+        GuidedStep.VoiceTrial => Failed ? "Read Again" : "Continue",
         _ => "Done",
     };
 
@@ -122,8 +122,8 @@ public sealed class GuidedVoiceReadViewModel : ObservableObject, IDisposable
     /// </summary>
     public bool PrimaryEnabled => _flow.Step switch
     {
-        GuidedStep.Read when !Failed => _flow.CanTryIt,
-        GuidedStep.Trial when !Failed => _flow.CanContinueFromTrial,
+        GuidedStep.VoiceReading when !Failed => _flow.CanTryIt,
+        GuidedStep.VoiceTrial when !Failed => _flow.CanContinueFromTrial,
         _ => true,
     };
 
@@ -133,13 +133,13 @@ public sealed class GuidedVoiceReadViewModel : ObservableObject, IDisposable
     /// On the trial the secondary reread is offered only after enrolment was refused.
     /// </summary>
     public bool SecondaryVisible
-        => !Failed && (_flow.Step == GuidedStep.Read
-            || (_flow.Step == GuidedStep.Trial && _flow.EnrolmentRefused));
+        => !Failed && (_flow.Step == GuidedStep.VoiceReading
+            || (_flow.Step == GuidedStep.VoiceTrial && _flow.EnrolmentRefused));
 
     /// <summary>The quiet exit, labelled by what it does.</summary>
     public string TertiaryText => _flow.Step switch
     {
-        GuidedStep.Pitch => "Do This Later",
+        GuidedStep.VoiceIntro => "Do This Later",
         _ when Failed => "Continue to My Scripts",
         _ => "Continue Without My Voice",
     };
@@ -148,9 +148,9 @@ public sealed class GuidedVoiceReadViewModel : ObservableObject, IDisposable
     /// offered; on the trial only once failed.</summary>
     public bool TertiaryVisible => _flow.Step switch
     {
-        GuidedStep.Pitch => true,
-        GuidedStep.Read => Failed || _flow.ExitOffered,
-        GuidedStep.Trial => Failed,
+        GuidedStep.VoiceIntro => true,
+        GuidedStep.VoiceReading => Failed || _flow.ExitOffered,
+        GuidedStep.VoiceTrial => Failed,
         _ => false,
     };
 
@@ -159,7 +159,7 @@ public sealed class GuidedVoiceReadViewModel : ObservableObject, IDisposable
     public void Primary()
     {
         // Without access, the pitch and the failures open the license page.
-        if (NeedsPro && (_flow.Step == GuidedStep.Pitch || Failed))
+        if (NeedsPro && (_flow.Step == GuidedStep.VoiceIntro || Failed))
         {
             // Checked before Failed, so with account access a failure opens the licence page
             // rather than rereading.
@@ -169,7 +169,7 @@ public sealed class GuidedVoiceReadViewModel : ObservableObject, IDisposable
         if (Failed)
         {
             // FF-FOUND-0027: a failed trial returns to the read.
-            if (_flow.Step == GuidedStep.Trial)
+            if (_flow.Step == GuidedStep.VoiceTrial)
             {
                 _flow.RereadFromTrial();
                 return;
@@ -182,7 +182,7 @@ public sealed class GuidedVoiceReadViewModel : ObservableObject, IDisposable
 
     public void Secondary()
     {
-        if (_flow.Step == GuidedStep.Trial)
+        if (_flow.Step == GuidedStep.VoiceTrial)
         {
             _flow.RereadFromTrial();
             return;

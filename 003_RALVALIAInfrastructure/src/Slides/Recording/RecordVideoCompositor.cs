@@ -16,8 +16,8 @@ public sealed class RecordVideoCompositor
     {
         // The fill and transparent layouts draw no camera, and a missing camera frame leaves the
         // slide untouched.
-        if (layout is RecordCameraLayout.NoCameraFill or RecordCameraLayout.NoCameraTransparentOverlay || camera is null) return;
-        if (layout == RecordCameraLayout.ActualCameraBubble) { _bubble.Compose(frame, width, height, camera, bubble); return; }
+        if (layout is RecordCameraLayout.Slides or RecordCameraLayout.PresenterOverlay || camera is null) return;
+        if (layout == RecordCameraLayout.Bubble) { _bubble.Compose(frame, width, height, camera, bubble); return; }
         // Camera frames smaller than 2×2 or with fewer bytes than Width×Height×4 are skipped, not
         // drawn.
         if (camera.Width < 2 || camera.Height < 2 || camera.Bgra.Length < (long)camera.Width * camera.Height * 4) return;

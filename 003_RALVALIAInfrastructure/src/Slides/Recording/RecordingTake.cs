@@ -115,7 +115,7 @@ internal sealed class RecordingTake : IDisposable
             Volatile.Write(ref _startQpc, Stopwatch.GetTimestamp());
             lock (_captionGate)
             {
-                if (!_captionsStopped && r.CaptionMode == RecordCaptionMode.CommittedTranscript && r.CommittedCaptions is { } captions)
+                if (!_captionsStopped && r.CaptionMode == RecordCaptionMode.CommittedWords && r.CommittedCaptions is { } captions)
                 {
                     _captionSource = captions;
                     captions.CaptionCommitted += OnCaptionCommitted;
@@ -145,7 +145,7 @@ internal sealed class RecordingTake : IDisposable
         _mic.BlockReady += (block, format, qpc) => { OnAudio(block, format, qpc); first.TrySetResult(); };
         // A failure before the origin is set is reported by StartMicrophone throwing; after it,
         // the take faults instead.
-        _mic.Failed += ex => { failure = ex; first.TrySetResult(); if (Volatile.Read(ref _startQpc) != long.MaxValue) Fault(ex, RecordProblem.AudioDeviceLost); };
+        _mic.Failed += ex => { failure = ex; first.TrySetResult(); if (Volatile.Read(ref _startQpc) != long.MaxValue) Fault(ex, RecordProblem.MicrophoneUnavailable); };
         _mic.Start();
         var timely = first.Task.Wait(TimeSpan.FromSeconds(3));
         if (failure is Exception startupFailure)
@@ -207,7 +207,7 @@ internal sealed class RecordingTake : IDisposable
             }
             if (_bubbleVisible()) _compositor.Compose(buffer.AsSpan(0, area), r.Width, r.Height, _camera(), _bubble(), r.Layout);
             // In script mode a caption span starts at the tick that first shows a new slide or script.
-            if (r.CaptionMode == RecordCaptionMode.ShareScript && (_spans.Count == 0
+            if (r.CaptionMode == RecordCaptionMode.EstimatedScript && (_spans.Count == 0
                  || shown.SlideId != _lastSlideId || shown.Script != _lastScript))
             {
                 // Span start in seconds from the frame time; at is in 100 ns units, hence the
@@ -376,13 +376,13 @@ internal sealed class RecordingTake : IDisposable
         // Captions are no longer accepted, so the committed-caption track is stable to read.
         try
         {
-            if (!_firstFrameWritten) done = new RecordFinishFailed(RecordProblem.NoVideoCaptured);
+            if (!_firstFrameWritten) done = new RecordFinishFailed(RecordProblem.NothingRecorded);
             else
             {
                 _writer!.Finish();
                 // The duration covers the last picture's frame duration, not just its drawing time.
                 var durationSeconds = (_lastVideoHns + FrameHns) / 1e7;
-                var vtt = _start.CaptionMode == RecordCaptionMode.CommittedTranscript
+                var vtt = _start.CaptionMode == RecordCaptionMode.CommittedWords
                     ? _committedCaptions.Build(durationSeconds)
                     : CaptionWriter.Build(_spans, durationSeconds);
                 File.WriteAllText(Path.ChangeExtension(_start.MoviePath, ".vtt"), vtt, new System.Text.UTF8Encoding(false));
@@ -395,7 +395,7 @@ internal sealed class RecordingTake : IDisposable
             // A disk-full fault that ended the take earlier is still reported as disk full even
             // when the finish error looks different.
             done = new RecordFinishFailed(RecordDisk.IsOutOfSpace(ex) || RecordDisk.IsOutOfSpace(_fault)
-                ? RecordProblem.DiskFull : RecordProblem.FileCouldNotBeSaved);
+                ? RecordProblem.DiskFull : RecordProblem.FinishFailed);
         }
         finally
         {

@@ -17,15 +17,16 @@ namespace RALVALIA.Core.Slides.Annotation
         Highlight,
         StickyNote,
         Stamp,
+        Pen,
+        Defer,
+        SpringScale,
     }
 
     /// <summary>
     /// StickyNote and Stamp appear both here and as mark kinds, but each enum has its own
     /// numbering.
     /// </summary>
-    public enum AnnotationPlayfulKind { Tear, ScratchOff, Crumple, PeelCorner, StickyNote, Stamp }
-
-    public enum AnnotationPointerEffect { None, Laser, Spotlight, Magnifier }
+    public enum AnnotationPointerEffect { None, Laser, Spotlight, Magnifier, Lens, Focus, Presence, WetBrush }
 
     public enum AnnotationUnderlayerMode { Scratch, Tear }
 

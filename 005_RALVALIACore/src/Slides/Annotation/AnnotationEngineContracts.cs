@@ -1,5 +1,3 @@
-using RALVALIA.Core.Slides.Annotation.Physics;
-
 namespace RALVALIA.Core.Slides.Annotation;
 
 /// <summary>

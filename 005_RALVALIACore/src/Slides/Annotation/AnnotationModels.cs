@@ -80,7 +80,7 @@ public readonly ref struct AnnotationPriorityScope
 
 public readonly record struct AnnotationPoint(double X, double Y, double Pressure = 1, double Time = 0);
 public readonly record struct AnnotationBounds(double X, double Y, double Width, double Height);
-public readonly record struct AnnotationColor(byte R, byte G, byte B, byte A = 255);
+public record struct AnnotationColor(byte R, byte G, byte B, byte A = 255);
 public sealed record AnnotationPath
 {
     public AnnotationPath(IReadOnlyList<AnnotationPoint> points, bool closed = false, bool filled = false)

@@ -1,5 +1,3 @@
-using RALVALIA.Core.Slides.Annotation.Rendering;
-
 namespace RALVALIA.Core.Slides.Annotation;
 
 /// <summary>Immutable composition frame.</summary>

@@ -14,6 +14,31 @@ public enum AnnotationPlayfulKind
 
     /// <summary>Splits cumulative annotation ink into progressive fragments.</summary>
     Tear = 3,
+
+    /// <summary>Places a sticky note carrying text.</summary>
+    StickyNote = 4,
+
+    /// <summary>Presses a stamp onto the slide.</summary>
+    Stamp = 5,
+
+    // The further gestures the presenter and the audience view name.
+    NextSlide = 6,
+    Reporter = 7,
+    Fireworks = 8,
+    IndexTabPeel = 9,
+    AnswerNote = 10,
+    Callout = 11,
+    Encircle = 12,
+    HiddenText = 13,
+    ImpactRipple = 14,
+    MysteryCard = 15,
+    Note = 16,
+    PaperPeel = 17,
+    Reveal = 18,
+    Scratch = 19,
+    Seek = 20,
+    Spotlight = 21,
+    TipBalloon = 22,
 }
 
 /// <summary>
@@ -31,4 +56,6 @@ public sealed record AnnotationPlayfulEffect(
     double Progress = 0.0,
     bool RequestsAdvance = false,
     double? FinishedAt = null,
-    IReadOnlyList<int>? StrokeBreaks = null);
+    IReadOnlyList<int>? StrokeBreaks = null,
+    string? UnderlayId = null,
+    string? Stamp = null);

@@ -443,7 +443,7 @@ public sealed class NativeAnnotationModel :
     /// </summary>
     private static AnnotationModelSnapshot ParseSnapshotResponse(AnnotationSlideEpoch epoch, string response)
     {
-        using AnnotationPriorityScope _ = AnnotationPriorityScope.Enter();
+        using AnnotationPriorityScope priority = AnnotationPriorityScope.Enter();
         using JsonDocument document = Parse(response);
         try
         {
@@ -711,7 +711,7 @@ public sealed class NativeAnnotationModel :
         Action<Utf8JsonWriter>? payload,
         bool allowEmptySlide = false)
     {
-        using AnnotationPriorityScope _ = AnnotationPriorityScope.Enter();
+        using AnnotationPriorityScope priority = AnnotationPriorityScope.Enter();
         if ((!Guid.TryParse(epoch.SlideId, out _) && (!allowEmptySlide || epoch.SlideId.Length != 0)) || epoch.Generation < 0)
             throw new ArgumentOutOfRangeException(nameof(epoch));
         var output = new ArrayBufferWriter<byte>();

@@ -26,7 +26,7 @@ public sealed record TalkParagraphRange
 public sealed record TalkParagraphs
 {
     public int Count { get; init; }
-    public int IdeaCount { get; init; }
+    public int IdeaCount { get; set; }
     public List<TalkParagraphRange> Paragraphs { get; init; } = [];
 }
 

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using RALVALIA.Engine.JsonStylePack;
 
 namespace RALVALIA.Core.Slides.Contracts;
 

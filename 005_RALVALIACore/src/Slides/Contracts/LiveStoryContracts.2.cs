@@ -149,22 +149,4 @@ namespace RALVALIA.Core.Slides.Contracts
         public long? ExpectedRevision { get; set; }
         public string SlideId { get; set; } = "";
     }
-
-    // ----------------------
-    // JSON serializer context
-    // ----------------------
-
-    [JsonSerializable(typeof(LiveStoryProjection))]
-    [JsonSerializable(typeof(LiveStoryItemRequest))]
-    [JsonSerializable(typeof(LiveStoryEffectRequest))]
-    [JsonSerializable(typeof(LiveStorySettingsRequest))]
-    [JsonSerializable(typeof(LiveStoryPreviewRequest))]
-    [JsonSerializable(typeof(LiveStoryAutoAnchorRequest))]
-    [JsonSourceGenerationOptions(
-        PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase,
-        PropertyNameCaseInsensitive = true,
-        DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull)]
-    public sealed partial class LiveStoryJsonContext : JsonSerializerContext
-    {
-    }
 }

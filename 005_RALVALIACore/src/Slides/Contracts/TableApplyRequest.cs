@@ -1,5 +1,3 @@
-using RALVALIA.Core.Slides.Semantics;
-
 namespace RALVALIA.Core.Slides.Contracts;
 
 /// <summary>

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using RALVALIA.Core.Slides.Semantics;
 
 namespace RALVALIA.Core.Slides.Contracts;
 

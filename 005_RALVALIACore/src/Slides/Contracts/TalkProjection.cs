@@ -1,5 +1,3 @@
-using RALVALIA.Core.Contracts;
-
 namespace RALVALIA.Core.Slides.Contracts;
 
 public sealed record TalkProjection

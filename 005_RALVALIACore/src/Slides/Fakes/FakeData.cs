@@ -85,7 +85,7 @@ internal sealed class FakeDeckState
 
 internal static class FakeLooks
 {
-    public static readonly (string Id, string Name, string Background, string Text, string Accent, int AccentBand)[] All =
+    public static readonly (string Id, string Name, string Background, string Foreground, string Accent, int Fields)[] All =
     {
         ("lectureLight", "Lecture Light", "FFFFFF", "202124", "C9A45C", 1),
         ("lectureDark", "Lecture Dark", "1B1C1F", "F2F2F2", "E0BD78", 1),
@@ -95,7 +95,7 @@ internal static class FakeLooks
         ("boldColour", "Bold Colour", "2E5BFF", "FFFFFF", "FFD23F", 3),
     };
 
-    public static (string Id, string Name, string Background, string Text, string Accent, int AccentBand) Find(string? id)
+    public static (string Id, string Name, string Background, string Foreground, string Accent, int Fields) Find(string? id)
     {
         var found = Array.Find(All, look => string.Equals(look.Id, id, StringComparison.OrdinalIgnoreCase));
         // An unknown or null id falls back to the first look, since a missing match yields a

@@ -18,15 +18,15 @@ internal static class FakeDisplay
         // the points.
         list.Elements.Add(Accent(slide.Id, look.Accent, z++));
         list.Elements.Add(Text(slide.Id + "#title", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 96, Width = width - 192, Height = 120 },
-            slide.Title, 56, bold: true, italic: false, look.Body, bullet: null, z++));
+            slide.Title, 56, bold: true, italic: false, look.Foreground, bullet: null, z++));
         for (var point = 0; point < slide.Points.Count; point++)
             list.Elements.Add(Text($"{slide.Id}#point{point}", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 250 + point * 76, Width = width - 192, Height = 64 },
-                slide.Points[point], 32, bold: false, italic: false, look.Body, bullet: "•", z++));
+                slide.Points[point], 32, bold: false, italic: false, look.Foreground, bullet: "•", z++));
         // The build label reuses the last z without incrementing, because nothing is added after
         // it.
         if (buildStep is { } shown)
             list.Elements.Add(Text(slide.Id + "#build", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = height - 80, Width = 400, Height = 40 },
-                FakeText.Invariant($"build {shown}"), 20, bold: false, italic: false, look.Body, bullet: null, z));
+                FakeText.Invariant($"build {shown}"), 20, bold: false, italic: false, look.Foreground, bullet: null, z));
         return list;
     }
 
@@ -37,7 +37,7 @@ internal static class FakeDisplay
         var tiles = new List<global::RALVALIA.Core.Slides.Contracts.DisplayList>
         {
             // Selected slide
-            Slide(selected, width, height, look.Lid, revision: 0, scale: 1)
+            Slide(selected, width, height, look.Id, revision: 0, scale: 1)
         };
 
         // Numeric slide
@@ -45,13 +45,13 @@ internal static class FakeDisplay
         numbers.Elements.Add(Text("tile-number#n", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 160, Width = width - 192, Height = 260 },
             "42%", 200, bold: true, italic: false, look.Accent, bullet: null, 0));
         numbers.Elements.Add(Text("tile-number#caption", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 440, Width = width - 192, Height = 80 },
-            "of listeners remember it", 36, bold: false, italic: false, look.Body, bullet: null, 1));
+            "of listeners remember it", 36, bold: false, italic: false, look.Foreground, bullet: null, 1));
         tiles.Add(numbers);
 
         // Quote slide
         var quote = Canvas("tile-quote", width, height, look.Background, revision: 0, scale: 1);
         quote.Elements.Add(Text("tile-quote#q", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 120, Y = 180, Width = width - 240, Height = 280 },
-            "Say it simply, and say it once.", 64, bold: false, italic: true, look.Body, bullet: null, 0));
+            "Say it simply, and say it once.", 64, bold: false, italic: true, look.Foreground, bullet: null, 0));
         tiles.Add(quote);
 
         // Chart slide
@@ -81,16 +81,16 @@ internal static class FakeDisplay
     {
         var look = FakeLooks.Find(lookId);
         // The canvas id depends on the look, so title slides in different looks get distinct ids.
-        var list = Canvas("title-" + look.Lid, width, height, look.Background, revision: 0, scale: 1);
+        var list = Canvas("title-" + look.Id, width, height, look.Background, revision: 0, scale: 1);
         var z = 0;
         if (kicker is not null)
             list.Elements.Add(Text("kicker", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 150, Width = width - 192, Height = 40 },
                 kicker, 28, bold: false, italic: false, look.Accent, bullet: null, z++));
         list.Elements.Add(Text("title", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 220, Width = width - 192, Height = 200 },
-            title, 72, bold: true, italic: false, look.Body, bullet: null, z++));
+            title, 72, bold: true, italic: false, look.Foreground, bullet: null, z++));
         if (subtitle is not null)
             list.Elements.Add(Text("subtitle", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 440, Width = width - 192, Height = 60 },
-                subtitle, 32, bold: false, italic: false, look.Body, bullet: null, z));
+                subtitle, 32, bold: false, italic: false, look.Foreground, bullet: null, z));
         return list;
     }
 

@@ -354,6 +354,17 @@ public sealed class FakeSlidesCore : ISlidesCore, IDisposable
                 catalog, SlidesJsonContext.Default.TemplateSetCatalog));
         }
 
+        // A draft is drawn as the slide it becomes: its title over its points, in the look.
+        if (fn == "writer.draft_preview")
+        {
+            var request = JsonSerializer.Deserialize(requestJson, SlidesJsonContext.Default.DraftPreviewRequest)
+                ?? new DraftPreviewRequest();
+            var slide = new FakeSlide { Id = "draft", Title = request.Draft.Title, Script = request.Draft.Script };
+            slide.Points.AddRange(request.Draft.Points.Select(point => point.Text));
+            return Task.FromResult(JsonSerializer.Serialize(
+                FakeDisplay.Slide(slide, 1280, 720, request.Look, revision: 0, request.Scale), SlidesJsonContext.Default.DisplayList));
+        }
+
         // An unknown function fails with code -1 and the function name as the context, unlike the
         // -100 used by the open errors.
         return Task.FromException<string>(new SlidesException(

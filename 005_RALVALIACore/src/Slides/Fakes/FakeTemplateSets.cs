@@ -48,7 +48,7 @@ internal static class FakeTemplateSets
     internal static bool Contains(string id) => General.Any(item => string.Equals(item.Id, id, StringComparison.OrdinalIgnoreCase))
         || Academic.Any(item => string.Equals(item.Id, id, StringComparison.OrdinalIgnoreCase));
 
-    internal static TemplateSetCatalog Catalog(bool previews)
+    internal static TemplateSetCatalog Catalog(bool composed)
     {
         TemplateSetCatalog catalog = new()
         {
@@ -73,7 +73,7 @@ internal static class FakeTemplateSets
             });
         // Without previews, Preview, Strip and Previews keep whatever defaults TemplateSetInfo
         // gives them.
-        if (!previews)
+        if (!composed)
             return catalog;
 
         foreach (TemplateSetInfo set in catalog.Sets)

@@ -40,4 +40,5 @@ public enum AnnotationTool
     StickyNote,
     Stamp,
     Eraser,
+    Check,
 }

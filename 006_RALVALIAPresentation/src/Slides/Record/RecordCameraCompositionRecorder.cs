@@ -316,7 +316,7 @@ public sealed class RecordCameraCompositionRecorder : IRecorder, IDisposable
                 // Visibility is republished even for frozen frames, since the camera may have
                 // stopped since.
                 PublishBubble(_frozenBlackedOut);
-                return _frozenSlide!;
+                return _frozenSlide!.Value;
             }
         }
 

@@ -1,4 +1,4 @@
-using RALVALIA.Core.Slides.Record;
+using RALVALIA.Presentation.Slides;
 
 namespace RALVALIA.Presentation.Slides.Record;
 

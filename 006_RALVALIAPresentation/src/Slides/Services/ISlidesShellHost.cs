@@ -14,6 +14,8 @@ public interface ISlidesShellHost
     /// is presented from its start.</summary>
     Task PresentFromAsync(ISlidesDocument document, int slideIndex)
         => PresentAsync(document);
+    /// <summary>Asks for another deck to open in place of this one.</summary>
+    Task OpenAsync(ISlidesDocument document);
     Task RecordAsync(ISlidesDocument document);
     Task RehearseAsync(ISlidesDocument document);
     Task ShowPaneAsync(ISlidesDocument document, SlidesShellPane pane);

@@ -18,4 +18,8 @@ public enum SlidesShellPane
     Format,
     Share,
     Design,
+    // The editor menus name three panes by their menu words.
+    DesignPicker = Design,
+    Overview = AllSlides,
+    Exhibit = Share,
 }

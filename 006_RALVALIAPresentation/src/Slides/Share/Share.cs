@@ -1,11 +1,5 @@
 namespace RALVALIA.Presentation.Slides.Share;
 
-public interface IShareChoicesStore
-{
-    ShareChoices Load();
-    void Save(ShareChoices choices);
-}
-
 /// <summary>
 /// Raised with each caption phrase as it is committed, which the CommittedWords caption mode uses.
 /// </summary>
@@ -29,6 +23,7 @@ public enum RecordCaptionMode
 {
     CommittedWords,
     EstimatedScript,
+    ScriptFollow = EstimatedScript,
 }
 
 public enum ShareEssential

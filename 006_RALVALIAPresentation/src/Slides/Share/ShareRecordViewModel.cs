@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using RALVALIA.Core.Engagement;
 using RALVALIA.Presentation.Slides.Record;
 
 namespace RALVALIA.Presentation.Slides.Share;
