@@ -33,6 +33,7 @@ using Microsoft.UI.Xaml.Input;
 using Windows.Graphics;
 using Windows.System;
 using Windows.UI.Core;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace RALVALIA.App;
 

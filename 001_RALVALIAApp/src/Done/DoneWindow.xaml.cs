@@ -16,6 +16,7 @@ using RALVALIA.Core.Settings;
 using Windows.Graphics;
 using Windows.System;
 using Windows.UI.ViewManagement;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
 namespace RALVALIA.App.Done;
 
@@ -42,7 +43,7 @@ public sealed partial class DoneWindow : Window
     public nint Handle => NativeWindow.Handle(this);
 
     /// <summary>The layout the tile panel decided for the rendered page.</summary>
-    public DoneTileLayout TileLayout => TilePanelOf()?.Layout ?? DoneTileLayout.Vertical;
+    public DoneTileLayout TileLayout => TilePanelOf()?.Layout ?? DoneTileLayout.Column;
 
     public DoneWindow(SettingsStore settings)
     {
@@ -139,7 +140,7 @@ public sealed partial class DoneWindow : Window
         Subtitle.Visibility = page.Subtitle is null ? Visibility.Collapsed : Visibility.Visible;
 
         // One-line layouts use narrower tiles so that they fit the 600 px width.
-        _tileMinWidth = page.Layout == DoneLayout.OneLine ? 120 : 160;
+        _tileMinWidth = page.Layout == DoneLayout.Free ? 120 : 160;
         // The item list is rebuilt on every render, so updated pages replace the tiles wholesale.
         Tiles.ItemsSource = page.Tiles.Select((tile, index) => DoneTileItem.Of(tile, index, _tileMinWidth)).ToList();
         Tiles.Visibility = page.Tiles.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
@@ -352,7 +353,7 @@ public sealed partial class DoneWindow : Window
         {
             // Ctrl-W closes the window like its own close button.
             e.Handled = true;
-            // There is no flag for the host here, so OnClosed reports this close as RuleClose.
+            // There is no flag for the host here, so OnClosed reports this close as Close.
             _closing = true;
             Close();
         }
@@ -391,12 +392,12 @@ public sealed partial class DoneWindow : Window
         _settings.Changed -= Apply;
 
         // A native close of the live note counts as leaving.
-        if (!_closedByHost) LeaveRequested?.Invoke(DoneCloseReason.RuleClose);
+        if (!_closedByHost) LeaveRequested?.Invoke(DoneCloseReason.Close);
     }
 
     // MARK: Actions
 
-    void OnDoneClick(object sender, RoutedEventArgs e) => LeaveRequested?.Invoke(DoneCloseReason.Done);
+    void OnDoneClick(object sender, RoutedEventArgs e) => LeaveRequested?.Invoke(DoneCloseReason.Button);
 
     void OnDetailsClick(object sender, RoutedEventArgs e)
     {

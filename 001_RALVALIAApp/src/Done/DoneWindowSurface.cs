@@ -100,6 +100,9 @@ public sealed class DoneWindowSurface : IDoneWindowSurface
     /// <summary>The shown review window; null while none stands.</summary>
     public DoneWindow? Current => _window;
 
+    /// <summary>The home window stands where the review can return to it.</summary>
+    public bool HomeVisible => _home.Frame is not null;
+
     /// <remarks>
     /// A shown window is closed before the new one stands; the home window's frame places the new one.
     /// </remarks>

@@ -14,6 +14,7 @@ using Windows.UI;
 using Windows.UI.ViewManagement;
 using RALVALIA.App.Platform;
 using RALVALIA.Core.Prompter;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace RALVALIA.App.Prompter;
 

@@ -8,6 +8,7 @@ public enum PresentRoute
         VideoCall,
         Projector,
         Record,
+        OneScreen,
     }
 
     /// <summary>
@@ -46,6 +47,15 @@ public enum PresentRoute
         C,
         Question,
         Digit,
+        // The names the window's key map uses.
+        None = Other,
+        Proceed = Right,
+        BlackScreen = B,
+        WhiteScreen = W,
+        Voice = V,
+        Captions = C,
+        Help = Question,
+        Number = Digit,
     }
 
     /// <summary>
@@ -58,4 +68,7 @@ public enum PresentRoute
         OperationRunning,
         PresentationChanged,
         PresentationClosed,
+        NotLinked,
+        CurrentOperation = OperationRunning,
+        NeedsOpenPresentation = PresentationClosed,
     }

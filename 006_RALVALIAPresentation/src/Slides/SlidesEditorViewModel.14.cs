@@ -18,6 +18,7 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
     /// try once this one succeeds; <paramref name="withDraft"/> and
     /// <paramref name="retriesDraft"/> take the typing still in open editors into the flush;
     /// <paramref name="protectWorkingFile"/> stops before the action when the document closed.
+    /// An operation started from inside another runs within it, without waiting for it.
     /// </summary>
     private async Task<bool> RunAsync(
         Func<Task>? action = null,
@@ -40,11 +41,16 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
             _activeOperations++;
         }
         var entered = false;
+        var nested = ReferenceEquals(_running.Value, this);
         try
         {
-            await _operations.WaitAsync(cancellationToken).ConfigureAwait(true);
-            entered = true;
-            SetBusy(true);
+            if (!nested)
+            {
+                await _operations.WaitAsync(cancellationToken).ConfigureAwait(true);
+                entered = true;
+                _running.Value = this;
+                SetBusy(true);
+            }
             if (withSnapshot || flushTyping)
                 await FlushCoreAsync(flushTyping || withDraft || retriesDraft).ConfigureAwait(true);
             if (requireClean && HasPendingEditorEdits)
@@ -67,7 +73,7 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
             or System.Text.Json.JsonException or ObjectDisposedException or InvalidOperationException or OperationCanceledException)
         {
             if (canRetry) _refreshRequested = true;
-            if (refreshAfterFailure && entered && !_disposed && !_document.IsDisposed)
+            if (refreshAfterFailure && (entered || nested) && !_disposed && !_document.IsDisposed)
             {
                 try { await LoadSnapshotAsync().ConfigureAwait(true); }
                 catch (Exception reload) when (reload is SlidesException or IOException or System.Text.Json.JsonException or ObjectDisposedException) { }
@@ -85,6 +91,7 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
         {
             if (entered)
             {
+                _running.Value = null;
                 SetBusy(false);
                 _operations.Release();
             }
@@ -93,9 +100,12 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
                 _activeOperations--;
                 if (_disposed && _activeOperations == 0) DisposeResources();
             }
-            QueuePendingRefresh();
+            if (!nested) QueuePendingRefresh();
         }
     }
+
+    /// <summary>The editor whose operation the current flow runs inside.</summary>
+    private static readonly AsyncLocal<SlidesEditorViewModel?> _running = new();
 
     private sealed partial class kx
     {

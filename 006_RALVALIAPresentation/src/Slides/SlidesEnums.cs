@@ -85,6 +85,11 @@ public enum RecordPhaseKind
     Failed,
     Paused,
     Stopping,
+    Shared,
+    Working = Saving,
+    Done = Saved,
+    Review = Saved,
+    Problem = Failed,
     Counting = Countdown,
     Arming = Starting,
     Authorizing = Preparing,
@@ -158,6 +163,11 @@ public enum SlidesAppearanceProperty
     Loop,
     Volume,
     ClearPoster,
+    ShadowColor,
+    Preset = ShapePreset,
+    MediaTrimStart = TrimStart,
+    MediaTrimEnd = TrimEnd,
+    MediaPoster = ClearPoster,
 }
 
 public enum SlidesAuxiliaryMode
@@ -181,6 +191,9 @@ public enum SlidesCanvasZoomAction
     ZoomOut,
     Fit,
     ActualSize,
+    In = ZoomIn,
+    Out = ZoomOut,
+    Actual = ActualSize,
 }
 
 public enum SlidesChartProperty
@@ -196,6 +209,8 @@ public enum SlidesChartProperty
     RemoveCategory,
     AddSeries,
     RemoveSeries,
+    Value = CellValue,
+    Color = SeriesColor,
 }
 
 public enum SlidesDeckDropChoice
@@ -246,6 +261,7 @@ public enum SlidesEquationProperty
     Source,
     FontSize,
     Color,
+    Size = FontSize,
 }
 
 public enum SlidesFormatProperty
@@ -283,6 +299,7 @@ public enum SlidesInspectorKind
     Chart,
     Table,
     Other,
+    Empty = None,
 }
 
 public enum SlidesInspectorTab
@@ -302,6 +319,8 @@ public enum SlidesInspectorTextFormat
     Color,
     Link,
     Weight,
+    Family = FontFamily,
+    Size = FontSize,
 }
 
 /// <summary>

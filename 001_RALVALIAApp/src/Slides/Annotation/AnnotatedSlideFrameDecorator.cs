@@ -1,6 +1,5 @@
 using System.Runtime;
 using System.Runtime.InteropServices;
-using RALVALIA.Core.Playback;
 using RALVALIA.Core.Slides.Annotation;
 using RALVALIA.Presentation.Slides;
 using RALVALIA.Slides.Rendering;
@@ -249,7 +248,7 @@ public sealed class AnnotatedSlideFrameDecorator : IRecordFrameSource, IDisposab
         // A frame counts as visible for timing only when something is actually on screen: wet ink
         // with points, an active pointer effect, a mark with nonzero opacity, or an effect that
         // can draw.
-        _visibleForMeasurement = frame.WetInkVisible && frame.WetPoints.Count > 0 || frame.Pointer is not null && frame.Effect != PresenterPointerEffect.Off;
+        _visibleForMeasurement = frame.WetInkVisible && frame.WetPoints.Count > 0 || frame.Pointer is not null && frame.Effect != AnnotationPointerEffect.None;
         for (int i = 0; i < frame.Ink.Marks.Count && !_visibleForMeasurement; i++) _visibleForMeasurement = AnnotationVisualMath.MarkOpacity(frame.Ink.Marks[i], frame.Timestamp, frame.ReduceMotion) > 0;
         for (int i = 0; i < frame.PlayfulEffects.Count && !_visibleForMeasurement; i++)
         {

@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using RALVALIA.Presentation.Slides;
+using RALVALIA.Core.Slides.Smart;
 using System;
 using System.ComponentModel;
 

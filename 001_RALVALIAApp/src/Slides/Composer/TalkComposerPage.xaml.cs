@@ -7,6 +7,7 @@ using RALVALIA.App;
 using RALVALIA.App.Slides.Home;
 using RALVALIA.App.Settings.Voice;
 using RALVALIA.Presentation.Slides;
+using RALVALIA.Core.Slides.Smart;
 using RALVALIA.Slides.Rendering;
 using System;
 using System.ComponentModel;

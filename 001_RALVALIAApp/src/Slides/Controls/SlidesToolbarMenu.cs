@@ -13,6 +13,7 @@ using System.Runtime.InteropServices;
 using Windows.Foundation;
 using Windows.System;
 using Windows.UI.Core;
+using WindowActivatedEventArgs = Microsoft.UI.Xaml.WindowActivatedEventArgs;
 
 namespace RALVALIA.App.Slides.Controls;
 

@@ -16,14 +16,10 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Foundation;
 using Windows.Graphics;
 using Windows.UI;
-using RALVALIA.App.Slides.Editor.Media;
 using RALVALIA.App.Slides.Rendering;
 using RALVALIA.App.Settings;
 using RALVALIA.App.Settings.Voice;
-using RALVALIA.App.Settings.Models;
 using RALVALIA.Core.Slides.Contracts;
-using RALVALIA.Core.Slides.Text;
-using RALVALIA.Engine.Slides;
 using RALVALIA.Presentation;
 using RALVALIA.Presentation.Slides;
 

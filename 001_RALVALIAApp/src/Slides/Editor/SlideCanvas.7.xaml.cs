@@ -15,8 +15,6 @@ using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Xaml.Shapes;
 using Microsoft.UI.Xaml.Controls.Primitives;
 using RALVALIA.Presentation.Slides;
-using RALVALIA.Presentation.Slides.EditorEngine;
-using RALVALIA.App.Services;
 using RALVALIA.Core.Slides.Contracts;
 using System.Text.Json;
 using Windows.ApplicationModel.DataTransfer;

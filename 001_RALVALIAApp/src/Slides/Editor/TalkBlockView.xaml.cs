@@ -11,6 +11,7 @@ using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 using TalkBlockViewModel = RALVALIA.Presentation.Slides.TalkBlockViewModel;
 
 namespace RALVALIA.App.Slides.Editor;

@@ -19,6 +19,7 @@ using RALVALIA.Core.Prompter;
 using RALVALIA.Presentation.Slides;
 using Windows.Graphics;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 using DisplayRectValue = RALVALIA.Core.Slides.Contracts.RectValue;
 
 namespace RALVALIA.App.Slides.Present;

@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using RALVALIA.Core.Slides.Contracts;
 using System.Text.Json;
-using RALVALIA.App.Localization;
 
 namespace RALVALIA.App.Slides.QuickDeck;
 

@@ -18,6 +18,7 @@ using System.Numerics;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.WindowsRuntime;
 using Windows.System;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 using Windows.UI.ViewManagement;
 
 namespace RALVALIA.App.Slides.Record;

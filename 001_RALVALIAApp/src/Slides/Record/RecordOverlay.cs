@@ -23,6 +23,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using Windows.Foundation;
 using Windows.System;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 using Windows.UI.ViewManagement;
 using AutomationNotificationKind = Microsoft.UI.Xaml.Automation.Peers.AutomationNotificationKind;
 using AutomationNotificationProcessing = Microsoft.UI.Xaml.Automation.Peers.AutomationNotificationProcessing;

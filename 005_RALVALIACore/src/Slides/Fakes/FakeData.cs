@@ -8,6 +8,9 @@ internal sealed class FakeSlide
     public List<string> Points { get; } = new();
     public bool Hidden { get; set; }
     public string? BackgroundHex { get; set; }
+    public List<Contracts.CueValue> Cues { get; } = new();
+    /// <summary>The live story items placed on this slide: element anchors and effects, by item id.</summary>
+    public List<Contracts.LiveStoryChip> Live { get; } = new();
 
     /// <summary>
     /// With newId false the clone keeps the same id, so lookups by id match both copies; points are
@@ -24,6 +27,8 @@ internal sealed class FakeSlide
             BackgroundHex = BackgroundHex,
         };
         clone.Points.AddRange(Points);
+        clone.Cues.AddRange(Cues.Select(cue => cue with { Choices = cue.Choices.ToList() }));
+        clone.Live.AddRange(Live.Select(item => item with { }));
         return clone;
     }
 }
@@ -36,6 +41,7 @@ internal sealed class FakeDeckState
     public string? Look { get; set; }
     public double? TargetMinutes { get; set; }
     public int SelectedIndex { get; set; }
+    public Contracts.LiveStorySettings LiveSettings { get; set; } = new();
     public List<FakeSlide> Slides { get; } = new();
 
     public FakeDeckState Clone()
@@ -48,6 +54,7 @@ internal sealed class FakeDeckState
             Look = Look,
             TargetMinutes = TargetMinutes,
             SelectedIndex = SelectedIndex,
+            LiveSettings = LiveSettings with { },
         };
         // Slides are cloned individually so edits to the copy do not reach this state.
         clone.Slides.AddRange(Slides.Select(slide => slide.Clone()));

@@ -362,6 +362,9 @@ public sealed class FakeSlidesDocument : ISlidesDocument
     public Task<ClipCopyResult> ClipCopyAsync(ClipCopyRequest request, CancellationToken cancellationToken = default) =>
         Read(() =>
         {
+            if (request.ElementIds is { Count: > 0 } elementIds)
+                return new ClipCopyResult { Format = "elements.v1", Payload = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
+                    ElementsFragment(elementIds.Select(id => TextOf(ElementOf(id, "clip.copy")))))) };
             var slides = request.SlideIds.Count == 0 ? [CurrentSlide()] : request.SlideIds.Select(id => SlideOf(id, "clip.copy")).ToList();
             return new ClipCopyResult { Payload = Convert.ToBase64String(Json(writer =>
             {
@@ -381,6 +384,7 @@ public sealed class FakeSlidesDocument : ISlidesDocument
     public Task<ClipPasteResult> ClipPasteAsync(ClipPasteRequest request, CancellationToken cancellationToken = default) =>
         Mutate("clip.paste", "Paste", () =>
         {
+            if (request.Format == "elements.v1") return PasteElements(request.Payload);
             if (request.Format != "slide.v1")
                 throw Failure(SlidesErrorCode.ClipboardInvalid, $"Slides cannot paste {request.Format}.", "clip.paste");
             List<FakeSlide> slides;
@@ -399,6 +403,26 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             _deck.SelectedIndex = at;
             return new ClipPasteResult { Revision = _revision, NewSlideIds = slides.Select(slide => slide.Id).ToList() };
         }, cancellationToken);
+
+    /// <summary>The text elements of an <c>elements.v1</c> fragment, added as points of the current slide.</summary>
+    private ClipPasteResult PasteElements(string payload)
+    {
+        List<string> texts;
+        try
+        {
+            using var clip = JsonDocument.Parse(Convert.FromBase64String(payload));
+            texts = clip.RootElement.GetProperty("elements").EnumerateArray()
+                .Select(element => element.GetProperty("text").GetProperty("value").GetString() ?? "").ToList();
+        }
+        catch (Exception e) when (e is FormatException or JsonException or KeyNotFoundException or InvalidOperationException)
+        {
+            throw Failure(SlidesErrorCode.ClipboardInvalid, "The clipboard holds no slide objects.", "clip.paste");
+        }
+        var slide = CurrentSlide();
+        slide.Points.AddRange(texts);
+        _selected = texts.Select((_, index) => $"{slide.Id}#point{slide.Points.Count - texts.Count + index}").ToList();
+        return new ClipPasteResult { Revision = _revision, NewElementIds = _selected.ToList() };
+    }
 
     // -- Assets ----------------------------------------------------------------
 
@@ -474,6 +498,66 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                     return true;
                 }, cancellationToken).ConfigureAwait(false);
                 return JsonSerializer.Serialize(new CheckpointResult(), CheckpointJsonContext.Default.CheckpointResult);
+            case "selection.movable":
+                var movable = JsonSerializer.Deserialize(requestJson, context.SelectionMovableRequest) ?? new SelectionMovableRequest();
+                return JsonSerializer.Serialize(await Read(() => MovableOf(movable.SlideId ?? CurrentSlide().Id, movable.Ids ?? _selected, fn),
+                    cancellationToken).ConfigureAwait(false), context.SelectionMovable);
+            case "slide.cues":
+                var cues = JsonSerializer.Deserialize(requestJson, context.SlideCuesRequest);
+                return JsonSerializer.Serialize(await Read(() => CuesOf(cues?.SlideId ?? CurrentSlide().Id), cancellationToken)
+                    .ConfigureAwait(false), context.SlideCues);
+            case "element.text_model":
+                var model = JsonSerializer.Deserialize(requestJson, context.TextModelRequest) ?? new TextModelRequest();
+                return JsonSerializer.Serialize(await Read(() => TextModelOf(model.Id, fn), cancellationToken).ConfigureAwait(false), context.TextModel);
+            case "element.set_text_model":
+                var set = JsonSerializer.Deserialize(requestJson, context.SetTextModelRequest) ?? new SetTextModelRequest();
+                var saved = await EditApplyAsync(new EditCommand { Op = "element.set_text", Id = set.Id, Text = set.Text, Runs = set.Runs },
+                    cancellationToken).ConfigureAwait(false);
+                return JsonSerializer.Serialize(new SetTextModelResult { Edit = saved, Model = await Read(() => TextModelOf(set.Id, fn),
+                    cancellationToken).ConfigureAwait(false) }, context.SetTextModelResult);
+            case "clip.export":
+                var export = JsonSerializer.Deserialize(requestJson, context.ClipExportRequest) ?? new ClipExportRequest();
+                return JsonSerializer.Serialize(await Read(() =>
+                {
+                    var texts = (export.ElementIds ?? _selected).Select(id => TextOf(ElementOf(id, fn))).ToList();
+                    return new ClipExportResult { Fragment = ElementsFragment(texts), Text = string.Join("\n", texts) };
+                }, cancellationToken).ConfigureAwait(false), context.ClipExportResult);
+            case "clip.import":
+                var import = JsonSerializer.Deserialize(requestJson, context.ClipImportRequest) ?? new ClipImportRequest();
+                if (import.Kind != "text")
+                    throw Failure(SlidesErrorCode.ClipboardInvalid, $"Slides here hold only text; {import.Kind} cannot be pasted.", fn);
+                var pasted = await ClipPasteAsync(new ClipPasteRequest { Format = "elements.v1",
+                    Payload = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(ElementsFragment([import.Text ?? import.Payload ?? ""]))) },
+                    cancellationToken).ConfigureAwait(false);
+                return JsonSerializer.Serialize(pasted, context.ClipPasteResult);
+            case "live.story":
+                return JsonSerializer.Serialize(await Read(StoryOf, cancellationToken).ConfigureAwait(false), LiveStoryJsonContext.Default.LiveStoryProjection);
+            case "live.anchor.set":
+            case "live.anchor.remove":
+            case "live.effect.set":
+            case "live.effect.remove":
+                var item = JsonSerializer.Deserialize(requestJson, LiveStoryJsonContext.Default.LiveStoryItemRequest) ?? new LiveStoryItemRequest();
+                return await Story(fn, item.ExpectedRevision, () => SetLive(item, fn), cancellationToken).ConfigureAwait(false);
+            case "live.effect.add":
+                var effect = JsonSerializer.Deserialize(requestJson, LiveStoryJsonContext.Default.LiveStoryEffectRequest) ?? new LiveStoryEffectRequest();
+                return await Story(fn, effect.ExpectedRevision, () => AddEffect(effect, fn), cancellationToken).ConfigureAwait(false);
+            case "live.auto_anchor":
+                var auto = JsonSerializer.Deserialize(requestJson, LiveStoryJsonContext.Default.LiveStoryAutoAnchorRequest) ?? new LiveStoryAutoAnchorRequest();
+                return await Story(fn, auto.ExpectedRevision, () => AutoAnchor(auto.SlideId), cancellationToken).ConfigureAwait(false);
+            case "live.settings.set":
+                var settings = JsonSerializer.Deserialize(requestJson, LiveStoryJsonContext.Default.LiveStorySettingsRequest) ?? new LiveStorySettingsRequest();
+                return await Story(fn, settings.ExpectedRevision, () => _deck.LiveSettings = new LiveStorySettings
+                    { Enabled = settings.Enabled, FocusEnabled = settings.FocusEnabled, LeadSeconds = settings.LeadSeconds }, cancellationToken).ConfigureAwait(false);
+            case "table.apply":
+            case "table.preview":
+            case "table.copy":
+                // The slides here hold titles and points only, so no id names a table.
+                using (var table = JsonDocument.Parse(requestJson))
+                {
+                    var id = table.RootElement.TryGetProperty("id", out var value) ? value.GetString() : null;
+                    await Read(() => ElementOf(id, fn), cancellationToken).ConfigureAwait(false);
+                    throw Failure(SlidesErrorCode.TargetKindConflict, $"{id} is not a table.", fn);
+                }
             default:
                 throw new SlidesException(SlidesErrorCode.UnknownFunction,
                     $"The fake knows no function '{fn}'.", "unknownFunction", -1, fn);
@@ -572,10 +656,87 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             case "element.set_text":
             {
                 var (slide, point) = ElementOf(command.Id ?? _selected.FirstOrDefault(), op);
-                if (point < 0) slide.Title = command.Text ?? "";
-                else slide.Points[point] = command.Text ?? "";
+                var text = command.Runs is { } runs ? string.Concat(runs.Select(run => run.Text)) : command.Text ?? "";
+                if (point < 0) slide.Title = text;
+                else slide.Points[point] = text;
                 return (null, []);
             }
+            case "cue.add":
+            case "cue.set":
+            {
+                var slide = Target();
+                var at = op == "cue.set" ? slide.Cues.FindIndex(cue => cue.Id == command.Id) : slide.Cues.Count;
+                if (at < 0) throw Failure(SlidesErrorCode.TargetMissing, $"The slide has no cue {command.Id}.", op);
+                var caret = Math.Clamp(command.Caret ?? slide.Script.Length, 0, slide.Script.Length);
+                var cue = new CueValue
+                {
+                    Id = op == "cue.set" ? slide.Cues[at].Id : Guid.NewGuid().ToString("D").ToUpperInvariant(),
+                    Kind = command.Kind ?? "poll",
+                    AnchorWordOffset = op == "cue.set" && command.Caret is null ? slide.Cues[at].AnchorWordOffset : FakeText.WordCount(slide.Script[..caret]),
+                    Title = command.Title ?? "",
+                    Approved = command.Approved ?? false,
+                    ImageAssetId = command.ImageAssetId,
+                    Choices = command.Choices ?? [],
+                };
+                if (op == "cue.set") slide.Cues[at] = cue;
+                else slide.Cues.Add(cue);
+                return (null, []);
+            }
+            case "select.add":
+            {
+                var slide = Target();
+                var start = Math.Clamp(command.Start ?? 0, 0, slide.Script.Length);
+                var text = slide.Script.Substring(start, Math.Clamp(command.Length ?? 0, 0, slide.Script.Length - start)).Trim();
+                if (command.As == "asTitle") slide.Title = text;
+                else if (command.As == "asPoint") slide.Points.Add(text);
+                else
+                {
+                    var added = new FakeSlide { Title = text };
+                    _deck.Slides.Insert(_deck.Slides.IndexOf(slide) + 1, added);
+                    return (added.Id, []);
+                }
+                return (null, []);
+            }
+            case "outline.append":
+            {
+                var lines = (command.Text ?? "").Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0).ToList();
+                _deck.Slides.AddRange(lines.Select(line => new FakeSlide { Title = line }));
+                return (lines.Count > 0 ? _deck.Slides[^1].Id : null, []);
+            }
+            case "slide.split":
+            case "turn.move_here":
+            {
+                // The words from the offset on go to a new slide after this one, or to the start of the next slide.
+                var slide = Target();
+                var index = _deck.Slides.IndexOf(slide);
+                var offset = Math.Clamp(command.Offset ?? slide.Script.Length, 0, slide.Script.Length);
+                if (op == "turn.move_here" && index + 1 >= _deck.Slides.Count)
+                    throw Failure(SlidesErrorCode.InvalidCommand, "There is no next slide to move the words to.", op);
+                var next = op == "slide.split" ? new FakeSlide() : _deck.Slides[index + 1];
+                if (op == "slide.split") _deck.Slides.Insert(index + 1, next);
+                next.Script = string.Join("\n\n", new[] { slide.Script[offset..].Trim(), next.Script }.Where(text => text.Length > 0));
+                slide.Script = slide.Script[..offset].Trim();
+                return (op == "slide.split" ? next.Id : null, []);
+            }
+            case "sentence.to_previous":
+            case "sentence.from_previous":
+            {
+                var slide = Target();
+                var index = _deck.Slides.IndexOf(slide);
+                if (index == 0) throw Failure(SlidesErrorCode.InvalidCommand, "The first slide has no slide before it.", op);
+                var previous = _deck.Slides[index - 1];
+                var (from, to) = op == "sentence.to_previous" ? (slide, previous) : (previous, slide);
+                var sentences = FakeText.Sentences(from.Script);
+                if (sentences.Count == 0) throw Failure(SlidesErrorCode.InvalidCommand, "There is no sentence to move.", op);
+                var moved = op == "sentence.to_previous" ? sentences[0] : sentences[^1];
+                from.Script = op == "sentence.to_previous" ? from.Script.Trim()[moved.Length..].Trim() : from.Script.Trim()[..^moved.Length].Trim();
+                to.Script = op == "sentence.to_previous" ? (to.Script + " " + moved).Trim() : (moved + " " + to.Script).Trim();
+                return (null, []);
+            }
+            case "cue.delete":
+                if (Target().Cues.RemoveAll(cue => cue.Id == command.Id) == 0)
+                    throw Failure(SlidesErrorCode.TargetMissing, $"The slide has no cue {command.Id}.", op);
+                return (null, []);
             case "element.delete":
             case "element.duplicate":
             {
@@ -724,6 +885,207 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             }).ToList(),
         };
     }
+
+    // -- Live story --------------------------------------------------------------
+
+    /// <summary>Each slide's sentences, word-counted, with the slide's items on the sentence their anchor starts in.</summary>
+    private LiveStoryProjection StoryOf()
+    {
+        var projection = new LiveStoryProjection { Revision = _revision, Settings = _deck.LiveSettings with { } };
+        var talkStart = 0;
+        foreach (var (slide, index) in _deck.Slides.Select((slide, index) => (slide, index)))
+        {
+            var sentences = SentencesOf(slide).Select((sentence, number) => new LiveStorySentence
+            {
+                Id = $"{slide.Id}#sentence{number}", SlideId = slide.Id, SlideIndex = index, StartToken = sentence.StartToken,
+                EndToken = sentence.EndToken, Start = talkStart + sentence.At, Length = sentence.Text.Length, Text = sentence.Text, Hidden = slide.Hidden,
+            }).DefaultIfEmpty(new LiveStorySentence { Id = slide.Id + "#sentence0", SlideId = slide.Id, SlideIndex = index, Start = talkStart, Hidden = slide.Hidden })
+                .ToList();
+            foreach (var chip in ChipsOf(slide))
+                (sentences.LastOrDefault(sentence => chip.StartToken >= sentence.StartToken) ?? sentences[0]).Chips.Add(chip);
+            projection.Sentences.AddRange(sentences);
+            talkStart += slide.Script.Length + 2;
+        }
+        return projection;
+    }
+
+    private static List<(string Text, int At, int StartToken, int EndToken)> SentencesOf(FakeSlide slide)
+    {
+        var result = new List<(string Text, int At, int StartToken, int EndToken)>();
+        var (from, token) = (0, 0);
+        foreach (var text in FakeText.Sentences(slide.Script))
+        {
+            var at = slide.Script.IndexOf(text, from, StringComparison.Ordinal);
+            var words = FakeText.WordCount(text);
+            result.Add((text, at, token, token + words - 1));
+            (from, token) = (at + text.Length, token + words);
+        }
+        return result;
+    }
+
+    /// <summary>The title and points enter at slide entry unless an anchor is kept for them; effects follow.</summary>
+    private static IEnumerable<LiveStoryChip> ChipsOf(FakeSlide slide) =>
+        new[] { (Id: slide.Id + "#title", Text: slide.Title) }.Concat(slide.Points.Select((point, index) => (Id: $"{slide.Id}#point{index}", Text: point)))
+            .Select((element, order) => slide.Live.FirstOrDefault(item => item.EffectId is null && item.ElementId == element.Id) is { } kept
+                ? kept with { Label = element.Text }
+                : new LiveStoryChip { Id = element.Id, ElementId = element.Id, Label = element.Text, Order = order })
+            .Concat(slide.Live.Where(item => item.EffectId is not null));
+
+    /// <summary>A story change: refused when the view it was made from is no longer the deck's.</summary>
+    private async Task<string> Story(string fn, long? expected, Action change, CancellationToken cancellationToken)
+    {
+        var result = await Mutate(fn, "Story", () =>
+        {
+            if (expected is { } revision && revision != _revision - 1)
+                throw Failure(SlidesErrorCode.Conflict, "The talk changed since the story was read.", fn);
+            change();
+            return new RevisionResult { Revision = _revision };
+        }, cancellationToken).ConfigureAwait(false);
+        return JsonSerializer.Serialize(result, SlidesJsonContext.Default.RevisionResult);
+    }
+
+    private void SetLive(LiveStoryItemRequest request, string fn)
+    {
+        var slide = SlideOf(request.SlideId, fn);
+        var chip = ChipsOf(slide).FirstOrDefault(item => item.Id == request.ItemId)
+            ?? throw Failure(SlidesErrorCode.TargetMissing, $"The slide has no story item {request.ItemId}.", fn);
+        slide.Live.RemoveAll(item => item.Id == chip.Id);
+        if (fn.EndsWith(".set", StringComparison.Ordinal))
+            slide.Live.Add(chip with
+            {
+                StartToken = request.StartToken, EndToken = request.EndToken,
+                ManualOnly = request.ManualOnly ?? chip.ManualOnly, Order = request.Order ?? chip.Order,
+            });
+    }
+
+    /// <summary>An effect on the phrase the request names by its place in the whole talk.</summary>
+    private void AddEffect(LiveStoryEffectRequest request, string fn)
+    {
+        var slide = SlideOf(request.SlideId, fn);
+        ElementOf(request.ElementId, fn);
+        var start = request.Start - _deck.Slides.TakeWhile(item => item != slide).Sum(item => item.Script.Length + 2);
+        if (start < 0 || request.Length <= 0 || start + request.Length > slide.Script.Length)
+            throw Failure(SlidesErrorCode.OutOfRange, "The phrase is not in this slide's words.", fn);
+        var phrase = slide.Script.Substring(start, request.Length);
+        var token = FakeText.WordCount(slide.Script[..start]);
+        var id = Guid.NewGuid().ToString("D").ToUpperInvariant();
+        slide.Live.Add(new LiveStoryChip
+        {
+            Id = id, EffectId = id, ElementId = request.ElementId, ParagraphIndex = request.ParagraphIndex, Kind = request.Kind,
+            Label = $"{request.Kind}: {phrase}", StartToken = token, EndToken = token + Math.Max(1, FakeText.WordCount(phrase)) - 1,
+            Order = slide.Live.Count,
+        });
+    }
+
+    /// <summary>The slide's title and points each enter with one sentence in turn, the last ones with the last sentence.</summary>
+    private void AutoAnchor(string? slideId)
+    {
+        foreach (var slide in slideId is null ? _deck.Slides : [SlideOf(slideId, "live.auto_anchor")])
+        {
+            var sentences = SentencesOf(slide);
+            if (sentences.Count == 0) continue;
+            var chips = ChipsOf(slide).Where(chip => chip.EffectId is null).ToList();
+            slide.Live.RemoveAll(item => item.EffectId is null);
+            slide.Live.AddRange(chips.Select((chip, index) => chip with
+            {
+                StartToken = sentences[Math.Min(index, sentences.Count - 1)].StartToken,
+                EndToken = sentences[Math.Min(index, sentences.Count - 1)].EndToken,
+            }));
+        }
+    }
+
+    /// <summary>The named elements of one slide with their frames; an element elsewhere is missing.</summary>
+    private SelectionMovable MovableOf(string slideId, List<string> ids, string fn)
+    {
+        var slide = SlideOf(slideId, fn);
+        var frames = FakeDisplay.Slide(slide, _deck.Width, _deck.Height, _deck.Look ?? "", _revision, 1).Elements
+            .ToDictionary(element => element.Id, element => element.Frame);
+        var elements = ids.Select(id => ElementOf(id, fn).Slide == slide
+            ? new MovableElement { Id = id, Frame = frames[id] }
+            : throw Failure(SlidesErrorCode.TargetMissing, $"The slide has no element {id}.", fn)).ToList();
+        var bounds = elements.Count == 0 ? new RectValue() : new RectValue
+        {
+            X = elements.Min(element => element.Frame.X),
+            Y = elements.Min(element => element.Frame.Y),
+            Width = elements.Max(element => element.Frame.X + element.Frame.Width) - elements.Min(element => element.Frame.X),
+            Height = elements.Max(element => element.Frame.Y + element.Frame.Height) - elements.Min(element => element.Frame.Y),
+        };
+        return new SelectionMovable { SlideId = slide.Id, Ids = ids.ToList(), Elements = elements, Bounds = bounds };
+    }
+
+    private SlideCues CuesOf(string slideId)
+    {
+        var slide = SlideOf(slideId, "slide.cues");
+        var words = slide.Script.Split((char[])null!, StringSplitOptions.RemoveEmptyEntries);
+        return new SlideCues
+        {
+            SlideId = slide.Id,
+            SlideIndex = _deck.Slides.IndexOf(slide),
+            Hidden = slide.Hidden,
+            Cues = slide.Cues.Select(cue => new CueChip
+            {
+                Cue = cue with { Choices = cue.Choices.ToList() },
+                KindTitle = cue.Kind == "poll" ? "Question" : "Definition",
+                ChipLabel = cue.Title,
+                Help = $"Shown at “{string.Join(' ', words.Skip(cue.AnchorWordOffset).Take(3))}”.",
+            }).ToList(),
+        };
+    }
+
+    /// <summary>The text of a title or point as its editor reads it, drawn as the display list draws it.</summary>
+    private TextModel TextModelOf(string id, string fn)
+    {
+        var (slide, _) = ElementOf(id, fn);
+        var element = FakeDisplay.Slide(slide, _deck.Width, _deck.Height, _deck.Look ?? "", _revision, 1).Elements.Single(item => item.Id == id);
+        var paragraph = element.Text!.Paragraphs[0];
+        var runs = paragraph.Runs.Select(run => new EditTextRun
+        {
+            Text = run.Text, FontFamily = run.FontFamily, FontSize = run.FontSize, Bold = run.Bold, Italic = run.Italic, Color = run.Color,
+        }).ToList();
+        var text = string.Concat(runs.Select(run => run.Text));
+        var look = FakeLooks.Find(_deck.Look);
+        return new TextModel
+        {
+            Id = id,
+            SlideIndex = _deck.Slides.IndexOf(slide),
+            Revision = _revision,
+            Frame = element.Frame,
+            Text = text,
+            VerticalAlignment = element.Text.VerticalAlignment,
+            Runs = runs,
+            Paragraphs = [new TextParagraphModel { Length = text.Length, Text = text, Bullet = paragraph.Bullet, MarginLeft = paragraph.MarginLeft, Indent = paragraph.Indent }],
+            ListStyle = paragraph.Bullet is null ? "none" : "bullet",
+            TypingRun = runs[0] with { Text = "" },
+            Theme = new ThemeDefaults
+            {
+                FontFamily = runs[0].FontFamily ?? "",
+                Foreground = new ColorValue { Hex = look.Foreground },
+                Background = new ColorValue { Hex = slide.BackgroundHex ?? look.Background },
+                Accent = new ColorValue { Hex = look.Accent },
+                Look = look.Id,
+            },
+        };
+    }
+
+    private string TextOf((FakeSlide Slide, int Point) element) => element.Point < 0 ? element.Slide.Title : element.Slide.Points[element.Point];
+
+    /// <summary>Text elements as the native <c>elements.v1</c> clipboard fragment.</summary>
+    private static string ElementsFragment(IEnumerable<string> texts) =>
+        System.Text.Encoding.UTF8.GetString(Json(writer =>
+        {
+            writer.WriteString("ralvaliaNativeFormat", "elements.v1");
+            writer.WriteStartArray("elements");
+            foreach (var text in texts)
+            {
+                writer.WriteStartObject();
+                writer.WriteString("kind", "text");
+                writer.WriteStartObject("text");
+                writer.WriteString("value", text);
+                writer.WriteEndObject();
+                writer.WriteEndObject();
+            }
+            writer.WriteEndArray();
+        }));
 
     private SelectionState SelectionOf() => new()
     {

@@ -14,6 +14,7 @@ public enum RecordCameraLayout
     PresenterOverlay,
     SideBySide,
     Bubble,
+    Off = Slides,
 }
 
 /// <summary>
@@ -24,6 +25,9 @@ public enum RecordCaptionMode
     CommittedWords,
     EstimatedScript,
     ScriptFollow = EstimatedScript,
+    ShareScript = EstimatedScript,
+    HeardWords = CommittedWords,
+    CommittedTranscript = CommittedWords,
 }
 
 public enum ShareEssential

@@ -26,6 +26,8 @@ public enum RalvaliaCameraState
     Failed,
     Unsupported,
     NotIncluded,
+    Unavailable = NotIncluded,
+    UnsupportedWindows = Unsupported,
 }
 
 /// <summary>

@@ -1,0 +1,205 @@
+using RALVALIA.Core.Slides;
+using RALVALIA.Core.Slides.Contracts;
+using RALVALIA.Core.Slides.Fakes;
+using RALVALIA.Infrastructure.Slides;
+using RALVALIA.Presentation.Slides;
+using RALVALIA.Presentation.Slides.Recovery;
+
+namespace RALVALIA.Tests.PresentationSlides;
+
+public sealed class SlidesJobsTests
+{
+    private static async Task<(FakeSlidesCore Core, ISlidesDocument Document, SlidesEditorViewModel Editor, SlidesTestHost Host)> OpenEditorAsync(
+        IRecentDecks? recents = null)
+    {
+        var core = new FakeSlidesCore();
+        var document = await core.NewAsync(new NewDeckOptions { Title = "Lecture" });
+        var host = new SlidesTestHost();
+        var editor = new SlidesEditorViewModel(document, core, host, host, host, host, recents);
+        await editor.InitializeAsync();
+        Assert.False(editor.HasRecoveryError, editor.RecoveryError);
+        return (core, document, editor, host);
+    }
+
+    [Fact]
+    public async Task New_deck_from_the_home_page_opens_in_the_editor()
+    {
+        using var core = new FakeSlidesCore();
+        var host = new SlidesTestHost();
+        using var home = new SlidesHomeViewModel(core, new InMemoryRecentDecks(), host, host, host);
+
+        await home.BlankCommand.ExecuteAsync(null);
+
+        var document = Assert.Single(host.Editors);
+        Assert.Equal("", home.ErrorMessage);
+        Assert.NotEmpty((await document.DeckSummaryAsync()).Slides);
+    }
+
+    [Fact]
+    public async Task Text_typed_on_the_canvas_is_added_and_undone()
+    {
+        var (core, document, editor, _) = await OpenEditorAsync();
+        using var _core = core;
+        var before = editor.Summary.Revision;
+
+        await editor.InsertTextCommand.ExecuteAsync(null);
+        Assert.False(editor.HasRecoveryError, editor.RecoveryError);
+        Assert.NotNull(editor.TextEditRequest);
+        Assert.True(editor.Summary.Revision > before);
+        Assert.True(editor.CanUndoEditorEdit);
+
+        await editor.UndoCommand.ExecuteAsync(null);
+        Assert.False(editor.HasRecoveryError, editor.RecoveryError);
+        Assert.True(editor.CanRedoEditorEdit);
+    }
+
+    [Fact]
+    public async Task Present_follows_the_plan_forward_and_back()
+    {
+        using var core = new FakeSlidesCore();
+        using var document = await core.NewAsync(new NewDeckOptions { Title = "Lecture" });
+        await document.EditApplyAsync(new EditCommand { Op = "slide.add", Title = "Results" });
+        var host = new SlidesTestHost();
+        using var present = new PresentViewModel(host);
+
+        Assert.True(await present.StartAsync(new PresentRequest { Plan = await document.PresentPlanAsync(), ShowAudienceWindow = false }));
+        Assert.Equal((1, 2), (present.State.VisibleNumber, present.State.VisibleCount));
+        present.Next();
+        Assert.Equal(2, present.State.VisibleNumber);
+        Assert.Equal("Results", host.LastUpdate!.SlideTitle);
+        present.Previous();
+        Assert.Equal(1, present.State.VisibleNumber);
+    }
+
+    [Fact]
+    public async Task Filmstrip_adds_moves_and_deletes_slides()
+    {
+        var (core, _, editor, _) = await OpenEditorAsync();
+        using var _core = core;
+
+        await editor.Filmstrip.AddSlideCommand.ExecuteAsync(null);
+        Assert.Equal(2, editor.Filmstrip.Slides.Count);
+        var added = editor.Filmstrip.Slides[1].Id;
+        await editor.Filmstrip.ReorderAsync(added, 0);
+        Assert.Equal(added, editor.Filmstrip.Slides[0].Id);
+        Assert.True(await editor.Filmstrip.ApplyContextAsync(added, SlideContextAction.Delete));
+        Assert.DoesNotContain(editor.Filmstrip.Slides, slide => slide.Id == added);
+        Assert.False(editor.HasRecoveryError, editor.RecoveryError);
+    }
+
+    [Fact]
+    public async Task Import_review_matches_the_pasted_talk_and_applies_it()
+    {
+        using var core = new FakeSlidesCore();
+        using var document = await core.NewAsync(new NewDeckOptions { Title = "Quarterly" });
+        await document.EditApplyAsync(new EditCommand { Op = "slide.add", Title = "Costs went down" });
+        var report = await document.ImportReportAsync();
+        var host = new SlidesTestHost();
+        using var review = new ImportReviewViewModel(document, core, host, host, report);
+        await review.InitializeAsync();
+        Assert.True(review.IsTalk, review.ErrorMessage ?? review.Headline);
+
+        review.Talk = "Welcome everyone to the quarter.\n\nOur costs went down this quarter.";
+        await review.MatchTalkCommand.ExecuteAsync(null);
+        Assert.True(review.IsMatched, review.ErrorMessage ?? review.Headline);
+        Assert.Equal(2, review.Rows.Count);
+
+        await review.ConfirmCommand.ExecuteAsync(null);
+        Assert.Null(review.ErrorMessage);
+        Assert.Contains("close review", host.Shown);
+        Assert.Contains((await document.TalkProjectionAsync()).Paragraphs, paragraph => paragraph.Text.Contains("costs went down"));
+    }
+
+    [Fact]
+    public async Task Details_show_the_talk_facts_and_take_a_target()
+    {
+        var (core, _, editor, _) = await OpenEditorAsync();
+        using var _core = core;
+        Assert.False(string.IsNullOrEmpty(editor.Details.LengthLine));
+
+        await editor.Details.SetTargetCommand.ExecuteAsync(5d);
+
+        Assert.False(editor.HasRecoveryError, editor.RecoveryError);
+        Assert.Contains("5", editor.Details.TargetLine);
+    }
+
+    [Fact]
+    public async Task Save_writes_the_deck_and_remembers_it()
+    {
+        var recents = new InMemoryRecentDecks();
+        var (core, _, editor, host) = await OpenEditorAsync(recents);
+        using var _core = core;
+        host.SavePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sayaslides");
+        try
+        {
+            await editor.SaveAsCommand.ExecuteAsync(null);
+
+            Assert.False(editor.HasRecoveryError, editor.RecoveryError);
+            Assert.True(File.Exists(host.SavePath));
+            Assert.Contains((await recents.ListAsync()), deck => deck.Path == host.SavePath);
+        }
+        finally { File.Delete(host.SavePath); }
+    }
+
+    [Fact]
+    public async Task Recovery_checkpoints_the_deck_and_offers_it_back()
+    {
+        var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        using var store = new SlidesRecoveryStore(folder);
+        using var core = new FakeSlidesCore();
+        var document = await core.NewAsync(new NewDeckOptions { Title = "Lecture" });
+        var host = new SlidesTestHost();
+        var editor = new SlidesEditorViewModel(document, core, host, host, host, host);
+        try
+        {
+            await document.EditApplyAsync(new EditCommand { Op = "slide.add", Title = "Results" });
+            using var lifecycle = new SlidesRecoveryLifecycle(store, () => new SlidesRecoveryTarget(editor, document));
+
+            await lifecycle.CheckpointAsync();
+            Assert.Null(lifecycle.ErrorOf(document));
+            Assert.Single(store.Candidates());
+
+            SlidesRecoveryRestore? restored = null;
+            var result = await SlidesRecoveryOffer.RunAsync(store, core, _ => Task.FromResult(SlidesRecoveryChoice.Recover),
+                () => Task.FromResult(true), restore => { restored = restore; return Task.CompletedTask; });
+
+            Assert.Equal(SlidesRecoveryOfferOutcome.Recovered, result.Outcome);
+            Assert.Equal(["Welcome", "Results"], (await restored!.Opened.Document.DeckSummaryAsync()).Slides.Select(slide => slide.Title));
+
+            // Saving the deck retires its recovery copy.
+            var saved = folder + ".sayaslides";
+            await document.SaveAsync(saved);
+            File.Delete(saved);
+            Assert.Empty(store.Candidates());
+        }
+        finally { Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public async Task Voice_follow_attaches_the_plan_and_turns_the_slide_the_engine_heard()
+    {
+        using var core = new FakeSlidesCore();
+        using var document = await core.NewAsync(new NewDeckOptions { Title = "Lecture" });
+        await document.EditApplyAsync(new EditCommand { Op = "slide.add", Title = "Results" });
+        var sync = new SyncHost();
+        using var present = new PresentViewModel(new SlidesTestHost(), sync);
+
+        Assert.True(await present.StartAsync(new PresentRequest { Plan = await document.PresentPlanAsync(), ShowAudienceWindow = false }));
+        Assert.Contains(sync.Commands, command => command.Contains("\"goto\""));
+        Assert.True(present.State.VoiceFollow);
+
+        sync.Raise("""{"t":"slide","index":1,"build":0,"reason":"voice"}""");
+        Assert.Equal(2, present.State.VisibleNumber);
+    }
+
+    private sealed class SyncHost : ISlideSyncHost
+    {
+        public List<string> Commands { get; } = [];
+        public event Action<string>? JsonEvent;
+        public Task<bool> AttachAsync(string talk, string planJson, CancellationToken cancellationToken = default) => Task.FromResult(true);
+        public Task<SlideVoiceRefusal?> CheckVoiceAccessAsync(CancellationToken cancellationToken = default) => Task.FromResult<SlideVoiceRefusal?>(null);
+        public bool Command(string commandJson) { Commands.Add(commandJson); return true; }
+        public void Detach() { }
+        public void Raise(string json) => JsonEvent?.Invoke(json);
+    }
+}
