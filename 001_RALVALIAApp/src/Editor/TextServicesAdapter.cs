@@ -1,4 +1,5 @@
 using RALVALIA.Core.Library;
+using RALVALIA.Core.Markup;
 
 namespace RALVALIA.App.Editor;
 

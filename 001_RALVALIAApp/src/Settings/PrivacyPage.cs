@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml.Controls;
 using RALVALIA.Core.Session;
 using RALVALIA.App.Platform;
 using RALVALIA.App.Slides.Composer;
+using RALVALIA.Core.Slides.Smart;
 using RALVALIA.Core.Settings;
 using RALVALIA.Presentation;
 using RALVALIA.Presentation.Slides;

@@ -17,7 +17,7 @@ internal sealed partial class TrayStatusHost : IDisposable
 /// <summary>
 /// What the light shows while the countdown before a talk is running.
 /// </summary>
-    static readonly ReadingStatus OpeningStatus = new(ReadingStatusKind.Opening, "Getting ready…", "ellipsis");
+    static readonly ReadingStatus OpeningStatus = new(ReadingStatusKind.Starting, "Getting ready…", "ellipsis");
 
 readonly MainWindow _home;
 readonly MainViewModel _model;
@@ -110,6 +110,11 @@ IsStopping = status.Kind == ReadingStatusKind.Stopping,
 };
     return (inputs, status);
     }
+
+/// <summary>
+/// The light's shape: the plain mark while the visible prompter shows the status itself.
+/// </summary>
+static StatusLightShape DrawnShape(TrayInputs inputs, ReadingStatus status) => TrayModel.GlyphShape(status, inputs.StageVisible);
 
 /// <summary>
 /// Whether the home window is shown and not minimized.

@@ -24,14 +24,12 @@ public sealed class TalkComposerViewModel : ObservableObject
         _look = look;
         SmartPreferences = smartPreferences;
         MakeSlidesCommand = new AsyncRelayCommand(() => _navigator.ShowMakingAsync(Talk, Look), () => !string.IsNullOrWhiteSpace(Talk));
-        BackCommand = new AsyncRelayCommand(_navigator.ShowHomeAsync);
     }
 
     /// <summary>Null when Smart Slides are not offered; the writer picker then stays on plain slides.</summary>
     public SmartSlidesPreferences? SmartPreferences { get; }
     public ObservableCollection<LookCardItem> Looks { get; } = new();
     public IAsyncRelayCommand MakeSlidesCommand { get; }
-    public IAsyncRelayCommand BackCommand { get; }
 
     public string Talk
     {

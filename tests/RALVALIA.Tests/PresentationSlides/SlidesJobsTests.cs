@@ -36,20 +36,21 @@ public sealed class SlidesJobsTests
     }
 
     [Fact]
-    public async Task Text_typed_on_the_canvas_is_added_and_undone()
+    public async Task A_text_box_inserted_on_the_canvas_is_undone()
     {
-        var (core, document, editor, _) = await OpenEditorAsync();
+        var (core, _, editor, _) = await OpenEditorAsync();
         using var _core = core;
         var before = editor.Summary.Revision;
 
         await editor.InsertTextCommand.ExecuteAsync(null);
         Assert.False(editor.HasRecoveryError, editor.RecoveryError);
-        Assert.NotNull(editor.TextEditRequest);
+        var inserted = editor.TextEditRequest!.ElementId;
         Assert.True(editor.Summary.Revision > before);
-        Assert.True(editor.CanUndoEditorEdit);
+        Assert.Contains(editor.DisplayList!.Elements, element => element.SourceId == inserted);
 
         await editor.UndoCommand.ExecuteAsync(null);
         Assert.False(editor.HasRecoveryError, editor.RecoveryError);
+        Assert.DoesNotContain(editor.DisplayList!.Elements, element => element.SourceId == inserted);
         Assert.True(editor.CanRedoEditorEdit);
     }
 
@@ -139,6 +140,20 @@ public sealed class SlidesJobsTests
             Assert.Contains((await recents.ListAsync()), deck => deck.Path == host.SavePath);
         }
         finally { File.Delete(host.SavePath); }
+    }
+
+    [Fact]
+    public async Task An_audience_question_is_saved_to_its_slide()
+    {
+        var (core, document, editor, _) = await OpenEditorAsync();
+        using var _core = core;
+        var prompt = new SlidesPromptViewModel(editor, document, editor.Summary.Slides[0].Id, caret: 0);
+        await prompt.InitializeAsync();
+        prompt.Title = "Who has used a teleprompter?";
+
+        Assert.True(await prompt.SaveAsync(), prompt.ErrorMessage ?? editor.RecoveryError);
+        Assert.False(prompt.CanSave);
+        Assert.Single(editor.Details.SelectedPrompts);
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using RALVALIA.Core.Licensing;
 using RALVALIA.Core.Slides;
 using RALVALIA.Core.Slides.Contracts;
 using RALVALIA.Presentation.Slides;
@@ -25,7 +24,6 @@ internal sealed class SlidesTestHost : ISlidesNavigator, ISlidesShellHost, ISlid
     public Task CloseReviewAsync(ISlidesDocument document, string? focusSlideId = null) => Record("close review");
     public Task CloseLooksAsync() => Record("close looks");
     public Task<bool> MayReplaceDeckAsync() => Task.FromResult(true);
-    public bool AdmitsProWork(ProWorkDoor door) => true;
 
     public void Dispatch(Action action) => action();
     public Task PresentAsync(ISlidesDocument document) => Record("present");

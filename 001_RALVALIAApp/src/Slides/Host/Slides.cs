@@ -140,6 +140,7 @@ internal sealed class SlidesShell(DispatcherQueue queue) : ISlidesShellHost
         UiDispatch.Post(queue, action);
     }
 
+    public Func<ISlidesDocument, Task>? Open { get; set; }
     public Func<ISlidesDocument, Task>? Present { get; set; }
     public Func<ISlidesDocument, int, Task>? PresentFrom { get; set; }
     public Func<ISlidesDocument, Task>? Rehearse { get; set; }
@@ -155,6 +156,9 @@ internal sealed class SlidesShell(DispatcherQueue queue) : ISlidesShellHost
 
     public Task PresentFromAsync(ISlidesDocument document, int slideIndex) =>
         PresentFrom is { } presentFrom ? presentFrom(document, slideIndex) : PresentAsync(document);
+
+    public Task OpenAsync(ISlidesDocument document) =>
+        Open is { } open ? open(document) : NotInThisBuildAsync(nameof(Open));
 
     public Task RecordAsync(ISlidesDocument document) =>
         Record is { } record ? record(document) : NotInThisBuildAsync(nameof(Record));

@@ -42,6 +42,8 @@ internal sealed class FakeDeckState
     public double? TargetMinutes { get; set; }
     public int SelectedIndex { get; set; }
     public Contracts.LiveStorySettings LiveSettings { get; set; } = new();
+    /// <summary>The script a Quick Deck made this deck from, while the deck stays linked to it.</summary>
+    public Guid? ScriptId { get; set; }
     public List<FakeSlide> Slides { get; } = new();
 
     public FakeDeckState Clone()
@@ -55,6 +57,7 @@ internal sealed class FakeDeckState
             TargetMinutes = TargetMinutes,
             SelectedIndex = SelectedIndex,
             LiveSettings = LiveSettings with { },
+            ScriptId = ScriptId,
         };
         // Slides are cloned individually so edits to the copy do not reach this state.
         clone.Slides.AddRange(Slides.Select(slide => slide.Clone()));

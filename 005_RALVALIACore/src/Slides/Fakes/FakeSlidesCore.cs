@@ -88,7 +88,12 @@ public sealed class FakeSlidesCore : ISlidesCore, IDisposable
                 "live.settings.set",
                 "table.apply",
                 "table.preview",
-                "table.copy"
+                "table.copy",
+                "quickdeck.designs",
+                "quickdeck.source",
+                "quickdeck.plan",
+                "quickdeck.apply",
+                "quickdeck.accept_suggestion"
             ],
             Writer = "quick",
             Meaning = false
@@ -390,6 +395,13 @@ public sealed class FakeSlidesCore : ISlidesCore, IDisposable
             slide.Points.AddRange(request.Draft.Points.Select(point => point.Text));
             return Task.FromResult(JsonSerializer.Serialize(
                 FakeDisplay.Slide(slide, 1280, 720, request.Look, revision: 0, request.Scale), SlidesJsonContext.Default.DisplayList));
+        }
+
+        // The Quick Deck designs are the looks, each previewed on a title slide.
+        if (fn == "quickdeck.designs")
+        {
+            return Task.FromResult(JsonSerializer.Serialize(
+                PreviewsOf(new FakeSlide { Title = "Your title" }, 1280, 720, null), SlidesJsonContext.Default.LooksPreviews));
         }
 
         // An unknown function fails with code -1 and the function name as the context, unlike the

@@ -548,6 +548,22 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                 var settings = JsonSerializer.Deserialize(requestJson, LiveStoryJsonContext.Default.LiveStorySettingsRequest) ?? new LiveStorySettingsRequest();
                 return await Story(fn, settings.ExpectedRevision, () => _deck.LiveSettings = new LiveStorySettings
                     { Enabled = settings.Enabled, FocusEnabled = settings.FocusEnabled, LeadSeconds = settings.LeadSeconds }, cancellationToken).ConfigureAwait(false);
+            case "quickdeck.source":
+                return JsonSerializer.Serialize(await Read(() => new QuickDeck.QuickDeckSourceInfo
+                    { IsLinked = _deck.ScriptId is not null, Revision = _revision, ScriptId = _deck.ScriptId, Look = _deck.Look },
+                    cancellationToken).ConfigureAwait(false), QuickDeck.QuickDeckJsonContext.Default.QuickDeckSourceInfo);
+            case "quickdeck.plan":
+                var plan = JsonSerializer.Deserialize(requestJson, QuickDeck.QuickDeckJsonContext.Default.QuickDeckRequest) ?? new QuickDeck.QuickDeckRequest();
+                return JsonSerializer.Serialize(await Read(() => PlanOf(plan), cancellationToken).ConfigureAwait(false),
+                    QuickDeck.QuickDeckJsonContext.Default.QuickDeckPlan);
+            case "quickdeck.apply":
+                var quick = JsonSerializer.Deserialize(requestJson, QuickDeck.QuickDeckJsonContext.Default.QuickDeckApplyRequest) ?? new QuickDeck.QuickDeckApplyRequest();
+                return JsonSerializer.Serialize(await Mutate(fn, "Make Presentation", () => ApplyQuickDeck(quick, fn), cancellationToken).ConfigureAwait(false),
+                    QuickDeck.QuickDeckJsonContext.Default.QuickDeckResult);
+            case "quickdeck.accept_suggestion":
+                // The fake's plans offer no chart or table suggestions, so none can be accepted.
+                var suggestion = JsonSerializer.Deserialize(requestJson, QuickDeck.QuickDeckJsonContext.Default.QuickDeckAcceptSuggestionRequest);
+                throw Failure(SlidesErrorCode.TargetMissing, $"The presentation has no suggestion {suggestion?.SuggestionId}.", fn);
             case "table.apply":
             case "table.preview":
             case "table.copy":
@@ -885,6 +901,59 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             }).ToList(),
         };
     }
+
+    // -- Quick Deck ----------------------------------------------------------------
+
+    /// <summary>One paragraph per slide; on a deck linked to the same script, a paragraph a slide already speaks is kept.</summary>
+    private QuickDeck.QuickDeckPlan PlanOf(QuickDeck.QuickDeckRequest request)
+    {
+        var update = request.ScriptId is not null && _deck.ScriptId == request.ScriptId;
+        var spoken = update ? _deck.Slides.Select(slide => slide.Script).ToHashSet(StringComparer.Ordinal) : [];
+        return new QuickDeck.QuickDeckPlan
+        {
+            Version = 1,
+            ExpectedRevision = _revision,
+            IsUpdate = update,
+            Paragraphs = FakeText.Paragraphs(request.Script).Select((paragraph, index) => new QuickDeck.QuickDeckParagraph
+            {
+                Id = ParagraphId(index, paragraph.Text), Index = index, Text = paragraph.Text,
+                NeedsWriting = !spoken.Contains(paragraph.Text), Kind = index == 0 ? "title" : "paragraph",
+            }).ToList(),
+        };
+    }
+
+    private QuickDeck.QuickDeckResult ApplyQuickDeck(QuickDeck.QuickDeckApplyRequest request, string fn)
+    {
+        if (request.ExpectedRevision != _revision - 1)
+            throw Failure(SlidesErrorCode.Conflict, "The presentation changed since it was planned.", fn);
+        var update = request.ScriptId is not null && _deck.ScriptId == request.ScriptId;
+        var drafts = request.Drafts.ToDictionary(written => written.ParagraphId, written => written.Draft, StringComparer.Ordinal);
+        var old = _deck.Slides.ToList();
+        _deck.Slides.Clear();
+        foreach (var (paragraph, index) in FakeText.Paragraphs(request.Script).Select((paragraph, index) => (paragraph.Text, index)))
+        {
+            if (drafts.TryGetValue(ParagraphId(index, paragraph), out var draft))
+            {
+                var slide = new FakeSlide { Title = draft.Title, Script = draft.Script };
+                slide.Points.AddRange(draft.Points.Select(point => point.Text));
+                _deck.Slides.Add(slide);
+                continue;
+            }
+            var kept = old.FirstOrDefault(slide => slide.Script == paragraph)
+                ?? throw Failure(SlidesErrorCode.InvalidCommand, $"Paragraph {index + 1} has no slide.", fn);
+            old.Remove(kept);
+            _deck.Slides.Add(kept);
+        }
+        if (_deck.Slides.Count == 0) _deck.Slides.Add(new FakeSlide { Title = "Welcome" });
+        if (request.Title.Length > 0) _deck.Title = request.Title;
+        _deck.Look = FakeLooks.Resolve(request.TemplateSetId ?? request.Look);
+        _deck.ScriptId = request.ScriptId;
+        _deck.SelectedIndex = 0;
+        _selected.Clear();
+        return new QuickDeck.QuickDeckResult { Revision = _revision, IsUpdate = update, SlideCount = _deck.Slides.Count };
+    }
+
+    private static string ParagraphId(int index, string text) => FakeText.Invariant($"p{index}-{FakeText.Hash(text)}");
 
     // -- Live story --------------------------------------------------------------
 

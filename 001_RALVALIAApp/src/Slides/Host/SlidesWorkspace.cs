@@ -1,0 +1,419 @@
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Data;
+using RALVALIA.App.Slides.Composer;
+using RALVALIA.App.Slides.Editor;
+using RALVALIA.App.Slides.Home;
+using RALVALIA.App.Slides.Making;
+using RALVALIA.App.Slides.Present;
+using RALVALIA.App.Slides.Record;
+using RALVALIA.App.Slides.Review;
+using RALVALIA.App.Slides.Share;
+using RALVALIA.Core.Licensing;
+using RALVALIA.Core.Settings;
+using RALVALIA.Core.Slides;
+using RALVALIA.Core.Slides.Contracts;
+using RALVALIA.Core.Slides.Smart;
+using RALVALIA.Infrastructure.Slides;
+using RALVALIA.Presentation;
+using RALVALIA.Presentation.Slides;
+using RALVALIA.Presentation.Slides.Recovery;
+using RALVALIA.Presentation.Slides.Services;
+using RALVALIA.Presentation.Slides.Share.Camera;
+using RALVALIA.Slides.Rendering;
+using Windows.Graphics;
+
+namespace RALVALIA.App.Slides.Host;
+
+/// <summary>
+/// The Slides workspace: its window, the native core and the services around it (platform,
+/// PDF import, recents, recovery, file picker, display source, surfaces), the navigation between
+/// its pages, presenting and recording, and Quick Deck's way into the same window.
+/// </summary>
+internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
+{
+    private readonly DispatcherQueue _queue;
+    private readonly SmartSlidesPreferences _smartPreferences;
+    private readonly SmartSlidesService _smart;
+    private readonly Action<bool> _setPresenting;
+    private readonly Action _showMainWindow;
+    private readonly IProWorkGate _proGate;
+    private readonly SlidesAssetSource _assets;
+    private readonly SlideRenderer _renderer;
+    private readonly NativeSlidesCore _core;
+    private readonly ThumbnailingRecentDecks _recents;
+    private readonly SlidesRecoveryStore _recoveryStore;
+    private readonly SlidesRecoveryLifecycle _recovery;
+    private readonly SlidesFilePicker _picker;
+    private readonly DocumentDisplaySource _displays;
+    private readonly RendererSlideSurfaceFactory _surfaces;
+    private readonly PdfExport _pdf;
+    private readonly SlidesShell _shell;
+    private readonly PresentShell _present;
+    private readonly RecordWorkspaceSession _record;
+    private readonly ContentControl _frame = new();
+    private readonly Grid _layers = new();
+    private Window? _window;
+    private ISlidesDocument? _document;
+    private SlidesEditorViewModel? _editor;
+    private object? _page;
+    private ContentDialog? _looks;
+
+    /// <summary>The slides engine library stands beside the app.</summary>
+    public static bool EngineBesideApp => NativeSlidesCore.IsAvailable;
+
+    public SlidesWorkspace(
+        DispatcherQueue queue,
+        ISlideSyncHost? sync,
+        SmartSlidesPreferences smartPreferences,
+        SmartSlidesService smart,
+        Action<bool> setPresenting,
+        SettingsStore settings,
+        RalvaliaCameraViewModel cameraVm,
+        Action showMainWindow,
+        IProWorkGate withProGate)
+    {
+        _queue = queue;
+        _smartPreferences = smartPreferences;
+        _smart = smart;
+        _setPresenting = setPresenting;
+        _showMainWindow = showMainWindow;
+        _proGate = withProGate;
+        Settings = settings;
+        Camera = cameraVm;
+        _assets = new SlidesAssetSource(() => _document);
+        _renderer = new SlideRenderer(_assets, new WindowsPdfPageSource(_assets));
+        _core = new NativeSlidesCore(new SlidesPlatform(_renderer), new PdfImport());
+        _recents = new ThumbnailingRecentDecks(new RecentDecks(RecentDecks.DefaultFolder), () => _document, _renderer, _assets);
+        _recoveryStore = new SlidesRecoveryStore(SlidesRecoveryStore.DefaultFolder);
+        _recovery = new SlidesRecoveryLifecycle(_recoveryStore, RecoveryTarget, post: action => UiDispatch.Post(queue, action));
+        _picker = new SlidesFilePicker(() => _window);
+        _displays = new DocumentDisplaySource(() => _document, _assets);
+        _surfaces = new RendererSlideSurfaceFactory(_renderer);
+        _pdf = new PdfExport((canvas, list, scale) => _renderer.DrawForDocument(canvas, list, scale));
+        _present = new PresentShell(queue, () => _window?.AppWindow.Id, _surfaces, _displays, sync,
+            annotationDocument: () => _document!);
+        _present.Presenter.StateChanged += OnPresentState;
+        _record = new RecordWorkspaceSession(queue, _present, _renderer, _surfaces, _displays, () => "");
+        _present.OpenRecording = () => _document is { } document ? _record.StartAsync(document) : Task.CompletedTask;
+        _shell = new SlidesShell(queue)
+        {
+            Open = OpenFileAsync,
+            Present = document => PresentAsync(document, -1, rehearse: false),
+            PresentFrom = (document, index) => PresentAsync(document, index, rehearse: false),
+            Rehearse = document => PresentAsync(document, -1, rehearse: true),
+            Record = document => _record.StartAsync(document),
+            Share = ShowShareAsync,
+            Pane = ShowShellPaneAsync,
+        };
+    }
+
+    public SettingsStore Settings { get; }
+    public RalvaliaCameraViewModel Camera { get; }
+
+    /// <summary>Opens the licence settings of the main window.</summary>
+    public Action? OpenLicenseSettings { get; set; }
+
+    /// <summary>Whether the start page offers the prompter.</summary>
+    public Func<bool>? ShowsPrompterOffer
+    {
+        get => _present.ShowsPrompterOffer;
+        set => _present.ShowsPrompterOffer = value;
+    }
+
+    public WindowHub? AppWindows
+    {
+        get => _present.AppWindows;
+        set => _present.AppWindows = value;
+    }
+
+    /// <summary>The bounds of the visible prompter strip; null while it is hidden.</summary>
+    public Func<RectInt32?>? PrompterBounds
+    {
+        get => _present.StripBounds;
+        set => _present.StripBounds = value;
+    }
+
+    /// <summary>The slides window, once it has been opened.</summary>
+    public Window? HostWindow => _window;
+
+    public void FitPresenter() => _present.FitPresenter();
+
+    // Quick Deck works on this workspace's core, renderer and window.
+    public ISlidesCore QuickDeckCore => _core;
+    public SlideRenderer QuickDeckRenderer => _renderer;
+    public ISlidesDocument? QuickDeckCurrentDocument => _document;
+
+    /// <summary>No show, take or share holds the workspace.</summary>
+    public bool CanMakeQuickDeck => !_present.Presenter.State.IsPresenting && !_record.IsBusy && !_record.HasActiveOutput;
+
+    /// <summary>A quit asked for while a show or a take ran may now complete.</summary>
+    public bool CanCompleteDeferredQuit => !_present.Presenter.State.IsPresenting && !_record.CloseState.Holds;
+
+    /// <summary>Asks to replace the open deck; false when the person keeps it or the source moved.</summary>
+    public async Task<bool> PrepareQuickDeckSourceAsync(Func<bool> sourceUnchanged) =>
+        sourceUnchanged() && await MayReplaceDeckAsync() && sourceUnchanged();
+
+    /// <summary>Shows a deck Quick Deck made in the editor; the workspace owns it from then on.</summary>
+    public async Task<bool> OpenQuickDeckAsync(ISlidesDocument document, Func<bool> sourceUnchanged, CancellationToken cancellationToken)
+    {
+        if (cancellationToken.IsCancellationRequested || !sourceUnchanged()) return false;
+        Open();
+        await ShowEditorAsync(document);
+        return ReferenceEquals(_document, document);
+    }
+
+    /// <summary>Opens (or brings forward) the slides window on its start page, offering a recovery first.</summary>
+    public void Open()
+    {
+        if (_window is not null)
+        {
+            _window.Activate();
+            return;
+        }
+        _layers.Children.Add(_frame);
+        _window = new Window { Title = "RALVALIA Slides", Content = _layers };
+        WindowIcon.Apply(_window);
+        _window.AppWindow.Resize(new SizeInt32(1280, 800));
+        _window.Activated += (_, args) =>
+        {
+            if (args.WindowActivationState == WindowActivationState.Deactivated) _recovery.OnDeactivated();
+        };
+        _window.AppWindow.Closing += OnClosing;
+        _window.Closed += (_, _) => _window = null;
+        _record.Attach(_window, _layers, _frame);
+        _window.Activate();
+        _recovery.Start();
+        UiDispatch.Post(_queue, () => _ = StartAsync());
+    }
+
+    private async Task StartAsync()
+    {
+        var offer = await SlidesRecoveryOffer.RunAsync(_recoveryStore, _core, AskRecoveryAsync, MayReplaceDeckAsync,
+            restore => ShowRecoveredAsync(restore));
+        if (offer.Notice is { } notice) await SlidesNote.ShowAsync("Recovery", notice);
+        if (_document is null) await ShowHomeAsync();
+    }
+
+    private async Task ShowRecoveredAsync(SlidesRecoveryRestore restore)
+    {
+        await ShowEditorAsync(restore.Opened.Document, restore.Opened.Report);
+        _recovery.Adopt(restore.Opened.Document, restore.Copy.Id, restore.Revision);
+    }
+
+    private async Task<SlidesRecoveryChoice> AskRecoveryAsync(SlidesRecoveryQuestion question)
+    {
+        if (_layers.XamlRoot is null) return SlidesRecoveryChoice.Later;
+        var dialog = new ContentDialog
+        {
+            XamlRoot = _layers.XamlRoot,
+            Title = question.Title,
+            Content = new TextBlock { Text = question.Detail, TextWrapping = TextWrapping.Wrap },
+            PrimaryButtonText = question.RecoverText,
+            SecondaryButtonText = question.DiscardText,
+            CloseButtonText = question.LaterText,
+            DefaultButton = ContentDialogButton.Primary,
+        };
+        return await dialog.ShowAsync() switch
+        {
+            ContentDialogResult.Primary => SlidesRecoveryChoice.Recover,
+            ContentDialogResult.Secondary => SlidesRecoveryChoice.Discard,
+            _ => SlidesRecoveryChoice.Later,
+        };
+    }
+
+    private SlidesRecoveryTarget? RecoveryTarget() =>
+        _document is { IsDisposed: false } document ? new SlidesRecoveryTarget(document) : null;
+
+    private async void OnClosing(Microsoft.UI.Windowing.AppWindow sender, Microsoft.UI.Windowing.AppWindowClosingEventArgs args)
+    {
+        args.Cancel = true;
+        if (_record.CloseState.Holds || !await MayReplaceDeckAsync()) return;
+        _recovery.TryCheckpointForSessionEnd(TimeSpan.FromSeconds(2));
+        _present.Stop();
+        Show(null, null);
+        _window?.Close();
+    }
+
+    // Navigation
+
+    public bool CanGoBack => _page is not SlidesHomeViewModel;
+
+    public Task BackAsync() => _page is ImportReviewViewModel && _document is { } document
+        ? CloseReviewAsync(document)
+        : ShowHomeAsync();
+
+    public async Task ShowHomeAsync()
+    {
+        if (!await MayReplaceDeckAsync()) return;
+        var home = new SlidesHomeViewModel(_core, _recents, this, _picker, _shell);
+        Show(new SlidesHomePage { DataContext = home, Renderer = _renderer }, home);
+        SetDocument(null);
+    }
+
+    public Task ShowComposerAsync(string talk, string look)
+    {
+        var composer = new TalkComposerViewModel(_core, this, talk, look, _smartPreferences);
+        Show(new TalkComposerPage { DataContext = composer, Renderer = _renderer }, composer);
+        return Task.CompletedTask;
+    }
+
+    public Task ShowMakingAsync(string talk, string look)
+    {
+        var making = new MakingSlidesViewModel(_core, this, talk, look, smart: _smartPreferences.IsOffered ? _smart : null);
+        Show(new MakingSlidesPage { DataContext = making, Renderer = _renderer }, making);
+        return Task.CompletedTask;
+    }
+
+    public async Task ShowEditorAsync(ISlidesDocument document, ImportReport? report = null)
+    {
+        var editor = new SlidesEditorViewModel(document, _core, this, _picker, _shell, _pdf, _recents);
+        SetDocument(document);
+        _editor = editor;
+        Show(new SlidesEditorPage { DataContext = editor, Renderer = _renderer, BackRequested = ShowHomeAsync }, editor);
+        if (report is not null) await _shell.ShowImportReportAsync(report);
+    }
+
+    public async Task ShowImportReviewAsync(ISlidesDocument document, ImportReport report)
+    {
+        SetDocument(document);
+        var review = new ImportReviewViewModel(document, _core, this, _shell, report);
+        _page = review;
+        if (_layers.XamlRoot is { } root)
+            await new ImportReviewDialog { DataContext = review, XamlRoot = root }.ShowAsync();
+    }
+
+    public Task CloseReviewAsync(ISlidesDocument document, string? focusSlideId = null) => ShowEditorAsync(document);
+
+    public async Task ShowLooksAsync(ISlidesDocument document)
+    {
+        if (_layers.XamlRoot is not { } root || _looks is not null) return;
+        using var looks = new LookPickerViewModel(document, this);
+        var grid = new GridView { ItemsSource = looks.Looks, DisplayMemberPath = nameof(LookCardItem.Name) };
+        grid.SetBinding(Selector.SelectedItemProperty, new Binding { Source = looks, Path = new PropertyPath(nameof(looks.SelectedLook)), Mode = BindingMode.TwoWay });
+        _looks = new ContentDialog
+        {
+            XamlRoot = root,
+            Title = "Choose a Look",
+            Content = grid,
+            PrimaryButtonText = "Done",
+            PrimaryButtonCommand = looks.DoneCommand,
+            CloseButtonText = "Cancel",
+            CloseButtonCommand = looks.CancelCommand,
+        };
+        await looks.InitializeAsync();
+        try { await _looks.ShowAsync(); }
+        finally { _looks = null; }
+        if (_editor is { } editor) await editor.RefreshAsync();
+    }
+
+    public Task CloseLooksAsync()
+    {
+        _looks?.Hide();
+        return Task.CompletedTask;
+    }
+
+    public async Task<bool> MayReplaceDeckAsync()
+    {
+        if (!await SlidesEditorCloseGuard.PrepareAsync(() => _editor)) return false;
+        if (_editor is not { } editor || _document is not { } document
+            || !SlidesDeckDropPolicy.NeedsQuestion(editor.Summary, document.FilePath) || _layers.XamlRoot is not { } root)
+            return true;
+        var title = editor.Summary.Title.Length > 0 ? editor.Summary.Title : "this deck";
+        var keep = new SlidesKeepDeckDialog(root, new SlidesDeckDropQuestion(
+            $"Save “{title}” first?", "Save", "Don’t Save", "Changes you don’t save are lost."));
+        await keep.Dialog.ShowAsync();
+        switch (keep.Choice)
+        {
+            case SlidesDeckDropChoice.SaveAndProceed:
+                await editor.SaveCommand.ExecuteAsync(null);
+                return !editor.Summary.Dirty;
+            case SlidesDeckDropChoice.DiscardAndProceed:
+                return true;
+            default:
+                return false;
+        }
+    }
+
+    public bool AdmitsProWork(ProWorkDoor door) => _proGate.Admits(door, ProWorkPlace.Editor);
+
+    // Shell actions
+
+    private async Task OpenFileAsync(ISlidesDocument current)
+    {
+        if (await _picker.OpenAsync() is not { } path) return;
+        var home = new SlidesHomeViewModel(_core, _recents, this, _picker, _shell);
+        await home.OpenPathAsync(path);
+    }
+
+    private async Task PresentAsync(ISlidesDocument document, int slideIndex, bool rehearse)
+    {
+        var plan = await document.PresentPlanAsync();
+        var summary = await document.DeckSummaryAsync();
+        await _present.StartAsync(new PresentRequest
+        {
+            Plan = plan,
+            DeckTitle = summary.Title,
+            StartSlideIndex = slideIndex,
+            Rehearse = rehearse,
+            Route = _present.HasSecondDisplay ? PresentRoute.Projector : PresentRoute.OneScreen,
+            HasActiveOutput = _record.HasActiveOutput,
+        });
+    }
+
+    private async Task ShowShareAsync(ISlidesDocument document)
+    {
+        await _record.BindShareAsync(document);
+        if (_layers.XamlRoot is not { } root) return;
+        var panel = new ShareRecordPanel(_record.Share, _record.Recorder, Camera);
+        await new ContentDialog { XamlRoot = root, Title = "Share & Record", Content = panel, CloseButtonText = "Close" }.ShowAsync();
+    }
+
+    private Task ShowShellPaneAsync(ISlidesDocument document, SlidesShellPane pane) =>
+        pane == SlidesShellPane.Design
+            ? ShowLooksAsync(document)
+            : SlidesNote.ShowAsync(pane.ToString(), $"{pane} is not in this build of RALVALIA Slides yet.");
+
+    private void OnPresentState()
+    {
+        var presenting = _present.Presenter.State.IsPresenting;
+        _setPresenting(presenting);
+        if (!presenting) _showMainWindow();
+    }
+
+    private void Show(FrameworkElement? view, object? model)
+    {
+        if (_page is IDisposable old && !ReferenceEquals(old, model) && !ReferenceEquals(old, _editor)) old.Dispose();
+        _page = model;
+        _frame.Content = view;
+    }
+
+    /// <summary>Makes a document the current one: the old one is retired from recovery and closed.</summary>
+    private void SetDocument(ISlidesDocument? document)
+    {
+        if (ReferenceEquals(_document, document)) return;
+        var old = _document;
+        var oldEditor = _editor;
+        _document = document;
+        _editor = null;
+        _record.DeckDidChange();
+        oldEditor?.Dispose();
+        if (old is not null)
+        {
+            _recovery.Retire(old);
+            old.Dispose();
+        }
+    }
+
+    public void Dispose()
+    {
+        SetDocument(null);
+        _record.Dispose();
+        _present.Dispose();
+        _recovery.Dispose();
+        _recoveryStore.Dispose();
+        _renderer.Dispose();
+        _core.Dispose();
+    }
+}
