@@ -129,7 +129,7 @@ public partial class App : global::Microsoft.UI.Xaml.Application
         if (activation.Kind == ExtendedActivationKind.Protocol
             && activation.Data is IProtocolActivatedEventArgs protocol)
         {
-            hub.Open(SettingsSection.Account);
+            hub.Open(SettingsSection.License);
             // The returned task is not awaited, so activation goes on while the link completes.
             license.CompleteDirectAsync(protocol.Uri.OriginalString);
         }

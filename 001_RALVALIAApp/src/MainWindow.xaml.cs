@@ -34,6 +34,7 @@ using Windows.Graphics;
 using Windows.System;
 using Windows.UI.Core;
 using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
 namespace RALVALIA.App;
 
@@ -274,7 +275,7 @@ public sealed partial class MainWindow : Window
 			},
 			services.GetService<ILogger<QuickDeckScriptEditorBinding>>(),
 			door => services.GetRequiredService<IProWorkGate>()
-				.Admits(door, ProWorkPlace.WorkSurface));
+				.Admits(door, ProWorkPlace.Home));
 
 		Closed += (_, _) =>
 		{
@@ -398,7 +399,7 @@ public sealed partial class MainWindow : Window
 		ViewModel.Notice = new Notice(
 			UnsavedQuitTitle,
 			"Your changes are still open. Wait for voice following to finish preparing, stop any current talk, and check that the disk has room. Then try closing RALVALIA again.",
-			NoticeKind.Danger,
+			NoticeKind.Error,
 			PersistCustomNoticeDismissal: true);
 		// The shutdown block is requested only once. The flag remembers it so that
 		// TrySaveBeforeQuit can lift it after a later successful save.

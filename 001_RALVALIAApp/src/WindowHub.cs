@@ -204,7 +204,7 @@ internal sealed class WindowHub(IServiceProvider services, SettingsStore setting
         // queued.
         if (_lockSheetOpen) return;
         // Work in the editor gets the sheet on the slide host window; the main window is the fallback.
-        var window = place == ProWorkPlace.Editor
+        var window = place == ProWorkPlace.Slides
             ? services.GetService<SlidesWorkspace>()?.HostWindow
             : null;
         window ??= Main;
@@ -236,7 +236,7 @@ internal sealed class WindowHub(IServiceProvider services, SettingsStore setting
             {
                 case Microsoft.UI.Xaml.Controls.ContentDialogResult.Primary:
                     // Enter License Key goes to the Account section of settings.
-                    Open(SettingsSection.Account);
+                    Open(SettingsSection.License);
                     break;
                 case Microsoft.UI.Xaml.Controls.ContentDialogResult.Secondary:
                     await Windows.System.Launcher.LaunchUriAsync(new Uri("https://www.prompter-vendor.example/pricing"));

@@ -191,8 +191,7 @@ internal static partial class DoneWiring
             () => hub.FollowedSkips,
             services.GetRequiredService<TalkClock>(),
             () => license.Status.Claims,
-            pace: null,
-            paceTarget: () => pace.DoneTargetSeconds);
+            targetSeconds: () => pace.DoneTargetSeconds);
 
         var done = new DoneHost(services.GetRequiredService<SettingsStore>(), new WindowHomeAnchor(home),
             new DoneWindowContext

@@ -46,6 +46,48 @@ public sealed partial class DocumentToolsFlyout : UserControl
         }
     }
 
+    /// <summary>One tool row: its title and detail, its action when it has one, and for the outline
+    /// one link per part.</summary>
+    private UIElement RowView(DocumentToolRow row, IReadOnlyList<OutlineHeading> outline)
+    {
+        var panel = new StackPanel { Spacing = 4 };
+        var line = new Grid { ColumnSpacing = 10 };
+        line.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        line.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        var texts = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
+        if (row.Warning)
+        {
+            texts.Children.Add(new FontIcon { Glyph = "\uE7BA", FontSize = 12, VerticalAlignment = VerticalAlignment.Center });
+        }
+        texts.Children.Add(new TextBlock { Text = row.Title, VerticalAlignment = VerticalAlignment.Center });
+        if (row.Detail.Length > 0) texts.Children.Add(Secondary(row.Detail));
+        line.Children.Add(texts);
+        if (row.ActionLabel is { } label)
+        {
+            var action = new Button { Content = label, IsEnabled = row.ActionEnabled, VerticalAlignment = VerticalAlignment.Center };
+            action.Click += (_, _) =>
+            {
+                if (row.Kind == DocumentToolKind.ReadingSuggestions) ShowSpokenForm();
+                else if (row.Kind == DocumentToolKind.MarkdownCleanUp) CleanUpRequested?.Invoke();
+            };
+            Grid.SetColumn(action, 1);
+            line.Children.Add(action);
+        }
+        if (row.Tooltip is { } tip) ToolTipService.SetToolTip(line, tip);
+        AutomationProperties.SetName(line, row.Detail.Length > 0 ? row.Title + ", " + row.Detail : row.Title);
+        panel.Children.Add(line);
+        if (row.Kind == DocumentToolKind.Outline)
+        {
+            foreach (var heading in outline)
+            {
+                var link = new HyperlinkButton { Content = heading.Text, IsEnabled = heading.Range is not null };
+                link.Click += (_, _) => { if (heading.Range is { } range) OutlineSelected?.Invoke(range); };
+                panel.Children.Add(link);
+            }
+        }
+        return panel;
+    }
+
     private static TextBlock Secondary(string text) => new()
     {
         Text = text,

@@ -8,6 +8,7 @@ using RALVALIA.Core.Markup;
 using RALVALIA.Presentation;
 using Windows.System;
 using Windows.UI;
+using Colors = Microsoft.UI.Colors;
 
 namespace RALVALIA.App.Editor;
 
@@ -43,6 +44,7 @@ public sealed class MarkupRichEditBox : RichEditBox
         TextCompositionStarted += (_, _) => _composing = true;
         TextCompositionEnded += (_, _) => { _composing = false; Restyle(); };
         Paste += OnPaste;
+        ContextFlyout = Menu();
     }
 
     /// <summary>Raised with the whole script text after each user edit.</summary>
@@ -106,22 +108,11 @@ public sealed class MarkupRichEditBox : RichEditBox
     {
         var control = Microsoft.UI.Input.InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Control)
             .HasFlag(Windows.UI.Core.CoreVirtualKeyStates.Down);
-        if (control && !IsReadOnly && Services is { } services)
+        if (control && e.Key == VirtualKey.B && !IsReadOnly && Services is not null)
         {
-            var range = Selection;
-            MarkupEdit? edit = e.Key switch
-            {
-                VirtualKey.B => services.Emphasis(_text, range.Start, range.Length),
-                VirtualKey.E => services.Note(_text, range.Start, range.Length),
-                VirtualKey.J => services.Aside(_text, range.Start, range.Length),
-                _ => null,
-            };
-            if (edit is not null)
-            {
-                e.Handled = true;
-                Apply(edit);
-                return;
-            }
+            e.Handled = true;
+            Mark((services, text, range) => services.Emphasis(text, range.Start, range.Length));
+            return;
         }
         if (control && e.Key is VirtualKey.Z or VirtualKey.Y)
         {
@@ -130,6 +121,37 @@ public sealed class MarkupRichEditBox : RichEditBox
             return;
         }
         base.OnKeyDown(e);
+    }
+
+    /// <summary>The box's own menu: the clipboard and the three markers.</summary>
+    private MenuFlyout Menu()
+    {
+        var menu = new MenuFlyout();
+        MenuFlyoutItem Item(string text, Action act)
+        {
+            var item = new MenuFlyoutItem { Text = text };
+            item.Click += (_, _) => act();
+            return item;
+        }
+        menu.Items.Add(Item("Cut", () => { if (!IsReadOnly) Document.Selection.Cut(); }));
+        menu.Items.Add(Item("Copy", () => Document.Selection.Copy()));
+        menu.Items.Add(Item("Paste", () =>
+        {
+            var content = Windows.ApplicationModel.DataTransfer.Clipboard.GetContent();
+            if (!IsReadOnly && Services is { } services && content.Contains(Windows.ApplicationModel.DataTransfer.StandardDataFormats.Text))
+                _ = PastePlainAsync(content, services);
+        }));
+        menu.Items.Add(new MenuFlyoutSeparator());
+        menu.Items.Add(Item("Emphasis", () => Mark((services, text, range) => services.Emphasis(text, range.Start, range.Length))));
+        menu.Items.Add(Item("Note", () => Mark((services, text, range) => services.Note(text, range.Start, range.Length))));
+        menu.Items.Add(Item("Aside", () => Mark((services, text, range) => services.Aside(text, range.Start, range.Length))));
+        return menu;
+    }
+
+    private void Mark(Func<IMarkupEditorServices, string, Utf16Range, MarkupEdit> edit)
+    {
+        if (IsReadOnly || Services is not { } services) return;
+        Apply(edit(services, _text, Selection));
     }
 
     private void Undo()

@@ -432,7 +432,7 @@ public sealed partial class ScriptEditorView : UserControl
             // Splitting with a limit of 6 stops after the fifth word. The sixth entry keeps the
             // rest of the text, and Take(5) drops it. For example, "a b c d e f g" gives "a b c d
             // e…".
-            var words = part.text.Split((char[]?)null, 6, StringSplitOptions.RemoveEmptyEntries).Take(5);
+            var words = part.Content.Split((char[]?)null, 6, StringSplitOptions.RemoveEmptyEntries).Take(5);
             content.Children.Add(new TextBlock
             {
                 Text = $"Part {index.ToString(System.Globalization.CultureInfo.CurrentCulture)} · {string.Join(' ', words)}…",

@@ -39,7 +39,7 @@ internal static class FirstRunServices
         // Registered singleton, engine-backed.
         services.TryAddSingleton<IMicrophoneAccessSource>(provider => new CatalogMicrophoneAccess(
             provider.GetRequiredService<IMicrophoneCatalog>(),
-            () => MicrophoneAccess.Available));
+            () => MicrophoneAccess.Allowed));
 
         services.AddSingleton<IFirstReadPrompter>(provider => new PrompterPresenterAdapter(
             provider.GetRequiredService<IPrompterPresenter>()));
@@ -76,22 +76,22 @@ internal static class FirstRunServices
         // Transient — one per window launch and per model.
         services.AddTransient<FirstReadModel>(provider => new FirstReadModel(
             services: new FirstReadServices(
-                readiness: provider.GetRequiredService<IEngineReadiness>(),
-                microphone: provider.GetRequiredService<IMicrophoneAccessSource>(),
-                licensePresence: provider.GetRequiredService<ILicensePresence>(),
-                takeHost: provider.GetRequiredService<IFirstReadTakeHost>(),
-                enrolment: provider.GetRequiredService<IGuidedEnrolment>(),
-                micCalibrationSession: provider.GetRequiredService<IMicCalibrationSession>(),
-                actions: provider.GetRequiredService<ISetupActions>(),
-                record: provider.GetRequiredService<ISetupAssistantRecord>(),
-                handOff: provider.GetRequiredService<FirstReadHandOff>()),
-            time: provider.GetRequiredService<TimeProvider>(),
-            dispatcher: provider.GetRequiredService<Action<Action>>()));
-        // The lambda defers the ledger lookup until startsImmediately is invoked, so it reads
+                Engine: provider.GetRequiredService<IEngineReadiness>(),
+                Microphone: provider.GetRequiredService<IMicrophoneAccessSource>(),
+                Licence: provider.GetRequiredService<ILicensePresence>(),
+                Takes: provider.GetRequiredService<IFirstReadTakeHost>(),
+                Guided: provider.GetRequiredService<IGuidedEnrolment>(),
+                Calibration: provider.GetRequiredService<IMicCalibrationSession>(),
+                Actions: provider.GetRequiredService<ISetupActions>(),
+                Record: provider.GetRequiredService<ISetupAssistantRecord>(),
+                HandOff: provider.GetRequiredService<FirstReadHandOff>()),
+            clock: provider.GetRequiredService<TimeProvider>(),
+            post: provider.GetRequiredService<Action<Action>>()));
+        // The lambda defers the ledger lookup until freeTimeRemains is invoked, so it reads
         // IsUsedUp at that moment rather than when the view model is built.
         services.AddTransient<FirstRunViewModel>(provider => new FirstRunViewModel(
             model: provider.GetRequiredService<FirstReadModel>(),
-            startsImmediately: () => !provider.GetRequiredService<FreeTimeLedger>().IsUsedUp));
+            freeTimeRemains: () => !provider.GetRequiredService<FreeTimeLedger>().IsUsedUp));
 
         // Transient, so each launch gets a fresh window, view model and FirstReadModel.
         services.AddTransient<FirstRunWindow>();

@@ -91,5 +91,5 @@ internal sealed class SetupActions : ISetupActions
 
     public void OpenCheckMySetup() => repair.Open();
 
-    public void OpenLicence() => navigator.Open(SettingsSection.Licence);
+    public void OpenLicence() => navigator.Open(SettingsSection.License);
 }

@@ -87,7 +87,7 @@ internal sealed partial class PracticeSheet
         capture = new PracticeCaptureSlot<WasapiAudioSource>();
         roomMeter = new PracticeRoomMeter();
         room = PracticeRoom.Listening;
-        microphone = PracticeMicrophone.Ready;
+        microphone = PracticeMicrophone.Allowed;
         opened = System.Diagnostics.Stopwatch.GetTimestamp();
         active = true;
         ended = false;
@@ -168,9 +168,9 @@ internal sealed partial class PracticeSheet
                 }
                 // E_ACCESSDENIED: the microphone is turned off in the privacy settings.
                 sheet.microphone = failure.HResult == unchecked((int)0x80070005)
-                    ? PracticeMicrophone.Blocked
-                    : PracticeMicrophone.Ready;
-                sheet.room = PracticeRoom.Unmetered;
+                    ? PracticeMicrophone.Denied
+                    : PracticeMicrophone.Allowed;
+                sheet.room = PracticeRoom.NotMeasured;
                 sheet.PresentMicrophone();
             });
         }
@@ -199,22 +199,22 @@ internal sealed partial class PracticeSheet
 
     private void PresentMicrophone()
     {
-        meter.Visibility = microphone == PracticeMicrophone.Ready && room != PracticeRoom.Unmetered ? Visibility.Visible : Visibility.Collapsed;
-        settings.Visibility = microphone == PracticeMicrophone.Blocked ? Visibility.Visible : Visibility.Collapsed;
+        meter.Visibility = microphone == PracticeMicrophone.Allowed && room != PracticeRoom.NotMeasured ? Visibility.Visible : Visibility.Collapsed;
+        settings.Visibility = microphone == PracticeMicrophone.Denied ? Visibility.Visible : Visibility.Collapsed;
         // An empty primary text hides the Continue button, so it is shown only for a Ready
         // microphone.
-        dialog!.PrimaryButtonText = microphone == PracticeMicrophone.Ready ? "Continue" : "";
+        dialog!.PrimaryButtonText = microphone == PracticeMicrophone.Allowed ? "Continue" : "";
         // Continue needs both an active window and the rules' approval; a paused page never lets
         // the speaker go on.
         dialog.IsPrimaryButtonEnabled = active && PracticeRunRules.CanContinue(microphone, room);
         line.Text = microphone switch
         {
-            PracticeMicrophone.Blocked => "Allow your microphone. Turn it on in Settings › Privacy & security › Microphone, then come back.",
-            PracticeMicrophone.Unmetered => "No microphone found.",
+            PracticeMicrophone.Denied => "Allow your microphone. Turn it on in Settings › Privacy & security › Microphone, then come back.",
+            PracticeMicrophone.NoDevice => "No microphone found.",
             _ when !active => "Microphone level is paused.",
             _ when room == PracticeRoom.Quiet => "Quiet room ✓",
             _ when room == PracticeRoom.Noisy => "It’s a little noisy here — RALVALIA waits when it isn’t sure.",
-            _ when room == PracticeRoom.Unmetered => unmetered ?? "RALVALIA hears no sound from this microphone.",
+            _ when room == PracticeRoom.NotMeasured => unmetered ?? "RALVALIA hears no sound from this microphone.",
             _ => "Checking microphone…"
         };
     }

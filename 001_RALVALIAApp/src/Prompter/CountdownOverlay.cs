@@ -15,6 +15,7 @@ using Windows.UI.ViewManagement;
 using RALVALIA.App.Platform;
 using RALVALIA.Core.Prompter;
 using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 
 namespace RALVALIA.App.Prompter;
 
@@ -183,7 +184,7 @@ public sealed partial class CountdownOverlay : UserControl
         });
         switch (action)
         {
-            case CountdownKeyAction.AbsorbOnly:
+            case CountdownKeyAction.Swallow:
                 return true;
 
             case CountdownKeyAction.Cancel:
@@ -192,7 +193,7 @@ public sealed partial class CountdownOverlay : UserControl
                 Cancelled?.Invoke();
                 return true;
 
-            case CountdownKeyAction.Pass:
+            case CountdownKeyAction.PassThrough:
             default:
                 return false;
         }
@@ -267,7 +268,7 @@ public sealed partial class CountdownOverlay : UserControl
             _ => CountdownPresentation.Finished,
         };
 
-        var counting = presentation.Kind == CountdownPresentationKind.Count;
+        var counting = presentation.Kind == CountdownPresentationKind.Counting;
         if (counting)
         {
             NumberText.Text = presentation.Number.ToString(System.Globalization.CultureInfo.InvariantCulture);

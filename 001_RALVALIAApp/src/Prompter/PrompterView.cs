@@ -723,7 +723,7 @@ namespace RALVALIA.App.Prompter
                     ReaderWidth,
                     Stage.ActualHeight,
                     0,
-                    columnWidth: width,
+                    readingWidth: width,
                     _textSize,
                     StripHeight,
                     Pitch,
@@ -741,7 +741,7 @@ namespace RALVALIA.App.Prompter
                     height = reading.ViewportHeight;
                     // The continuation area is added only in Paused, Catchup and Ending, so the
                     // drawn height grows with those phases.
-                    if (presented.ShowsContinuation && _session is { Phase: ReadingPhase.Paused or ReadingPhase.Catchup or ReadingPhase.Ending })
+                    if (presented.ShowsContinuation && (_session is { Phase: ReadingPhase.Paused or ReadingPhase.Ended } || _session?.Status.Kind == ReadingStatusKind.CatchingUp))
                     {
                         height += reading.ContinuationHeight;
                     }
@@ -1056,7 +1056,7 @@ namespace RALVALIA.App.Prompter
                 return;
             }
 
-            if (progress.StateOf(word) == WordState.Announced)
+            if (progress.StateOf(word) == WordState.Read)
             {
                 EndFade(word);
                 _level[word] = 0;

@@ -288,8 +288,8 @@ public sealed partial class PrompterWindow
             }
             Pace.Detach();
             // Both clocks are told the talk is closed before the countdown task is released.
-            _pace?.PhaseChanged(TalkPhase.Closed, TalkClock.Uptime());
-            _clock.PhaseChanged(TalkPhase.Closed, TalkClock.Uptime());
+            _pace?.PhaseChanged(TalkPhase.Finished, TalkClock.Uptime());
+            _clock.PhaseChanged(TalkPhase.Finished, TalkClock.Uptime());
             Countdown.Presented -= OnCountdownPresented;
             Countdown.Cancelled -= OnCountdownCancelled;
             // A count still running is reported as aborted to whoever waits on it.
@@ -351,9 +351,9 @@ public sealed partial class PrompterWindow
     private AppSettings ForThisWindow(AppSettings settings)
     {
         // Returns the settings unchanged unless the slides studio needs the pocket style forced.
-        return !_forSlides || settings.Style == PrompterStyle.Pocket
+        return !_forSlides || settings.Style == PrompterStyle.UnderTheCamera
             ? settings
-            : settings with { Style = PrompterStyle.Pocket };
+            : settings with { Style = PrompterStyle.UnderTheCamera };
     }
 
     private void Apply(AppSettings settings)
@@ -371,7 +371,7 @@ public sealed partial class PrompterWindow
         Root.RequestedTheme = ElementTheme.Dark;
         Root.Background = new SolidColorBrush(night.Backdrop);
         // Only the pocket strip can be minimised.
-        MinimizeButton.Visibility = settings.Style == PrompterStyle.Pocket
+        MinimizeButton.Visibility = settings.Style == PrompterStyle.UnderTheCamera
             ? Visibility.Visible : Visibility.Collapsed;
         SharingIcon.Glyph = settings.HideFromScreenSharing
             ? "\uED1A" : "\uE890";
@@ -383,11 +383,11 @@ public sealed partial class PrompterWindow
             button.BorderBrush = new SolidColorBrush(night.BlendText(0.18));
         }
         // The status island keeps its own colours.
-        Status.Background = new SolidColorBrush(StagePalette.StatusIsland.Fill);
-        StatusTitle.Foreground = new SolidColorBrush(StagePalette.StatusIsland.Ink);
-        StatusHint.Foreground = new SolidColorBrush(StagePalette.StatusIsland.Muted);
-        MicLevelIcon.Foreground = new SolidColorBrush(StagePalette.StatusIsland.Muted);
-        MicLevelTrack.Background = new SolidColorBrush(StagePalette.StatusIsland.Muted) { Opacity = 0.35 };
+        Status.Background = new SolidColorBrush(StagePalette.StatusIsland.Ground);
+        StatusTitle.Foreground = new SolidColorBrush(StagePalette.StatusIsland.Text);
+        StatusHint.Foreground = new SolidColorBrush(StagePalette.StatusIsland.Secondary);
+        MicLevelIcon.Foreground = new SolidColorBrush(StagePalette.StatusIsland.Secondary);
+        MicLevelTrack.Background = new SolidColorBrush(StagePalette.StatusIsland.Secondary) { Opacity = 0.35 };
         MicLevelFill.Fill = new SolidColorBrush(night.Read);
         Stage.Palette = palette;
         Countdown.Palette = night;
@@ -399,18 +399,18 @@ public sealed partial class PrompterWindow
         Stage.Mirrored = settings.MirrorActive;
         Stage.DyslexiaFriendly = settings.DyslexiaFriendlyText;
         // The wing flag tells the stage it is laid out in full screen.
-        Stage.Configure(settings.Lines, settings.Style == PrompterStyle.Wing, settings.TextSize);
+        Stage.Configure(settings.Lines, settings.Style == PrompterStyle.FullScreen, settings.TextSize);
         Place(settings);
         ApplyRegionSettings(settings);
     }
 
     private void Place(AppSettings settings)
     {
-        if (settings.Style == PrompterStyle.Wing)
+        if (settings.Style == PrompterStyle.FullScreen)
         {
             // The presenter is switched only on a change of style; text-size and contrast changes
             // do not reset the window.
-            if (_placedStyle != PrompterStyle.Wing)
+            if (_placedStyle != PrompterStyle.FullScreen)
             {
                 AppWindow.Move(new Windows.Graphics.PointInt32(_display.WorkArea.X, _display.WorkArea.Y));
                 AppWindow.SetPresenter(AppWindowPresenterKind.FullScreen);
@@ -418,7 +418,7 @@ public sealed partial class PrompterWindow
         }
         else
         {
-            if (_placedStyle != PrompterStyle.Pocket)
+            if (_placedStyle != PrompterStyle.UnderTheCamera)
             {
                 var presenter = OverlappedPresenter.Create();
                 AppWindow.SetPresenter(presenter);
@@ -449,7 +449,7 @@ public sealed partial class PrompterWindow
         }
 
         // In full screen both lanes take the fixed wing width.
-        if (settings.Style == PrompterStyle.Wing)
+        if (settings.Style == PrompterStyle.FullScreen)
         {
             var lane = new GridLength(FullScreenWing);
             RightWing.Width = lane;
@@ -457,7 +457,7 @@ public sealed partial class PrompterWindow
         }
         // Full screen: stage, region and countdown span all three columns; otherwise
         // they sit in the middle one.
-        var fullScreen = settings.Style == PrompterStyle.Wing;
+        var fullScreen = settings.Style == PrompterStyle.FullScreen;
         foreach (var cell in new FrameworkElement[] { Stage, FsRegion, Countdown })
         {
             Grid.SetColumn(cell, fullScreen ? 0 : 1);
@@ -487,11 +487,11 @@ public sealed partial class PrompterWindow
     private void PlaceWingIslands()
     {
         // Stage.Block may be null before the first layout; the stack then stays centred.
-        var givesWay = _placedStyle == PrompterStyle.Wing
+        var givesWay = _placedStyle == PrompterStyle.FullScreen
             && Stage.Block is { } block
             && FullScreenWingLayout.Row(
                 Root.ActualWidth, Stage.StripWidth * block.Reading.Scale, FullScreenWing)
-                == FullScreenWingRow.Full;
+                == FullScreenWingRow.BelowTheBlock;
         StatusStack.VerticalAlignment = givesWay ? VerticalAlignment.Bottom : VerticalAlignment.Center;
         StatusStack.Margin = new Thickness(16, 0, 16, givesWay ? 16 : 0);
     }
@@ -507,7 +507,7 @@ public sealed partial class PrompterWindow
         // Reset triggers RefreshWing, which calls ShowPhase again; that inner pass finds no
         // question and does the normal work.
         if (_session.StopInFlight
-            || _session.Phase is ReadingPhase.Stopped or ReadingPhase.Closed)
+            || _session.Phase is ReadingPhase.Ended or ReadingPhase.Ended)
         {
             // A stop in flight or a finished session leaves no question to ask.
             if (_stopRequests.IsAsking || _stopRequests.KeptVisible)
@@ -526,19 +526,19 @@ public sealed partial class PrompterWindow
         FeedClock();
 
         // Once the session is live, the countdown overlay is done.
-        if (_session.Phase == ReadingPhase.Live && Countdown.IsUp)
+        if (_session.Phase == ReadingPhase.Reading && Countdown.IsUp)
         {
             Countdown.End();
         }
 
-        if (_session.Phase is ReadingPhase.Stopped or ReadingPhase.Closed)
+        if (_session.Phase is ReadingPhase.Ended or ReadingPhase.Ended)
         {
             ReleaseReadingBand();
         }
 
         // The ready timer starts only on entry to Loading, so _readySince marks the first moment
         // and the shown seconds keep counting.
-        if (_session.Phase != ReadingPhase.Loading)
+        if (_session.Phase != ReadingPhase.Starting)
         {
             _ready.Stop();
         }
@@ -552,21 +552,21 @@ public sealed partial class PrompterWindow
         // enable it.
         var (glyph, label) = _session.Phase switch
         {
-            ReadingPhase.Paused or ReadingPhase.Closed => (PauseGlyph: "\uE768", PauseLabel: "Resume"),
+            ReadingPhase.Paused or ReadingPhase.Ended => (PauseGlyph: "\uE768", PauseLabel: "Resume"),
             _ => (PauseGlyph: "\uE769", PauseLabel: "Pause"),
         };
 
-        if (_session.Phase == ReadingPhase.Loading)
+        if (_session.Phase == ReadingPhase.Starting)
         {
             ShowStatus(ReadyTitle(), ReadyHint);
         }
-        else if (_session.Phase is ReadingPhase.Live or ReadingPhase.Paused or ReadingPhase.Closed)
+        else if (_session.Phase is ReadingPhase.Reading or ReadingPhase.Paused or ReadingPhase.Ended)
         {
             // The session's own status, with the close hint once the session is closed.
             var status = _session.Status;
             // A null Detail falls back to the close hint in Closed, and to an empty hint
             // otherwise.
-            var showHint = status.Detail ?? (_session.Phase == ReadingPhase.Closed ? "Esc to close" : "");
+            var showHint = status.Detail ?? (_session.Phase == ReadingPhase.Ended ? "Esc to close" : "");
             ShowStatus(status.Title, showHint, status);
         }
         else
@@ -574,16 +574,16 @@ public sealed partial class PrompterWindow
             ShowStatus("");
         }
         PauseIcon.Glyph = glyph;
-        PauseButton.IsEnabled = _session.Phase is ReadingPhase.Live or ReadingPhase.Paused;
+        PauseButton.IsEnabled = _session.Phase is ReadingPhase.Reading or ReadingPhase.Paused;
         AutomationProperties.SetName(PauseButton, label);
         AutomationProperties.SetName(StopButton,
-            _session.Phase == ReadingPhase.Closed ? "Close" : "Stop");
-        StopIcon.Glyph = _session.Phase == ReadingPhase.Closed ? "\uE8BB" : "\uE71A";
-        StopIcon.Foreground = new SolidColorBrush(_session.Phase == ReadingPhase.Closed
+            _session.Phase == ReadingPhase.Ended ? "Close" : "Stop");
+        StopIcon.Glyph = _session.Phase == ReadingPhase.Ended ? "\uE8BB" : "\uE71A";
+        StopIcon.Foreground = new SolidColorBrush(_session.Phase == ReadingPhase.Ended
             ? _palette.Text
             : Windows.UI.Color.FromArgb(255, 0xFF, 0x3B, 0x30));
 
-        if (_session.Phase == ReadingPhase.Live)
+        if (_session.Phase == ReadingPhase.Reading)
         {
             // Opacity is set to 0 here on every live pass as well.
             MicLevel.Opacity = 0;
@@ -637,7 +637,7 @@ public sealed partial class PrompterWindow
     private void ShowReady()
     {
         // The start phase owns the strip.
-        if (_session.Phase == ReadingPhase.Loading && !_hint.IsRunning)
+        if (_session.Phase == ReadingPhase.Starting && !_hint.IsRunning)
         {
             ShowStatus(ReadyTitle(), ReadyHint);
         }
@@ -649,7 +649,7 @@ public sealed partial class PrompterWindow
         StatusHint.Text = hint;
         StatusHint.Visibility = hint.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
         // A diagnostic note with no detail and no hint stays out of the corner.
-        var corner = status is { Kind: ReadingStatusKind.Diagnostic, Detail: null }
+        var corner = status is { Kind: var kind, Detail: null } && kind.ToString() == "Diagnostic"
             && hint.Length == 0;
         // A non-short-circuit OR of two bools; an empty title or a bare diagnostic hides the
         // island.
@@ -669,9 +669,9 @@ public sealed partial class PrompterWindow
     {
         return tone switch
         {
-            ReadingStatusTone.Warning => Windows.UI.Color.FromArgb(255, 0xE8, 0xA3, 0x3D),
-            ReadingStatusTone.Danger => Windows.UI.Color.FromArgb(255, 0xC7, 0x43, 0x34),
-            _ => StagePalette.StatusIsland.Ink
+            ReadingStatusTone.Attention => Windows.UI.Color.FromArgb(255, 0xE8, 0xA3, 0x3D),
+            ReadingStatusTone.Critical => Windows.UI.Color.FromArgb(255, 0xC7, 0x43, 0x34),
+            _ => StagePalette.StatusIsland.Text
         };
     }
 
@@ -710,7 +710,7 @@ public sealed partial class PrompterWindow
     {
         FeedClock();
 
-        if (presentation.Kind != CountdownPresentationKind.Card)
+        if (presentation.Kind != CountdownPresentationKind.Counting)
         {
             return;
         }
@@ -864,7 +864,7 @@ public sealed partial class PrompterWindow
     private void StopAndMaybeClose()
     {
         // Read before StopAsync, since stopping changes the phase.
-        var hadSession = _session.Phase is ReadingPhase.Live or ReadingPhase.Paused;
+        var hadSession = _session.Phase is ReadingPhase.Reading or ReadingPhase.Paused;
         var task = _session.StopAsync();
         // A practice run that stops by itself keeps the window open, and without a pending close
         // there is nothing more to do.
@@ -943,7 +943,7 @@ public sealed partial class PrompterWindow
             return;
         }
 
-        if (_session.Phase == ReadingPhase.Live)
+        if (_session.Phase == ReadingPhase.Reading)
         {
             _session.Pause();
         }
@@ -1010,7 +1010,7 @@ public sealed partial class PrompterWindow
     {
         var control = Microsoft.UI.Input.InputKeyboardSource
             .GetKeyStateForCurrentThread(VirtualKey.Control).HasFlag(CoreVirtualKeyStates.Down);
-        return _far.Tab(control, e.KeyStatus.WasKeyDown) != TabResult.Ignored;
+        return _far.Tab(control, e.KeyStatus.WasKeyDown) != FarTabResult.PassThrough;
     }
 
     /// <summary>The far display's skipped run changed: show it on the stage.</summary>
@@ -1069,7 +1069,7 @@ public sealed partial class PrompterWindow
             return null;
         }
         // Full screen shows the far display inside this window, not in a separate region window.
-        if (ForThisWindow(_settings.Current).Style == PrompterStyle.Wing)
+        if (ForThisWindow(_settings.Current).Style == PrompterStyle.FullScreen)
         {
             _fullScreenRegion.EnsureAttached();
             return null;
@@ -1107,7 +1107,7 @@ public sealed partial class PrompterWindow
     private void ApplyRegionSettings(AppSettings settings)
     {
         settings = ForThisWindow(settings);
-        var wing = settings.Style == PrompterStyle.Wing;
+        var wing = settings.Style == PrompterStyle.FullScreen;
         _fullScreenRegion.ApplyAppearance(_palette, settings.MirrorActive);
         _fullScreenRegion.Active = wing;
         if (_region is not { } region)
@@ -1126,7 +1126,7 @@ public sealed partial class PrompterWindow
     {
         // KeyUp settles the hold only for Esc, and only when a hold was running.
         var action = default(EscapeHoldAction);
-        if (e.Key != VirtualKey.Escape || !_escape.KeyUp(ref action))
+        if (e.Key != VirtualKey.Escape || !_escape.KeyUp(out action))
         {
             return;
         }
@@ -1153,12 +1153,12 @@ public sealed partial class PrompterWindow
         }
 
         var action = default(EscapeHoldAction);
-        if (_escape.KeyDown(isRepeat, EscapeHold.HoldsIn(_session.Phase), ref action))
+        if (_escape.KeyDown(isRepeat, EscapeHold.HoldsIn(_session.Phase), out action))
         {
             ApplyEscape(action);
             // The repeating tick is needed only while the hold is still building; a StopNow result
             // has already acted.
-            if (_escape.IsHolding && action != EscapeHoldAction.StopNow && !_escapeTick.IsRunning)
+            if (_escape.IsHolding && action != EscapeHoldAction.Stop && !_escapeTick.IsRunning)
             {
                 _escapeTick.Start();
             }
@@ -1166,7 +1166,7 @@ public sealed partial class PrompterWindow
         }
 
         // Where the hold does not apply, Esc closes a closed window or stops reading.
-        if (_session.Phase == ReadingPhase.Closed)
+        if (_session.Phase == ReadingPhase.Ended)
         {
             Close();
         }
@@ -1188,14 +1188,14 @@ public sealed partial class PrompterWindow
 
         switch (action)
         {
-            case EscapeHoldAction.StopAsking:
+            case EscapeHoldAction.ShowHint:
                 // A short press: say how to stop.
                 _escapeTick.Stop();
                 ShowStatus("Hold Esc to stop");
                 _hint.Stop();
                 _hint.Start();
                 break;
-            case EscapeHoldAction.StopNow:
+            case EscapeHoldAction.Stop:
                 _escapeTick.Stop();
                 _session.Stop();
                 break;
@@ -1270,7 +1270,7 @@ public sealed partial class PrompterWindow
             return;
         }
         // In Closed the Stop button acts as Close.
-        if (_session.Phase == ReadingPhase.Closed)
+        if (_session.Phase == ReadingPhase.Ended)
         {
             Close();
         }
@@ -1394,7 +1394,7 @@ public sealed partial class PrompterWindow
             }
             var target = StageHoverPlacement.Make(ReadingRow.ActualHeight, islands);
             // A narrow strip, or one with no free lane, puts the controls in the row below.
-            var aside = _placedStyle != PrompterStyle.Wing
+            var aside = _placedStyle != PrompterStyle.FullScreen
                 && (RightWing.ActualWidth < 220 || target.Top is null);
             Grid.SetRow(Controls, aside ? 1 : 0);
             Grid.SetColumn(Controls, aside ? 0 : 2);
@@ -1408,7 +1408,7 @@ public sealed partial class PrompterWindow
             // is loading, the countdown is up or the stop question is asked.
             if (showing)
             {
-                showing = _session.Phase is ReadingPhase.Live or ReadingPhase.Paused;
+                showing = _session.Phase is ReadingPhase.Reading or ReadingPhase.Paused;
             }
             // In the wing lane the controls follow only when the placement found a top for them.
             var follow = showing
@@ -1453,7 +1453,7 @@ public sealed partial class PrompterWindow
     {
         // Full screen keeps the status stack in the right lane, so only the strip styles are
         // rearranged here.
-        if (_closed || Root.ActualWidth <= 0 || _placedStyle == PrompterStyle.Wing)
+        if (_closed || Root.ActualWidth <= 0 || _placedStyle == PrompterStyle.FullScreen)
         {
             return;
         }
@@ -1524,7 +1524,7 @@ public sealed partial class PrompterWindow
             Surface(MinimizeButton, 14)
         };
         islands.AddRange(Pace.Surfaces.Select(surface => Surface(surface, 10)));
-        _surfaceRegion.Update(_placedStyle == PrompterStyle.Wing, islands);
+        _surfaceRegion.Update(_placedStyle == PrompterStyle.FullScreen, islands);
     }
 
     /// <summary>

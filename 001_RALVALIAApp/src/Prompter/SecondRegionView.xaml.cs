@@ -322,7 +322,7 @@ public sealed partial class SecondRegionView : UserControl
                         // always inherit the block's brush.
                         block.Inlines.Add(new Run { Text = " " });
                         break;
-                    case SegmentKind.Break:
+                    case SegmentKind.LineBreak:
                         block.Inlines.Add(new LineBreak());
                         break;
                 }

@@ -65,7 +65,7 @@ internal readonly record struct StagePalette(
         // and heard tiers are replaced.
         if (!increased) { return this; }
         var inks = PrompterContrast.IncreasedInks(Theme);
-        return this with { Read = FromRgb(inks.Read), Upcoming = FromRgb(inks.Upcoming), Heard = FromRgb(inks.Heard), IncreasedContrast = true };
+        return this with { Read = FromRgb(inks.Faint), Upcoming = FromRgb(inks.Emphasised), Heard = FromRgb(inks.Heard), IncreasedContrast = true };
     }
 
     /// <summary>The accent at a low blend into the backdrop.</summary>

@@ -59,13 +59,13 @@ internal sealed class WindowsSetupReadiness(
 
         switch (fix.Kind)
         {
-            case ReadinessFixKind.MicrophoneAccess:
+            case ReadinessFixKind.OpenMicrophonePrivacy:
                 await Launcher.LaunchUriAsync(new Uri("ms-settings:privacy-microphone"));
                 break;
-            case ReadinessFixKind.ChooseMicrophone:
+            case ReadinessFixKind.OpenSoundInput:
                 await Launcher.LaunchUriAsync(new Uri("ms-settings:sound"));
                 break;
-            case ReadinessFixKind.RaiseMicrophoneVolume or ReadinessFixKind.UnmuteMicrophone:
+            case ReadinessFixKind.RaiseInputLevel or ReadinessFixKind.Unmute:
                 // The engine is used only when it has started; otherwise the levels are set without it.
                 var engineTask = engines.Engine;
                 // The engine task is only looked at, never awaited; a starting or failed engine
@@ -74,10 +74,10 @@ internal sealed class WindowsSetupReadiness(
                 var levels = new InputLevelControl(talkRunning, engine is null ? null : new Action<InputVolumeEvent>(engine.InputVolume));
                 // A raise asks for 0.75 of full volume. A fix that fails or times out marks the
                 // device, so later checks offer no volume fix for it.
-                if (!await ReadWithinAsync(() => fix.Kind == ReadinessFixKind.UnmuteMicrophone ? levels.Unmute(fix.DeviceId) : levels.Raise(fix.DeviceId, 0.75f), unavailable: false))
+                if (!await ReadWithinAsync(() => fix.Kind == ReadinessFixKind.Unmute ? levels.Unmute(fix.DeviceId) : levels.Raise(fix.DeviceId, 0.75f), unavailable: false))
                     _unfixable.Add(fix.DeviceId ?? "");
                 break;
-            case ReadinessFixKind.FreeDiskSpace:
+            case ReadinessFixKind.OpenStorage:
                 await Launcher.LaunchUriAsync(new Uri("ms-settings:storagesense"));
                 break;
         }
@@ -88,17 +88,17 @@ internal sealed class WindowsSetupReadiness(
         var microphoneAccess = access.Access;
         // Without access, or without an input device, no level is read, and mute and volume stay
         // unknown.
-        if (microphoneAccess != MicrophoneAccess.Enabled) return new MicrophoneReadiness(microphoneAccess);
-        if (!access.HasInputDevice) return new MicrophoneReadiness(microphoneAccess, HasInputDevice: false);
+        if (microphoneAccess != MicrophoneAccess.Allowed) return new MicrophoneReadiness(microphoneAccess, HasInput: null, DeviceId: null, Muted: null, Level: null, Fixable: false);
+        if (!access.HasInputDevice) return new MicrophoneReadiness(microphoneAccess, HasInput: false, DeviceId: null, Muted: null, Level: null, Fixable: false);
 
         var current = input.CurrentId;
         var level = InputLevelControl.Read(current);
         return new MicrophoneReadiness(microphoneAccess,
-            HasInputDevice: true,
-            SelectedInputId: current,
+            HasInput: true,
+            DeviceId: current,
             Muted: level?.Muted,
-            Volume: level?.Volume,
-            CanChangeVolume: level?.HasVolume == true && !unfixable.Contains(current ?? ""));
+            Level: level?.Volume,
+            Fixable: level?.HasVolume == true && !unfixable.Contains(current ?? ""));
     }
 
     private EngineReadiness EngineState()
@@ -107,8 +107,8 @@ internal sealed class WindowsSetupReadiness(
         var task = engines.Engine;
         // A task that has not completed counts as starting; a faulted or cancelled one counts as
         // failed.
-        if (!task.IsCompleted) return EngineReadiness.Starting;
-        return task.IsCompletedSuccessfully ? EngineReadiness.Available : EngineReadiness.Failed;
+        if (!task.IsCompleted) return EngineReadiness.Preparing;
+        return task.IsCompletedSuccessfully ? EngineReadiness.Ready : EngineReadiness.Failed;
     }
 
     /// <summary>

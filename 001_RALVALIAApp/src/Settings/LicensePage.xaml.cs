@@ -77,7 +77,7 @@ public sealed partial class LicensePage : UserControl
                 NavigateUri = new(LicenseViewModel.SupportUrl),
             },
 
-            NoticeAction.GetUpdate => new HyperlinkButton
+            NoticeAction.UpdateRalvalia => new HyperlinkButton
             {
                 Content = UpdateAction,
                 NavigateUri = DownloadUri,

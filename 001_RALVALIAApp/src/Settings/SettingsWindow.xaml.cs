@@ -12,6 +12,7 @@ using RALVALIA.Core.Settings;
 using RALVALIA.Presentation;
 using RALVALIA.Presentation.Slides;
 using RALVALIA.Presentation.Slides.Share.Camera;
+using RALVALIA.Core.Slides.Smart;
 
 namespace RALVALIA.App.Settings;
 

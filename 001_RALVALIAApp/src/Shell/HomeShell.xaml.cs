@@ -362,18 +362,18 @@ public sealed partial class HomeShell : UserControl
             IsClosable = notice.Closable,
             ActionButton = notice.Action switch
             {
-                NoticeAction.Activate => new Button { Content = "Activate…", Command = Main.ActivateLicenseCommand },
-                NoticeAction.TryEngineAgain => new Button { Content = "Try again", Command = Main.TryEngineAgainCommand },
+                NoticeAction.ActivateLicense => new Button { Content = "Activate…", Command = Main.ActivateLicenseCommand },
+                NoticeAction.TryAgain => new Button { Content = "Try again", Command = Main.TryEngineAgainCommand },
                 NoticeAction.Restart => RestartButton(),
-                NoticeAction.MicrophonePrivacy => new HyperlinkButton { Content = "Open microphone privacy settings", NavigateUri = new Uri("ms-settings:privacy-microphone") },
-                NoticeAction.VoiceSettings => new Button { Content = "Open Voice Settings", Command = Main.OpenVoiceSettingsCommand },
-                NoticeAction.Download => new HyperlinkButton { Content = "Download the Latest RALVALIA", NavigateUri = new Uri("https://www.product-site.example/download") },
+                NoticeAction.OpenMicrophoneSettings => new HyperlinkButton { Content = "Open microphone privacy settings", NavigateUri = new Uri("ms-settings:privacy-microphone") },
+                NoticeAction.OpenVoiceSettings => new Button { Content = "Open Voice Settings", Command = Main.OpenVoiceSettingsCommand },
+                NoticeAction.UpdateRalvalia => new HyperlinkButton { Content = "Download the Latest RALVALIA", NavigateUri = new Uri("https://www.product-site.example/download") },
                 _ => null,
             },
             IsOpen = true,
         };
 
-        if (notice.Action == NoticeAction.StartOver)
+        if (notice.Action == NoticeAction.ResumeOffer)
         {
             var stack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
             // "Continue Where You Left Off" is offered only when the resume offer allows it, while

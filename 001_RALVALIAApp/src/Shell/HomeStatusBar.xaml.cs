@@ -105,7 +105,7 @@ public sealed partial class HomeStatusBar : UserControl
         var quiet = phase == ReadingPhase.Idle;
         // Waiting counts as reading, so Stop is offered, but Pause/Resume stays disabled until the
         // phase is Reading or Paused.
-        var reading = phase is ReadingPhase.Reading or ReadingPhase.Paused or ReadingPhase.Waiting;
+        var reading = phase is ReadingPhase.Reading or ReadingPhase.Paused or ReadingPhase.Starting;
 
         var status = StatusText ?? string.Empty;
         // The check glyph and "Ready" show only when idle with empty status text; any non-empty

@@ -76,7 +76,7 @@ internal static class TrayGlyphRaster
     /// <summary>The status shape drawn inside its cell, with widths scaled to the cell.</summary>
     static void DrawShape(SKCanvas canvas, StatusLightShape shape, SKRect box, SKColor ink)
     {
-        if (shape == StatusLightShape.None)
+        if (shape == StatusLightShape.Mark)
         {
             return;
         }
@@ -92,18 +92,18 @@ internal static class TrayGlyphRaster
         using var line = new SKPaint { IsAntialias = true, Color = ink, Style = SKPaintStyle.Stroke, StrokeWidth = stroke };
         switch (shape)
         {
-            case StatusLightShape.Ring:
+            case StatusLightShape.FullDot:
                 canvas.DrawOval(SKRect.Inflate(box, -hairline * unit, -hairline * unit), fill);
                 break;
-            case StatusLightShape.Dot:
+            case StatusLightShape.HalfDot:
                 canvas.DrawCircle(cx, cy, box.Width / 4, fill);
                 break;
-            case StatusLightShape.Halo:
+            case StatusLightShape.Ring:
                 // Insetting by half the stroke plus the hairline keeps the whole stroke inside the
                 // cell.
                 canvas.DrawOval(SKRect.Inflate(box, -(stroke / 2 + hairline * unit), -(stroke / 2 + hairline * unit)), line);
                 break;
-            case StatusLightShape.Arc:
+            case StatusLightShape.GappedRing:
                 // Long arc, open at south: 300° counter-clockwise from 60°, round-capped.
                 line.StrokeCap = SKStrokeCap.Round;
                 var arcRadius = (box.Width / 2) - (stroke / 2) - (hairline * unit);

@@ -217,7 +217,7 @@ _images.DestroyRetired();
     if (_disposed || _menuOpen) return;
     (TrayInputs inputs, ReadingStatus status) = Read();
     IReadOnlyList<TrayItem> items = TrayModel.WithStatusHeader(
-    TrayModel.Items(StatusLight.Light(status.Kind), inputs, withStatusHeader: true, screenShareMonitoringUnavailable: false),
+    TrayModel.Items(StatusLight.Light(status.Kind), inputs),
     status.Title);
 _menuOpen = true;
 Refresh();
@@ -237,7 +237,7 @@ if (chosen is { } activated) Act(activated);
 case TrayItemKind.PauseResume when TrayModel.CanPauseResume(inputs):
     _model.Transport.PlayPause();
     break;
-case TrayItemKind.ToggleScreenSharing when TrayModel.CanToggleSharing(inputs):
+case TrayItemKind.HiddenFromSharing when TrayModel.CanToggleSharing(inputs):
     // The flip is based on the value just read, so the new setting is the opposite of what the
     // menu reflected at the time of the click.
     _settings.Update(s => s with { HideFromScreenSharing = !inputs.HiddenFromSharing });
@@ -255,7 +255,7 @@ void Stop(TalkStage stage)
 {
 // A completed talk is ended by closing the hub, and during the countdown StartCommand is executed;
 // only otherwise does StopCommand run, and only if it can execute.
-if (stage == TalkStage.Completed) { _hub.Close(); return; }
+if (stage == TalkStage.Finished) { _hub.Close(); return; }
 if (_model.CountingDown) { _model.StartCommand.Execute(null); return; }
 if (_model.StopCommand.CanExecute(null)) _model.StopCommand.Execute(null);
 }

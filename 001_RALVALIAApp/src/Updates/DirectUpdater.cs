@@ -107,9 +107,9 @@ public sealed class DirectUpdater : ObservableObject, IDisposable
         }
     }
 
-    public string StatusGlyph => UpdateCheckRules.Display(_status, _readyVersion, _version).Glyph;
+    public string StatusGlyph => UpdateCheckRules.Display(_status, _readyVersion, _version).glyph;
 
-    public string StatusWords => UpdateCheckRules.Display(_status, _readyVersion, _version).Words;
+    public string StatusWords => UpdateCheckRules.Display(_status, _readyVersion, _version).text;
 
     public Visibility StatusVisibility =>
         _status == UpdateCheckStatus.Idle ? Visibility.Collapsed : Visibility.Visible;
@@ -448,14 +448,14 @@ public sealed class DirectUpdater : ObservableObject, IDisposable
             || _hold is null || !Quiet().PresentationAllowed) return;
         var version = UpdateVersions.Display(update.Release);
         var settings = _settings.Current;
-        // Hidden and Chosen return without a dialog; any other value falls through to ask once.
+        // ShowInPlace and ArmWithoutAsking return without a dialog; any other value falls through to ask once.
         switch (UpdateCheckRules.OfferAfterDownload(update.Release, settings.UpdateOfferedVersion, settings.InstallOnQuitVersion))
         {
-            case UpdateOffer.Hidden:
+            case UpdateOffer.ShowInPlace:
                 _offerPending = false;
                 Status = UpdateCheckStatus.Ready;
                 return;
-            case UpdateOffer.Chosen:
+            case UpdateOffer.ArmWithoutAsking:
                 _offerPending = false;
                 _installOnQuit = true;
                 Status = UpdateCheckStatus.InstallOnQuit;
@@ -638,7 +638,7 @@ public sealed class DirectUpdater : ObservableObject, IDisposable
             // message because the status line may not be visible.
             switch (Status)
             {
-                case UpdateCheckStatus.Current:
+                case UpdateCheckStatus.UpToDate:
                     await MessageAsync("You’re up to date!", $"RALVALIA {_version} is currently the newest version available.");
                     break;
                 case UpdateCheckStatus.Unavailable:

@@ -72,7 +72,7 @@ public sealed class LivePresentationProjection
             // An item keeps its recorded time unless it is new or has just switched into Entering,
             // so repeating the same state does not restart its animation.
             if (!_changedAt.ContainsKey(item.Id) || item.State == LiveRevealState.Entering && (!_items.TryGetValue(item.Id, out var current) || current.State != item.State))
-                _changedAt[item.Id] = item.Effect is { } effect && item.State is LiveRevealState.Visible or LiveRevealState.Past
+                _changedAt[item.Id] = item.Effect is { } effect && item.State is LiveRevealState.Current or LiveRevealState.Past
                     ? now - TimeSpan.FromSeconds(2 * effect.DurationSeconds + effect.HoldSeconds + 1)
                     : now;
             next[item.Id] = item;

@@ -196,15 +196,15 @@ public sealed class PresenterFrameSource : IRecordFrameSource, IDisposable
             list = _list;
             var now = DateTimeOffset.UtcNow;
             var live = _live;
-            // Elements count as animating for 0.167 s after activating. FocusIn and FocusOut
-            // effects last their duration plus hold. Focus lasts twice the duration plus hold,
+            // Elements count as animating for 0.167 s after entering. HighlightCurrent and Callout
+            // effects last their duration plus hold. Zoom lasts twice the duration plus hold,
             // e.g. 0.4 s duration and 1 s hold gives 1.8 s.
             var animating = !_reduceMotion && live != null && !live.Frozen
-                && (live.Elements.Any(element => !element.IsStatic && element.State == LiveRevealState.Activating && (now - element.ChangedAt).TotalSeconds < 0.167)
+                && (live.Elements.Any(element => !element.IsStatic && element.State == LiveRevealState.Entering && (now - element.ChangedAt).TotalSeconds < 0.167)
                     || live.Effects.Any(effect => !effect.IsStatic && effect.State != LiveRevealState.Past && (now - effect.StartedAt).TotalSeconds < effect.Kind switch
                     {
-                        LiveEffectKind.FocusIn or LiveEffectKind.FocusOut => effect.DurationSeconds + effect.HoldSeconds,
-                        LiveEffectKind.Focus => 2 * effect.DurationSeconds + effect.HoldSeconds,
+                        LiveEffectKind.HighlightCurrent or LiveEffectKind.Callout => effect.DurationSeconds + effect.HoldSeconds,
+                        LiveEffectKind.Zoom => 2 * effect.DurationSeconds + effect.HoldSeconds,
                         _ => effect.DurationSeconds,
                     }));
             // Drawing waits for a resolved list and no pending live state. It then redraws on a

@@ -1745,8 +1745,8 @@ public sealed partial class PresentViewModel : ObservableObject, IDisposable, IP
         // Complete step of a reveal finishing by itself, unless the move was manual.
         bool changed = LivePositions(current).Any(item => before.TryGetValue(item.Id, out var old)
             && old != item.State
-            && (manualCompletion || old != LiveRevealState.Playing
-                || item.State != LiveRevealState.Complete));
+            && (manualCompletion || old != LiveRevealState.Entering
+                || item.State != LiveRevealState.Current));
         if (changed)
             CancelEscape();
     }
@@ -1772,14 +1772,14 @@ public sealed partial class PresentViewModel : ObservableObject, IDisposable, IP
         _liveAckKey = key;
         if (entering is null)
             return;
-        // Durations are in seconds: no effect acknowledges after 0.167 s; a highlight counts its
+        // Durations are in seconds: no effect acknowledges after 0.167 s; a zoom counts its
         // duration twice plus the hold, for example 0.5 s and 1 s hold gives 2 s; kinds below
-        // Highlight add duration and hold.
+        // Zoom add duration and hold.
         double duration = entering.Effect switch
         {
             null => 0.167,
-            { Kind: < LiveEffectKind.Highlight } effect => effect.DurationSeconds + effect.HoldSeconds,
-            { Kind: LiveEffectKind.Highlight } effect => 2 * effect.DurationSeconds + effect.HoldSeconds,
+            { Kind: < LiveEffectKind.Zoom } effect => effect.DurationSeconds + effect.HoldSeconds,
+            { Kind: LiveEffectKind.Zoom } effect => 2 * effect.DurationSeconds + effect.HoldSeconds,
             { } effect => effect.DurationSeconds
         };
         ulong epoch = _live.ManualEpoch;

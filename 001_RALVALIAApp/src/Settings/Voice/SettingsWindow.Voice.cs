@@ -256,7 +256,7 @@ internal sealed class LevelMeterRow : UserControl
                         return;
                     }
                     CloseCapture();
-                    _line = SettingsLevelMeter.Line.Unmeasurable;
+                    _line = SettingsLevelMeter.Line.HearsNothing;
                     Render();
                 });
             };
@@ -271,7 +271,7 @@ internal sealed class LevelMeterRow : UserControl
             when (failure is COMException or InvalidOperationException or UnauthorizedAccessException or NotSupportedException)
         {
             CloseCapture();
-            _line = SettingsLevelMeter.Line.Unmeasurable;
+            _line = SettingsLevelMeter.Line.HearsNothing;
         }
     }
 

@@ -192,7 +192,7 @@ public sealed class AnnotatedSlideFrameDecorator : IRecordFrameSource, IDisposab
             c.Translate(fit.Left, fit.Top);
             // An empty aspect-fit rectangle skips drawing and leaves the layer black; scale is fit
             // width over slide width, e.g. a 1920-wide slide fitted to 960 pixels draws at 0.5.
-            if (!fit.IsEmpty) slideRenderer.Draw(c, list, fit.Width / list.Width, null);
+            if (!fit.IsEmpty) slideRenderer.Draw(c, list, (float)(fit.Width / list.Width), null);
             c.RestoreToCount(n);
             c.Flush();
         }

@@ -330,6 +330,14 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
         }
     }
 
+    /// <summary>Draws the session's current frame over the slide at the surface's size.</summary>
+    private void RenderFrame(AnnotationOverlayFrame frame)
+    {
+        if (_renderer is not { } renderer) return;
+        renderer.Apply(frame, ActualWidth, ActualHeight);
+        _renderedVisible = frame.IsVisible;
+    }
+
     private void StopAfterRenderFault(Exception error)
     {
         // Unhooking first means the fault is not raised again on the next frame while subscribers

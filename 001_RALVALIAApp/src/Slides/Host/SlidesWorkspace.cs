@@ -1,7 +1,9 @@
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Data;
+using RALVALIA.App.Platform;
 using RALVALIA.App.Slides.Composer;
 using RALVALIA.App.Slides.Editor;
 using RALVALIA.App.Slides.Home;
@@ -95,7 +97,7 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
         _present = new PresentShell(queue, () => _window?.AppWindow.Id, _surfaces, _displays, sync,
             annotationDocument: () => _document!);
         _present.Presenter.StateChanged += OnPresentState;
-        _record = new RecordWorkspaceSession(queue, _present, _renderer, _surfaces, _displays, () => "");
+        _record = new RecordWorkspaceSession(queue, _present, _renderer, _surfaces, _displays, () => settings.Current.MicrophoneId ?? "");
         _present.OpenRecording = () => _document is { } document ? _record.StartAsync(document) : Task.CompletedTask;
         _shell = new SlidesShell(queue)
         {
@@ -198,8 +200,9 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
 
     private async Task ShowRecoveredAsync(SlidesRecoveryRestore restore)
     {
-        await ShowEditorAsync(restore.Opened.Document, restore.Opened.Report);
-        _recovery.Adopt(restore.Opened.Document, restore.Copy.Id, restore.Revision);
+        var document = restore.Opened.Document!;
+        await ShowEditorAsync(document, restore.Opened.Report);
+        _recovery.Adopt(document, restore.Copy.Id, restore.Revision);
     }
 
     private async Task<SlidesRecoveryChoice> AskRecoveryAsync(SlidesRecoveryQuestion question)
@@ -224,7 +227,7 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
     }
 
     private SlidesRecoveryTarget? RecoveryTarget() =>
-        _document is { IsDisposed: false } document ? new SlidesRecoveryTarget(document) : null;
+        _document is { IsDisposed: false } document && _editor is { } editor ? new SlidesRecoveryTarget(editor, document) : null;
 
     private async void OnClosing(Microsoft.UI.Windowing.AppWindow sender, Microsoft.UI.Windowing.AppWindowClosingEventArgs args)
     {
@@ -336,7 +339,7 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
         }
     }
 
-    public bool AdmitsProWork(ProWorkDoor door) => _proGate.Admits(door, ProWorkPlace.Editor);
+    public bool AdmitsProWork(ProWorkDoor door) => _proGate.Admits(door, ProWorkPlace.Slides);
 
     // Shell actions
 
@@ -357,7 +360,6 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
             DeckTitle = summary.Title,
             StartSlideIndex = slideIndex,
             Rehearse = rehearse,
-            Route = _present.HasSecondDisplay ? PresentRoute.Projector : PresentRoute.OneScreen,
             HasActiveOutput = _record.HasActiveOutput,
         });
     }
@@ -366,7 +368,8 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
     {
         await _record.BindShareAsync(document);
         if (_layers.XamlRoot is not { } root) return;
-        var panel = new ShareRecordPanel(_record.Share, _record.Recorder, Camera);
+        var panel = new ShareRecordPanel(_record.Share, _record.Recorder, () => PresentAsync(document, -1, rehearse: false),
+            _present.Keyboard, () => AdmitsProWork(ProWorkDoor.Record), Camera);
         await new ContentDialog { XamlRoot = root, Title = "Share & Record", Content = panel, CloseButtonText = "Close" }.ShowAsync();
     }
 
@@ -375,9 +378,9 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
             ? ShowLooksAsync(document)
             : SlidesNote.ShowAsync(pane.ToString(), $"{pane} is not in this build of RALVALIA Slides yet.");
 
-    private void OnPresentState()
+    private void OnPresentState(PresentState state)
     {
-        var presenting = _present.Presenter.State.IsPresenting;
+        var presenting = state.IsPresenting;
         _setPresenting(presenting);
         if (!presenting) _showMainWindow();
     }

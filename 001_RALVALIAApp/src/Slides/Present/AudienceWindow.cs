@@ -84,7 +84,7 @@ internal sealed class AudienceWindow : Window
         _root.KeyDown += (_, e) =>
         {
             var key = PresentKeyMap.From(e);
-            if (keys.Handle(key, capsLockOn: false))
+            if (keys.Handle(key))
             {
                 e.Handled = true;
             }
@@ -101,7 +101,7 @@ internal sealed class AudienceWindow : Window
             // A click is turned into the same Proceed key press the keyboard would send, so both
             // go through one handler.
             var proceed = new PresentKeyPress(PresentKey.Proceed, false, false, false, false, '\0');
-            if (keys.Handle(proceed, capsLockOn: false))
+            if (keys.Handle(proceed))
             {
                 e.Handled = true;
             }

@@ -63,8 +63,10 @@ internal sealed class PresentAnnotateMode : IDisposable
     public static bool WiringDisabled => false;
 
     /// <summary>Hands an audience surface to the mode for wrapping.</summary>
-    public void Register(Viewbox stage, UIElement slide, bool interactive)
+    public void Register(Viewbox stage, UIElement slide, bool overlayFirst = false)
     {
+        // The presenter's and the recording's surfaces take ink first; the audience's only show it.
+        var interactive = overlayFirst;
         ArgumentNullException.ThrowIfNull(stage);
         ArgumentNullException.ThrowIfNull(slide);
         var slot = new Slot(stage, slide, interactive);

@@ -112,7 +112,7 @@ internal sealed class PresenterWindow : Window
         ToolTipService.SetToolTip(end, "End the show · Esc twice");
         AutomationProperties.SetName(end, "End");
         AutomationProperties.SetAutomationId(end, "PresentEnd");
-        end.Click += (_, _) => presenter.RequestEnd();
+        end.Click += (_, _) => presenter.RequestEnd(fromEscape: false);
 
         _shareSlides.Content = new StackPanel
         {
@@ -167,7 +167,7 @@ internal sealed class PresenterWindow : Window
         commands.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         commands.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
         _audienceButton.Content = new FontIcon { Glyph = "\uE7F4", FontSize = 16 };
-        _audienceMenu = new SlidesToolbarMenu(this, _audienceButton, "Audience and slides", () => BuildAudienceMenu(presenter.State), 280, showIcons: true) { OpensUpward = true };
+        _audienceMenu = new SlidesToolbarMenu(this, _audienceButton, "Audience and slides", () => BuildAudienceMenu(presenter.State), 280) { OpensUpward = true };
         AutomationProperties.SetName(_audienceButton, "Audience display");
         _scriptHiddenBadge.Visibility = Visibility.Collapsed;
         AutomationProperties.SetName(_scriptHiddenBadge, "Script hidden");

@@ -24,6 +24,7 @@ using System.Runtime.InteropServices;
 using Windows.Foundation;
 using Windows.System;
 using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
 using Windows.UI.ViewManagement;
 using AutomationNotificationKind = Microsoft.UI.Xaml.Automation.Peers.AutomationNotificationKind;
 using AutomationNotificationProcessing = Microsoft.UI.Xaml.Automation.Peers.AutomationNotificationProcessing;
@@ -1223,8 +1224,8 @@ public sealed class RecordOverlay : UserControl, IDisposable
                         [SlidesRecordCopy.Message(problem)],
                         ProblemActions(problem, phase),
                         CanDismiss: true,
-                        false,
-                        "");
+                        ActionsBelow: false,
+                        FileTag: "");
                     badge = ResultToastBadge.None;
                     var glyph = new GlyphIcon
                     {

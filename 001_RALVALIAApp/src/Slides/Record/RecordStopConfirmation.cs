@@ -27,6 +27,8 @@ internal sealed partial class RecordStopConfirmation : ContentControl
     {
         private readonly RecordStopConfirmation _owner;
 
+        public DialogPeer(RecordStopConfirmation owner) : base(owner) => _owner = owner;
+
         public bool IsModal => true;
         public bool IsTopmost => false;
         public bool Maximizable => false;

@@ -85,6 +85,17 @@ namespace RALVALIA.App.Slides.Share
             OnShareChanged(null, new PropertyChangedEventArgs(string.Empty));
         }
 
+        /// <summary>Rereads the share page's layout and presenter switch; "" means everything.</summary>
+        private void OnShareChanged(object? sender, PropertyChangedEventArgs args)
+        {
+            var share = _share;
+            var name = args.PropertyName ?? string.Empty;
+            if (name.Length == 0 || name == nameof(ShareRecordViewModel.Layout))
+                Volatile.Write(ref _layout, (int)(share?.Layout ?? RecordCameraLayout.Slides));
+            if (name.Length == 0 || name == nameof(ShareRecordViewModel.CameraOn))
+                Volatile.Write(ref _presenterOn, share?.CameraOn ?? false);
+        }
+
         public RecordCameraLayout Layout => (RecordCameraLayout)Volatile.Read(ref _layout);
 
         public bool PresenterLive

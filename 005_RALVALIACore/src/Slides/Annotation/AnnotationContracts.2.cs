@@ -17,7 +17,6 @@ namespace RALVALIA.Core.Slides.Annotation
         Highlight,
         StickyNote,
         Stamp,
-        Pen,
         Defer,
         SpringScale,
     }
@@ -26,7 +25,7 @@ namespace RALVALIA.Core.Slides.Annotation
     /// StickyNote and Stamp appear both here and as mark kinds, but each enum has its own
     /// numbering.
     /// </summary>
-    public enum AnnotationPointerEffect { None, Laser, Spotlight, Magnifier, Lens, Focus, Presence, WetBrush }
+    public enum AnnotationPointerEffect { None, Laser, Spotlight, Magnifier, Lens, Focus, Presence }
 
     public enum AnnotationUnderlayerMode { Scratch, Tear }
 

@@ -1034,39 +1034,6 @@ public sealed record DetailsFacts
     public IReadOnlyList<CueChip> Cues { get; init; } = [];
 }
 
-public sealed record ChipInfo
-{
-    public string Id { get; init; }
-
-    public string Kind { get; init; }
-
-    public double X { get; init; }
-
-    public double Y { get; init; }
-
-    public double W { get; init; }
-
-    public double H { get; init; }
-
-    /// <summary>
-    /// The optional members below apply only to some chip kinds. They are dropped from the JSON
-    /// when null, so each chip carries just its own extras.
-    /// </summary>
-    public string? Formula { get; init; }
-
-    public string? Text { get; init; }
-
-    public MediaEditingValue? Media { get; init; }
-
-    public uint? MathSize { get; init; }
-
-    public bool? MathSmall { get; init; }
-
-    public bool? MathSymbol { get; init; }
-
-    public ColorValue? MathColor { get; init; }
-}
-
 public sealed record CueChip
 {
     public uint Position { get; init; }
@@ -1190,15 +1157,6 @@ public sealed record SlidesInfo
 public sealed record TalkProjection
 {
     public IReadOnlyList<TalkEditRequest> Values { get; init; } = [];
-}
-
-public sealed record TalkProjectionRequest
-{
-    public string? Parent { get; init; }
-
-    public uint Slide { get; init; }
-
-    public uint Index { get; init; }
 }
 
 public sealed record ComposerTitlePreviewRequest

@@ -2,9 +2,10 @@ using System.Collections.Generic;
 
 namespace RALVALIA.Core.Slides.Contracts;
 
-// Moved out of Contracts.3.cs and SlideProjectContracts.cs, which stay out of the build as copies:
-// these types had no property-style copy elsewhere. Their members are the ones the callers in
-// Core, Rendering, Presentation and Infrastructure read and write.
+// ChipInfo and TalkProjectionRequest moved here out of Contracts.3.cs, ElementPatch, EditResult,
+// EditTextRun and RectValue out of SlideProjectContracts.cs; both files stay out as copies. The other
+// types had no copy their callers fit: their members are the ones the callers in Core, Rendering,
+// Presentation and Infrastructure read and write.
 
 public sealed record DeckSummary
 {
@@ -78,6 +79,10 @@ public sealed record ChipInfo
 
     public double H { get; init; }
 
+    /// <summary>
+    /// The optional members below apply only to some chip kinds. They are dropped from the JSON
+    /// when null, so each chip carries just its own extras.
+    /// </summary>
     public string? Formula { get; init; }
 
     public string? Text { get; init; }

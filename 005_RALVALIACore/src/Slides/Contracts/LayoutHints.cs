@@ -15,10 +15,10 @@ namespace RALVALIA.Core.Slides.Contracts
         public const string Chart = "chart";
     }
 
-    public enum LiveEffectKind { HighlightCurrent, Callout, Zoom, CountUp, ChartBuild, FocusIn, FocusOut, Focus, Highlight }
+    public enum LiveEffectKind { HighlightCurrent, Callout, Zoom, CountUp, ChartBuild }
 
     /// <summary>
     /// States run in order, from hidden through entering and current to past.
     /// </summary>
-    public enum LiveRevealState { Hidden, Entering, Current, Past, Activating, Playing, Complete, Visible }
+    public enum LiveRevealState { Hidden, Entering, Current, Past }
 }

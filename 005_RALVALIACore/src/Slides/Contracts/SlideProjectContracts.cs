@@ -107,8 +107,6 @@ public enum MediaSourceKind
 /// </summary>
 public readonly record struct PointValue(double X, double Y);
 
-public sealed record RectValue(double X, double Y, double Width, double Height);
-
 /// <summary>
 /// Both parts are optional; Transparent sets only the CSS text and leaves the theme role null.
 /// </summary>

@@ -11,6 +11,9 @@ internal sealed class FakeSlide
     public List<Contracts.CueValue> Cues { get; } = new();
     /// <summary>The live story items placed on this slide: element anchors and effects, by item id.</summary>
     public List<Contracts.LiveStoryChip> Live { get; } = new();
+    /// <summary>Frames moved from the layout's own, and the locked elements, by element id.</summary>
+    public Dictionary<string, Contracts.RectValue> Frames { get; } = new();
+    public HashSet<string> Locked { get; } = new();
 
     /// <summary>
     /// With newId false the clone keeps the same id, so lookups by id match both copies; points are
@@ -28,7 +31,9 @@ internal sealed class FakeSlide
         };
         clone.Points.AddRange(Points);
         clone.Cues.AddRange(Cues.Select(cue => cue with { Choices = cue.Choices.ToList() }));
-        clone.Live.AddRange(Live.Select(item => item with { }));
+        clone.Live.AddRange(Live.Select(item => item with { Id = item.Id.Replace(Id, clone.Id), ElementId = item.ElementId.Replace(Id, clone.Id) }));
+        foreach (var (id, frame) in Frames) clone.Frames[id.Replace(Id, clone.Id)] = frame with { };
+        clone.Locked.UnionWith(Locked.Select(id => id.Replace(Id, clone.Id)));
         return clone;
     }
 }

@@ -670,6 +670,7 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                 return (null, [id]);
             }
             case "element.set_text":
+            case "element.set_text_model":
             {
                 var (slide, point) = ElementOf(command.Id ?? _selected.FirstOrDefault(), op);
                 var text = command.Runs is { } runs ? string.Concat(runs.Select(run => run.Text)) : command.Text ?? "";
@@ -696,6 +697,49 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                 };
                 if (op == "cue.set") slide.Cues[at] = cue;
                 else slide.Cues.Add(cue);
+                return (null, []);
+            }
+            case "element.set_frames":
+                foreach (var (id, frame) in command.Frames ?? [])
+                    Movable(id, op).Frames[id] = frame with { };
+                return (null, []);
+            case "element.set":
+            {
+                var id = command.Id ?? _selected.FirstOrDefault();
+                var slide = ElementOf(id, op).Slide;
+                if (command.Patch?.Locked is { } locked)
+                {
+                    if (locked) slide.Locked.Add(id!);
+                    else slide.Locked.Remove(id!);
+                }
+                if (command.Patch?.Frame is { } frame) Movable(id, op).Frames[id!] = frame with { };
+                return (null, []);
+            }
+            case "element.align":
+            case "element.distribute":
+            {
+                // The selection lines up on its shared bounds, or spreads evenly between its first and last.
+                var frames = MovableOf(CurrentSlide().Id, _selected, op).Elements.Select(element => (element.Id, Frame: element.Frame with { })).ToList();
+                if (frames.Count < (op == "element.align" ? 1 : 3)) return (null, []);
+                var horizontal = op == "element.align" ? command.Alignment is "left" or "center" or "right" : command.Axis == "horizontal";
+                double Start(RectValue frame) => horizontal ? frame.X : frame.Y;
+                double Size(RectValue frame) => horizontal ? frame.Width : frame.Height;
+                var low = frames.Min(item => Start(item.Frame));
+                var high = frames.Max(item => Start(item.Frame) + Size(item.Frame));
+                var ordered = frames.OrderBy(item => Start(item.Frame)).ToList();
+                var gap = (high - low - frames.Sum(item => Size(item.Frame))) / Math.Max(1, frames.Count - 1);
+                var next = low;
+                foreach (var (id, frame) in ordered)
+                {
+                    var at = op == "element.distribute" ? next : command.Alignment switch
+                    {
+                        "left" or "top" => low,
+                        "right" or "bottom" => high - Size(frame),
+                        _ => (low + high - Size(frame)) / 2,
+                    };
+                    next += Size(frame) + gap;
+                    Movable(id, op).Frames[id] = horizontal ? frame with { X = at } : frame with { Y = at };
+                }
                 return (null, []);
             }
             case "select.add":
@@ -1136,6 +1180,13 @@ public sealed class FakeSlidesDocument : ISlidesDocument
         };
     }
 
+    /// <summary>The slide of an element that may be moved; a locked one refuses.</summary>
+    private FakeSlide Movable(string? id, string fn)
+    {
+        var slide = ElementOf(id, fn).Slide;
+        return slide.Locked.Contains(id!) ? throw Failure(SlidesErrorCode.InvalidSelection, $"{id} is locked.", fn) : slide;
+    }
+
     private string TextOf((FakeSlide Slide, int Point) element) => element.Point < 0 ? element.Slide.Title : element.Slide.Points[element.Point];
 
     /// <summary>Text elements as the native <c>elements.v1</c> clipboard fragment.</summary>
@@ -1211,7 +1262,7 @@ public sealed class FakeSlidesDocument : ISlidesDocument
         "slide.add" or "slide.insert" => "Add Slide",
         "slide.delete" or "slide.delete_many" => "Delete Slide",
         "element.delete" => "Delete",
-        "element.set_text" or "element.insert_text" => "Typing",
+        "element.set_text" or "element.set_text_model" or "element.insert_text" => "Typing",
         _ => "Edit",
     };
 

@@ -155,7 +155,7 @@ public sealed class AnnotationSession : IAnnotationFrameSource, IDisposable
                 && ((current.IsNextSlide && Input.StrokeTool is AnnotationTool.Tear or AnnotationTool.PeelCorner)
                     || (!current.IsNextSlide && current.UnderlayId is not null && Input.StrokeTool is AnnotationTool.ScratchOff or AnnotationTool.Check))) {
                 var playfulKind=Input.StrokeTool switch { AnnotationTool.Tear=>AnnotationPlayfulKind.Tear, AnnotationTool.ScratchOff=>AnnotationPlayfulKind.ScratchOff,
-                    _=>AnnotationPlayfulKind.IndexTabPeel };
+                    _=>AnnotationPlayfulKind.PeelCorner };
                 _gestureEffect=new("gesture", playfulKind, current.Region, Input.Points, null, current.UnderlayId, point.Time,
                     ReduceMotion ? 0 : .45);
                 // Once 136 effects exist the reveal is still tracked in _gestureEffect but is not
@@ -199,7 +199,7 @@ public sealed class AnnotationSession : IAnnotationFrameSource, IDisposable
                 // Width is clamped to 0.5..64 for the model. The wet preview draws a highlighter
                 // four times wider at 35% opacity; for example, width 3 becomes 12.
                 submission = new AnnotationStrokeSubmission(epoch, points, Color, Math.Clamp(Width, .5, 64), pin, keepRaw, end,
-                    strokeTool is AnnotationTool.Highlight ? AnnotationMarkKind.Highlight : AnnotationMarkKind.Pen,
+                    strokeTool is AnnotationTool.Highlight ? AnnotationMarkKind.Highlight : AnnotationMarkKind.Raw,
                     BackgroundSamples?.Take(25).ToArray());
                 string pendingId=Guid.NewGuid().ToString("N");
                 double left=points.Min(p=>p.X), top=points.Min(p=>p.Y);
@@ -240,7 +240,7 @@ public sealed class AnnotationSession : IAnnotationFrameSource, IDisposable
             if(point is {} value)InputAccepted?.Invoke(value.Time);
             // The wet-brush trail keeps the newest 128 points. Any other effect, or no point,
             // clears the trail.
-            if(effect==AnnotationPointerEffect.WetBrush && point is {} wet){ if(_trail.Count==128)_trail.RemoveAt(0); _trail.Add(wet); } else _trail.Clear(); Changed?.Invoke(); } }
+            if(effect==AnnotationPointerEffect.Laser && point is {} wet){ if(_trail.Count==128)_trail.RemoveAt(0); _trail.Add(wet); } else _trail.Clear(); Changed?.Invoke(); } }
     public Task PlayAsync(AnnotationPlayfulKind kind, AnnotationBounds bounds, string? text = null, string? underlayKey = null,
         double duration = .45, CancellationToken cancellationToken = default,
         IReadOnlyList<AnnotationPoint>? path = null, bool pin = false)
@@ -340,7 +340,7 @@ public sealed class AnnotationSession : IAnnotationFrameSource, IDisposable
         _live.SetLiveState(_ink, wetColor, highlight ? Width*4 : Width,
             _pointerEffect, _pointer, now, ReduceMotion, HighContrast, _active,
             _epoch.Generation, !ReduceMotion && wet ? AnnotationTipPrediction.Predict(Input.Points,now,RefreshHz) : null);
-        _live.SetWetInkVisible(wet,highlight?AnnotationMarkKind.Highlight:AnnotationMarkKind.Pen);
+        _live.SetWetInkVisible(wet,highlight?AnnotationMarkKind.Highlight:AnnotationMarkKind.Raw);
     }
     public Task TickModelAsync()
     { AnnotationSlideEpoch epoch; double now;
