@@ -95,7 +95,7 @@ public sealed partial class MainWindow : Window
 
 		// Birth may be held out of sight, so the user never sees a window that snaps
 		// from one place to another.
-		WindowReveal.SetHold(NativeWindow.Handle(this), RevealHold.Cancelled);
+		WindowReveal.Cancel(NativeWindow.Handle(this));
 		if (HoldAtBirth)
 		{
 			// A far-off-screen position keeps the window out of sight until ReleaseFromHold moves

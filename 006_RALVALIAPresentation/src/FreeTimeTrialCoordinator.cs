@@ -104,7 +104,7 @@ public sealed class FreeTimeTrialCoordinator : IDisposable
     {
         using (_gate.EnterScope())
         {
-            // A refused request reports OutOfFreeTime without contacting the server.
+            // A refused request reports Superseded without contacting the server.
             if (_disposed || talkIsOpen() || ledger.IsDamaged)
                 return Task.FromResult(ActivationOutcome.Superseded);
             // A running request is returned to every caller rather than started twice.

@@ -8,7 +8,7 @@ namespace RALVALIA.App.Platform;
 /// <summary>
 /// Keeps this process's top-level windows cloaked from the moment they are shown until they have
 /// drawn (the <see cref="WindowRevealRule"/> protocol), so no window is ever seen half-built.
-/// A window whose hold is <see cref="RevealHold.Cancelled"/> shows as Windows shows it.
+/// A window whose reveal is cancelled shows as Windows shows it.
 /// </summary>
 internal static class WindowReveal
 {
@@ -18,6 +18,7 @@ internal static class WindowReveal
 
     private static readonly Dictionary<nint, RevealHold> Holds = new();
     private static readonly Dictionary<nint, WindowRevealRule> Rules = new();
+    private static readonly HashSet<nint> Cancelled = new();
     private static readonly Dictionary<nint, (nint Brush, SubclassProc Proc)> Grounds = new();
     private static readonly Stopwatch Clock = Stopwatch.StartNew();
     private static WinEventProc? _proc;
@@ -35,6 +36,13 @@ internal static class WindowReveal
         {
             rule.Hold = hold;
         }
+    }
+
+    /// <summary>The window holds itself out of sight and is never cloaked.</summary>
+    public static void Cancel(nint hwnd)
+    {
+        Install();
+        Cancelled.Add(hwnd);
     }
 
     /// <summary>The colour (0xRRGGBB) Windows paints the window with before its content draws.</summary>
@@ -98,8 +106,7 @@ internal static class WindowReveal
             return;
         }
         var hold = Holds.GetValueOrDefault(hwnd, RevealHold.Full);
-        // Any hold besides the two the rule knows (Cancelled) leaves the window uncloaked.
-        if (hold is not (RevealHold.Full or RevealHold.FirstTick))
+        if (Cancelled.Contains(hwnd))
         {
             if (eventType == EventObjectShow)
             {
@@ -135,6 +142,7 @@ internal static class WindowReveal
             {
                 Rules.Remove(hwnd);
                 Holds.Remove(hwnd);
+                Cancelled.Remove(hwnd);
                 continue;
             }
             Apply(hwnd, rule, rule.OnTick(Now));

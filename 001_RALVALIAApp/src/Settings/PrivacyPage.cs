@@ -77,7 +77,7 @@ public sealed partial class PrivacyPage : UserControl
             // camera row goes to 3 to stay directly beneath it.
             cameraPanel.Children.Insert(
                 smartPreferences?.IsOffered == true ? 3 : 2,
-                new RALVALIA.App.Slides.Share.RalvaliaCameraSettingsRow(camera));
+                new RALVALIA.App.Slides.RalvaliaCameraSettingsRow(camera));
         }
 
         _settings = settings;

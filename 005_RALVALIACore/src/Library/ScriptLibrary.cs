@@ -9,7 +9,7 @@ namespace RALVALIA.Core.Library;
 /// a script used write at once; body and title edits are kept in memory and written when the
 /// user leaves the script or the window (<see cref="SaveWhenLeaving"/>) and at quit
 /// (<see cref="Flush"/>). A write that fails stays owed and is tried again on the next save;
-/// while any is owed, <see cref="SaveFailing"/> is true.
+/// while any failed write is owed, <see cref="SaveFailing"/> is true.
 /// </summary>
 public sealed class ScriptLibrary : IScriptLibrary
 {
@@ -18,6 +18,7 @@ public sealed class ScriptLibrary : IScriptLibrary
     readonly TimeProvider _clock;
     readonly Lock _gate = new();
     readonly HashSet<Guid> _unsaved = [];
+    readonly HashSet<Guid> _failed = [];
     readonly HashSet<Guid> _drafts = [];
     List<ScriptRecord> _scripts = [];
     Guid? _lastSelectedId;
@@ -40,7 +41,7 @@ public sealed class ScriptLibrary : IScriptLibrary
 
     public bool SaveFailing
     {
-        get { lock (_gate) return _unsaved.Count > 0 || _indexUnsaved; }
+        get { lock (_gate) return _failed.Count > 0 || _indexUnsaved; }
     }
 
     public Guid? LastSelectedId
@@ -124,6 +125,7 @@ public sealed class ScriptLibrary : IScriptLibrary
             if (_scripts.RemoveAll(script => script.Id == id) == 0) return;
             _drafts.Remove(id);
             _unsaved.Remove(id);
+            _failed.Remove(id);
             try
             {
                 File.Delete(PathOf(id));
@@ -132,6 +134,7 @@ public sealed class ScriptLibrary : IScriptLibrary
             {
                 // The file stays owed: the next save tries to remove it again.
                 _unsaved.Add(id);
+                _failed.Add(id);
             }
         }
         Changed?.Invoke(this, EventArgs.Empty);
@@ -212,10 +215,12 @@ public sealed class ScriptLibrary : IScriptLibrary
             else
                 WriteAtomically(PathOf(id), JsonSerializer.SerializeToUtf8Bytes(script, LibraryJson.Default.ScriptRecord));
             _unsaved.Remove(id);
+            _failed.Remove(id);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             _unsaved.Add(id);
+            _failed.Add(id);
         }
     }
 

@@ -59,13 +59,13 @@ public sealed record LicenseRecord(
             HighWater is { } w ? Text(w) : null),
         LicenseJson.Default.RecordFile);
 
-    /// <summary>Reads a serialized record; text that is not one throws InvalidDataException.</summary>
+    /// <summary>Reads a serialized record; text that is not one throws IOException, a store failure.</summary>
     public static LicenseRecord Parse(string text)
     {
         try
         {
             var file = JsonSerializer.Deserialize(text, LicenseJson.Default.RecordFile)
-                ?? throw new InvalidDataException("Empty licence record.");
+                ?? throw new IOException("Empty licence record.");
             return new LicenseRecord(
                 Enum.Parse<LicenseMark>(file.Mark),
                 file.Release is { } r ? new PendingSeatRelease(r.LicenseKey, r.Operation, Time(r.Since)) : null,
@@ -77,7 +77,7 @@ public sealed record LicenseRecord(
         }
         catch (Exception ex) when (ex is JsonException or FormatException or ArgumentException)
         {
-            throw new InvalidDataException("Unreadable licence record.", ex);
+            throw new IOException("Unreadable licence record.", ex);
         }
     }
 

@@ -166,7 +166,10 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
 						To = Math.Clamp(summary.Selection.SlideIndex + (action == SlideContextAction.Up ? -1 : 1), 0, summary.Slides.Count - 1)
 					}, cancellationToken).ConfigureAwait(true);
 					break;
-				// Any action other than the four listed deletes the selected slide, which
+				case SlideContextAction.ToggleHidden:
+					await MutateContextAsync(slideId, action, cancellationToken).ConfigureAwait(true);
+					break;
+				// Any other action deletes the selected slide, which
 				// SelectNativeContextSlideAsync has just made the context slide.
 				default:
 					await _document.EditApplyAsync(new EditCommand { Op = "slide.delete" }, cancellationToken).ConfigureAwait(true);

@@ -87,7 +87,7 @@ public sealed class LicensingTests
             new CourtesyWindow(T0, T0.AddHours(1)), new HeldRefusal("expired", T0), "w", "b", T0.AddMinutes(5));
         Assert.Equal(record, LicenseRecord.Parse(record.Serialize()));
         Assert.Equal(LicenseRecord.Empty, LicenseRecord.Parse(LicenseRecord.Empty.Serialize()));
-        Assert.Throws<InvalidDataException>(() => LicenseRecord.Parse("{\"mark\":\"Nope\"}"));
+        Assert.Throws<IOException>(() => LicenseRecord.Parse("{\"mark\":\"Nope\"}")); // a store failure the service handles
     }
 
     sealed class RefusingServer : HttpMessageHandler

@@ -16,6 +16,7 @@ public sealed class ScriptStoreTests
         library.Changed += (_, _) => changes++;
         var created = library.Create("New Script", "");
         library.UpdateContent(created.Id, "Good evening everyone");
+        Assert.False(library.SaveFailing); // an edit waiting for its save is no failure
         library.CommitTitle(created.Id, "Keynote", typed: true);
         library.SetPinned(created.Id, true);
         library.LastSelectedId = created.Id;

@@ -73,7 +73,7 @@ public sealed class SlidesJobsTests
     }
 
     [Fact]
-    public async Task Filmstrip_adds_moves_and_deletes_slides()
+    public async Task Filmstrip_adds_moves_hides_and_deletes_slides()
     {
         var (core, _, editor, _) = await OpenEditorAsync();
         using var _core = core;
@@ -83,6 +83,8 @@ public sealed class SlidesJobsTests
         var added = editor.Filmstrip.Slides[1].Id;
         await editor.Filmstrip.ReorderAsync(added, 0);
         Assert.Equal(added, editor.Filmstrip.Slides[0].Id);
+        Assert.True(await editor.Filmstrip.ApplyContextAsync(added, SlideContextAction.ToggleHidden));
+        Assert.True(editor.Summary.Slides.Single(slide => slide.Id == added).Hidden);
         Assert.True(await editor.Filmstrip.ApplyContextAsync(added, SlideContextAction.Delete));
         Assert.DoesNotContain(editor.Filmstrip.Slides, slide => slide.Id == added);
         Assert.False(editor.HasRecoveryError, editor.RecoveryError);

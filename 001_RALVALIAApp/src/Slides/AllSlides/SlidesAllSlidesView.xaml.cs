@@ -122,7 +122,7 @@ public sealed partial class SlidesAllSlidesView : UserControl
 
             Add("Present from This Slide", () => owner!.PresentFromAsync(slideId), owner?.CanPresentFrom(slideId) ?? false);
             menu.Items.Add(new MenuFlyoutSeparator());
-            Add("New Slide", () => owner!.ApplyContextAsync(slideId, SlideContextAction.AddAfter, token));
+            Add("New Slide", () => owner!.ApplyContextAsync(slideId, SlideContextAction.NewAfter, token));
             Add("Duplicate Slide", () => owner!.ApplyContextAsync(slideId, SlideContextAction.Duplicate, token));
             Add("Copy Slide", () => owner!.CopySlideAsync(slideId, SlidesNativeClipboard.PublishAsync, token));
             // Clipboard is queried only when the menu opens, not when the container is prepared.
@@ -130,9 +130,9 @@ public sealed partial class SlidesAllSlidesView : UserControl
             menu.Items.Add(new MenuFlyoutSeparator());
             Add(slide?.Hidden == true ? "Show in Presentation" : "Hide in Presentation", () => owner!.ApplyContextAsync(slideId, SlideContextAction.ToggleHidden, token));
             // Move Up needs a slide before this one; index 0 disables it.
-            Add("Move Up", () => owner!.ApplyContextAsync(slideId, SlideContextAction.MoveEarlier, token), slide is not null && slide.Index > 0);
+            Add("Move Up", () => owner!.ApplyContextAsync(slideId, SlideContextAction.MoveUp, token), slide is not null && slide.Index > 0);
             // Move Down needs Index + 1 < Count, e.g. index 4 of 5 slides is disabled.
-            Add("Move Down", () => owner!.ApplyContextAsync(slideId, SlideContextAction.MoveLater, token), slide is not null && slide.Index + 1 < owner!.Slides.Count);
+            Add("Move Down", () => owner!.ApplyContextAsync(slideId, SlideContextAction.MoveDown, token), slide is not null && slide.Index + 1 < owner!.Slides.Count);
             menu.Items.Add(new MenuFlyoutSeparator());
             Add("Delete Slide", () => owner!.ApplyContextAsync(slideId, SlideContextAction.Delete, token));
         }

@@ -162,8 +162,8 @@ public sealed class AnnotationHud : UserControl
         };
         foreach (var (name, tool) in new[]
         {
-            ("Tear", AnnotationTool.TornPaper),
-            ("Scratch-off", AnnotationTool.Scratch),
+            ("Tear", AnnotationTool.Tear),
+            ("Scratch-off", AnnotationTool.ScratchOff),
             ("Crumple", AnnotationTool.Crumple),
             ("Peel corner", AnnotationTool.PeelCorner),
             ("Sticky note", AnnotationTool.StickyNote),
@@ -171,7 +171,7 @@ public sealed class AnnotationHud : UserControl
         {
             // When revealTools is false the four reveal tools are skipped, but Sticky note is
             // still added because it is not in this list.
-            if (!revealTools && tool is AnnotationTool.TornPaper or AnnotationTool.Scratch
+            if (!revealTools && tool is AnnotationTool.Tear or AnnotationTool.ScratchOff
                 or AnnotationTool.Crumple or AnnotationTool.PeelCorner)
             {
                 continue;

@@ -473,7 +473,7 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
         if (kind == AnnotationPointerKind.Mouse && !current.Properties.IsLeftButtonPressed) return;
         var epoch = _session.Epoch;
         RefreshAccessibility();
-        if (_session.Input.Tool == AnnotationTool.Erase)
+        if (_session.Input.Tool == AnnotationTool.Eraser)
         {
             // If capture fails the pointer is not tracked, so later moves do not keep erasing.
             _erasingPointer = CapturePointer(args.Pointer) ? args.Pointer.PointerId : null;
@@ -534,7 +534,7 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
         }
         // Erasing only continues for the pointer that started it, and only while Erase is still
         // the tool.
-        if (_erasingPointer == args.Pointer.PointerId && _session.Input.Tool == AnnotationTool.Erase)
+        if (_erasingPointer == args.Pointer.PointerId && _session.Input.Tool == AnnotationTool.Eraser)
         {
             EraseAt(point);
             args.Handled = true;
@@ -564,7 +564,7 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
         }
         // Hover-only tools follow the pointer without a press, re-reading the current epoch and
         // tool on each move.
-        if (_session.Input.Tool is AnnotationTool.Identify or AnnotationTool.Illuminate or AnnotationTool.Magnify)
+        if (_session.Input.Tool is AnnotationTool.Laser or AnnotationTool.Spotlight or AnnotationTool.Magnifier)
         {
             _pointerEpoch = _session.Epoch;
             _strokeTool = _session.Input.Tool;
@@ -613,7 +613,7 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
             string stamp = Stamp;
             var keepAfterRelease = Down(VirtualKey.Shift);
             if (mapped) _session.AppendStroke(_pointerEpoch, args.Pointer.PointerId, end, _strokeSequence);
-            var task = _session.EndStrokeAsync(_pointerEpoch, args.Pointer.PointerId, keepAfterRelease, releaseNow - _lastMovement >= 0.35, sequence: _strokeSequence);
+            var task = _session.EndStrokeAsync(_pointerEpoch, args.Pointer.PointerId, keepAfterRelease, releaseNow - _lastMovement >= 0.35, strokeSequence: _strokeSequence);
             // Read before awaiting so a later stroke cannot replace it.
             var completed = _session.LastCompletedStroke;
             ReleasePointerCapture(args.Pointer);
@@ -636,7 +636,7 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
     {
         // With playful effects off, Note and shape tools end as plain strokes.
         if (!_session.PlayfulEnabled) return;
-        if (tool == AnnotationTool.Note)
+        if (tool == AnnotationTool.StickyNote)
         {
             await AddNoteAsync(point, pin).ConfigureAwait(true);
             return;
@@ -732,16 +732,16 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
         // never by an exit older than the last hover.
         if (!_session.Input.IsDrawing && _hoverPointer == args.Pointer.PointerId &&
             _hoverEpoch == _session.Epoch && exited >= _lastHoverTime)
-            _session.SetPointer(_hoverEpoch, AnnotationPointerEffect.None);
+            _session.SetPointer(_hoverEpoch, AnnotationPointerEffect.None, null);
     }
 
     private void UpdatePointer(AnnotationPoint point)
     {
         var effect = _strokeTool switch
         {
-            AnnotationTool.Identify => AnnotationPointerEffect.Focus,
-            AnnotationTool.Illuminate => AnnotationPointerEffect.Presence,
-            AnnotationTool.Magnify => AnnotationPointerEffect.Lens,
+            AnnotationTool.Laser => AnnotationPointerEffect.Focus,
+            AnnotationTool.Spotlight => AnnotationPointerEffect.Presence,
+            AnnotationTool.Magnifier => AnnotationPointerEffect.Lens,
             _ => AnnotationPointerEffect.None,
         };
         // With no effect, the session gets no point.
@@ -787,10 +787,10 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
                     _session.Input.Hold(AnnotationTool.Pen);
                     break;
                 case VirtualKey.L:
-                    _session.Input.Hold(AnnotationTool.Identify);
+                    _session.Input.Hold(AnnotationTool.Laser);
                     break;
                 case VirtualKey.E:
-                    SelectTool(AnnotationTool.Erase);
+                    SelectTool(AnnotationTool.Eraser);
                     break;
                 case VirtualKey.F10:
                     _toolsOpen = !_toolsOpen;
@@ -813,7 +813,7 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
                     ToolsDismissed?.Invoke();
                     return;
                 case VirtualKey.Enter:
-                    if (_session.Input.Tool == AnnotationTool.Erase)
+                    if (_session.Input.Tool == AnnotationTool.Eraser)
                     {
                         args.Handled = true;
                         EraseAt(_keyboardCursor);
@@ -852,7 +852,7 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
             if (args.Handled || !_session.IsActive) return;
             if (!AnnotationPointerClock.MessageAtOrAfterBoundary(_lastBoundary)) return;
             var held = args.Key == VirtualKey.P ? AnnotationTool.Pen
-                : args.Key == VirtualKey.L ? AnnotationTool.Identify : AnnotationTool.None;
+                : args.Key == VirtualKey.L ? AnnotationTool.Laser : AnnotationTool.None;
             if (held == AnnotationTool.None) return;
             // Key-up for a tool that is not held, e.g. after Escape, is ignored.
             if (!_session.Input.IsHeld(held)) return;
@@ -866,12 +866,12 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
                 _session.Input.ActivePointerId is { } pointer)
             {
                 ending = _session.EndStrokeAsync(_pointerEpoch, pointer, Down(VirtualKey.Shift),
-                    Now() - _lastMovement >= 0.35, sequence: _strokeSequence);
+                    Now() - _lastMovement >= 0.35, strokeSequence: _strokeSequence);
                 _keyboardDrawing = false;
                 ReleasePointerCaptures();
             }
             _session.Input.Release(held);
-            if (held == AnnotationTool.Identify) _session.SetPointer(_session.Epoch, AnnotationPointerEffect.None);
+            if (held == AnnotationTool.Laser) _session.SetPointer(_session.Epoch, AnnotationPointerEffect.None, null);
             // The HUD stays while tools are open or a stroke is still drawing.
             ShowHud(_toolsOpen || _session.Input.IsDrawing);
             await ending.ConfigureAwait(true);
@@ -926,7 +926,7 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
             var keepAfterRelease = Down(VirtualKey.Shift);
             // The keyboard stroke is never flagged as held still.
             var task = _session.EndStrokeAsync(epoch, KeyboardPointer,
-                keepAfterRelease, false, sequence: _strokeSequence);
+                keepAfterRelease, false, strokeSequence: _strokeSequence);
             var path = _session.LastCompletedStroke;
             await task.ConfigureAwait(true);
             if (_session.Epoch == epoch)

@@ -33,7 +33,7 @@ public sealed partial class SlidesColorChoice : UserControl
     }
 
     public ColorValue? Value { get => _value; set { _value = value; ShowSelection(); } }
-    public void Configure(ThemeDefaults? theme, bool allowNone, bool allowAlpha)
+    public void Configure(ThemeDefaults? theme, bool allowNone = false, bool allowAlpha = false)
     {
         // Switching to the grid drops any row tiles first, so _swatches only ever holds the tiles
         // that are shown.

@@ -238,10 +238,10 @@ public sealed partial class Filmstrip : UserControl
                 origin?.CanPresentFrom(slideId) ?? false);
 
             menu.Items.Add(new MenuFlyoutSeparator());
-            Item("New Slide", () => origin.ApplyPickedContextAsync(slideId, SlideContextAction.NewFromTheme, token));
+            Item("New Slide", () => origin.ApplyPickedContextAsync(slideId, SlideContextAction.New, token));
             Item(
                 FilmstripMenuText.Duplicate(count),
-                () => origin.ApplyPickedContextAsync(slideId, SlideContextAction.DuplicateFresh, token));
+                () => origin.ApplyPickedContextAsync(slideId, SlideContextAction.Duplicate, token));
             // Publishes the slide to the native slide clipboard.
             Item(
                 "Copy Slide",
@@ -256,7 +256,7 @@ public sealed partial class Filmstrip : UserControl
                     token),
                 readClipboard && SlidesNativeClipboard.CanPasteSlide());
             menu.Items.Add(new MenuFlyoutSeparator());
-            Item(FilmstripMenuText.Skip(nonePicked, count), () => origin.ApplyPickedContextAsync(slideId, SlideContextAction.ToggleSkip, token));
+            Item(FilmstripMenuText.Skip(nonePicked, count), () => origin.ApplyPickedContextAsync(slideId, SlideContextAction.ToggleHidden, token));
             Item("Move Up", () => origin.ApplyPickedContextAsync(slideId, SlideContextAction.MoveUp, token),
                 count == 1 && slide is not null && slide.Index > 0);
             Item(

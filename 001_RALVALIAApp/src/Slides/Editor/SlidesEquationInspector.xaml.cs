@@ -196,7 +196,7 @@ public sealed partial class SlidesEquationInspector : UserControl
         var pending = editor.PendingEquationDraft;
         var snapshot = pending?.Snapshot ??
             (editor.IsFormatOpen && editor.Summary.Selection.PrimaryId is not null
-                ? await editor.ReadEquationSnapshotAsync(refresh: true, lifetime.Token)
+                ? await editor.ReadEquationSnapshotAsync(quietIfUnavailable: true, lifetime.Token)
                 : null);
         // The await above can finish after a newer refresh, a DataContext change or unloading. A
         // read counts only if its own token is uncancelled and it is still the current read for
@@ -540,7 +540,7 @@ public sealed partial class SlidesEquationInspector : UserControl
         // Any pending draft must commit first. The example is applied to a freshly read snapshot,
         // so it never builds on stale source text.
         if (!await this.CommitAsync() || lifetime.IsCancellationRequested) return;
-        var snapshot = await editor.ReadEquationSnapshotAsync(ct: lifetime.Token);
+        var snapshot = await editor.ReadEquationSnapshotAsync(cancellationToken: lifetime.Token);
         if (snapshot is not null && !lifetime.IsCancellationRequested && ReferenceEquals(this._editor, editor))
             await editor.ApplyEquationAsync(snapshot, SlidesEquationProperty.Source, source, lifetime.Token);
         if (!lifetime.IsCancellationRequested) await this.RefreshAsync();

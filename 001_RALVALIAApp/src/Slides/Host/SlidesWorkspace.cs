@@ -9,6 +9,7 @@ using RALVALIA.App.Slides.Editor;
 using RALVALIA.App.Slides.Home;
 using RALVALIA.App.Slides.Making;
 using RALVALIA.App.Slides.Present;
+using RALVALIA.App.Slides.Prompts;
 using RALVALIA.App.Slides.Record;
 using RALVALIA.App.Slides.Review;
 using RALVALIA.App.Slides.Share;
@@ -61,9 +62,10 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
     private SlidesEditorViewModel? _editor;
     private object? _page;
     private ContentDialog? _looks;
+    private bool _presenting;
 
-    /// <summary>The slides engine library stands beside the app.</summary>
-    public static bool EngineBesideApp => NativeSlidesCore.IsAvailable;
+    /// <summary>The slides engine library stands beside the app, where NativeSlidesCore loads it from.</summary>
+    public static bool EngineBesideApp => File.Exists(Path.Combine(AppContext.BaseDirectory, "ralvalia_engine.dll"));
 
     public SlidesWorkspace(
         DispatcherQueue queue,
@@ -108,6 +110,14 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
             Record = document => _record.StartAsync(document),
             Share = ShowShareAsync,
             Pane = ShowShellPaneAsync,
+            Prompt = (document, slideId, caret) => _editor is { } editor
+                ? ShowDialogAsync(new PromptReviewDialog { DataContext = new SlidesPromptViewModel(editor, document, slideId, caret) })
+                : Task.CompletedTask,
+            PromptReview = (document, slideId, cueId) => _editor is { } editor
+                ? ShowDialogAsync(new PromptReviewDialog { DataContext = new SlidesPromptViewModel(editor, document, slideId, cueId: cueId) })
+                : Task.CompletedTask,
+            PromptPreview = (document, slideId, cueId) =>
+                ShowDialogAsync(new PromptPreviewDialog { DataContext = new SlidesPromptPreviewViewModel(document, slideId, cueId) }),
         };
     }
 
@@ -171,7 +181,9 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
     {
         if (_window is not null)
         {
+            _window.AppWindow.Show();
             _window.Activate();
+            if (_frame.Content is null) UiDispatch.Post(_queue, () => _ = StartAsync());
             return;
         }
         _layers.Children.Add(_frame);
@@ -229,14 +241,15 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
     private SlidesRecoveryTarget? RecoveryTarget() =>
         _document is { IsDisposed: false } document && _editor is { } editor ? new SlidesRecoveryTarget(editor, document) : null;
 
+    /// <summary>Closing hides the window once the deck may go; the window and its layers are kept for the next open.</summary>
     private async void OnClosing(Microsoft.UI.Windowing.AppWindow sender, Microsoft.UI.Windowing.AppWindowClosingEventArgs args)
     {
         args.Cancel = true;
         if (_record.CloseState.Holds || !await MayReplaceDeckAsync()) return;
-        _recovery.TryCheckpointForSessionEnd(TimeSpan.FromSeconds(2));
         _present.Stop();
         Show(null, null);
-        _window?.Close();
+        SetDocument(null);
+        sender.Hide();
     }
 
     // Navigation
@@ -271,8 +284,10 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
 
     public async Task ShowEditorAsync(ISlidesDocument document, ImportReport? report = null)
     {
-        var editor = new SlidesEditorViewModel(document, _core, this, _picker, _shell, _pdf, _recents);
+        _editor?.Dispose();
+        _editor = null;
         SetDocument(document);
+        var editor = new SlidesEditorViewModel(document, _core, this, _picker, _shell, _pdf, _recents);
         _editor = editor;
         Show(new SlidesEditorPage { DataContext = editor, Renderer = _renderer, BackRequested = ShowHomeAsync }, editor);
         if (report is not null) await _shell.ShowImportReportAsync(report);
@@ -346,7 +361,7 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
     private async Task OpenFileAsync(ISlidesDocument current)
     {
         if (await _picker.OpenAsync() is not { } path) return;
-        var home = new SlidesHomeViewModel(_core, _recents, this, _picker, _shell);
+        using var home = new SlidesHomeViewModel(_core, _recents, this, _picker, _shell);
         await home.OpenPathAsync(path);
     }
 
@@ -373,21 +388,31 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
         await new ContentDialog { XamlRoot = root, Title = "Share & Record", Content = panel, CloseButtonText = "Close" }.ShowAsync();
     }
 
+    private async Task ShowDialogAsync(ContentDialog dialog)
+    {
+        if (_layers.XamlRoot is not { } root) return;
+        dialog.XamlRoot = root;
+        await dialog.ShowAsync();
+    }
+
     private Task ShowShellPaneAsync(ISlidesDocument document, SlidesShellPane pane) =>
         pane == SlidesShellPane.Design
             ? ShowLooksAsync(document)
             : SlidesNote.ShowAsync(pane.ToString(), $"{pane} is not in this build of RALVALIA Slides yet.");
 
+    /// <summary>Tells Smart Slides whether a talk runs, and brings the main window back when a show ends.</summary>
     private void OnPresentState(PresentState state)
     {
-        var presenting = state.IsPresenting;
-        _setPresenting(presenting);
-        if (!presenting) _showMainWindow();
+        if (state.IsPresenting == _presenting) return;
+        _presenting = state.IsPresenting;
+        _setPresenting(_presenting);
+        if (!_presenting) _showMainWindow();
     }
 
     private void Show(FrameworkElement? view, object? model)
     {
-        if (_page is IDisposable old && !ReferenceEquals(old, model) && !ReferenceEquals(old, _editor)) old.Dispose();
+        // Editors are disposed with their document (SetDocument), not with their page.
+        if (_page is IDisposable old and not SlidesEditorViewModel && !ReferenceEquals(old, model)) old.Dispose();
         _page = model;
         _frame.Content = view;
     }

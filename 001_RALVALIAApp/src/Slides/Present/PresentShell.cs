@@ -78,8 +78,8 @@ public sealed class PresentShell : IDisposable
         var hookedOptions = effective with
         {
             MicrophoneAuthorized = options?.MicrophoneAuthorized
-                ?? (() => MicrophoneAccessProbe.Read() is not (MicrophoneAccess.Denied
-                    or MicrophoneAccess.Blocked)),
+                ?? (Func<bool>)(() => MicrophoneAccessProbe.Read() is not (MicrophoneAccess.Denied
+                    or MicrophoneAccess.Restricted)),
             LiveSession = options?.LiveSession ?? liveSession,
             ReduceMotion = () => !_uiSettings.AnimationsEnabled || (options?.ReduceMotion() ?? false),
             LiveFocusColor = () => ContrastInk() ?? options?.LiveFocusColor(),
@@ -207,9 +207,9 @@ public sealed class PresentShell : IDisposable
         var window = new PresenterWindow(
             Presenter, Keyboard, _surfaces, _displays, display, _hideFromCapture(), _annotate,
             StripBounds, OpenRecording,
-            () => AppWindows?.Open(SettingsSection.Arrow),
+            () => AppWindows?.Open(SettingsSection.Prompter),
             ShowsPrompterOffer,
-            () => AppWindows?.Open(SettingsSection.Prompter));
+            () => AppWindows?.Open(SettingsSection.License));
         // The speaker view first takes the editor's place, unless the editor is minimized.
         if (SpeakersWindowBounds() is { } overSpeaker)
         {
@@ -227,7 +227,7 @@ public sealed class PresentShell : IDisposable
             if (ReferenceEquals(_presenterView, window) && Presenter.State.IsPresenting)
             {
                 args.Cancel = true;
-                Presenter.RequestEnd();
+                Presenter.RequestEnd(fromEscape: false);
                 ActivatePresenterWindow();
             }
         };

@@ -156,7 +156,7 @@ internal sealed partial class QuickDeckScriptEditorBinding : IDisposable
         {
             return;
         }
-        if (!_admitsProWork(ProWorkDoor.Presentation))
+        if (!_admitsProWork(ProWorkDoor.MakePresentation))
         {
             return;
         }
@@ -532,7 +532,7 @@ internal sealed partial class QuickDeckScriptEditorBinding : IDisposable
         {
             return;
         }
-        if (!_admitsProWork(ProWorkDoor.Presentation))
+        if (!_admitsProWork(ProWorkDoor.MakePresentation))
         {
             return;
         }

@@ -142,7 +142,7 @@ internal sealed class RecordWorkspaceSession : IDisposable
             new RecordViewModelOptions
             {
                 Post = action => queue.TryEnqueue(() => action()),
-                ResultsWaitForThePerson = ScreenReaderState.IsOn,
+                ResultsWaitForThePerson = () => ScreenReaderState.IsOn,
             });
         Share = new ShareRecordViewModel(
             _recorder,
@@ -150,8 +150,8 @@ internal sealed class RecordWorkspaceSession : IDisposable
             PrepareShareContextAsync,
             captions,
             new RecordViewModelOptions { Post = action => queue.TryEnqueue(() => action()) },
-            isBusy: () => _binding || Flow.IsBusy,
-            choicesStore: new FileShareChoicesStore(FileShareChoicesStore.DefaultPath()));
+            otherBusy: () => _binding || Flow.IsBusy,
+            choices: new FileShareChoicesStore(FileShareChoicesStore.DefaultPath()));
         Share.PropertyChanged += OnShareChanged;
         // Lets the presenter treat an active share as extra output. This is cleared again on
         // dispose.
@@ -380,7 +380,7 @@ internal sealed class RecordWorkspaceSession : IDisposable
             // the output can complete.
             if (!Share.IsFinalizingRecording)
             {
-                _presenter.Presenter.RequestEnd(force: false);
+                _presenter.Presenter.RequestEnd(fromEscape: false);
             }
 
             return true;

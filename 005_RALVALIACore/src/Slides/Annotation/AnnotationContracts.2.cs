@@ -17,15 +17,17 @@ namespace RALVALIA.Core.Slides.Annotation
         Highlight,
         StickyNote,
         Stamp,
-        Defer,
-        SpringScale,
+        // The composition renderer's names for the note card and the spring-scaled stamp.
+        Defer = StickyNote,
+        SpringScale = Stamp,
     }
 
     /// <summary>
     /// StickyNote and Stamp appear both here and as mark kinds, but each enum has its own
     /// numbering.
     /// </summary>
-    public enum AnnotationPointerEffect { None, Laser, Spotlight, Magnifier, Lens, Focus, Presence }
+    // The input surface names the same three pointers Focus, Presence and Lens.
+    public enum AnnotationPointerEffect { None, Laser, Spotlight, Magnifier, Focus = Laser, Presence = Spotlight, Lens = Magnifier }
 
     public enum AnnotationUnderlayerMode { Scratch, Tear }
 

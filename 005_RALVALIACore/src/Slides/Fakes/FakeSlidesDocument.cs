@@ -93,12 +93,13 @@ public sealed class FakeSlidesDocument : ISlidesDocument
 
     // -- Talk writing ----------------------------------------------------------
 
-    /// <summary>Replaces one paragraph of a slide's words; the paragraph after the last appends.</summary>
+    /// <summary>Replaces a slide's words, its one projected paragraph; the paragraph after it appends.</summary>
     public Task<RevisionResult> TalkEditAsync(TalkEditRequest request, CancellationToken cancellationToken = default) =>
         Mutate("talk.edit", "Edit talk", () =>
         {
             var slide = SlideOf(request.SlideId, "talk.edit");
-            var paragraphs = FakeText.Paragraphs(slide.Script).Select(item => item.Text).ToList();
+            // A slide's words are one paragraph of the projection, as TalkProjectionAsync gives them.
+            var paragraphs = slide.Script.Length == 0 ? new List<string>() : [slide.Script];
             if (request.Paragraph < 0 || request.Paragraph > paragraphs.Count)
                 throw Failure(SlidesErrorCode.OutOfRange, $"Slide has no paragraph {request.Paragraph}.", "talk.edit");
             if (request.Paragraph == paragraphs.Count) paragraphs.Add(request.Text);
@@ -1299,7 +1300,13 @@ public sealed class FakeSlidesDocument : ISlidesDocument
         writer.WriteString(names[1], slide.Title);
         writer.WriteString(names[2], slide.Script);
         writer.WriteBoolean(names[3], slide.Hidden);
-        if (slide.BackgroundHex is { } background) writer.WriteString(names[4], background);
+        if (slide.BackgroundHex is { } background)
+        {
+            // A colour as the slide's authored background reads it: {"hex": …}.
+            writer.WriteStartObject(names[4]);
+            writer.WriteString("hex", background);
+            writer.WriteEndObject();
+        }
         writer.WriteStartArray(names[5]);
         foreach (var point in slide.Points) writer.WriteStringValue(point);
         writer.WriteEndArray();
@@ -1344,7 +1351,7 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                 Title = item.GetProperty(names[1]).GetString() ?? "",
                 Script = item.GetProperty(names[2]).GetString() ?? "",
                 Hidden = item.TryGetProperty(names[3], out var hidden) && hidden.GetBoolean(),
-                BackgroundHex = item.TryGetProperty(names[4], out var background) ? background.GetString() : null,
+                BackgroundHex = item.TryGetProperty(names[4], out var background) ? background.GetProperty("hex").GetString() : null,
             };
             if (item.TryGetProperty(names[5], out var points))
                 slide.Points.AddRange(points.EnumerateArray().Select(point => point.GetString() ?? ""));
