@@ -21,12 +21,17 @@ using RALVALIA.Core.Settings;
 using RALVALIA.Core.Setup;
 using RALVALIA.Core.Updates;
 using RALVALIA.Core.Voice;
+using RALVALIA.Core.LearnWords;
+using RALVALIA.Core.Readiness;
+using RALVALIA.Infrastructure.Session;
 using RALVALIA.Infrastructure;
 using RALVALIA.Infrastructure.Engine;
 using RALVALIA.Infrastructure.Logging;
 using RALVALIA.Infrastructure.Updates;
 using RALVALIA.Presentation;
 using RALVALIA.Presentation.Voice;
+using RALVALIA.Presentation.Slides;
+using RALVALIA.App.Slides.Host;
 
 namespace RALVALIA.App;
 
@@ -51,6 +56,10 @@ public partial class App
         services.AddRalvalia(DataFolder, version, post,
             provider => provider.GetRequiredService<MainViewModel>().TalkOpen);
         services.AddFirstRun(DataFolder);
+        if (SlidesMode.IsEnabled)
+        {
+            services.AddSlidesWorkspace();
+        }
         services.AddSingleton(post);
 
         // The library, its text and its imports.
@@ -81,7 +90,36 @@ public partial class App
         services.AddSingleton(provider => new VoiceHub(provider.GetRequiredService<IReadingEngine>(), post));
         services.AddSingleton(provider => new VoiceSettingsModel(
             provider.GetRequiredService<VoiceHub>(),
-            new VoiceDialogs(() => provider.GetRequiredService<WindowHub>().SettingsXamlRoot)));
+            new VoiceDialogs(() => provider.GetRequiredService<WindowHub>().SettingsXamlRoot),
+            provider.GetRequiredService<GuidedVoiceLauncher>()));
+        services.AddSingleton(provider =>
+        {
+            var hub = provider.GetRequiredService<VoiceHub>();
+            var engines = provider.GetRequiredService<IReadingEngine>();
+            var clock = provider.GetRequiredService<TimeProvider>();
+            var calibration = provider.GetRequiredService<IMicCalibrationSession>();
+            var devices = provider.GetRequiredService<IInputDeviceChoice>();
+            var licence = provider.GetRequiredService<ILicensePresence>();
+            GuidedVoiceFlow CreateFlow() => new(
+                () => new GuidedReadingSession(
+                    new GuidedReadingFeed(engines, new PrompterAdapter(provider.GetRequiredService<IPrompterPresenter>()), post, clock,
+                        calibration, devices, provider.GetRequiredService<IMicCalibrationStore>()),
+                    new GuidedScorer(litCountsAsOnTime: false),
+                    hub.Control is { } control ? new VoiceControlEnrolmentSink(control) : null),
+                hub.Control,
+                () => !licence.AllowsVoiceTracking ? GuidedVoiceAccess.RequiresPro
+                    : engines.Engine.IsCompletedSuccessfully ? GuidedVoiceAccess.Ready : GuidedVoiceAccess.Preparing,
+                clock: clock, post: post, calibration: calibration, devices: devices);
+            return new GuidedVoiceLauncher(CreateFlow, hub, provider.GetRequiredService<SettingsStore>(),
+                provider.GetRequiredService<ISettingsNavigator>());
+        });
+
+        // Words the user taught RALVALIA, and the words it had trouble hearing.
+        services.AddSingleton(provider => new LearnWordsService(
+            provider.GetRequiredService<IReadingEngine>(),
+            new LearnedWordsStore(Path.Combine(DataFolder, "learned-words.json")),
+            new LearnWordsScriptStore(Path.Combine(DataFolder, "learn-words"))));
+        services.AddSingleton(_ => new TroubleWordHistory(logsFolder));
 
         // The view models.
         services.AddSingleton(provider => new LibraryViewModel(
@@ -98,6 +136,8 @@ public partial class App
             post,
             provider.GetRequiredService<ILanguageIdentifier>(),
             provider.GetRequiredService<ISentenceSplitter>(),
+            learnWords: provider.GetRequiredService<LearnWordsService>(),
+            troubleWords: provider.GetRequiredService<TroubleWordHistory>(),
             proWork: provider.GetRequiredService<IProWorkGate>()));
         services.AddSingleton(provider =>
         {
@@ -193,16 +233,42 @@ public partial class App
         _crashReportsOptIn = () => settings.Current.AutomaticCrashReports;
         CrashReports = new CrashReports(DataFolder, () => viewModel.TalkOpen,
             appVersion: version, automaticReportsEnabled: _crashReportsOptIn);
+        // Reports kept from earlier runs go out now, within the daily limit, when the user opted in.
+        _ = CrashReports.DrainAsync();
 
         var main = provider.GetRequiredService<MainWindow>();
         hubWindows.Main = main;
         _closeMainWindow = main.Close;
         var engine = provider.GetRequiredService<EngineHost>();
         main.FlushNativeBeforeQuit = engine.TryFlushForTermination;
+        if (SlidesMode.IsEnabled)
+        {
+            // The slides workspace is built the first time it is asked for.
+            SlidesWorkspace? existing = null;
+            SlidesWorkspace Workspace() => existing ??= provider.GetRequiredService<SlidesWorkspace>();
+            main.SetSlidesAvailable(true);
+            main.SlidesRequested += (_, _) => Workspace().Open();
+            main.CanCompleteDeferredQuit = () => existing?.CanCompleteDeferredQuit ?? true;
+            main.InstallQuickDeck(provider, Workspace, () => existing);
+        }
         Tray = new TrayStatusHost(main, viewModel, settings, hubWindows, post);
         var done = DoneWiring.Install(provider, hubWindows, main, post);
         var updater = provider.GetRequiredService<DirectUpdater>();
         _ = provider.GetRequiredService<IShortcutHost>();
+        // Sleep, lock and disconnect pause a reading; a low battery saves where the talk is.
+        _ = new SessionNotifications(main,
+            new TalkGuards(viewModel.Transport, provider.GetRequiredService<TimeProvider>(), post),
+            new BatteryLowResponder(PowerSource.Read, () => engine.TryFlushForTermination()));
+        // Voice following gets ready in the background; the Start gate settles when it has.
+        viewModel.WatchEngine();
+        var readingLogs = SaveReadingLogsAtLaunch == true ? new ReadingLogs(viewModel, logsFolder) : null;
+        // A talk that closed early last time is offered to continue.
+        var marker = new TalkLiveMarkerFile(DataFolder);
+        if (marker.ReadPreviousRun(DateTimeOffset.Now) is { } previous)
+        {
+            viewModel.PresentResumeOffer(previous, previous.ScriptId,
+                provider.GetRequiredService<LicenseService>().Status.AllowsReading, marker.Delete);
+        }
         main.Closed += (_, _) =>
         {
             // An update the user chose to install on quit starts once the home window is gone.
@@ -212,6 +278,8 @@ public partial class App
             Tray?.Dispose();
             Tray = null;
             CrashReports?.Dispose();
+            marker.Dispose();
+            readingLogs?.Dispose();
             _host.Dispose();
             Exit();
         };

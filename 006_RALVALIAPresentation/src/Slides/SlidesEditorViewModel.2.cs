@@ -381,6 +381,7 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
                 this,
                 slideId,
                 model);
+            _canvasTextSession = session;
         }, true, true, false, true, false, cancellationToken);
         return opened ? session : null;
     }

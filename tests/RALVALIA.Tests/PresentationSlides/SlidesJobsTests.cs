@@ -91,6 +91,43 @@ public sealed class SlidesJobsTests
     }
 
     [Fact]
+    public async Task Typing_on_the_canvas_and_in_the_talk_pane_is_written_once()
+    {
+        var (core, document, editor, _) = await OpenEditorAsync();
+        using var _core = core;
+        var slide = editor.Summary.Slides[0].Id;
+        await document.EditApplyAsync(new EditCommand { Op = "element.select", Id = slide + "#title" });
+        await editor.RefreshAsync();
+        var session = await editor.BeginCanvasTextAsync(slide, slide + "#title");
+        Assert.True(editor.StageCanvasText(session!, new SetTextModelRequest { Id = slide + "#title", Runs = [new EditTextRun { Text = "Typed" }] }));
+        Assert.True(await editor.FinishCanvasTextAsync(session!), editor.RecoveryError);
+        Assert.Equal("Typed", editor.Summary.Slides[0].Title);
+
+        var block = editor.TalkPane.Paragraphs[0];
+        block.AttachEditor(() => "One.\n\nTwo.");
+        block.MarkDirty();
+        await editor.CommitTypingAsync();
+        block.AttachEditor(() => "One.\n\nTwo!");
+        block.MarkDirty();
+        await editor.CommitTypingAsync();
+        Assert.Equal("One.\n\nTwo!", (await document.TalkProjectionAsync()).Paragraphs[0].Text);
+    }
+
+    [Fact]
+    public async Task A_marquee_selection_takes_a_format_change_and_the_slide_colour_reads_back()
+    {
+        var (core, document, editor, _) = await OpenEditorAsync();
+        using var _core = core;
+        var slide = editor.Summary.Slides[0].Id;
+        Assert.True(await editor.SelectMarqueeAsync(slide, new RectValue { Width = 1280, Height = 200 }, false), editor.RecoveryError);
+        Assert.True(await editor.ApplyFormatAsync((await editor.ReadFormatSnapshotAsync())!, SlidesFormatProperty.Alignment, "center"), editor.RecoveryError);
+        Assert.NotEqual("", editor.Summary.Slides[0].Title);
+
+        await document.EditApplyAsync(new EditCommand { Op = "slide.background", SlideId = slide, Color = new ColorValue { Hex = "112233" } });
+        Assert.Equal("112233", (await editor.ReadSlideAppearanceSnapshotAsync())?.Background.Hex);
+    }
+
+    [Fact]
     public async Task Import_review_matches_the_pasted_talk_and_applies_it()
     {
         using var core = new FakeSlidesCore();
@@ -111,6 +148,24 @@ public sealed class SlidesJobsTests
         Assert.Null(review.ErrorMessage);
         Assert.Contains("close review", host.Shown);
         Assert.Contains((await document.TalkProjectionAsync()).Paragraphs, paragraph => paragraph.Text.Contains("costs went down"));
+    }
+
+    [Fact]
+    public async Task Import_review_asks_to_check_an_unsure_match_and_keeps_it()
+    {
+        using var core = new FakeSlidesCore();
+        using var document = await core.NewAsync(new NewDeckOptions { Title = "Quarterly" });
+        await document.EditApplyAsync(new EditCommand { Op = "slide.add", Title = "Costs went down" });
+        await document.EditApplyAsync(new EditCommand { Op = "slide.add", Title = "Costs went higher" });
+        var host = new SlidesTestHost();
+        using var review = new ImportReviewViewModel(document, core, host, host, await document.ImportReportAsync());
+        await review.InitializeAsync();
+        review.Talk = "The costs went.";
+        await review.MatchTalkCommand.ExecuteAsync(null);
+
+        await Assert.Single(review.Rows, row => row.NeedsCheck).KeepCommand.ExecuteAsync(null);
+        Assert.Null(review.ErrorMessage);
+        Assert.True(review.ConfirmCommand.CanExecute(null));
     }
 
     [Fact]
@@ -156,6 +211,8 @@ public sealed class SlidesJobsTests
         Assert.True(await prompt.SaveAsync(), prompt.ErrorMessage ?? editor.RecoveryError);
         Assert.False(prompt.CanSave);
         Assert.Single(editor.Details.SelectedPrompts);
+        Assert.True(editor.Details.HasPrompts);
+        Assert.Single((await document.PresentPlanAsync()).Cues);
     }
 
     [Fact]

@@ -13,6 +13,7 @@ using RALVALIA.Presentation.Slides;
 using RALVALIA.Slides.Rendering;
 using Windows.Foundation;
 using Windows.System;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 
 namespace RALVALIA.App.Slides.Editor;
 

@@ -105,11 +105,11 @@ public sealed partial class SlideCanvas
                     {
                         Op = shift ? "element.ungroup" : "element.group"
                     },
-                VirtualKey.OemOpenBrackets => new()
+                (VirtualKey)219 => new() // VK_OEM_4, "["
                 {
                     Op = "element.order", Order = shift ? "back" : "backward"
                 },
-                VirtualKey.OemCloseBrackets => new()
+                (VirtualKey)221 => new() // VK_OEM_6, "]"
                 {
                     Op = "element.order", Order = shift ? "front" : "forward"
                 },

@@ -80,9 +80,9 @@ public sealed partial class SlideCanvas : UserControl
     private const double TilePad = 0.2;
     private SlidesCanvasZoomLayout _layout;
     private bool _scrollOn;
-    private (double, double, double, double)? _tile;
+    private (double Left, double Top, double Right, double Bottom)? _tile;
     private double _tileScale;
-    private (double, double)? _intendedOrigin;
+    private (double Horizontal, double Vertical)? _intendedOrigin;
     private bool _pillRaised;
 
     private void StartDrag(

@@ -150,6 +150,102 @@ public sealed partial class SlidesAppearanceInspector : UserControl
             _ = RefreshAsync();
     }
 
+    /// <summary>
+    /// Read a fresh snapshot (or keep the pending draft's) and rebuild the fields for it: the
+    /// shape's preset, fill, line and width, or the media's trim, playback and volume.
+    /// </summary>
+    private async Task RefreshAsync()
+    {
+        if (_editor is not { } editor || _lifetime is null) return;
+        _read?.Cancel();
+        _read?.Dispose();
+        var read = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+        _read = read;
+        _needsRefresh = false;
+        _updating = true;
+        FieldsHost.IsEnabled = false;
+        _updating = false;
+
+        var pending = editor.PendingAppearanceDraft;
+        SlidesAppearanceSnapshot? snapshot = pending?.Snapshot;
+        if (snapshot is null && editor.IsFormatOpen && editor.Summary.Selection.PrimaryId is not null)
+        {
+            try { snapshot = await editor.ReadAppearanceSnapshotAsync(read.Token); }
+            catch (OperationCanceledException) { return; }
+        }
+        // A read that a newer refresh, a DataContext change or unloading overtook is dropped.
+        if (read.IsCancellationRequested || !ReferenceEquals(_editor, editor) || !ReferenceEquals(_read, read)) return;
+
+        _snapshot = snapshot;
+        _updating = true;
+        try
+        {
+            ClearFields();
+            Visibility = snapshot is null ? Visibility.Collapsed : Visibility.Visible;
+            FieldsHost.IsEnabled = snapshot is not null && !_committing && !editor.IsAppearanceWritePending;
+            _recovering = pending is not null;
+            PendingChanges.Visibility = pending is null ? Visibility.Collapsed : Visibility.Visible;
+            PendingMessage.Text = pending is null ? "Changes are waiting to be applied." : "Fix this field or cancel changes to continue.";
+            PreviewMedia.Visibility = ChoosePoster.Visibility = snapshot?.IsMedia == true ? Visibility.Visible : Visibility.Collapsed;
+            ReplaceAsset.Visibility = snapshot?.CanReplace == true ? Visibility.Visible : Visibility.Collapsed;
+            ClearPoster.Visibility = snapshot is { IsMedia: true, Media.PosterAssetID: not null } ? Visibility.Visible : Visibility.Collapsed;
+            if (snapshot is null) return;
+
+            if (snapshot.CanEditShape)
+            {
+                AddShapeChoice(snapshot.ShapePreset!);
+                _displayed[SlidesAppearanceProperty.Preset] = snapshot.ShapePreset!;
+                AddColor(SlidesAppearanceProperty.Fill, "Fill", snapshot.Fill ?? new ColorValue { Opacity = 0 });
+                AddColor(SlidesAppearanceProperty.Stroke, "Line", snapshot.Stroke ?? new ColorValue { Opacity = 0 });
+                _displayed[SlidesAppearanceProperty.Fill] = _colors[SlidesAppearanceProperty.Fill];
+                _displayed[SlidesAppearanceProperty.Stroke] = _colors[SlidesAppearanceProperty.Stroke];
+                Number(SlidesAppearanceProperty.StrokeWidth, "Line width", snapshot.StrokeWidth, 0, 100);
+            }
+            if (snapshot.IsMedia)
+            {
+                var media = snapshot.Media;
+                // Trim times are seconds, up to a day; volume runs from 0 to 1.
+                Number(SlidesAppearanceProperty.TrimStart, "Start at (seconds)", media.TrimStart, 0, 24 * 60 * 60);
+                Flag(SlidesAppearanceProperty.HasTrimEnd, "End early", media.TrimEnd is not null);
+                if (media.TrimEnd is { } end) Number(SlidesAppearanceProperty.TrimEnd, "End at (seconds)", end, 0, 24 * 60 * 60);
+                Flag(SlidesAppearanceProperty.Autoplay, "Play automatically", media.Autoplay);
+                Flag(SlidesAppearanceProperty.Loop, "Loop", media.Loop);
+                Number(SlidesAppearanceProperty.Volume, "Volume", media.Volume, 0, 1);
+            }
+
+            if (pending is not null)
+            {
+                // While a draft is pending only its own field can be changed: fix it or cancel.
+                foreach (var field in _fields) field.Value.IsEnabled = field.Key == pending.Property;
+                if (_fields.TryGetValue(pending.Property, out var drafted))
+                {
+                    if (drafted is CheckBox check) check.IsChecked = bool.TryParse(pending.Value, out var on) && on;
+                    else if (drafted is Button) _colors[pending.Property] = pending.Value;
+                }
+                FocusField(pending.Property);
+            }
+            else if (_focusAfterRefresh is { } focus)
+            {
+                _focusAfterRefresh = null;
+                // Focus goes back only when the refresh shows the same element.
+                if (focus.ElementId == snapshot.ElementId) FocusField(focus.Property);
+            }
+        }
+        finally { _updating = false; }
+
+        void Number(SlidesAppearanceProperty property, string name, double value, double minimum, double maximum)
+        {
+            AddNumber(property, name, value, minimum, maximum);
+            _displayed[property] = value.ToString("R", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        void Flag(SlidesAppearanceProperty property, string name, bool value)
+        {
+            AddFlag(property, name, value);
+            _displayed[property] = value.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+    }
+
     private void AddField(Control field, SlidesAppearanceProperty property, string name)
     {
         field.Tag = property;

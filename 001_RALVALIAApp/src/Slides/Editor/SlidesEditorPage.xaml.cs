@@ -23,6 +23,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Windows.System;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
 using RALVALIA.App.Slides.Story;
 using RALVALIA.Presentation.Slides.Services;
 using Microsoft.UI.Dispatching;
@@ -134,7 +135,7 @@ public sealed partial class SlidesEditorPage : UserControl, ISlidesPreviewOwner
     }
 
     void OnLiveStoryModeChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
-    { if (args.PropertyName == nameof(SlideStoryState.IsOpen)) UpdateLiveStoryMode(); }
+    { if (args.PropertyName == nameof(SlidesStoryViewModel.IsOpen)) UpdateLiveStoryMode(); }
 
     void UpdateLiveStoryMode()
     {

@@ -23,8 +23,9 @@ public enum AnnotationPlayfulKind
 
     // The further gestures the presenter and the audience view name.
     NextSlide = 6,
-    Reporter = 7,
-    Fireworks = 8,
+    // The navigation's names for the two gestures that can turn to the next slide.
+    Reporter = Tear,
+    Fireworks = PeelCorner,
     IndexTabPeel = 9,
     AnswerNote = 10,
     Callout = 11,

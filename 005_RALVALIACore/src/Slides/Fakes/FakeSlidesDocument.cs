@@ -120,8 +120,8 @@ public sealed class FakeSlidesDocument : ISlidesDocument
         {
             return Run(() =>
             {
+                // Selecting leaves the revision where it is, as the native document does.
                 Select(command);
-                Bump("edit.apply");
                 return Result(true, null, []);
             }, cancellationToken);
         }
@@ -295,6 +295,7 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                 .Select((slide, index) => (slide, index))
                 .Where(item => !item.slide.Hidden && FakeText.WordCount(item.slide.Script) == 0)
                 .Select(item => new SlideNeedingClick { Id = item.slide.Id, SlideIndex = item.index, Title = item.slide.Title }));
+            facts.Prompts.AddRange(_deck.Slides.SelectMany(slide => slide.Cues));
             if (request?.SlideId is { } slideId) facts.Slide = SlideFactsOf(SlideOf(slideId, "details.facts"), rehearsals);
             if (request?.AllSlides == true) facts.Slides.AddRange(_deck.Slides.Select(slide => SlideFactsOf(slide, rehearsals)));
             return facts;
@@ -322,6 +323,7 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                     NeedsClick = count == 0,
                     ClickSteps = slide.Points.Count,
                 });
+                plan.Cues.AddRange(slide.Cues.Select(cue => new PresentCue { SlideIndex = index, Cue = cue }));
                 wordStart += count;
             }
             plan.Talk = string.Join("\n\n", plan.Slides.Select(slide => slide.Spoken).Where(text => text.Length > 0));
@@ -674,7 +676,8 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             case "element.set_text_model":
             {
                 var (slide, point) = ElementOf(command.Id ?? _selected.FirstOrDefault(), op);
-                var text = command.Runs is { } runs ? string.Concat(runs.Select(run => run.Text)) : command.Text ?? "";
+                // A request that leaves both the text and its runs out keeps the words.
+                var text = command.Runs is { } runs ? string.Concat(runs.Select(run => run.Text)) : command.Text ?? TextOf((slide, point));
                 if (point < 0) slide.Title = text;
                 else slide.Points[point] = text;
                 return (null, []);
@@ -899,7 +902,7 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             SlideIndex = index,
             SlideId = slide.Id,
             NotesSource = mine is null ? "notes" : "talk",
-            State = text.Trim().Length == 0 ? "empty" : mine?.Any(link => !link.Sure && !link.Kept) == true ? "unsure" : "matched",
+            State = text.Trim().Length == 0 ? "empty" : mine?.Any(link => !link.Sure && !link.Kept) == true ? "check" : "words",
             Line = FakeText.FirstWords(text, 12),
             Label = slide.Title,
             OpenParagraph = mine?.FirstOrDefault(link => !link.Sure && !link.Kept)?.Paragraph,
