@@ -85,6 +85,8 @@ public sealed class SlidesJobsTests
         Assert.Equal(added, editor.Filmstrip.Slides[0].Id);
         Assert.True(await editor.Filmstrip.ApplyContextAsync(added, SlideContextAction.ToggleHidden));
         Assert.True(editor.Summary.Slides.Single(slide => slide.Id == added).Hidden);
+        Assert.True(await editor.Filmstrip.ApplyContextAsync(added, SlideContextAction.New));
+        Assert.Equal((3, 1), (editor.Filmstrip.Slides.Count, editor.Summary.Selection.SlideIndex));
         Assert.True(await editor.Filmstrip.ApplyContextAsync(added, SlideContextAction.Delete));
         Assert.DoesNotContain(editor.Filmstrip.Slides, slide => slide.Id == added);
         Assert.False(editor.HasRecoveryError, editor.RecoveryError);
@@ -114,7 +116,7 @@ public sealed class SlidesJobsTests
     }
 
     [Fact]
-    public async Task A_marquee_selection_takes_a_format_change_and_the_slide_colour_reads_back()
+    public async Task A_marquee_selection_takes_format_changes_and_the_slide_colour_reads_back()
     {
         var (core, document, editor, _) = await OpenEditorAsync();
         using var _core = core;
@@ -122,6 +124,9 @@ public sealed class SlidesJobsTests
         Assert.True(await editor.SelectMarqueeAsync(slide, new RectValue { Width = 1280, Height = 200 }, false), editor.RecoveryError);
         Assert.True(await editor.ApplyFormatAsync((await editor.ReadFormatSnapshotAsync())!, SlidesFormatProperty.Alignment, "center"), editor.RecoveryError);
         Assert.NotEqual("", editor.Summary.Slides[0].Title);
+        Assert.True(await editor.ApplyFormatAsync((await editor.ReadFormatSnapshotAsync())!, SlidesFormatProperty.SlideTargetSeconds, "90"), editor.RecoveryError);
+        var facts = await document.DetailsFactsAsync(new DetailsRequest { SlideId = slide });
+        Assert.Equal((90d, 50d), (facts.Slide!.TargetSeconds, facts.TargetMinutes));
 
         await document.EditApplyAsync(new EditCommand { Op = "slide.background", SlideId = slide, Color = new ColorValue { Hex = "112233" } });
         Assert.Equal("112233", (await editor.ReadSlideAppearanceSnapshotAsync())?.Background.Hex);
@@ -190,7 +195,7 @@ public sealed class SlidesJobsTests
         host.SavePath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".sayaslides");
         try
         {
-            await editor.SaveAsCommand.ExecuteAsync(null);
+            await editor.SaveCommand.ExecuteAsync(null);
 
             Assert.False(editor.HasRecoveryError, editor.RecoveryError);
             Assert.True(File.Exists(host.SavePath));

@@ -844,7 +844,7 @@ public sealed class AnnotationCompositionRenderer : IDisposable
                 _markOpacities[mark] = opacity;
             }
                 // Spring-scaled marks scale their segments about the centre of the mark's bounds.
-                if (source.Kind == AnnotationMarkKind.SpringScale)
+                if (source.Kind == AnnotationMarkKind.Stamp)
                 {
                     var staple = AnnotationVisualMath.MarkScale(
                         source, frame.Timestamp, frame.ReduceMotion);
@@ -859,15 +859,15 @@ public sealed class AnnotationCompositionRenderer : IDisposable
                 // Fills are drawn only for marks with a filled path that are currently visible.
                 if (AnnotationPreparedMarkIndex.HasFilled(source) && opacity > 0)
                     Filled(source,opacity,factor,AnnotationVisualMath.MarkScale(source,frame.Timestamp,frame.ReduceMotion),mark);
-            var keyPoint = !AnnotationPreparedMarkIndex.HasFilled(source) && (source.Kind == AnnotationMarkKind.Defer ||
+            var keyPoint = !AnnotationPreparedMarkIndex.HasFilled(source) && (source.Kind == AnnotationMarkKind.StickyNote ||
                            AnnotationVisualMath.IsKeyPoint(source));
             if (!keyPoint || opacity <= 0)
             {
                 HideMarkCard(mark);
             }
-            // Note cards and mark text are handled only for Defer and SpringScale marks. `is A or
+            // Note cards and mark text are handled only for StickyNote and Stamp marks. `is A or
             // B` binds before `&&`, so the opacity check applies to both kinds.
-            if (source.Kind is AnnotationMarkKind.Defer or AnnotationMarkKind.SpringScale && opacity > 0)
+            if (source.Kind is AnnotationMarkKind.StickyNote or AnnotationMarkKind.Stamp && opacity > 0)
             {
                 if (keyPoint)
                 {
@@ -964,14 +964,14 @@ public sealed class AnnotationCompositionRenderer : IDisposable
         for (var i = 0; i < frame.PlayfulEffects.Count; i++)
         {
             var effect = frame.PlayfulEffects[i];
-            if (effect.Kind == AnnotationPlayfulKind.Scratch)
+            if (effect.Kind == AnnotationPlayfulKind.ScratchOff)
             {
                 // Scratch and finished tears are drawn through apertures that show the authored
                 // underlay. Both need the underlay capture this frame.
                 snapshotShown |= DrawScratch(i, effect, size, ref scratch);
                 continue;
             }
-            if (effect.Kind is AnnotationPlayfulKind.HiddenText && effect.UnderlayKey is not null &&
+            if (effect.Kind is AnnotationPlayfulKind.Tear && effect.UnderlayKey is not null &&
                 AnnotationVisualMath.EffectProgress(effect, frame.Timestamp, frame.ReduceMotion) >= 1)
             {
                 snapshotShown |= DrawRetainedTear(i, effect, size);
@@ -991,7 +991,7 @@ public sealed class AnnotationCompositionRenderer : IDisposable
                 Label(effect.Id, AnnotationTextPreparationIndex.EffectText(effect), effect.Bounds, factor);
                 continue;
             }
-            if (effect.Kind is AnnotationPlayfulKind.HiddenText or AnnotationPlayfulKind.Crumple or AnnotationPlayfulKind.PaperPeel)
+            if (effect.Kind is AnnotationPlayfulKind.Tear or AnnotationPlayfulKind.Crumple or AnnotationPlayfulKind.PeelCorner)
             {
                 // Effects without an underlay key reveal the next-slide capture, and keyed ones
                 // reveal the authored underlay. The matching capture is bound below.
@@ -1007,7 +1007,7 @@ public sealed class AnnotationCompositionRenderer : IDisposable
                 // An unfinished tear or crumple also paints the clean-slide capture (folds and
                 // crumpled pieces), so that capture must stay bound.
                 pointerVisible |= live &&
-                    effect.Kind is AnnotationPlayfulKind.HiddenText or
+                    effect.Kind is AnnotationPlayfulKind.Tear or
                     AnnotationPlayfulKind.Crumple &&
                     AnnotationVisualMath.EffectProgress(effect, frame.Timestamp, frame.ReduceMotion) < 1;
             }
@@ -1072,7 +1072,7 @@ public sealed class AnnotationCompositionRenderer : IDisposable
     }
 
     /// <summary>
-    /// Counts effects that will take a motion slot in Apply. HiddenText with an underlay key and
+    /// Counts effects that will take a motion slot in Apply. Tear with an underlay key and
     /// full progress is drawn as a retained tear and takes no slot.
     /// </summary>
     private static bool FitsMotionBudget(AnnotationOverlayFrame frame)
@@ -1081,8 +1081,8 @@ public sealed class AnnotationCompositionRenderer : IDisposable
         for (var i = 0; i < frame.PlayfulEffects.Count; i++)
         {
             var effect = frame.PlayfulEffects[i];
-            if (effect.Kind is AnnotationPlayfulKind.Crumple or AnnotationPlayfulKind.PaperPeel ||
-                effect.Kind == AnnotationPlayfulKind.HiddenText &&
+            if (effect.Kind is AnnotationPlayfulKind.Crumple or AnnotationPlayfulKind.PeelCorner ||
+                effect.Kind == AnnotationPlayfulKind.Tear &&
                 (effect.UnderlayKey is null ||
                 AnnotationVisualMath.EffectProgress(effect, frame.Timestamp, frame.ReduceMotion) < 1))
             {
@@ -1200,7 +1200,7 @@ public sealed class AnnotationCompositionRenderer : IDisposable
         _spotSoft.IsVisible = spotlight;
         // The lens is shown only when a clean capture source exists, because it magnifies that
         // capture.
-        _lens.IsVisible = point.HasValue && frame.Effect == AnnotationPointerEffect.Lens && _cleanSource is not null;
+        _lens.IsVisible = point.HasValue && frame.Effect == AnnotationPointerEffect.Magnifier && _cleanSource is not null;
         if (point is not null)
         {
             var current = point.Value;
@@ -1210,7 +1210,7 @@ public sealed class AnnotationCompositionRenderer : IDisposable
                 _laserGeometry.Center = center;
                 _laserGeometry.Radius = new Vector2(5);
             }
-            else if (frame.Effect == AnnotationPointerEffect.Lens)
+            else if (frame.Effect == AnnotationPointerEffect.Magnifier)
             {
                 // Lens window is 164×116, centred on the pointer, with the clean capture scaled 2×
                 // about the same point.
@@ -1404,8 +1404,8 @@ public sealed class AnnotationCompositionRenderer : IDisposable
         var effectiveBounds = effect.Bounds;
         // Every reveal needs its capture source and must pass RevealAuthorized. Crumple also needs
         // the clean capture. Keyed effects are further limited to the authority's region.
-        if (effect.Kind is AnnotationPlayfulKind.HiddenText or AnnotationPlayfulKind.Scratch
-            or AnnotationPlayfulKind.Crumple or AnnotationPlayfulKind.PaperPeel)
+        if (effect.Kind is AnnotationPlayfulKind.Tear or AnnotationPlayfulKind.ScratchOff
+            or AnnotationPlayfulKind.Crumple or AnnotationPlayfulKind.PeelCorner)
         {
             if (source is null || effect.Kind == AnnotationPlayfulKind.Crumple && _cleanSource is null ||
                 !AnnotationVisualMath.RevealAuthorized(
@@ -1446,7 +1446,7 @@ public sealed class AnnotationCompositionRenderer : IDisposable
         slot.Flap.RotationAngleInDegrees = 0;
         switch (effect.Kind)
         {
-            case AnnotationPlayfulKind.HiddenText:
+            case AnnotationPlayfulKind.Tear:
             {
                 if (source is null)
                 {
@@ -1518,7 +1518,7 @@ public sealed class AnnotationCompositionRenderer : IDisposable
                 }
                 return true;
             }
-            case AnnotationPlayfulKind.PaperPeel:
+            case AnnotationPlayfulKind.PeelCorner:
             {
                 if (source is null)
                 {

@@ -691,7 +691,7 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
         // notes are dropped.
         if (await DialogFit.ShowFittedAsync(dialog).ConfigureAwait(true) != ContentDialogResult.Primary
             || epoch != _session.Epoch || string.IsNullOrWhiteSpace(box.Text)) return;
-        await _session.PlayAsync(AnnotationPlayfulKind.Note,
+        await _session.PlayAsync(AnnotationPlayfulKind.StickyNote,
             new AnnotationBounds(point.X, point.Y, 240, 140), box.Text, path: null, pin: pin)
             .ConfigureAwait(true);
     }
@@ -739,9 +739,9 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
     {
         var effect = _strokeTool switch
         {
-            AnnotationTool.Laser => AnnotationPointerEffect.Focus,
-            AnnotationTool.Spotlight => AnnotationPointerEffect.Presence,
-            AnnotationTool.Magnifier => AnnotationPointerEffect.Lens,
+            AnnotationTool.Laser => AnnotationPointerEffect.Laser,
+            AnnotationTool.Spotlight => AnnotationPointerEffect.Spotlight,
+            AnnotationTool.Magnifier => AnnotationPointerEffect.Magnifier,
             _ => AnnotationPointerEffect.None,
         };
         // With no effect, the session gets no point.

@@ -8,6 +8,7 @@ internal sealed class FakeSlide
     public List<string> Points { get; } = new();
     public bool Hidden { get; set; }
     public string? BackgroundHex { get; set; }
+    public double? TargetSeconds { get; set; }
     public List<Contracts.CueValue> Cues { get; } = new();
     /// <summary>The live story items placed on this slide: element anchors and effects, by item id.</summary>
     public List<Contracts.LiveStoryChip> Live { get; } = new();
@@ -28,6 +29,7 @@ internal sealed class FakeSlide
             Script = Script,
             Hidden = Hidden,
             BackgroundHex = BackgroundHex,
+            TargetSeconds = TargetSeconds,
         };
         clone.Points.AddRange(Points);
         clone.Cues.AddRange(Cues.Select(cue => cue with { Choices = cue.Choices.ToList() }));

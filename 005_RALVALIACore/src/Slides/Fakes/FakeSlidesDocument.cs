@@ -35,7 +35,8 @@ public sealed class FakeSlidesDocument : ISlidesDocument
         _report = report ?? new ImportReport();
     }
 
-    public string FilePath => _filePath ?? FakeText.SafeFileName(_deck.Title) + ".sayaslides";
+    /// <summary>Null until the deck is saved or opened from its own file, as the native document answers.</summary>
+    public string? FilePath => _filePath;
 
     public long Revision => Interlocked.Read(ref _revision);
 
@@ -601,7 +602,7 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             case "slide.insert":
             {
                 var slide = new FakeSlide { Title = command.Title ?? command.Text ?? "Untitled slide" };
-                var at = op == "slide.insert" ? command.Index ?? _deck.Slides.Count : (command.AfterIndex ?? _deck.SelectedIndex) + 1;
+                var at = op == "slide.insert" && command.Index is { } index ? index : (command.AfterIndex ?? _deck.SelectedIndex) + 1;
                 _deck.Slides.Insert(Math.Clamp(at, 0, _deck.Slides.Count), slide);
                 _deck.SelectedIndex = _deck.Slides.IndexOf(slide);
                 _selected.Clear();
@@ -647,6 +648,8 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                 Target().BackgroundHex = command.Color?.Hex;
                 return (null, []);
             case "slide.target":
+                Target().TargetSeconds = command.Seconds;
+                return (null, []);
             case "deck.target":
                 _deck.TargetMinutes = command.Minutes;
                 return (null, []);
@@ -915,10 +918,14 @@ public sealed class FakeSlidesDocument : ISlidesDocument
         var words = FakeText.WordCount(slide.Script);
         var rehearsed = rehearsals.Where(item => item.SlideId == slide.Id).Sum(item => item.Seconds);
         var seconds = rehearsed > 0 ? rehearsed : words * 60 / WordsPerMinute;
+        // A slide without its own target gets its share of the deck's.
+        var target = slide.TargetSeconds ?? (_deck.TargetMinutes ?? 50.0) * 60 / Math.Max(1, _deck.Slides.Count(item => !item.Hidden));
         return new SlideFacts
         {
             Words = words,
             Seconds = seconds,
+            TargetSeconds = target,
+            OverTarget = seconds > target,
             Heading = slide.Title,
             DurationLine = SlidesDurationText.Spoken(seconds),
             StartsWith = "word",
