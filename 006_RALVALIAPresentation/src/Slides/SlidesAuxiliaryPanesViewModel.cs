@@ -39,6 +39,9 @@ public sealed partial class SlidesAuxiliaryPanesViewModel : ObservableObject
     // "deliberately moving something" — see NoteCanvasPress and CanvasPressMemory.
     private DateTimeOffset _canvasPressedAt = DateTimeOffset.MinValue;
 
+    // Until this moment the panes open nothing on their own (see BeginCompoundEdit).
+    private DateTimeOffset _pausedUntil = DateTimeOffset.MinValue;
+
     private const double SidePaneWidth = 300;        // matches _sidePanel.Width in XAML — two can be open
     private const double CompactTalkPaneWidth = 220; // talk-and-slides pane that still fits with both
                                                      // panels open and a usable centre column
@@ -151,7 +154,16 @@ public sealed partial class SlidesAuxiliaryPanesViewModel : ObservableObject
 
     /// <summary>Selecting reveals Format — but not once dismissed, or while Format is already open. [PR-QA-2]</summary>
     public bool OpensFormatOnSelection =>
-        Mode == SlidesAuxiliaryMode.Slides && SidePanel != SlidesAuxiliarySidePanel.Format && !_formatDismissed && !_objectDeselected;
+        Mode == SlidesAuxiliaryMode.Slides && SidePanel != SlidesAuxiliarySidePanel.Format && !_formatDismissed && !_objectDeselected
+        && _time.GetUtcNow() >= _pausedUntil;
+
+    /// <summary>
+    /// Holds back opening Format on selection while one user action runs (a context menu is open),
+    /// until EndCompoundEdit, or on its own once restoreAfter has passed.
+    /// </summary>
+    public void BeginCompoundEdit(ActivityPauseReason reason, TimeSpan restoreAfter) => _pausedUntil = _time.GetUtcNow() + restoreAfter;
+
+    public void EndCompoundEdit() => _pausedUntil = DateTimeOffset.MinValue;
 
     /// <summary>Fed from the shell's canvas bindings: nothing to format means nothing to show. [PR-QA-2c]</summary>
     public void UpdateObjectSelection(bool hasSelectedObject) => _objectDeselected = !hasSelectedObject;

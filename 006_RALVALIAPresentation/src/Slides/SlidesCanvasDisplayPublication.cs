@@ -77,6 +77,16 @@ public sealed class SlidesCanvasDisplayPublication
         return true;
     }
 
+    /// <summary>Make <paramref name="owner"/> the preview's owner before it has a list to show, such as
+    /// at the start of a drag; a preview placed by another owner is dropped, and only this owner can
+    /// now release or end the preview.</summary>
+    public void BeginPreview(object owner)
+    {
+        ArgumentNullException.ThrowIfNull(owner);
+        ClearPreview();
+        _previewOwner = owner;
+    }
+
     public void ReleasePreview(object owner)
     {
         if (!ReferenceEquals(owner, _previewOwner))

@@ -10,6 +10,14 @@ public enum CanvasTextKeyAction
     Swallow,
 }
 
+/// <summary>
+/// Why the panes hold back their own activity for a while; see SlidesAuxiliaryPanesViewModel.BeginCompoundEdit.
+/// </summary>
+public enum ActivityPauseReason
+{
+    UserInitiated,
+}
+
 public enum FilmstripMove
 {
     Previous,

@@ -28,7 +28,7 @@ public sealed partial class SlideCanvas
         var item = new MenuFlyoutItem { Text = text };
         AutomationProperties.SetName(item, text);
         item.Click += async (_, _) => await ApplyTableCommandAsync(operation(), null, null);
-        _tableTextMenu.Items.Add(item);
+        TableContextMenu.Items.Add(item);
     }
     /// <summary>
     /// The action runs on click and its task is awaited there.
@@ -38,7 +38,7 @@ public sealed partial class SlideCanvas
         var item = new MenuFlyoutItem { Text = text };
         AutomationProperties.SetName(item, text);
         item.Click += async (_, _) => await action();
-        _tableTextMenu.Items.Add(item);
+        TableContextMenu.Items.Add(item);
     }
     private Task CopyTableTextAsync() => CopyTableCellsAsync(false);
     private Task CopyTableStrictAsync() => CopyTableCellsAsync(true);

@@ -453,7 +453,7 @@ public sealed partial class SlideCanvas : UserControl
             var total = rows ? snapshot.Frame.Height : snapshot.Frame.Width;
             // A drag starts only when the snapshot has one stored size per track. Otherwise it is
             // ignored and no preview begins.
-            if (sizes is null || sizes.Count != trackCount || ViewModel is null)
+            if (sizes is null || sizes.Count != trackCount || _viewModel is null)
             {
                 return;
             }
@@ -463,7 +463,7 @@ public sealed partial class SlideCanvas : UserControl
                 rows,
                 index,
                 ResolveTableTracks(sizes, trackCount, total),
-                ViewModel);
+                _viewModel);
             _surfacePublication.BeginPreview(_tableResize);
             if (_inlineEditor is not null)
             {
@@ -483,7 +483,7 @@ public sealed partial class SlideCanvas : UserControl
             }
             // The first preview is drawn at once so the guide line appears before the first delta
             // arrives.
-            TryApplyTableResizePreview(_requestedList ?? ViewModel.LastAcceptedDisplayList!);
+            TryApplyTableResizePreview(_requestedList ?? _viewModel.DisplayList!);
         };
         thumb.DragDelta += (_, e) =>
         {
@@ -509,14 +509,14 @@ public sealed partial class SlideCanvas : UserControl
             delta = SlidesTableInteraction.ConstrainBoundaryDelta(
                 current,
                 delta,
-                Math.Min(minimum, total / resize.Preview.Count),
+                Math.Min(minimum, total / resize.Preview.Length),
                 total);
             // The delta moves space from one neighbour to the other, so the preview sum stays
             // equal to the snapshot's track sum.
             preview[index] += delta;
             preview[index + 1] -= delta;
             resize.Preview = preview;
-            TryApplyTableResizePreview(_requestedList ?? resize.ViewModel.LastAcceptedDisplayList!);
+            TryApplyTableResizePreview(_requestedList ?? resize.ViewModel!.DisplayList!);
         };
         thumb.DragCompleted += async (_, _) =>
         {
@@ -642,27 +642,11 @@ public sealed partial class SlideCanvas : UserControl
 
     private async void OnSurfaceDoubleTapped(object sender, DoubleTappedRoutedEventArgs args)
     {
-        if (_viewModel is not { CanEditText: true } || IsEditingText || ActiveTextEditor is not null || ReferenceEquals(args.OriginalSource, TextEditor))
+        if (_viewModel is not { CanEditText: true } || _textEditStarting || _inlineEditor is not null || ReferenceEquals(args.OriginalSource, TextEditor))
         {
             return;
         }
-        // The table hit test runs before SelectAtAsync, because selecting can change what lies
-        // under the point.
-        var clickedTable = await HitTestTableForIntentAsync(args.GetPosition(RenderedSurface));
-        if (await ViewModel.SelectAtAsync(args.GetPosition(RenderedSurface), RenderedSurface.ActualWidth, RenderedSurface.ActualHeight))
-        {
-            if (clickedTable is not null)
-            {
-                args.Handled = true;
-                await EnterInlineTableModeAsync();
-                return;
-            }
-            OpenRequestedTextEdit();
-            if (ViewModel.TextEditRequest is not null)
-            {
-                args.Handled = true;
-            }
-        }
+        InlineTableEditDoubleTapped(sender, args);
     }
 
     private async void OpenRequestedTextEdit()
@@ -675,7 +659,7 @@ public sealed partial class SlideCanvas : UserControl
             _textEditStarting = true;
             try
             {
-                await BeginInlineTextAsync(request.ElementId, request.SelectAll, true);
+                await BeginInlineTextAsync(request.ElementId, request.StartTyping, true);
             }
             finally
             {

@@ -25,7 +25,7 @@ namespace RALVALIA.App.Slides.Editor;
 public sealed partial class SlideCanvas
 {
     private readonly Dictionary<EditTextRun, List<InlineNativeFormat>> _inlineFormattingBaseline = new();
-    private readonly List<(Border Cell, SlidesTableCellGeometry Geometry)> _tableCellChrome = [];
+    private readonly List<(Border Element, SlidesTableCellGeometry Cell)> _tableCellChrome = [];
     private List<EditTextRun> _inlineRuns = [];
     private string _inlineWords = "";
     private double _inlineScale = 1;
@@ -494,7 +494,7 @@ public sealed partial class SlideCanvas
         {
             return;
         }
-        UiDispatch.Post(DispatcherQueue, DispatcherQueuePriority.Low, RaiseInlineFieldProblem);
+        UiDispatch.Post(DispatcherQueue, DispatcherQueuePriority.Low, AnnounceInlineFieldMessage);
     }
 
     private static bool TryInlineColor(string text, out ColorValue color) =>

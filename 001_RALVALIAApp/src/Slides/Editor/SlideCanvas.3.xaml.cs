@@ -85,14 +85,14 @@ public sealed partial class SlideCanvas
     MenuFlyout MakeContextMenu(string sourceId) {
         var menu = new MenuFlyout();
         var edit = new MenuFlyoutItem { Text = "Edit text", IsEnabled = false };
-        edit.Click += (_, _) => ShowInlineTextEditAsync(_viewModel?.SelectedElementIds.FirstOrDefault() ?? sourceId);
+        edit.Click += async (_, _) => await BeginInlineTextAsync(_viewModel?.SelectedElementIds.FirstOrDefault() ?? sourceId);
         AutomationProperties.SetName(edit, edit.Text);
         menu.Items.Add(edit);
 
         if (_viewModel?.DisplayList?.Elements.Any(element => element.Kind == "table") == true) {
             var editTable = new MenuFlyoutItem { Text = "Edit table", IsEnabled = true };
             AutomationProperties.SetName(editTable, editTable.Text);
-            editTable.Click += (_, _) => OpenTableEditor();
+            editTable.Click += OnEditTable;
             menu.Items.Add(editTable);
         }
 
@@ -134,23 +134,20 @@ public sealed partial class SlideCanvas
         menu.Items.Add(new MenuFlyoutSeparator());
         AddItem(menu, "Delete", new EditCommand { Op = "element.delete" }, sourceId, CanDelete(sourceId));
         foreach (var action in SlidesTemplateObjects.ContextActions(_viewModel?.DisplayList, sourceId)) { AddItem(menu, action.Title, action.Command, sourceId, action.Enabled); }
-        var menuOpen = false;
-        long openingGeneration = 0;
-        menu.Closed += (_, _) => {
-            menuOpen = false;
-            _viewModel?.Panes.EndCompoundEdit();
-        };
+        _contextMenu = menu;
+        _contextEditItem = edit;
+        _contextOrigin = origin;
+        _contextSourceId = sourceId;
+        _contextSlideId = slideId;
+        menu.Closed += OnContextMenuClosed;
+        menu.Closed += (_, _) => _viewModel?.Panes.EndCompoundEdit();
         menu.Opening += (_, _) => {
             // While the menu is open, pane activity is held in one compound edit, which is ended
             // on Closed. Opening and Closed must stay paired, or the edit stays open until its
             // 30-second restore.
             _viewModel?.Panes.BeginCompoundEdit(ActivityPauseReason.UserInitiated, restoreAfter: TimeSpan.FromSeconds(30));
-            menuOpen = true;
-            // The generation wraps without overflow checks and skips 0, so 0 only ever means the
-            // menu has never opened.
-            openingGeneration = unchecked(openingGeneration + 1);
-            if (openingGeneration == 0) { openingGeneration = 1; }
         };
+        menu.Opening += OnContextMenuOpening;
         return menu;
     }
 

@@ -168,10 +168,10 @@ public sealed partial class SlideCanvas
                 args.KeyStatus.WasKeyDown, viewModel.InsertTextCommand.IsRunning
                                             || viewModel.TextEditRequest is not null
                                             || _textEditStarting);
-            if (textAction != CanvasTextKeyAction.None)
+            if (textAction != CanvasTextKeyAction.NotHandled)
             {
                 args.Handled = true;
-                if (textAction == CanvasTextKeyAction.CreateTextbox &&
+                if (textAction == CanvasTextKeyAction.InsertText &&
                     viewModel.InsertTextCommand.CanExecute(null))
                     await viewModel.InsertTextCommand.ExecuteAsync(
                         null);
@@ -327,7 +327,7 @@ public sealed partial class SlideCanvas
         // must exist or the offset would be clamped to the old content size.
         FitAndUpdateNow();
         CanvasScroller.UpdateLayout();
-        CanvasScroller.ChangeView(origin.Horizontal, origin.Vertical, null,
+        CanvasScroller.ChangeView(origin.X, origin.Y, null,
             disableAnimation: true);
         // The intended origin is cleared once the real offsets are in place. OnCanvasViewChanged
         // clears it too.

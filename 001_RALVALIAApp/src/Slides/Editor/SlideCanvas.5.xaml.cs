@@ -74,6 +74,13 @@ public sealed partial class SlideCanvas : UserControl
     /// </summary>
     private sealed class TableTrackResize
     {
+        internal TableTrackResize() { }
+        [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+        internal TableTrackResize(SlidesTableSnapshot snapshot, double scale, bool rows, int index, double[] tracks, SlidesEditorViewModel viewModel)
+        {
+            Snapshot = snapshot; Scale = scale; Rows = rows; Index = index; Original = tracks; Preview = tracks; ViewModel = viewModel;
+        }
+        internal SlidesEditorViewModel? ViewModel { get; init; }
         internal required SlidesTableSnapshot Snapshot { get; init; }
         internal required double[] Original { get; init; }
         internal required double[] Preview { get; set; }

@@ -15,6 +15,14 @@ namespace RALVALIA.App.Slides.Editor;
 
 public sealed partial class SlideCanvas
 {
+    // The element menu last built and what it was opened on.
+    private MenuFlyout _contextMenu = new();
+    private MenuFlyoutItem _contextEditItem = new();
+    private SlidesEditorViewModel? _contextOrigin;
+    private string _contextSourceId = "";
+    private string? _contextSlideId;
+    private bool _menuOpen;
+    private long _menuOpeningGeneration;
     /// <summary>
     /// Runs each time the right-click menu opens; it enables entries for the element under the
     /// pointer and may first wait for a pending nudge, so state is captured up front.
@@ -26,7 +34,7 @@ public sealed partial class SlideCanvas
         var origin_ = _contextOrigin;
         var sourceId = _contextSourceId;
         var slideId = _contextSlideId;
-        var lifetime = _lifetime.Token;
+        var lifetime = _viewLifetime?.Token ?? new CancellationToken(canceled: true);
         _menuOpen = true;
         // Each opening gets its own number; closing the menu or opening it again makes an older
         // run stale, so its results are dropped.
@@ -75,7 +83,7 @@ public sealed partial class SlideCanvas
         var origin_ = _contextOrigin;
         var sourceId = _contextSourceId;
         var slideId = _contextSlideId;
-        var lifetime = _lifetime.Token;
+        var lifetime = _viewLifetime?.Token ?? new CancellationToken(canceled: true);
         // Copy does nothing if the menu's view model is gone or replaced, or the canvas is
         // shutting down.
         if (origin_ is null || slideId is null ||

@@ -125,8 +125,20 @@ namespace RALVALIA.App.Slides.Editor {
         selectionStart = start;
         selectionLength = Math.Abs(end - start);
       }
-      if (await ApplyTableCommandAsync(new TableApplyRequest { Operation = "paste", Range = address, Text = text, SelectionStart = selectionStart, SelectionLength = selectionLength })) { FocusTableEditor(); }
+      if (await ApplyTableCommandAsync(new TableApplyRequest { Operation = "paste", Range = TableRangeValue(address), Text = new TableTextValue { Runs = [new EditTextRun { Text = text }] }, SelectionStart = selectionStart, SelectionLength = selectionLength })) { FocusTableEditor(); }
       return true;
+    }
+    private void FocusTableEditor() => _inlineEditor?.Focus(FocusState.Programmatic);
+    /// <summary>
+    /// The cell text changed after the snapshot was read, so its character offsets no longer
+    /// fit: the user is told and the snapshot is read again.
+    /// </summary>
+    private async Task ReportInlineTextChangedAfterTableSnapshotAsync(SlidesTableSnapshot snapshot) {
+      var origin = _viewModel;
+      if (origin == null) { return; }
+      origin.ReportTableInputFailure("The cell text changed before the paste. Try the paste again.");
+      var committed = await origin.ReadTableSnapshotAsync(_viewLifetime?.Token ?? new CancellationToken(true));
+      if (committed != null && ReferenceEquals(origin, _viewModel) && ReferenceEquals(snapshot, _tableSnapshot)) { _tableSnapshot = committed; UpdateTableChrome(); }
     }
   }
 }

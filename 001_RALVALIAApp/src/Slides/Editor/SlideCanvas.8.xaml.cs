@@ -111,7 +111,7 @@ public sealed partial class SlideCanvas : UserControl
             if (shift && args.Key is VirtualKey.Up or VirtualKey.Right or VirtualKey.Down or VirtualKey.Left)
             {
                 args.Handled = true; var rows = args.Key is VirtualKey.Up or VirtualKey.Down;
-                var frames = SlidesTableInteraction.TrackFrames(snapshot.Display, snapshot.RowCount, snapshot.ColumnCount, snapshot.Frame.Width, snapshot.Frame.Height, rows).Select(f => rows ? f.H : f.W).ToArray();
+                var frames = SlidesTableInteraction.TrackFrames(snapshot.Display, snapshot.RowCount, snapshot.ColumnCount, snapshot.Frame.Width, snapshot.Frame.Height, rows).Select(f => rows ? f.Height : f.Width).ToArray();
                 var index = rows ? t.Focus.Row : t.Focus.Column;
                 var direction = args.Key is VirtualKey.Left or VirtualKey.Up ? -1.0 : 1.0;
                 // Minimum track sizes are 18 for rows and 24 for columns. ResizeTrack throws
@@ -167,7 +167,7 @@ public sealed partial class SlideCanvas : UserControl
         CancelDrag(); CancelMarquee();
         // Only a table element in the display list starts table editing; any other hit starts text
         // editing.
-        if (_viewModel?.DisplayList?.Elements.Any(e => e.Kind == DisplayElementKind.Table && e.ElementId == hit.ElementId) == true)
+        if (_viewModel?.DisplayList?.Elements.Any(e => e.Kind == "table" && e.SourceId == hit) == true)
             await TryBeginInlineTableAsync(hit, args.GetPosition(RenderedSurface));
         else await BeginInlineTextAsync(hit);
     }

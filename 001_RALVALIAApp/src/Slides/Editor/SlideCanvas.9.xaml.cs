@@ -27,6 +27,9 @@ public sealed partial class SlideCanvas
     /// Pastes either the native table format or plain text into the selected range, starting at its
     /// first row and column; bad input is reported to the user, not thrown.
     /// </summary>
+    /// <summary>Still the canvas's view model, with the view alive.</summary>
+    private bool IsCurrent(SlidesEditorViewModel origin) => ReferenceEquals(origin, _viewModel) && _viewLifetime is { IsCancellationRequested: false };
+
     private async Task TryPasteTableRangeAsync(DataPackageView data)
     {
         // Captures the view model, snapshot and range up front so the whole paste works against
@@ -68,18 +71,7 @@ public sealed partial class SlideCanvas
                 var formatting = intent.Cell(range.Focus).Runs.FirstOrDefault() ?? new EditTextRun();
                 clipboard = new TableClipboardValue
                 {
-                    Cells = grid.Select(row => row.Select(value => new TableTextValue
-                    {
-                        Text = value,
-                        FontFamily = formatting.FontFamily,
-                        FontSizePoint = formatting.FontSizePoint,
-                        Bold = formatting.Bold,
-                        Italic = formatting.Italic,
-                        Underline = formatting.Underline,
-                        Foreground = formatting.Foreground,
-                        Background = formatting.Background,
-                        HyperlinkUrl = formatting.HyperlinkUrl
-                    }).ToList()).ToList()
+                    Cells = grid.Select(row => TableTextRow(row, formatting)).ToList()
                 };
             }
 

@@ -384,7 +384,7 @@ public sealed partial class SlideCanvas
 
     async Task<bool> HandleInlineTableKeyAsync(KeyRoutedEventArgs args)
     {
-        try { return await HandleInlineTableKeyCoreAsync(args); }
+        try { return await OnInlineTableKeyAsync(args); }
         catch (Exception exception) when (exception is System.Runtime.InteropServices.COMException or UnauthorizedAccessException or ArgumentException)
         {
             // WinUI may finish the paste COM call after an in-process clipboard provider faults. Keep the

@@ -26,7 +26,7 @@ public sealed partial class SlideCanvas : UserControl
     private const string NativeTableClipboardFormat = "com.ralvalia.slides.table-cells";
 
     private SlidesTableSnapshot? _tableSnapshot;
-    private SlidesTableAddress? _tableAddress;
+    private SlidesTableAddress _tableAddress;
     private SlidesTableRange _tableRange;
     private bool _tableTextMode;
     private bool _tableStageRejected;
@@ -89,7 +89,7 @@ public sealed partial class SlideCanvas : UserControl
         PointerRoutedEventArgs args,
         DisplayList display,
         string? id,
-        int? handle)
+        int? handle = null)
     {
         var viewModel = _viewModel;
         if (viewModel is null) return;

@@ -226,6 +226,88 @@ public sealed partial class SlidesFormatInspector
         await CommitFieldAsync(ListLevelsField);
     }
 
+    /// <summary>
+    /// Reads the format snapshot again and fills the fields from it. A draft still staged after
+    /// the read is put back, and its field is the only one left open until it is fixed or
+    /// cancelled. Nothing changes for a detached or swapped editor or a closed panel.
+    /// </summary>
+    private async Task RefreshAsync()
+    {
+        if (_editor is not { } editor || _viewLifetime is not { } lifetime) return;
+        _needsRefresh = false;
+        if (!editor.IsFormatOpen) return;
+        // A newer read replaces an older one, and closing the panel cancels it.
+        _readLifetime?.Cancel();
+        _readLifetime?.Dispose();
+        var read = _readLifetime = CancellationTokenSource.CreateLinkedTokenSource(lifetime.Token);
+        SlidesFormatSnapshot? snapshot;
+        try { snapshot = await editor.ReadFormatSnapshotAsync(read.Token); }
+        catch (OperationCanceledException) when (read.IsCancellationRequested) { return; }
+        if (read.IsCancellationRequested || !ReferenceEquals(_editor, editor) || _committing) return;
+        _snapshot = snapshot;
+        _updating = true;
+        try
+        {
+            FormatFields.IsEnabled = snapshot is not null && !editor.IsFormatWritePending;
+            PendingChanges.Visibility = editor.HasPendingFormatDraft ? Visibility.Visible : Visibility.Collapsed;
+            if (snapshot is null) return;
+            _displayedSlideId = snapshot.SlideId;
+            _displayedPrimary = snapshot.PrimaryId;
+            SlideTitleField.Text = snapshot.SlideTitle;
+            SlideHiddenField.IsChecked = snapshot.SlideHidden;
+            // A slide without a time target cannot take one here, so its field stays empty and off.
+            SetNumberValue(SlideTargetField, snapshot.SlideTargetSeconds ?? double.NaN);
+            SlideTargetField.IsEnabled = snapshot.SlideTargetSeconds is not null;
+            SlideTimeText.Text = snapshot.SlideTargetSeconds is { } seconds
+                ? TimeSpan.FromSeconds(seconds).ToString(@"m\:ss", CultureInfo.CurrentCulture) : "";
+            SlideTimeChip.Visibility = snapshot.SlideTargetSeconds is null ? Visibility.Collapsed : Visibility.Visible;
+            var hasObject = snapshot.PrimaryId is not null;
+            ObjectRows.Visibility = MoreObject.Visibility = RevealBlock.Visibility =
+                hasObject ? Visibility.Visible : Visibility.Collapsed;
+            NameField.IsEnabled = RotationField.IsEnabled = LockedField.IsEnabled = AlternativeField.IsEnabled =
+                HyperlinkField.IsEnabled = snapshot.CanEditObject;
+            ObjectStatus.Text = hasObject && !snapshot.CanEditObject ? "This object can't be edited." : "";
+            NameField.Text = snapshot.Name ?? "";
+            AlternativeField.Text = snapshot.AlternativeText ?? "";
+            HyperlinkField.Text = snapshot.Hyperlink ?? "";
+            LockedField.IsChecked = snapshot.Locked == true;
+            var frame = snapshot.Frame;
+            SetNumberValue(XField, frame?.X ?? double.NaN);
+            SetNumberValue(YField, frame?.Y ?? double.NaN);
+            SetNumberValue(WidthField, frame?.Width ?? double.NaN);
+            SetNumberValue(HeightField, frame?.Height ?? double.NaN);
+            SetNumberValue(RotationField, snapshot.Rotation ?? double.NaN);
+            foreach (var field in new[] { XField, YField, WidthField, HeightField })
+                field.IsEnabled = snapshot.CanPosition;
+            PositionStatus.Text = snapshot.CanEditObject && !snapshot.CanPosition
+                ? "This object's position can't be changed here." : "";
+            TextFields.Visibility = snapshot.Alignment is null ? Visibility.Collapsed : Visibility.Visible;
+            SelectChoice(AlignmentField, snapshot.Alignment);
+            SelectChoice(VerticalField, snapshot.VerticalAlignment);
+            SelectChoice(ListStyleField, snapshot.ListStyle);
+            SetChoiceEnabled(snapshot.CanEditText, AlignmentField, VerticalField, ListStyleField);
+            LevelOutButton.IsEnabled = LevelInButton.IsEnabled = snapshot.CanEditText && snapshot.ParagraphLevels is not null;
+            ListLevelsField.IsEnabled = snapshot.CanEditText;
+            ListLevelsField.Text = snapshot.ListLevels is null ? ""
+                : string.Join(',', snapshot.ListLevels.Select(level => level.ToString(CultureInfo.InvariantCulture)));
+            _nativeChartEditable = snapshot.CanEditObject && editor.DisplayList?.Elements.Any(
+                element => element.SourceId == snapshot.PrimaryId && element.Chart is not null) == true;
+            ChartDataButton.Visibility = _nativeChartEditable ? Visibility.Visible : Visibility.Collapsed;
+            RememberFields(SlideTitleField, SlideHiddenField, SlideTargetField, NameField, XField, YField, WidthField,
+                HeightField, RotationField, AlignmentField, VerticalField, ListStyleField, LockedField,
+                AlternativeField, HyperlinkField, ListLevelsField);
+            if (editor.PendingFormatDraft is { } draft)
+            {
+                _recoveringDraft = true;
+                RestoreDraft(draft);
+                RestrictRecoveredDraft(draft);
+            }
+        }
+        finally { _updating = false; }
+        UpdateHeader();
+        await RefreshRevealAsync(editor, read.Token);
+    }
+
     private async Task RefreshRevealAsync(SlidesEditorViewModel editor,
         CancellationToken token)
     {

@@ -31,8 +31,15 @@ public sealed class SlidesTableGridCanvas : Canvas
         ColumnCount = columns;
     }
 
-    internal void RegisterCell(SlidesTableCellButton button)
+    /// <summary>
+    /// A button whose address lies outside the rows and columns set by ResetCells is declined.
+    /// </summary>
+    internal bool RegisterCell(SlidesTableCellButton button)
     {
+        if (button.Row < 0 || button.Column < 0 || button.Row >= RowCount || button.Column >= ColumnCount)
+        {
+            return false;
+        }
         // A spanned cell is stored under every address it covers, so a 2x3 merge at (1,1) fills
         // six keys and GetItem finds it from any of them. A later button that covers the same
         // address replaces the earlier one there.
@@ -43,6 +50,7 @@ public sealed class SlidesTableGridCanvas : Canvas
         {
             _cells[new SlidesTableAddress(row, column)] = button;
         }
+        return true;
     }
 
     protected override AutomationPeer OnCreateAutomationPeer() =>

@@ -70,7 +70,7 @@ internal sealed class AudienceWindowHost(
         // Leaving full screen is an annotation boundary. Transitions only: showing again while already
         // full-screen, or a window rebuild, does not count.
         if (_fullScreen && displayId == null)
-            _annotate?.Boundary(AnnotationChangeReason.AudienceViewResumed);
+            _annotate?.Boundary(AnnotationChangeReason.ExitFullScreen);
         _fullScreen = displayId != null;
         if (_window == null)
         {

@@ -16,6 +16,10 @@ public enum AnnotationChangeReason
     ExitFullScreen,
     RecordingStopped,
     DeckReload,
+    // The annotate mode's own boundaries: its first surface, and a slide change it sees in the
+    // show's state without knowing how the slide was turned.
+    ViewResized,
+    SlideChanged,
 }
 
 public enum AnnotationPointerKind
@@ -41,4 +45,10 @@ public enum AnnotationTool
     Stamp,
     Eraser,
     Check,
+    // Drag tools that end in a playful effect over the dragged box (Reveal and Seek cover the deck).
+    Encircle,
+    SpotlightRegion,
+    Reveal,
+    Seek,
+    Callout,
 }
