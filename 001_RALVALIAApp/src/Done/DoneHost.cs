@@ -25,12 +25,10 @@ public sealed class DoneHost : IDisposable
     public DoneHost(SettingsStore settings, IHomeAnchor home, DoneWindowContext context, Action<Action> post,
         Action openSetupCheck, TimeProvider clock, TimeSpan reviewWait)
     {
-        Surface = new DoneWindowSurface(settings, home, openSetupCheck);
-        _controller = new DoneWindowController(Surface, context, clock, reviewWait) { Post = post };
+        var surface = new DoneWindowSurface(settings, home, openSetupCheck);
+        _controller = new DoneWindowController(surface, context, clock, reviewWait) { Post = post };
         _router = new DoneReviewRouter(_controller, post);
     }
-
-    public DoneWindowSurface Surface { get; }
 
     /// <summary>Follows one reading's phases until disposed.</summary>
     public IDisposable Watch(ReadingSession session) => new DoneSessionWatch(session, _controller);

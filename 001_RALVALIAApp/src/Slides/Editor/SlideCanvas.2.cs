@@ -220,7 +220,7 @@ public sealed partial class SlideCanvas : UserControl
         {
             Operation = "paste",
             Range = TableRangeValue(range),
-            Cells = SlidesTableClipboard.FromTsv(text),
+            Cells = SlidesTableClipboard.ParsePlainText(text).Select(row => TableTextRow(row, snapshot.Cell(range.Focus).Runs.FirstOrDefault() ?? new EditTextRun())).ToList(),
             Clipboard = null
         }, snapshot, range);
     }

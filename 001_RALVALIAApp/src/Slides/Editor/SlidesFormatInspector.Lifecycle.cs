@@ -259,7 +259,7 @@ public sealed partial class SlidesFormatInspector
             SetNumberValue(SlideTargetField, snapshot.SlideTargetSeconds ?? double.NaN);
             SlideTargetField.IsEnabled = snapshot.SlideTargetSeconds is not null;
             SlideTimeText.Text = snapshot.SlideTargetSeconds is { } seconds
-                ? TimeSpan.FromSeconds(seconds).ToString(@"m\:ss", CultureInfo.CurrentCulture) : "";
+                ? $"{(int)(seconds / 60)}:{(int)(seconds % 60):00}" : "";
             SlideTimeChip.Visibility = snapshot.SlideTargetSeconds is null ? Visibility.Collapsed : Visibility.Visible;
             var hasObject = snapshot.PrimaryId is not null;
             ObjectRows.Visibility = MoreObject.Visibility = RevealBlock.Visibility =
