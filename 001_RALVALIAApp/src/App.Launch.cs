@@ -284,7 +284,13 @@ public partial class App
             Exit();
         };
 
-        // A second launch, and the account link coming back from the browser, arrive here.
+        // A second launch, and the account link coming back from the browser, arrive here. The
+        // direct download registers the link's scheme itself; a package declares it.
+        if (!PackageIdentity.IsPackaged && Environment.ProcessPath is { } executable)
+        {
+            ActivationRegistrationManager.RegisterForProtocolActivation(
+                new Uri(DirectSession.RedirectUri).Scheme, "", "RALVALIA", executable);
+        }
         var instance = AppInstance.GetCurrent();
         instance.Activated += (_, activation) => post(() => Handle(main, hubWindows, licenseModel, activation));
 

@@ -27,6 +27,8 @@ public sealed class DoneHost : IDisposable
     {
         var surface = new DoneWindowSurface(settings, home, openSetupCheck);
         _controller = new DoneWindowController(surface, context, clock, reviewWait) { Post = post };
+        // The page speaks the user's own dates and numbers.
+        _controller.Format(System.Globalization.CultureInfo.CurrentCulture, TimeZoneInfo.Local);
         _router = new DoneReviewRouter(_controller, post);
     }
 
