@@ -146,7 +146,7 @@ public sealed partial class SlideCanvas : UserControl
         }
         // The plain text copy keeps only cell text as TSV for other apps. The native JSON format
         // carries the full clipboard value for pasting within the editor.
-        var rows = value.Cells.Select(row => (IReadOnlyList<string>)row.Select(cell => cell.Text).ToArray()).ToArray();
+        var rows = value.Cells.Select(row => (IReadOnlyList<string>)row.Select(cell => string.Concat(cell.Runs.Select(r => r.Text))).ToArray()).ToArray();
         var package = new DataPackage { RequestedOperation = cut ? DataPackageOperation.Move : DataPackageOperation.Copy };
         package.SetText(SlidesTableClipboard.ToTsv(rows));
         package.SetData(NativeTableClipboardFormat, JsonSerializer.Serialize(value, TableJsonContext.Default.TableClipboardValue));
@@ -502,20 +502,12 @@ public sealed partial class SlideCanvas : UserControl
                 : resize.Snapshot.Display.ColumnWidths.Take(resize.Index + 2).Sum();
             // Uses the handler's own index rather than resize.Index; both are the boundary this
             // thumb was created for, so the sums agree.
-            var current = resize.Preview.Take(index + 1).Sum();
             // The minimum is capped at total divided by track count so a table already narrower
             // than the 18 or 24 point floor can still be dragged; for example, four columns
             // totalling 60 allow 15 each instead of 24.
-            delta = SlidesTableInteraction.ConstrainBoundaryDelta(
-                current,
-                delta,
-                Math.Min(minimum, total / resize.Preview.Length),
-                total);
             // The delta moves space from one neighbour to the other, so the preview sum stays
             // equal to the snapshot's track sum.
-            preview[index] += delta;
-            preview[index + 1] -= delta;
-            resize.Preview = preview;
+            resize.Preview = SlidesTableInteraction.ResizeTrack(preview, index, delta, false, Math.Min(minimum, total / resize.Preview.Length));
             TryApplyTableResizePreview(_requestedList ?? resize.ViewModel!.DisplayList!);
         };
         thumb.DragCompleted += async (_, _) =>
@@ -561,10 +553,11 @@ public sealed partial class SlideCanvas : UserControl
             // Each key press moves the boundary by 4 units, or by 10 with Shift held.
             var delta = (InputKeyboardSource.GetKeyStateForCurrentThread(VirtualKey.Shift).HasFlag(CoreVirtualKeyStates.Down) ? 10.0 : 4.0) * (negative ? -1 : 1);
             var current = _tableSnapshot;
-            var next = SlidesTableInteraction.ResizePreview(
+            var next = SlidesTableInteraction.ResizeTrack(
                 sizes,
                 index,
                 delta,
+                false,
                 rows ? 18 : 24);
             e.Handled = true;
             // The apply runs without awaiting, because the key handler is synchronous and has
@@ -642,7 +635,7 @@ public sealed partial class SlideCanvas : UserControl
 
     private async void OnSurfaceDoubleTapped(object sender, DoubleTappedRoutedEventArgs args)
     {
-        if (_viewModel is not { CanEditText: true } || _textEditStarting || _inlineEditor is not null || ReferenceEquals(args.OriginalSource, TextEditor))
+        if (_viewModel is not { CanSelectObjects: true } || _textEditStarting || _inlineEditor is not null || ReferenceEquals(args.OriginalSource, TextEditor))
         {
             return;
         }

@@ -109,14 +109,14 @@ namespace RALVALIA.App.Slides.Editor {
       if (!data.Contains(StandardDataFormats.Text)) { return true; }
       args.Handled = true;
       var text = await data.GetTextAsync();
-      var range = snapshot.SelectedRange ?? SlidesTableRange.FromAddress(snapshot.Selected);
-      // The target is the range start offset by the selected cell within it.
-      var address = range.WithStart(range.Start.Row + snapshot.SelectedCell.Row, range.Start.Column + snapshot.SelectedCell.Column);
+      var range = _viewModel!.TableSelectionFor(snapshot);
+      // The target is the selection's focus cell.
+      var address = new SlidesTableRange(range.Focus, range.Focus);
       int selectionStart = 0, selectionLength = 0;
       if (editor.Document.Selection.StartPosition != editor.Document.Selection.EndPosition) {
         // Character offsets from the editor apply only if the inline text still matches the
         // snapshot. Otherwise the paste is abandoned and false is returned.
-        if (snapshot.InlineTextRevision != _viewModel!.StateRevision) {
+        if (snapshot.Revision != _viewModel!.Summary.Revision) {
           _ = ReportInlineTextChangedAfterTableSnapshotAsync(snapshot);
           return false;
         }
@@ -125,7 +125,7 @@ namespace RALVALIA.App.Slides.Editor {
         selectionStart = start;
         selectionLength = Math.Abs(end - start);
       }
-      if (await ApplyTableCommandAsync(new TableApplyRequest { Operation = "paste", Range = TableRangeValue(address), Text = new TableTextValue { Runs = [new EditTextRun { Text = text }] }, SelectionStart = selectionStart, SelectionLength = selectionLength })) { FocusTableEditor(); }
+      if (await ApplyTableCommandAsync(new TableApplyRequest { Operation = "paste", Range = TableRangeValue(address), Text = new TableTextValue { Runs = [new EditTextRun { Text = text }] } })) { FocusTableEditor(); }
       return true;
     }
     private void FocusTableEditor() => _inlineEditor?.Focus(FocusState.Programmatic);

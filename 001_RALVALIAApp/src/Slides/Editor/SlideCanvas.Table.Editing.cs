@@ -199,7 +199,7 @@ public sealed partial class SlideCanvas
                     IsTabStop = true,
                     IsHitTestVisible = !_tableTextMode || cell.Address != _tableAddress
                 };
-                var text = snapshot.Cell(cell.Address).Text;
+                var text = string.Concat(snapshot.Cell(cell.Address).Runs.Select(r => r.Text));
                 Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(button,
                     $"Row {cell.Address.Row + 1}, Column {cell.Address.Column + 1}: {text}");
                 Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(button,

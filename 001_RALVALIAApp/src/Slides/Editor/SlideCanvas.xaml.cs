@@ -251,7 +251,7 @@ public sealed partial class SlideCanvas
                 Width = Math.Max(1, geometry.Frame.Width - inset.Left - inset.Right),
                 Height = Math.Max(1, geometry.Frame.Height - inset.Top - inset.Bottom)
             },
-            Text = cell.Text, Runs = cell.Runs, Alignment = cell.Alignment, VerticalAlignment = cell.VerticalAlignment,
+            Text = string.Concat(cell.Runs.Select(r => r.Text)), Runs = cell.Runs, Alignment = cell.Alignment, VerticalAlignment = cell.VerticalAlignment,
             TypingRun = cell.Runs.FirstOrDefault() ?? new() { FontFamily = snapshot.Theme.FontFamily, FontSize = 20, Color = snapshot.Theme.Foreground },
             Theme = snapshot.Theme
         };
@@ -259,7 +259,7 @@ public sealed partial class SlideCanvas
         // The editor needs at least one run to carry typing format, so an empty cell gets an empty
         // typing run.
         if (_inlineRuns.Count == 0) _inlineRuns.Add(_inlineModel.TypingRun with { Text = string.Empty });
-        _inlineWords = cell.Text;
+        _inlineWords = string.Concat(cell.Runs.Select(r => r.Text));
         _inlineScale = RenderedSurface.SlideScale;
         var editor = new Microsoft.UI.Xaml.Controls.RichEditBox
         {
@@ -269,7 +269,7 @@ public sealed partial class SlideCanvas
         editor.Resources["TextControlBackground"] = new SolidColorBrush(Colors.Transparent);
         editor.Resources["TextControlBackgroundPointerOver"] = new SolidColorBrush(Colors.Transparent);
         editor.Resources["TextControlBackgroundFocused"] = new SolidColorBrush(Colors.Transparent);
-        Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(editor, $"Row {geometry.Address.Row + 1}, Column {geometry.Address.Column + 1}: {cell.Text}");
+        Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(editor, $"Row {geometry.Address.Row + 1}, Column {geometry.Address.Column + 1}: {string.Concat(cell.Runs.Select(r => r.Text))}");
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetAutomationId(editor, "SlidesInlineTableCell");
         Microsoft.UI.Xaml.Controls.ScrollViewer.SetHorizontalScrollBarVisibility(editor, Microsoft.UI.Xaml.Controls.ScrollBarVisibility.Disabled);
         Microsoft.UI.Xaml.Controls.ScrollViewer.SetVerticalScrollBarVisibility(editor, Microsoft.UI.Xaml.Controls.ScrollBarVisibility.Auto);

@@ -184,13 +184,11 @@ public sealed partial class SlidesFormatInspector
     {
         GlyphKey.Text => new FontIcon { Glyph = "\uE8D2", FontSize = 18 },
         GlyphKey.Image => new FontIcon { Glyph = "\uE91B", FontSize = 18 },
-        GlyphKey.Arrow => new FontIcon { Glyph = "\uE714", FontSize = 18 },
         GlyphKey.Line => new FontIcon { Glyph = "\uF0E2", FontSize = 18 },
         GlyphKey.Equation => new FontIcon { Glyph = "∑", FontFamily = new Microsoft.UI.Xaml.Media.FontFamily("Cambria Math"), FontSize = 18 },
         GlyphKey.Chart => DrawnGlyph("M2,9 H5 V14 H2 Z M6.5,5 H9.5 V14 H6.5 Z M11,2 H14 V14 H11 Z"),
         GlyphKey.Shape => DrawnGlyph(
             "M1,1 H9 V9 H1 Z M10.5,6 A4.5,4.5 0 1 1 10.49,6 Z"),
-        GlyphKey.Ink => DrawnGlyph("M2,13 L13,2 L14,3 L3,14 Z"),
         GlyphKey.Empty => DrawnGlyph(
             "F0 M1,3 H15 V13 H1 Z M2.5,4.5 V11.5 H13.5 V4.5 Z"),
         _ => DrawnGlyph(

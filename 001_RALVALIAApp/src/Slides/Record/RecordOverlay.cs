@@ -1086,8 +1086,8 @@ public sealed class RecordOverlay : UserControl, IDisposable
         {
             var glyph = new GlyphIcon
             {
-                Glyph = problem == RecordProblem.Truncated ? "\uE7BA" : "\uE714",
-                Foreground = Palette(problem == RecordProblem.Truncated ? "Amber" : "White"),
+                Glyph = problem == RecordProblem.DiskLow ? "\uE7BA" : "\uE714",
+                Foreground = Palette(problem == RecordProblem.DiskLow ? "Amber" : "White"),
                 FontSize = 16
             };
             AutomationProperties.SetAccessibilityView(glyph, AccessibilityView.Raw);
@@ -1216,8 +1216,8 @@ public sealed class RecordOverlay : UserControl, IDisposable
                 break;
             default:
                 {
-                    // A problem phase without a problem is treated as Unknown.
-                    var problem = phase.Problem ?? RecordProblem.Unknown;
+                    // A problem phase without a problem is treated as StartFailed.
+                    var problem = phase.Problem ?? RecordProblem.StartFailed;
                     toast = new ResultToast(
                         SlidesRecordCopy.Title(problem),
                         "",
@@ -1262,7 +1262,7 @@ public sealed class RecordOverlay : UserControl, IDisposable
     {
         // A camera refusal offers "Record slides only" as the default reply, but only when a
         // handler for it is set. Otherwise it falls through to the general replies below.
-        if (problem is RecordProblem.CameraUnavailable or RecordProblem.CameraInUse
+        if (problem is RecordProblem.CameraUnavailable
             && RecordSlidesOnly is { } recordSlidesOnly)
         {
             var replies = new List<ResultToastAction>
@@ -1325,11 +1325,9 @@ public sealed class RecordOverlay : UserControl, IDisposable
 
     static string ProblemGlyph(RecordProblem problem) => problem switch
     {
-        RecordProblem.DidNotStart or RecordProblem.Failed => "\uF781",
-        RecordProblem.CameraInUse or RecordProblem.CameraUnavailable
-            or RecordProblem.CameraDenied or RecordProblem.CameraPolicyBlocked => "\uE714",
-        RecordProblem.CameraTimedOut or RecordProblem.CameraRestartRequired
-            or RecordProblem.CameraReconnecting or RecordProblem.CameraDevicesChanged => "\uEDA2",
+        RecordProblem.StartFailed or RecordProblem.FinishFailed => "\uF781",
+        RecordProblem.CameraUnavailable or RecordProblem.CameraDenied => "\uE714",
+        RecordProblem.CameraNotReady or RecordProblem.CameraLost => "\uEDA2",
         _ => "\uE7BA"
     };
 
