@@ -1185,7 +1185,7 @@ public sealed class AnnotationCompositionRenderer : IDisposable
                 Matrix3x2.CreateTranslation(first);
         }
         // Resets any spring scale from earlier frames. Apply then reapplies the scale for
-        // SpringScale marks.
+        // Stamp marks.
         visual.SetTransform(1, Vector2.Zero);
         visual.InkColor = color;
         visual.HaloColor = halo ?? default;

@@ -31,7 +31,8 @@ internal static class SlidesNativeClipboard
     public static async Task<bool> PublishExternalAsync(ClipExportResult exported, SlideRenderer? renderer, CancellationToken cancellationToken)
     {
         var package = new DataPackage();
-        package.SetData(FormatFor(exported.Format), exported.Fragment);
+        // Pasting sends the native format's data as a base64 payload, as a copied slide's payload is.
+        package.SetData(FormatFor(exported.Format), Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(exported.Fragment)));
         if (exported.Text.Length > 0) package.SetText(exported.Text);
         if (exported.Rtf is { Length: > 0 } rtf) package.SetRtf(rtf);
         if (exported.Picture is { } picture && renderer is not null && picture.List.Width > 0)

@@ -17,17 +17,13 @@ namespace RALVALIA.Core.Slides.Annotation
         Highlight,
         StickyNote,
         Stamp,
-        // The composition renderer's names for the note card and the spring-scaled stamp.
-        Defer = StickyNote,
-        SpringScale = Stamp,
     }
 
     /// <summary>
     /// StickyNote and Stamp appear both here and as mark kinds, but each enum has its own
     /// numbering.
     /// </summary>
-    // The input surface names the same three pointers Focus, Presence and Lens.
-    public enum AnnotationPointerEffect { None, Laser, Spotlight, Magnifier, Focus = Laser, Presence = Spotlight, Lens = Magnifier }
+    public enum AnnotationPointerEffect { None, Laser, Spotlight, Magnifier }
 
     public enum AnnotationUnderlayerMode { Scratch, Tear }
 
