@@ -649,7 +649,7 @@ public sealed partial class PrompterWindow
         StatusHint.Text = hint;
         StatusHint.Visibility = hint.Length == 0 ? Visibility.Collapsed : Visibility.Visible;
         // A diagnostic note with no detail and no hint stays out of the corner.
-        var corner = status is { Kind: var kind, Detail: null } && kind.ToString() == "Diagnostic"
+        var corner = status is { Kind: ReadingStatusKind.Diagnostic, Detail: null }
             && hint.Length == 0;
         // A non-short-circuit OR of two bools; an empty title or a bare diagnostic hides the
         // island.

@@ -28,4 +28,5 @@ public enum ReadingStatusKind
     VoiceNotSetUp,
     CatchingUp,
     LightModel,
+    Diagnostic,
 }
