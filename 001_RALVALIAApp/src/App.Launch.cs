@@ -23,6 +23,7 @@ using RALVALIA.Core.Updates;
 using RALVALIA.Core.Voice;
 using RALVALIA.Core.LearnWords;
 using RALVALIA.Core.Readiness;
+using RALVALIA.Core.Session;
 using RALVALIA.Infrastructure.Session;
 using RALVALIA.Infrastructure;
 using RALVALIA.Infrastructure.Engine;
@@ -241,6 +242,10 @@ public partial class App
         _closeMainWindow = main.Close;
         var engine = provider.GetRequiredService<EngineHost>();
         main.FlushNativeBeforeQuit = engine.TryFlushForTermination;
+        // A Windows logoff or shutdown writes the settings when it asks and again when it ends.
+        var sessionEnd = new SessionEndGuard(() => settings.Flush());
+        main.CanEndSystemSession = sessionEnd.QueryEndSession;
+        main.SessionEnding = () => sessionEnd.EndSession(true);
         if (SlidesMode.IsEnabled)
         {
             // The slides workspace is built the first time it is asked for.
@@ -269,6 +274,15 @@ public partial class App
             viewModel.PresentResumeOffer(previous, previous.ScriptId,
                 provider.GetRequiredService<LicenseService>().Status.AllowsReading, marker.Delete);
         }
+        // While a talk runs the marker holds where it has reached; a talk that ends normally clears it.
+        viewModel.TalkStarted += (session, scriptId, _) =>
+        {
+            if (session.IsPractice) return;
+            session.CursorApplied += () => marker.Write(new TalkMarkerRecord(
+                TalkMarkerPhase.Talk, scriptId, DateTimeOffset.Now,
+                TalkMarkerSnapshot.Parse(engine.Engine.Result.SnapshotJson() ?? "")));
+        };
+        viewModel.TalkClosed += marker.Delete;
         main.Closed += (_, _) =>
         {
             // An update the user chose to install on quit starts once the home window is gone.

@@ -63,6 +63,23 @@ internal static class SlidesServiceCollectionExtensions
                 provider.GetRequiredService<SmartSlidesConnection>().Client,
                 provider.GetRequiredService<LicenseService>().GetSmartSlidesBearerToken));
 
+        // Voice follow: the engine's slide sync, admitted by the main window's licence and
+        // free-time decision.
+        services.AddSingleton<ISlideSyncHost>(provider =>
+        {
+            var main = provider.GetRequiredService<MainViewModel>();
+            return new RALVALIA.Infrastructure.Slides.EngineSlideSyncHost(
+                provider.GetRequiredService<RALVALIA.Core.Reading.IReadingEngine>(),
+                new RALVALIA.Engine.NativeSlideSync(),
+                provider.GetRequiredService<Action<Action>>(),
+                () => main.TalkOpen,
+                provider.GetService<RALVALIA.Core.Setup.IInputDeviceChoice>(),
+                provider.GetService<RALVALIA.Core.Setup.IMicCalibrationStore>(),
+                provider.GetRequiredService<WindowHub>(),
+                cancellationToken => main.AdmitVoiceFollowAsync(cancellationToken)!,
+                () => main.PresentResumeRefusal()!);
+        });
+
         return services.AddSingleton(provider =>
         {
             var windows = provider.GetRequiredService<WindowHub>();
