@@ -91,7 +91,7 @@ internal static class NativeWindow
         };
     }
 
-    private delegate nint SubclassProc(nint hwnd, uint message, nint wParam, nint lParam, nuint id, nuint data);
+    internal delegate nint SubclassProc(nint hwnd, uint message, nint wParam, nint lParam, nuint id, nuint data);
 
     [StructLayout(LayoutKind.Sequential)]
     private struct Rect
@@ -140,12 +140,12 @@ internal static class NativeWindow
 
     [DllImport("comctl32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetWindowSubclass(nint hwnd, SubclassProc proc, nuint id, nuint data);
+    internal static extern bool SetWindowSubclass(nint hwnd, SubclassProc proc, nuint id, nuint data);
 
     [DllImport("comctl32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool RemoveWindowSubclass(nint hwnd, SubclassProc proc, nuint id);
+    internal static extern bool RemoveWindowSubclass(nint hwnd, SubclassProc proc, nuint id);
 
     [DllImport("comctl32.dll")]
-    private static extern nint DefSubclassProc(nint hwnd, uint message, nint wParam, nint lParam);
+    internal static extern nint DefSubclassProc(nint hwnd, uint message, nint wParam, nint lParam);
 }

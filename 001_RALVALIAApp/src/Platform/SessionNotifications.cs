@@ -2,6 +2,7 @@ using System.Runtime.InteropServices;
 using Microsoft.UI.Xaml;
 using RALVALIA.Core.Readiness;
 using RALVALIA.Presentation;
+using static RALVALIA.App.Platform.NativeWindow;
 
 namespace RALVALIA.App.Platform;
 
@@ -65,8 +66,6 @@ internal sealed class SessionNotifications : IDisposable
         return DefSubclassProc(hwnd, message, wParam, lParam);
     }
 
-    private delegate nint SubclassProc(nint hwnd, uint message, nint wParam, nint lParam, nuint id, nuint data);
-
     [DllImport("wtsapi32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool WTSRegisterSessionNotification(nint hwnd, uint flags);
@@ -74,15 +73,4 @@ internal sealed class SessionNotifications : IDisposable
     [DllImport("wtsapi32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool WTSUnRegisterSessionNotification(nint hwnd);
-
-    [DllImport("comctl32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetWindowSubclass(nint hwnd, SubclassProc proc, nuint id, nuint data);
-
-    [DllImport("comctl32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool RemoveWindowSubclass(nint hwnd, SubclassProc proc, nuint id);
-
-    [DllImport("comctl32.dll")]
-    private static extern nint DefSubclassProc(nint hwnd, uint message, nint wParam, nint lParam);
 }

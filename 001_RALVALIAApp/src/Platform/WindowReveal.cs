@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Runtime.InteropServices;
 using Microsoft.UI.Dispatching;
 using RALVALIA.Presentation;
+using static RALVALIA.App.Platform.NativeWindow;
 
 namespace RALVALIA.App.Platform;
 
@@ -182,8 +183,6 @@ internal static class WindowReveal
 
     private delegate void WinEventProc(nint hook, uint eventType, nint hwnd, int idObject, int idChild, uint thread, uint time);
 
-    private delegate nint SubclassProc(nint hwnd, uint message, nint wParam, nint lParam, nuint id, nuint data);
-
     [StructLayout(LayoutKind.Sequential)]
     private struct Rect
     {
@@ -223,15 +222,4 @@ internal static class WindowReveal
 
     [DllImport("dwmapi.dll")]
     private static extern int DwmFlush();
-
-    [DllImport("comctl32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetWindowSubclass(nint hwnd, SubclassProc proc, nuint id, nuint data);
-
-    [DllImport("comctl32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool RemoveWindowSubclass(nint hwnd, SubclassProc proc, nuint id);
-
-    [DllImport("comctl32.dll")]
-    private static extern nint DefSubclassProc(nint hwnd, uint message, nint wParam, nint lParam);
 }

@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml;
 using RALVALIA.App.Platform;
 using RALVALIA.Core.Settings;
 using RALVALIA.Presentation;
+using static RALVALIA.App.Platform.NativeWindow;
 
 namespace RALVALIA.App.Shell;
 
@@ -135,8 +136,6 @@ internal sealed class GlobalHotkeys : IShortcutHost, IDisposable
         return DefSubclassProc(hwnd, message, wParam, lParam);
     }
 
-    private delegate nint SubclassProc(nint hwnd, uint message, nint wParam, nint lParam, nuint id, nuint data);
-
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]
     private static extern bool RegisterHotKey(nint hwnd, int id, uint modifiers, uint virtualKey);
@@ -153,15 +152,4 @@ internal sealed class GlobalHotkeys : IShortcutHost, IDisposable
 
     [DllImport("user32.dll")]
     private static extern nint GetKeyboardLayout(uint thread);
-
-    [DllImport("comctl32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool SetWindowSubclass(nint hwnd, SubclassProc proc, nuint id, nuint data);
-
-    [DllImport("comctl32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool RemoveWindowSubclass(nint hwnd, SubclassProc proc, nuint id);
-
-    [DllImport("comctl32.dll")]
-    private static extern nint DefSubclassProc(nint hwnd, uint message, nint wParam, nint lParam);
 }
