@@ -26,6 +26,7 @@ using RALVALIA.Core.Readiness;
 using RALVALIA.Core.Session;
 using RALVALIA.Infrastructure.Session;
 using RALVALIA.Infrastructure;
+using RALVALIA.Infrastructure.Diagnostics;
 using RALVALIA.Infrastructure.Engine;
 using RALVALIA.Infrastructure.Logging;
 using RALVALIA.Infrastructure.Updates;
@@ -232,7 +233,7 @@ public partial class App
         var hubWindows = provider.GetRequiredService<WindowHub>();
         var licenseModel = provider.GetRequiredService<LicenseViewModel>();
         _crashReportsOptIn = () => settings.Current.AutomaticCrashReports;
-        CrashReports = new CrashReports(DataFolder, () => viewModel.TalkOpen,
+        CrashReports = new CrashReports(DataFolder, () => viewModel.TalkOpen, CrashReportChannel.Endpoint,
             appVersion: version, automaticReportsEnabled: _crashReportsOptIn);
         // Reports kept from earlier runs go out now, within the daily limit, when the user opted in.
         _ = CrashReports.DrainAsync();
@@ -266,13 +267,19 @@ public partial class App
             new BatteryLowResponder(PowerSource.Read, () => engine.TryFlushForTermination()));
         // Voice following gets ready in the background; the Start gate settles when it has.
         viewModel.WatchEngine();
+        // My voice reads the engine's voice control once the engine is ready.
+        _ = provider.GetRequiredService<VoiceHub>().AttachAsync();
+        // Home's speech model size line follows the tier service's warning; Changed arrives on the UI thread.
+        var tiers = provider.GetRequiredService<IModelTierSettings>();
+        viewModel.DeviceTierWarning = tiers.Current.Warning;
+        tiers.Changed += () => viewModel.DeviceTierWarning = tiers.Current.Warning;
         var readingLogs = SaveReadingLogsAtLaunch == true ? new ReadingLogs(viewModel, logsFolder) : null;
         // A talk that closed early last time is offered to continue.
         var marker = new TalkLiveMarkerFile(DataFolder);
         if (marker.ReadPreviousRun(DateTimeOffset.Now) is { } previous)
         {
             viewModel.PresentResumeOffer(previous, previous.ScriptId,
-                provider.GetRequiredService<LicenseService>().Status.AllowsReading, marker.Delete);
+                viewModel.LicenceAllowsResume(), marker.Delete);
         }
         // While a talk runs the marker holds where it has reached; a talk that ends normally clears it.
         viewModel.TalkStarted += (session, scriptId, _) =>

@@ -173,7 +173,7 @@ public sealed class MockEngine : IEngine, ITakeStartEngine, IScriptLearningEngin
             if (events is not null && _next == _tokens.Length)
             {
                 _running = false;
-                events.Add(new StateChanged(EngineState.Ended, _practice ? "terminal" : null));
+                events.Add(new StateChanged(EngineState.Ended, "terminal"));
             }
         }
         if (events is not null) Raise(events);

@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-using System.Text;
 using RALVALIA.Core.Reading;
 using RALVALIA.Core.Session;
 using RALVALIA.Presentation;
@@ -36,7 +34,7 @@ internal sealed class ReadingLogs : IDisposable
         OnTalkClosed();
         _session = session;
         // The log names the script by a hash of its text, never by the text itself.
-        _writer.Begin(Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(content))), session.Progress.WordCount);
+        _writer.Begin(ContentHash.Of(content), session.Progress.WordCount);
         session.CursorApplied += OnCursorApplied;
     }
 
