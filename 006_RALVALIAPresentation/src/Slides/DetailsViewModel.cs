@@ -52,6 +52,13 @@ public sealed partial class DetailsViewModel : ObservableObject
     public IReadOnlyList<CueValue> Prompts => _facts.Prompts;
     public bool HasPrompts => _facts.Prompts.Count > 0;
 
+    /// <summary>
+    /// The last rehearsal's summary, one line a slide in show order (e.g. "2. Results · 1 min 5 s");
+    /// empty before any rehearsal.
+    /// </summary>
+    public string RehearsalSummary => Lines([.. editor.RehearsalResults.Select(row =>
+        row.SlideNumber.ToString(CultureInfo.CurrentCulture) + ". " + row.Title + " · " + SlidesDurationText.Spoken(row.Seconds))]);
+
     public IReadOnlyList<SelectedPromptViewModel> SelectedPrompts { get; private set; }
 
     /// <summary>

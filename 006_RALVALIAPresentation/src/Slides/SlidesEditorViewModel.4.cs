@@ -384,6 +384,21 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
 
     public async Task RehearseAsync() => await RunOutputAsync(() => _shell.RehearseAsync(_document));
 
+    private List<RehearsalValue> _rehearsalResults = [];
+
+    /// <summary>The last rehearsal's time on each slide, kept after the show ends for Details' pace.</summary>
+    public IReadOnlyList<RehearsalValue> RehearsalResults => _rehearsalResults;
+
+    /// <summary>
+    /// Keeps a finished rehearsal's timings (a copy, since the presenter clears its own rows when
+    /// the next rehearsal starts) and opens Details, which reads them back with the deck.
+    /// </summary>
+    public Task<bool> KeepRehearsalAsync(IEnumerable<RehearsalValue> results)
+    {
+        _rehearsalResults = [.. results];
+        return RunAsync(() => { Panes.ShowDetails(); return Task.CompletedTask; }, withSnapshot: true, refresh: true);
+    }
+
     public async Task PresentFromSlideAsync(int slideIndex)
     {
         // Starts only from a slide that exists and is not hidden, and only while presenting is

@@ -171,7 +171,7 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
                         SlidesErrorCode.TargetKindConflict) { }
             MovableSelection = movable;
             var facts = await _document.DetailsFactsAsync(
-                    new DetailsRequest { SlideId = current?.Id, AllSlides = overviewWasOpen })
+                    new DetailsRequest { SlideId = current?.Id, AllSlides = overviewWasOpen, Rehearsals = [.. _rehearsalResults] })
                 .ConfigureAwait(true);
             SlideCues? selectedCues = null;
             if (current is not null)

@@ -175,7 +175,7 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
 					await _document.EditApplyAsync(new EditCommand { Op = "slide.delete" }, cancellationToken).ConfigureAwait(true);
 					break;
 			}
-		}, true, true, true, true, false, cancellationToken);
+		}, true, true, false, true, false, cancellationToken);
 	}
 	
 	/// <summary>Runs a native-owned deserialised filmstrip batch.</summary>

@@ -367,6 +367,7 @@ public sealed partial class SlidesEditorPage : UserControl, ISlidesPreviewOwner
         if (_initialized is not null) _initialized.Panes.PropertyChanged -= OnPanesChanged;
         TalkHost.Content = null;
         OverviewHost.Content = null;
+        DetailsHost.Content = null;
         _initialized = null;
     }
 
@@ -528,12 +529,24 @@ public sealed partial class SlidesEditorPage : UserControl, ISlidesPreviewOwner
         else
         {
             TalkHost.Content = null;
+            // The overview host holds one mode's view; a mode change replaces whichever it held.
             if (viewModel.Panes.ShowsTalkAndSlides)
             {
-                if (OverviewHost.Content is null) OverviewHost.Content = new SlidesTalkAndSlidesView { DataContext = viewModel.Overview };
+                if (OverviewHost.Content is not SlidesTalkAndSlidesView) OverviewHost.Content = new SlidesTalkAndSlidesView { DataContext = viewModel.Overview };
+            }
+            else if (viewModel.Panes.ShowsAllSlides)
+            {
+                if (OverviewHost.Content is not SlidesAllSlidesView) OverviewHost.Content = new SlidesAllSlidesView { DataContext = viewModel.AllSlides };
+            }
+            else if (viewModel.Panes.ShowsOutline)
+            {
+                if (OverviewHost.Content is not SlidesOutlineView) OverviewHost.Content = new SlidesOutlineView { DataContext = viewModel.Outline };
             }
             else OverviewHost.Content = null;
         }
+        // Details stands beside the canvas in every mode while its panel is open.
+        if (!viewModel.Panes.ShowsDetails) DetailsHost.Content = null;
+        else if (DetailsHost.Content is null) DetailsHost.Content = new DetailsPane { DataContext = viewModel.Details };
         // The talk column is sized from the page width on every pane or size change; zero hides
         // the talk pane.
         TalkColumn.Width = new GridLength(viewModel.Panes.TalkPaneWidth(ActualWidth));
@@ -656,7 +669,12 @@ public sealed partial class SlidesEditorPage : UserControl, ISlidesPreviewOwner
         SlidesToolbarMenuItem.FromCommand("Start from an Outline", editor.ViewPaneCommand, SlidesShellPane.Outline),
         SlidesToolbarMenuItem.FromCommand("Share & Record…", editor.ViewPaneCommand, SlidesShellPane.Exhibit),
         SlidesToolbarMenuItem.Heading("Insert"),
-        new SlidesToolbarMenuItem("Text", editor.InsertTextFromMenuAsync, editor.InsertTextCommand.CanExecute(null), "Add a text box (T)")
+        new SlidesToolbarMenuItem("Text", editor.InsertTextFromMenuAsync, editor.InsertTextCommand.CanExecute(null), "Add a text box (T)"),
+        new SlidesToolbarMenuItem("Image…", () => editor.InsertImageCommand.ExecuteAsync(null), editor.InsertImageCommand.CanExecute(null), "Add a picture from a file"),
+        new SlidesToolbarMenuItem("Media…", () => editor.InsertMediaCommand.ExecuteAsync(null), editor.InsertMediaCommand.CanExecute(null), "Add a video or sound from a file"),
+        new SlidesToolbarMenuItem("Table", () => editor.InsertTableCommand.ExecuteAsync(null), editor.InsertTableCommand.CanExecute(null), "Add a table"),
+        new SlidesToolbarMenuItem("Chart", () => editor.InsertChartCommand.ExecuteAsync(null), editor.InsertChartCommand.CanExecute(null), "Add a chart"),
+        new SlidesToolbarMenuItem("Equation", () => editor.InsertEquationCommand.ExecuteAsync(null), editor.InsertEquationCommand.CanExecute(null), "Add an equation")
     ];
 
     static SlidesToolbarMenuItem[] ArrangeItems(SlidesEditorViewModel editor) => [

@@ -407,6 +407,7 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
         _presenting = state.IsPresenting;
         _setPresenting(_presenting);
         if (!_presenting) _showMainWindow();
+        if (state.ShowRehearsalSummary && _editor is { } editor) _ = editor.KeepRehearsalAsync(_present.Presenter.RehearsalResults);
     }
 
     private void Show(FrameworkElement? view, object? model)
