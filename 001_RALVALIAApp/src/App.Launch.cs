@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Runtime.InteropServices;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
@@ -47,7 +48,8 @@ public partial class App
     {
         var queue = DispatcherQueue.GetForCurrentThread();
         Action<Action> post = action => UiDispatch.Post(queue, action);
-        var version = UpdateVersions.Display(UpdateVersions.Running(typeof(App).Assembly));
+        var running = UpdateVersions.Running(typeof(App).Assembly);
+        var version = UpdateVersions.Display(running);
         var launched = Environment.TickCount64;
         Directory.CreateDirectory(DataFolder);
         var logsFolder = Path.Combine(DataFolder, "logs");
@@ -234,7 +236,9 @@ public partial class App
         var licenseModel = provider.GetRequiredService<LicenseViewModel>();
         _crashReportsOptIn = () => settings.Current.AutomaticCrashReports;
         CrashReports = new CrashReports(DataFolder, () => viewModel.TalkOpen, CrashReportChannel.Endpoint,
-            appVersion: version, automaticReportsEnabled: _crashReportsOptIn);
+            // The release is sent as three parts and its fourth part as the build, as the update feed names them.
+            appVersion: running.ToString(3), appBuild: running.Revision > 0 ? running.Revision.ToString(CultureInfo.InvariantCulture) : null,
+            automaticReportsEnabled: _crashReportsOptIn);
         // Reports kept from earlier runs go out now, within the daily limit, when the user opted in.
         _ = CrashReports.DrainAsync();
 
