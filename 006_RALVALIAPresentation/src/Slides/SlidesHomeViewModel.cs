@@ -394,13 +394,15 @@ public sealed class SlidesHomeViewModel : ObservableObject, IDisposable
 			var imported = !string.Equals(System.IO.Path.GetExtension(path),
 				".sayaslides", StringComparison.OrdinalIgnoreCase);
 			await _navigator.ShowEditorAsync(owned, imported ? opened.Report : null);
-			// The editor now owns the document; a later failure must not dispose it.
+			// The editor now owns the document; a later failure must not dispose it. Showing it
+			// may close this page, so the review and the recents entry no longer follow its
+			// lifetime.
 			owned = null;
-			if (imported && !_lifetime.IsCancellationRequested)
+			if (imported)
 				await _navigator.ShowImportReviewAsync(opened.Document, opened.Report);
 			// Remembered only after the editor opened, so a failed open never enters the recents
 			// list.
-			await _recents.RememberAsync(path, cancellationToken: _lifetime.Token);
+			await _recents.RememberAsync(path, cancellationToken: CancellationToken.None);
 		}
 		catch (SlidesException error) when (error.Code is SlidesErrorCode.KeynoteGuideRequired)
 		{

@@ -40,7 +40,8 @@ public sealed class TalkComposerViewModel : ObservableObject
     public string Look
     {
         get => _look;
-        set { if (SetProperty(ref _look, value)) foreach (var item in Looks) item.IsSelected = item.Id == value; }
+        // A looks grid that loses its items writes back null; the chosen look stays.
+        set { if (value is not null && SetProperty(ref _look, value)) foreach (var item in Looks) item.IsSelected = item.Id == value; }
     }
 
     public string ErrorMessage { get => _errorMessage; private set => SetProperty(ref _errorMessage, value); }

@@ -7,6 +7,7 @@ using RALVALIA.App.Platform;
 using RALVALIA.App.Slides.Composer;
 using RALVALIA.App.Slides.Editor;
 using RALVALIA.App.Slides.Home;
+using RALVALIA.App.Slides.Looks;
 using RALVALIA.App.Slides.Making;
 using RALVALIA.App.Slides.Present;
 using RALVALIA.App.Slides.Prompts;
@@ -57,6 +58,8 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
     private readonly RecordWorkspaceSession _record;
     private readonly ContentControl _frame = new();
     private readonly Grid _layers = new();
+    private readonly SlidesGalleryOrigin _galleryOrigin = new();
+    private RalvaliaCameraFeed? _cameraFeed;
     private Window? _window;
     private ISlidesDocument? _document;
     private SlidesEditorViewModel? _editor;
@@ -97,7 +100,7 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
         _surfaces = new RendererSlideSurfaceFactory(_renderer);
         _pdf = new PdfExport((canvas, list, scale) => _renderer.DrawForDocument(canvas, list, scale));
         _present = new PresentShell(queue, () => _window?.AppWindow.Id, _surfaces, _displays, sync,
-            annotationDocument: () => _document!);
+            liveSession: new DocumentLiveSessionHost(() => _document), annotationDocument: () => _document!);
         _present.Presenter.StateChanged += OnPresentState;
         _record = new RecordWorkspaceSession(queue, _present, _renderer, _surfaces, _displays, () => settings.Current.MicrophoneId ?? "");
         _present.OpenRecording = () => _document is { } document ? _record.StartAsync(document) : Task.CompletedTask;
@@ -277,9 +280,24 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
 
     public Task ShowMakingAsync(string talk, string look)
     {
-        var making = new MakingSlidesViewModel(_core, this, talk, look, smart: _smartPreferences.IsOffered ? _smart : null);
+        var smart = _smartPreferences.IsOffered ? _smart : null;
+        var making = new MakingSlidesViewModel(_core, this, talk, look, accepted: () => ShowSmartFallback(smart), smart: smart);
         Show(new MakingSlidesPage { DataContext = making, Renderer = _renderer }, making);
         return Task.CompletedTask;
+    }
+
+    /// <summary>Puts why Smart Slides gave way to the local writer above the deck just made, when there is a reason to tell.</summary>
+    private void ShowSmartFallback(SmartSlidesService? smart)
+    {
+        var reason = smart?.FirstNoteFallback ?? SmartSlidesFallback.None;
+        if (reason == SmartSlidesFallback.None || _frame.Content is not SlidesEditorPage page) return;
+        _frame.Content = null;
+        Grid.SetRow(page, 1);
+        _frame.Content = new Grid
+        {
+            RowDefinitions = { new RowDefinition { Height = GridLength.Auto }, new RowDefinition() },
+            Children = { new SmartSlidesFallbackNotice(SmartSlidesFallbackNotice.MessageFor(reason)), page },
+        };
     }
 
     public async Task ShowEditorAsync(ISlidesDocument document, ImportReport? report = null)
@@ -287,10 +305,17 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
         _editor?.Dispose();
         _editor = null;
         SetDocument(document);
-        var editor = new SlidesEditorViewModel(document, _core, this, _picker, _shell, _pdf, _recents);
+        var editor = new SlidesEditorViewModel(document, _core, this, _picker, _shell, _pdf, _recents) { ResultFiles = new ResultFileLauncher() };
         _editor = editor;
         Show(new SlidesEditorPage { DataContext = editor, Renderer = _renderer, BackRequested = ShowHomeAsync }, editor);
         if (report is not null) await _shell.ShowImportReportAsync(report);
+    }
+
+    /// <summary>A deck opened from the gallery is its sample: untouched, a design change opens a fresh copy of it.</summary>
+    public async Task ShowDesignEditorAsync(ISlidesDocument document, string designId)
+    {
+        await ShowEditorAsync(document);
+        _galleryOrigin.Set(document, [designId]);
     }
 
     public async Task ShowImportReviewAsync(ISlidesDocument document, ImportReport report)
@@ -369,6 +394,7 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
     {
         var plan = await document.PresentPlanAsync();
         var summary = await document.DeckSummaryAsync();
+        AttachCamera();
         await _present.StartAsync(new PresentRequest
         {
             Plan = plan,
@@ -377,6 +403,14 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
             Rehearse = rehearse,
             HasActiveOutput = _record.HasActiveOutput,
         });
+    }
+
+    /// <summary>Binds RALVALIA Camera to the show; it publishes the audience's picture only while the show is live.</summary>
+    private void AttachCamera()
+    {
+        _cameraFeed ??= new RalvaliaCameraFeed(_present.Presenter, _displays, new RecordSlideRasterizer(_renderer));
+        _cameraFeed.BindShare(_record.Share, _record.Recorder);
+        Camera.Attach(_present.Presenter, _cameraFeed);
     }
 
     private async Task ShowShareAsync(ISlidesDocument document)
@@ -397,8 +431,51 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
 
     private Task ShowShellPaneAsync(ISlidesDocument document, SlidesShellPane pane) =>
         pane == SlidesShellPane.Design
-            ? ShowLooksAsync(document)
+            ? ChooseDesignAsync(document)
             : SlidesNote.ShowAsync(pane.ToString(), $"{pane} is not in this build of RALVALIA Slides yet.");
+
+    /// <summary>
+    /// Changes the open deck to a design picked from the core's: an untouched gallery sample is
+    /// replaced by a fresh copy in that design, any other deck is restyled in place.
+    /// </summary>
+    private async Task ChooseDesignAsync(ISlidesDocument document)
+    {
+        // The gallery leaves its licence check to the open callback it is given; this one asks first.
+        if (_editor is not { } editor || !AdmitsProWork(ProWorkDoor.SlidesEdit)) return;
+        var host = new SlidesDesignChangeHost
+        {
+            Ready = () => ReferenceEquals(_editor, editor) && !editor.IsOpeningDeck,
+            PrepareAsync = () => SlidesEditorCloseGuard.PrepareAsync(() => _editor),
+            HasPendingEdits = () => editor.HasPendingEditorEdits,
+            CreateAsync = designId => _core.NewAsync(SlidesHomeViewModel.DeckOptionsFor(designId)),
+            RestyleAsync = async designId =>
+            {
+                await document.LooksApplyAsync(new LooksApplyRequest { Look = designId });
+                return true;
+            },
+            ShowAsync = next => ShowEditorAsync(next),
+            // Showing the copy already closed the old deck (SetDocument); its recovery goes with it.
+            Retire = _recovery.Retire,
+            ShowGalleryAsync = ShowHomeAsync,
+        };
+        var result = await SlidesDesignChangeFlow.ChooseAsync(_galleryOrigin, document, host, PickDesignAsync);
+        if (SlidesDesignChangeFlow.NoteFor(result) is { } note) await SlidesNote.ShowAsync("Design", note);
+    }
+
+    /// <summary>The design flow's pick: the core's designs, the deck's own marked; the chosen id, or null on cancel.</summary>
+    private async Task<string?> PickDesignAsync(string look)
+    {
+        if (_layers.XamlRoot is not { } root) return null;
+        var dialog = new DesignChooserDialog { XamlRoot = root, Renderer = _renderer };
+        using var designs = new SlidesHomeViewModel(_core, _recents, this, _picker, _shell, (designId, _) =>
+        {
+            dialog.Choose(designId);
+            return Task.CompletedTask;
+        });
+        designs.MarkCurrent(look);
+        dialog.DataContext = designs;
+        return await dialog.PickAsync();
+    }
 
     /// <summary>Tells Smart Slides whether a talk runs, and brings the main window back when a show ends.</summary>
     private void OnPresentState(PresentState state)
@@ -437,6 +514,8 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
     public void Dispose()
     {
         SetDocument(null);
+        Camera.Detach();
+        _cameraFeed?.Dispose();
         _record.Dispose();
         _present.Dispose();
         _recovery.Dispose();
