@@ -394,7 +394,6 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
     {
         var plan = await document.PresentPlanAsync();
         var summary = await document.DeckSummaryAsync();
-        AttachCamera();
         await _present.StartAsync(new PresentRequest
         {
             Plan = plan,
@@ -405,7 +404,7 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
         });
     }
 
-    /// <summary>Binds RALVALIA Camera to the show; it publishes the audience's picture only while the show is live.</summary>
+    /// <summary>Binds RALVALIA Camera to the show that started; it publishes the audience's picture only while the show is live.</summary>
     private void AttachCamera()
     {
         _cameraFeed ??= new RalvaliaCameraFeed(_present.Presenter, _displays, new RecordSlideRasterizer(_renderer));
@@ -477,12 +476,13 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
         return await dialog.PickAsync();
     }
 
-    /// <summary>Tells Smart Slides whether a talk runs, and brings the main window back when a show ends.</summary>
+    /// <summary>Tells Smart Slides whether a talk runs, gives a starting show the camera, and brings the main window back when a show ends.</summary>
     private void OnPresentState(PresentState state)
     {
         if (state.IsPresenting == _presenting) return;
         _presenting = state.IsPresenting;
         _setPresenting(_presenting);
+        if (_presenting) AttachCamera();
         if (!_presenting) _showMainWindow();
     }
 
