@@ -65,8 +65,8 @@ public partial class App
 
         // The library, its text and its imports.
         services.AddSingleton<IScriptLibrary>(provider => new ScriptLibrary(DataFolder, provider.GetRequiredService<TimeProvider>()));
-        services.AddSingleton<ITextServices>(_ => new TextServices());
-        services.AddSingleton<IFileImport>(_ => new FileImport());
+        services.AddSingleton<ITextServices>(provider => new TextServices(provider.GetRequiredService<EngineHost>().TextCall));
+        services.AddSingleton<IFileImport>(provider => new FileImport(provider.GetRequiredService<EngineHost>().TextCall, new PdfPigLineSource()));
         services.AddSingleton(provider => new ScriptTrash(DataFolder, provider.GetRequiredService<TimeProvider>()));
 
         // The windows behind the presentation seams.

@@ -151,7 +151,7 @@ public sealed class MarkupRichEditBox : RichEditBox
     private void Mark(Func<IMarkupEditorServices, string, Utf16Range, MarkupEdit> edit)
     {
         if (IsReadOnly || Services is not { } services) return;
-        Apply(edit(services, _text, Selection));
+        if (edit(services, _text, Selection) is { } change) Apply(change);
     }
 
     private void Undo()

@@ -7,6 +7,7 @@ using RALVALIA.Core.Setup;
 using RALVALIA.Core.Voice;
 using RALVALIA.Engine;
 using RALVALIA.Infrastructure.Audio;
+using RALVALIA.TextStandIn;
 
 namespace RALVALIA.Infrastructure.Engine;
 
@@ -133,6 +134,12 @@ public sealed partial class EngineHost : IReadingEngine, IModelTierEngineHost, I
 
     /// <summary>True when nothing real drives the sentences.</summary>
     public bool UsesStandInEngine { get; }
+
+    /// <summary>
+    /// The text functions of the same engine: the stand-in's with the stand-in engine, the native
+    /// library's <c>ralvalia_text_call</c> otherwise (which fails as the missing library when it is missing).
+    /// </summary>
+    public Func<string, string, string> TextCall => _kind is EngineKind.StandIn ? MockTextServices.Call : NativeTextServices.Call;
 
     /// <summary>
     /// Whether recognition replays a recorded WAV instead of listening live.
