@@ -22,6 +22,7 @@ internal static class FakeDisplay
         for (var point = 0; point < slide.Points.Count; point++)
             list.Elements.Add(Text($"{slide.Id}#point{point}", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 250 + point * 76, Width = width - 192, Height = 64 },
                 slide.Points[point], 32, bold: false, italic: false, look.Foreground, bullet: "•", z++));
+        foreach (var ink in FakeSavedInk.Of(slide.Id)) list.Elements.Add(ink with { Z = z++ });
         foreach (var element in list.Elements)
         {
             if (slide.Frames.TryGetValue(element.Id, out var moved)) element.Frame = moved with { };

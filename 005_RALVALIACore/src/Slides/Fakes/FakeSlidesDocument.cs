@@ -10,7 +10,7 @@ namespace RALVALIA.Core.Slides.Fakes;
 /// <see cref="FakeSlidesCore.InfoAsync"/> lists from that state. It lays nothing out and parses no
 /// file; a save writes the deck as the JSON <see cref="FakeSlidesCore.OpenRecoveryCopyAsync"/> reads.
 /// </summary>
-public sealed class FakeSlidesDocument : ISlidesDocument
+public sealed partial class FakeSlidesDocument : ISlidesDocument
 {
     private const double WordsPerMinute = 130;
 
@@ -330,6 +330,7 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             plan.Talk = string.Join("\n\n", plan.Slides.Select(slide => slide.Spoken).Where(text => text.Length > 0));
             plan.RawTalk = string.Join("\n\n", _deck.Slides.Select(slide => slide.Script));
             plan.WordCount = wordStart;
+            plan.Live = LivePlanOf(plan);
             return plan;
         }, cancellationToken);
 
@@ -579,6 +580,9 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                     throw Failure(SlidesErrorCode.TargetKindConflict, $"{id} is not a table.", fn);
                 }
             default:
+                if ((await TryCallLiveAsync(fn, requestJson, cancellationToken).ConfigureAwait(false)
+                    ?? await TryCallAnnotationAsync(fn, requestJson, cancellationToken).ConfigureAwait(false)) is { } answer)
+                    return answer;
                 throw new SlidesException(SlidesErrorCode.UnknownFunction,
                     $"The fake knows no function '{fn}'.", "unknownFunction", -1, fn);
         }
