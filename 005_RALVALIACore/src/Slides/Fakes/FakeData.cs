@@ -15,6 +15,15 @@ internal sealed class FakeSlide
     /// <summary>Frames moved from the layout's own, and the locked elements, by element id.</summary>
     public Dictionary<string, Contracts.RectValue> Frames { get; } = new();
     public HashSet<string> Locked { get; } = new();
+    /// <summary>The objects placed on the slide over its title and points, back to front.</summary>
+    public List<FakeElement> Elements { get; } = new();
+    /// <summary>What the format settings changed on any element of the slide, by element id.</summary>
+    public Dictionary<string, FakeFormat> Formats { get; } = new();
+    public List<Contracts.BuildValue> Builds { get; } = new();
+    /// <summary>The transition into the next slide: "none", "fade", "push", "wipe", "dissolve" or "morph".</summary>
+    public string TransitionKind { get; set; } = "none";
+    public double TransitionDuration { get; set; }
+    public double? AdvanceAfter { get; set; }
 
     /// <summary>
     /// With newId false the clone keeps the same id, so lookups by id match both copies; points are
@@ -30,14 +39,94 @@ internal sealed class FakeSlide
             Hidden = Hidden,
             BackgroundHex = BackgroundHex,
             TargetSeconds = TargetSeconds,
+            TransitionKind = TransitionKind,
+            TransitionDuration = TransitionDuration,
+            AdvanceAfter = AdvanceAfter,
         };
+        // A new slide gives its placed objects new ids too, so an id names one element in the deck.
+        var renamed = Elements.ToDictionary(element => element.Id, element => newId ? Guid.NewGuid().ToString("D").ToUpperInvariant() : element.Id);
+        string Map(string id) => renamed.TryGetValue(id, out var mapped) ? mapped : id.Replace(Id, clone.Id);
         clone.Points.AddRange(Points);
         clone.Cues.AddRange(Cues.Select(cue => cue with { Choices = cue.Choices.ToList() }));
-        clone.Live.AddRange(Live.Select(item => item with { Id = item.Id.Replace(Id, clone.Id), ElementId = item.ElementId.Replace(Id, clone.Id) }));
-        foreach (var (id, frame) in Frames) clone.Frames[id.Replace(Id, clone.Id)] = frame with { };
-        clone.Locked.UnionWith(Locked.Select(id => id.Replace(Id, clone.Id)));
+        clone.Live.AddRange(Live.Select(item => item with { Id = item.Id.Replace(Id, clone.Id), ElementId = Map(item.ElementId) }));
+        foreach (var (id, frame) in Frames) clone.Frames[Map(id)] = frame with { };
+        clone.Locked.UnionWith(Locked.Select(Map));
+        clone.Elements.AddRange(Elements.Select(element => element.Clone(renamed[element.Id])));
+        foreach (var (id, format) in Formats) clone.Formats[Map(id)] = format with { };
+        clone.Builds.AddRange(Builds.Select(build => build with
+        {
+            Id = newId ? Guid.NewGuid().ToString("D") : build.Id,
+            ElementID = Map(build.ElementID),
+        }));
         return clone;
     }
+
+    /// <summary>The format of an element, made when it is first changed.</summary>
+    public FakeFormat FormatOf(string id) => Formats.TryGetValue(id, out var format) ? format : Formats[id] = new FakeFormat();
+}
+
+/// <summary>
+/// One object placed on a slide: its kind, its frame as placed, and the data of its kind. A new kind
+/// adds its own data here, its drawing to <see cref="FakeDisplay"/> and its authored form to the
+/// clipboard writer of <see cref="FakeSlidesDocument"/>.
+/// </summary>
+internal sealed class FakeElement
+{
+    public string Id { get; set; } = Guid.NewGuid().ToString("D").ToUpperInvariant();
+    /// <summary>"shape", "image", "media", "table", "chart" or "equation".</summary>
+    public string Kind { get; set; } = "shape";
+    /// <summary>The frame as inserted; a move is kept in the slide's <see cref="FakeSlide.Frames"/>.</summary>
+    public Contracts.RectValue Frame { get; set; } = new();
+    /// <summary>Picture or clip: the asset shown, and a clip's playback settings.</summary>
+    public string? AssetId { get; set; }
+    public string MimeType { get; set; } = "";
+    public Contracts.MediaEditingValue? Media { get; set; }
+    /// <summary>Table: the words of each cell, row by row.</summary>
+    public List<List<string>>? Cells { get; set; }
+    public Contracts.ChartDataValue? Chart { get; set; }
+    /// <summary>Equation: its LaTeX source, size and colour.</summary>
+    public string? Equation { get; set; }
+    public double EquationSize { get; set; } = 42;
+    public Contracts.ColorValue? EquationColor { get; set; }
+
+    public FakeElement Clone(string id) => new()
+    {
+        Id = id,
+        Kind = Kind,
+        Frame = Frame with { },
+        AssetId = AssetId,
+        MimeType = MimeType,
+        Media = Media is null ? null : Media with { },
+        Cells = Cells?.Select(row => row.ToList()).ToList(),
+        Chart = Chart is null ? null : Chart with
+        {
+            Categories = Chart.Categories.ToList(),
+            Series = Chart.Series.Select(series => series with { Values = series.Values.ToList() }).ToList(),
+        },
+        Equation = Equation,
+        EquationSize = EquationSize,
+        EquationColor = EquationColor,
+    };
+}
+
+/// <summary>
+/// The settings the inspectors change on an element, title, point or placed object alike; null
+/// leaves the drawn default.
+/// </summary>
+internal sealed record FakeFormat
+{
+    public string? Name { get; set; }
+    public string? AltText { get; set; }
+    public string? Hyperlink { get; set; }
+    public double Rotation { get; set; }
+    public string? GroupId { get; set; }
+    public string? Alignment { get; set; }
+    public string? VerticalAlignment { get; set; }
+    public string? ListStyle { get; set; }
+    public string? Preset { get; set; }
+    public Contracts.ColorValue? Fill { get; set; }
+    public Contracts.ColorValue? Stroke { get; set; }
+    public double StrokeWidth { get; set; }
 }
 
 internal sealed class FakeDeckState

@@ -22,11 +22,24 @@ internal static class FakeDisplay
         for (var point = 0; point < slide.Points.Count; point++)
             list.Elements.Add(Text($"{slide.Id}#point{point}", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 250 + point * 76, Width = width - 192, Height = 64 },
                 slide.Points[point], 32, bold: false, italic: false, look.Foreground, bullet: "•", z++));
+        // The placed objects stand over the title and points, back to front.
+        foreach (var placed in slide.Elements)
+            list.Elements.Add(Placed(slide, placed, look.Accent, look.Foreground, z++));
         foreach (var element in list.Elements)
         {
             if (slide.Frames.TryGetValue(element.Id, out var moved)) element.Frame = moved with { };
             element.Locked = slide.Locked.Contains(element.Id);
+            if (slide.Formats.TryGetValue(element.Id, out var format)) Format(element, format);
         }
+        // A title or point given its own fill or line stands on a box drawn under its words, under
+        // the same source id, as a text box with a fill is one object.
+        for (var index = list.Elements.Count - 1; index >= 0; index--)
+            if (list.Elements[index] is { Kind: "text" } text && slide.Formats.TryGetValue(text.Id, out var boxed) && (boxed.Fill ?? boxed.Stroke) is not null)
+                list.Elements.Insert(index, text with
+                {
+                    Id = text.Id + "#box", Kind = "path", Text = null, Frame = text.Frame with { },
+                    Paths = [ShapePath(boxed.Preset ?? "rect", text.Frame, boxed.Fill, boxed.Stroke, boxed.StrokeWidth)],
+                });
         // The build label reuses the last z without incrementing, because nothing is added after
         // it.
         if (buildStep is { } shown)
@@ -97,6 +110,114 @@ internal static class FakeDisplay
             list.Elements.Add(Text("subtitle", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 440, Width = width - 192, Height = 60 },
                 subtitle, 32, bold: false, italic: false, look.Foreground, bullet: null, z));
         return list;
+    }
+
+    /// <summary>One placed object as drawn, at its current frame.</summary>
+    private static DisplayElement Placed(FakeSlide slide, FakeElement placed, string accentHex, string foregroundHex, int z)
+    {
+        var frame = slide.Frames.TryGetValue(placed.Id, out var moved) ? moved with { } : placed.Frame with { };
+        var format = slide.Formats.GetValueOrDefault(placed.Id) ?? new FakeFormat();
+        var element = new DisplayElement { Id = placed.Id, SourceId = placed.Id, Frame = frame, Z = z };
+        switch (placed.Kind)
+        {
+            case "shape":
+                element.Kind = "path";
+                element.Paths = [ShapePath(format.Preset ?? "rect", frame, format.Fill, format.Stroke, format.StrokeWidth)];
+                break;
+            case "image":
+            case "media":
+                // A clip shows its poster, or its own asset until it has one; either way the image
+                // names the clip it stands for.
+                element.Kind = "image";
+                element.Label = placed.Kind == "media" ? "Video or audio" : "Picture";
+                element.Image = new DisplayImage
+                {
+                    AssetId = placed.Media?.PosterAssetID ?? placed.AssetId ?? "", MimeType = placed.MimeType, Fit = "fit",
+                    PosterOf = placed.Kind == "media" ? placed.AssetId : null,
+                };
+                break;
+            case "table":
+                var cells = placed.Cells ?? [];
+                var columns = cells.Count == 0 ? 0 : cells[0].Count;
+                element.Kind = "table";
+                element.Table = new DisplayTable
+                {
+                    ColumnWidths = Enumerable.Repeat(frame.Width / Math.Max(1, columns), columns).ToList(),
+                    RowHeights = Enumerable.Repeat(frame.Height / Math.Max(1, cells.Count), cells.Count).ToList(),
+                    Cells = cells.SelectMany((row, rowIndex) => row.Select((words, column) => new DisplayTableCell
+                    {
+                        Row = rowIndex, Column = column, IsHeader = rowIndex == 0,
+                        Text = new DisplayText { Paragraphs = [new DisplayParagraph { Runs = [new DisplayRun { Text = words, FontSize = 20, Bold = rowIndex == 0,
+                            Color = new global::RALVALIA.Core.Slides.Contracts.ColorValue { Hex = foregroundHex } }] }] },
+                    })).ToList(),
+                };
+                break;
+            case "chart":
+                var chart = placed.Chart!;
+                element.Kind = "chart";
+                element.Chart = new DisplayChart
+                {
+                    Kind = chart.Kind, Title = chart.Title, ShowsLegend = chart.ShowsLegend, Categories = chart.Categories.ToList(),
+                    Series = chart.Series.Select(series => new DisplayChartSeries
+                        { Name = series.Name, Color = series.Color, Values = series.Values.Select(value => (double?)value).ToList() }).ToList(),
+                };
+                break;
+            case "equation":
+                element.Kind = "math";
+                element.Math = new DisplayMath
+                {
+                    Latex = placed.Equation ?? "", PlainText = placed.Equation ?? "", FontSize = placed.EquationSize,
+                    Color = placed.EquationColor ?? new global::RALVALIA.Core.Slides.Contracts.ColorValue { Hex = foregroundHex },
+                };
+                break;
+        }
+        return element;
+    }
+
+    /// <summary>The settings an inspector changed, laid on the element as drawn.</summary>
+    private static void Format(DisplayElement element, FakeFormat format)
+    {
+        if (format.Name is { } name) element.Name = name;
+        if (format.AltText is { } altText) element.AltText = altText;
+        if (format.Hyperlink is { } hyperlink) element.Hyperlink = hyperlink;
+        element.Rotation = format.Rotation;
+        element.GroupId = format.GroupId;
+        if (element.Text is not { } text) return;
+        if (format.VerticalAlignment is { } vertical) text.VerticalAlignment = vertical;
+        foreach (var paragraph in text.Paragraphs)
+        {
+            if (format.Alignment is { } alignment) paragraph.Alignment = alignment;
+            if (format.ListStyle is null) continue;
+            paragraph.Bullet = format.ListStyle == "bullet" ? "•" : null;
+            paragraph.Numbering = format.ListStyle == "numbered" ? "arabicPeriod" : null;
+            paragraph.MarginLeft = format.ListStyle == "none" ? 0 : 36;
+            paragraph.Indent = format.ListStyle == "none" ? 0 : -36;
+        }
+    }
+
+    /// <summary>The outline of a preset shape in its frame, filled and stroked as its format says.</summary>
+    private static DisplayPath ShapePath(string preset, RectValue frame, global::RALVALIA.Core.Slides.Contracts.ColorValue? fill,
+        global::RALVALIA.Core.Slides.Contracts.ColorValue? stroke, double strokeWidth)
+    {
+        var (w, h) = (frame.Width, frame.Height);
+        var r = Math.Min(w, h) * 0.15;
+        var d = preset switch
+        {
+            "roundRect" => FakeText.Invariant($"M {r} 0 L {w - r} 0 Q {w} 0 {w} {r} L {w} {h - r} Q {w} {h} {w - r} {h} L {r} {h} Q 0 {h} 0 {h - r} L 0 {r} Q 0 0 {r} 0 Z"),
+            "ellipse" => FakeText.Invariant($"M 0 {h / 2} A {w / 2} {h / 2} 0 1 0 {w} {h / 2} A {w / 2} {h / 2} 0 1 0 0 {h / 2} Z"),
+            "triangle" => FakeText.Invariant($"M {w / 2} 0 L {w} {h} L 0 {h} Z"),
+            "rightArrow" => FakeText.Invariant($"M 0 {h * 0.3} L {w * 0.6} {h * 0.3} L {w * 0.6} 0 L {w} {h / 2} L {w * 0.6} {h} L {w * 0.6} {h * 0.7} L 0 {h * 0.7} Z"),
+            "line" => FakeText.Invariant($"M 0 0 L {w} {h}"),
+            _ => FakeText.Invariant($"M 0 0 L {w} 0 L {w} {h} L 0 {h} Z"),
+        };
+        return new DisplayPath
+        {
+            D = d,
+            Filled = fill is not null && preset != "line",
+            Fill = fill is null ? null : new DisplayFill { Kind = "solid", Color = fill },
+            Stroked = stroke is not null,
+            Stroke = stroke is null ? null : new DisplayStroke { Color = stroke, Width = strokeWidth },
+        };
     }
 
     private static global::RALVALIA.Core.Slides.Contracts.DisplayList Canvas(string id, double width, double height, string backgroundHex, long revision, double scale) => new()

@@ -93,7 +93,8 @@ public sealed class FakeSlidesCore : ISlidesCore, IDisposable
                 "quickdeck.source",
                 "quickdeck.plan",
                 "quickdeck.apply",
-                "quickdeck.accept_suggestion"
+                "quickdeck.accept_suggestion",
+                "rules.decide"
             ],
             Writer = "quick",
             Meaning = false
@@ -402,6 +403,16 @@ public sealed class FakeSlidesCore : ISlidesCore, IDisposable
         {
             return Task.FromResult(JsonSerializer.Serialize(
                 PreviewsOf(new FakeSlide { Title = "Your title" }, 1280, 720, null), SlidesJsonContext.Default.LooksPreviews));
+        }
+
+        // "Design this for me": the rules decide from the element and its neighbours the request
+        // carries.
+        if (fn == "rules.decide")
+        {
+            var request = JsonSerializer.Deserialize(requestJson, AutoStyleJsonContext.Default.AutoStyleRequest)
+                ?? new AutoStyleRequest();
+            return Task.FromResult(JsonSerializer.Serialize(
+                FakeAutoStyle.Decide(request), AutoStyleJsonContext.Default.AutoStyleResult));
         }
 
         // An unknown function fails with code -1 and the function name as the context, unlike the

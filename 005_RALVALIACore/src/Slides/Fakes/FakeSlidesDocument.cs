@@ -10,7 +10,7 @@ namespace RALVALIA.Core.Slides.Fakes;
 /// <see cref="FakeSlidesCore.InfoAsync"/> lists from that state. It lays nothing out and parses no
 /// file; a save writes the deck as the JSON <see cref="FakeSlidesCore.OpenRecoveryCopyAsync"/> reads.
 /// </summary>
-public sealed class FakeSlidesDocument : ISlidesDocument
+public sealed partial class FakeSlidesDocument : ISlidesDocument
 {
     private const double WordsPerMinute = 130;
 
@@ -64,7 +64,9 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                 Number = index + 1,
                 Title = slide.Title,
                 Hidden = slide.Hidden,
-                ThumbKey = FakeText.Hash(string.Join('\n', [slide.Title, .. slide.Points, slide.BackgroundHex ?? "", _deck.Look ?? ""])),
+                // The slide as drawn, so any change to what its thumbnail shows changes the key.
+                ThumbKey = FakeText.Hash(JsonSerializer.Serialize(FakeDisplay.Slide(slide, _deck.Width, _deck.Height, _deck.Look ?? "", 0, 1),
+                    SlidesJsonContext.Default.DisplayList)),
                 Words = FakeText.WordCount(slide.Script),
                 Kind = slide.Points.Count > 0 ? "points" : "title",
             }).ToList(),
@@ -124,6 +126,16 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                 // Selecting leaves the revision where it is, as the native document does.
                 Select(command);
                 return Result(true, null, []);
+            }, cancellationToken);
+        }
+        if (command.Op == "element.copy")
+        {
+            // The stand-in has no pasteboard of its own: copying checks the selection is there and
+            // leaves the deck as it is; the App puts objects on the clipboard through clip.export.
+            return Run(() =>
+            {
+                foreach (var id in command.Ids ?? _selected) SlideOfElement(id, command.Op);
+                return Result(false, null, []);
             }, cancellationToken);
         }
         string? newSlide = null;
@@ -323,7 +335,13 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                     WordEnd = wordStart + count,
                     NeedsClick = count == 0,
                     ClickSteps = slide.Points.Count,
+                    AdvanceAfterSeconds = slide.AdvanceAfter,
                 });
+                plan.Builds.AddRange(slide.Builds.Select(build => new PresentBuild
+                {
+                    SlideIndex = index, BuildId = build.Id ?? "", ElementId = build.ElementID, Effect = build.Effect, Trigger = build.Trigger,
+                    Duration = build.Duration, Delay = build.Delay, BeatWordOffset = build.BeatWordOffset, BeatPhrase = build.BeatPhrase ?? "",
+                }));
                 plan.Cues.AddRange(slide.Cues.Select(cue => new PresentCue { SlideIndex = index, Cue = cue }));
                 wordStart += count;
             }
@@ -368,7 +386,7 @@ public sealed class FakeSlidesDocument : ISlidesDocument
         {
             if (request.ElementIds is { Count: > 0 } elementIds)
                 return new ClipCopyResult { Format = "elements.v1", Payload = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(
-                    ElementsFragment(elementIds.Select(id => TextOf(ElementOf(id, "clip.copy")))))) };
+                    ElementsFragment(elementIds.Select(id => TextOf(id, "clip.copy"))))) };
             var slides = request.SlideIds.Count == 0 ? [CurrentSlide()] : request.SlideIds.Select(id => SlideOf(id, "clip.copy")).ToList();
             return new ClipCopyResult { Payload = Convert.ToBase64String(Json(writer =>
             {
@@ -379,6 +397,10 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                 writer.WriteEndArray();
                 writer.WriteStartObject("theme");
                 writer.WriteString("look", _deck.Look);
+                var look = FakeLooks.Find(_deck.Look);
+                writer.WriteString("fontFamily", "Helvetica Neue");
+                foreach (var (name, hex) in new[] { ("background", look.Background), ("foreground", look.Foreground), ("text", look.Foreground), ("accent", look.Accent) })
+                    WriteColor(writer, name, new ColorValue { Hex = hex });
                 writer.WriteNumber("width", _deck.Width);
                 writer.WriteNumber("height", _deck.Height);
                 writer.WriteEndObject();
@@ -435,11 +457,11 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             ? asset
             : throw Failure(SlidesErrorCode.NotFound, $"The deck has no asset {assetId}.", "asset.bytes"), cancellationToken);
 
-    /// <summary>Keeps the bytes under an id made from them, so adding the same file twice gives one asset.</summary>
+    /// <summary>Keeps the bytes under a GUID made from them, so adding the same file twice gives one asset.</summary>
     public Task<AssetAdded> AssetAddAsync(AssetAddRequest request, CancellationToken cancellationToken = default) =>
         Run(() =>
         {
-            var id = FakeText.Hash(request.Bytes);
+            var id = new Guid(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(request.Bytes)).AsSpan(0, 16)).ToString("D");
             _assets[id] = new AssetBytes { AssetId = id, Name = request.Name, MimeType = request.MimeType, Bytes = request.Bytes };
             return new AssetAdded { AssetId = id };
         }, cancellationToken);
@@ -456,9 +478,13 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             return true;
         }, cancellationToken);
 
+    /// <summary>Writes a plain PowerPoint copy: one slide per slide, its title and points as text.</summary>
     public Task ExportPptxAsync(string path, CancellationToken cancellationToken = default) =>
-        Task.FromException(Failure(SlidesErrorCode.Unsupported,
-            "PowerPoint export needs the RALVALIA slides engine.", "ralvalia_slides_export_pptx"));
+        Run(() =>
+        {
+            FakePptx.Write(path, _deck);
+            return true;
+        }, cancellationToken);
 
     /// <summary>Raw calls for the functions this stand-in answers, in the native wire shapes.</summary>
     public async Task<string> CallAsync(string fn, string requestJson, CancellationToken cancellationToken = default)
@@ -515,15 +541,20 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                 return JsonSerializer.Serialize(await Read(() => TextModelOf(model.Id, fn), cancellationToken).ConfigureAwait(false), context.TextModel);
             case "element.set_text_model":
                 var set = JsonSerializer.Deserialize(requestJson, context.SetTextModelRequest) ?? new SetTextModelRequest();
-                var saved = await EditApplyAsync(new EditCommand { Op = "element.set_text", Id = set.Id, Text = set.Text, Runs = set.Runs },
-                    cancellationToken).ConfigureAwait(false);
+                // The words and the paragraph settings are one change, undone together.
+                var saved = await Mutate("edit.apply", set.ActionName ?? NameOf("element.set_text"), () =>
+                {
+                    Apply(new EditCommand { Op = "element.set_text", Id = set.Id, Text = set.Text, Runs = set.Runs });
+                    SetTextFormat(set.Id, new ElementPatch { Alignment = set.Alignment, VerticalAlignment = set.VerticalAlignment, ListStyle = set.ListStyle }, fn);
+                    return Result(true, null, []);
+                }, cancellationToken).ConfigureAwait(false);
                 return JsonSerializer.Serialize(new SetTextModelResult { Edit = saved, Model = await Read(() => TextModelOf(set.Id, fn),
                     cancellationToken).ConfigureAwait(false) }, context.SetTextModelResult);
             case "clip.export":
                 var export = JsonSerializer.Deserialize(requestJson, context.ClipExportRequest) ?? new ClipExportRequest();
                 return JsonSerializer.Serialize(await Read(() =>
                 {
-                    var texts = (export.ElementIds ?? _selected).Select(id => TextOf(ElementOf(id, fn))).ToList();
+                    var texts = (export.ElementIds ?? _selected).Select(id => TextOf(id, fn)).ToList();
                     return new ClipExportResult { Fragment = ElementsFragment(texts), Text = string.Join("\n", texts) };
                 }, cancellationToken).ConfigureAwait(false), context.ClipExportResult);
             case "clip.import":
@@ -571,12 +602,22 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             case "table.apply":
             case "table.preview":
             case "table.copy":
-                // The slides here hold titles and points only, so no id names a table.
+                // A table keeps the words of its cells and no styles, so it is written a cell at a
+                // time through the table.set_cell edit, which the editor falls back to when
+                // table.apply is refused; a style preview or a range copy is refused as unavailable.
                 using (var table = JsonDocument.Parse(requestJson))
                 {
                     var id = table.RootElement.TryGetProperty("id", out var value) ? value.GetString() : null;
-                    await Read(() => ElementOf(id, fn), cancellationToken).ConfigureAwait(false);
-                    throw Failure(SlidesErrorCode.TargetKindConflict, $"{id} is not a table.", fn);
+                    await Read(() =>
+                    {
+                        // An id that names no element is missing; one that names another element is no table.
+                        if (PlacedOf(id)?.Element.Cells is not null) return true;
+                        SlideOfElement(id, fn);
+                        throw Failure(SlidesErrorCode.TargetKindConflict, $"{id} is not a table.", fn);
+                    }, cancellationToken).ConfigureAwait(false);
+                    throw fn == "table.apply"
+                        ? Failure(SlidesErrorCode.UnsupportedOperation, "The fake edits a table a cell at a time, through table.set_cell.", fn)
+                        : Failure(SlidesErrorCode.Unsupported, "The fake keeps no table styles or ranges.", fn);
                 }
             default:
                 throw new SlidesException(SlidesErrorCode.UnknownFunction,
@@ -713,13 +754,117 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             case "element.set":
             {
                 var id = command.Id ?? _selected.FirstOrDefault();
-                var slide = ElementOf(id, op).Slide;
+                var slide = SlideOfElement(id, op);
                 if (command.Patch?.Locked is { } locked)
                 {
                     if (locked) slide.Locked.Add(id!);
                     else slide.Locked.Remove(id!);
                 }
                 if (command.Patch?.Frame is { } frame) Movable(id, op).Frames[id!] = frame with { };
+                if (command.Patch is { } patch) SetFormat(slide, id!, patch, op);
+                return (null, []);
+            }
+            case "element.insert_shape":
+            case "element.insert_image":
+            case "element.insert_media":
+            case "element.insert_table":
+            case "element.insert_chart":
+            case "element.insert_equation":
+                return Insert(Target(), command);
+            case "element.replace_asset":
+            {
+                // A picture takes the new asset; a clip takes it as its media, or as its poster.
+                var (_, placed) = PlacedOf(command.Id) ?? throw Failure(SlidesErrorCode.TargetMissing, $"The slide has no element {command.Id}.", op);
+                var asset = AssetOf(command.AssetId, op);
+                if (placed.Kind is not ("image" or "media") || command.Poster == true && placed.Kind != "media")
+                    throw Failure(SlidesErrorCode.TargetKindConflict, $"{command.Id} is not a picture or clip.", op);
+                if (command.Poster == true) placed.Media = (placed.Media ?? new MediaEditingValue()) with { PosterAssetID = asset.AssetId };
+                else (placed.AssetId, placed.MimeType) = (asset.AssetId, asset.MimeType);
+                return (null, []);
+            }
+            case "element.group":
+            case "element.ungroup":
+            {
+                var ids = command.Ids ?? _selected;
+                var slide = SlideOfElement(ids.FirstOrDefault(), op);
+                if (ids.Any(id => SlideOfElement(id, op) != slide))
+                    throw Failure(SlidesErrorCode.InvalidSelection, "Select objects on one slide.", op);
+                if (op == "element.group")
+                {
+                    if (ids.Count < 2) throw Failure(SlidesErrorCode.InvalidSelection, "Select two or more objects to group them.", op);
+                    var group = Guid.NewGuid().ToString("D").ToUpperInvariant();
+                    foreach (var id in ids) slide.FormatOf(id).GroupId = group;
+                    return (null, []);
+                }
+                // Ungrouping frees every member of the groups the selection touches.
+                var groups = ids.Select(id => slide.Formats.GetValueOrDefault(id)?.GroupId).OfType<string>().ToHashSet();
+                if (groups.Count == 0) throw Failure(SlidesErrorCode.InvalidSelection, "The selection is not grouped.", op);
+                foreach (var format in slide.Formats.Values.Where(format => format.GroupId is { } group && groups.Contains(group)))
+                    format.GroupId = null;
+                return (null, []);
+            }
+            case "element.order":
+            {
+                // The placed objects stack over the title and points; order moves them among themselves.
+                var ids = command.Ids ?? _selected;
+                var placed = ids.Select(id => PlacedOf(id) ?? throw Failure(SlidesErrorCode.InvalidSelection,
+                    "The title and points stay under the slide's objects; only placed objects change order.", op)).ToList();
+                var slide = placed.Count > 0 ? placed[0].Slide : CurrentSlide();
+                var moving = placed.Select(item => item.Element).ToHashSet();
+                var stack = slide.Elements;
+                switch (command.Order)
+                {
+                    case "front":
+                    case "back":
+                        var kept = stack.Where(element => !moving.Contains(element)).ToList();
+                        var moved = stack.Where(moving.Contains).ToList();
+                        stack.Clear();
+                        stack.AddRange(command.Order == "front" ? [.. kept, .. moved] : [.. moved, .. kept]);
+                        break;
+                    case "forward":
+                        for (var index = stack.Count - 2; index >= 0; index--)
+                            if (moving.Contains(stack[index]) && !moving.Contains(stack[index + 1]))
+                                (stack[index], stack[index + 1]) = (stack[index + 1], stack[index]);
+                        break;
+                    case "backward":
+                        for (var index = 1; index < stack.Count; index++)
+                            if (moving.Contains(stack[index]) && !moving.Contains(stack[index - 1]))
+                                (stack[index], stack[index - 1]) = (stack[index - 1], stack[index]);
+                        break;
+                    default:
+                        throw Failure(SlidesErrorCode.InvalidCommand, $"There is no order '{command.Order}'.", op);
+                }
+                return (null, []);
+            }
+            case "table.set_cell":
+            {
+                var (_, placed) = PlacedOf(command.Id) ?? throw Failure(SlidesErrorCode.TargetMissing, $"The slide has no element {command.Id}.", op);
+                var cells = placed.Cells ?? throw Failure(SlidesErrorCode.TargetKindConflict, $"{command.Id} is not a table.", op);
+                if (command.Row is not int row || command.Column is not int column || row < 0 || row >= cells.Count || column < 0 || column >= cells[row].Count)
+                    throw Failure(SlidesErrorCode.OutOfRange, "The table has no such cell.", op);
+                cells[row][column] = command.Runs is { } runs ? string.Concat(runs.Select(run => run.Text)) : command.Text ?? "";
+                return (null, []);
+            }
+            case "slide.transition":
+            {
+                var slide = Target();
+                if (command.TransitionKind is { } kind)
+                    slide.TransitionKind = kind is "none" or "fade" or "push" or "wipe" or "dissolve" or "morph"
+                        ? kind : throw Failure(SlidesErrorCode.InvalidCommand, $"There is no transition '{kind}'.", op);
+                if (command.TransitionDuration is { } duration) slide.TransitionDuration = duration;
+                if (command.Advance == false) slide.AdvanceAfter = null;
+                else if (command.AdvanceAfter is { } after) slide.AdvanceAfter = after;
+                return (null, []);
+            }
+            case "slide.builds":
+            {
+                // The slide's builds are replaced in the order given; each targets an object of this slide.
+                var slide = Target();
+                var builds = command.Builds ?? [];
+                if (builds.Any(build => SlideOfElement(build.ElementID, op) != slide))
+                    throw Failure(SlidesErrorCode.TargetMissing, "A build targets an object on another slide.", op);
+                slide.Builds.Clear();
+                slide.Builds.AddRange(builds.Select(build => build with { Id = build.Id ?? Guid.NewGuid().ToString("D") }));
                 return (null, []);
             }
             case "element.align":
@@ -807,9 +952,29 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             case "element.delete":
             case "element.duplicate":
             {
-                var elements = (command.Ids ?? (command.Id is { } one ? [one] : _selected)).Select(id => ElementOf(id, op))
-                    .OrderByDescending(item => item.Point).ToList();
+                var ids = command.Ids ?? (command.Id is { } one ? [one] : _selected);
                 List<string> made = [];
+                foreach (var (slide, placed) in ids.Select(PlacedOf).OfType<(FakeSlide Slide, FakeElement Element)>().ToList())
+                {
+                    if (op == "element.delete")
+                    {
+                        // What kept the object goes with it: its frame, lock, format and builds.
+                        slide.Elements.Remove(placed);
+                        slide.Frames.Remove(placed.Id);
+                        slide.Locked.Remove(placed.Id);
+                        slide.Formats.Remove(placed.Id);
+                        slide.Builds.RemoveAll(build => build.ElementID == placed.Id);
+                        continue;
+                    }
+                    var copy = placed.Clone(Guid.NewGuid().ToString("D").ToUpperInvariant());
+                    var frame = slide.Frames.GetValueOrDefault(placed.Id) ?? placed.Frame;
+                    copy.Frame = frame with { X = frame.X + 24, Y = frame.Y + 24 };
+                    if (slide.Formats.TryGetValue(placed.Id, out var format)) slide.Formats[copy.Id] = format with { GroupId = null };
+                    slide.Elements.Add(copy);
+                    made.Add(copy.Id);
+                }
+                var elements = ids.Where(id => PlacedOf(id) is null).Select(id => ElementOf(id, op))
+                    .OrderByDescending(item => item.Point).ToList();
                 foreach (var (slide, point) in elements)
                 {
                     if (op == "element.delete")
@@ -831,6 +996,111 @@ public sealed class FakeSlidesDocument : ISlidesDocument
         }
     }
 
+    /// <summary>Places a new object in the middle of the slide and selects it.</summary>
+    private (string? NewSlide, List<string> NewElements) Insert(FakeSlide slide, EditCommand command)
+    {
+        var op = command.Op;
+        var look = FakeLooks.Find(_deck.Look);
+        var placed = new FakeElement { Kind = op["element.insert_".Length..] };
+        var (width, height) = placed.Kind switch
+        {
+            "shape" => (240.0, command.Preset == "line" ? 0.0 : 160.0),
+            "table" => (640, 240),
+            "chart" => (640, 360),
+            "equation" => (480, 120),
+            _ => (480, 320),
+        };
+        placed.Frame = new RectValue { X = (_deck.Width - width) / 2, Y = (_deck.Height - height) / 2, Width = width, Height = height };
+        switch (placed.Kind)
+        {
+            case "shape":
+                if (command.Preset is not ("rect" or "roundRect" or "ellipse" or "triangle" or "rightArrow" or "line"))
+                    throw Failure(SlidesErrorCode.InvalidCommand, $"There is no shape '{command.Preset}'.", op);
+                // A shape is filled with the look's accent; a line is drawn in its text colour.
+                var format = slide.FormatOf(placed.Id);
+                format.Preset = command.Preset;
+                if (command.Preset == "line") (format.Stroke, format.StrokeWidth) = (new ColorValue { Hex = look.Foreground }, 3);
+                else format.Fill = new ColorValue { Hex = look.Accent };
+                break;
+            case "image":
+            case "media":
+                var asset = AssetOf(command.AssetId, op);
+                (placed.AssetId, placed.MimeType) = (asset.AssetId, asset.MimeType);
+                if (placed.Kind == "media") placed.Media = new MediaEditingValue();
+                break;
+            case "table":
+                placed.Cells = Enumerable.Range(0, Math.Clamp(command.Rows ?? 3, 1, 1000))
+                    .Select(_ => Enumerable.Repeat("", Math.Clamp(command.Columns ?? 3, 1, 256)).ToList()).ToList();
+                break;
+            case "chart":
+                placed.Chart = new ChartDataValue
+                {
+                    Categories = ["Q1", "Q2", "Q3", "Q4"],
+                    Series = [new ChartSeriesValue { Id = Guid.NewGuid().ToString("D"), Values = [3, 5, 8, 6], Color = new ColorValue { Hex = look.Accent } }],
+                };
+                break;
+            case "equation":
+                placed.Equation = command.Text ?? "E = mc^2";
+                break;
+        }
+        slide.Elements.Add(placed);
+        _deck.SelectedIndex = _deck.Slides.IndexOf(slide);
+        _selected = [placed.Id];
+        return (null, [placed.Id]);
+    }
+
+    private AssetBytes AssetOf(string? assetId, string fn) =>
+        _assets.GetValueOrDefault(assetId ?? "") ?? throw Failure(SlidesErrorCode.NotFound, $"The deck has no asset {assetId}.", fn);
+
+    /// <summary>
+    /// Keeps what a patch sets on an element's format and its kind's data; a setting its kind has
+    /// no place for is refused.
+    /// </summary>
+    private void SetFormat(FakeSlide slide, string id, ElementPatch patch, string fn)
+    {
+        var placed = PlacedOf(id)?.Element;
+        FakeElement Of(params string[] kinds) => placed is not null && kinds.Contains(placed.Kind)
+            ? placed : throw Failure(SlidesErrorCode.TargetKindConflict, $"{id} has no such setting.", fn);
+        if (patch.ShapePreset is not (null or "rect" or "roundRect" or "ellipse" or "triangle" or "rightArrow" or "line"))
+            throw Failure(SlidesErrorCode.InvalidPatch, $"There is no shape '{patch.ShapePreset}'.", fn);
+        // Titles and points are text boxes: they take a fill, a line and a shape as placed shapes do.
+        if (placed is not null && (patch.ShapePreset is not null || patch.Fill is not null || patch.Stroke is not null || patch.StrokeWidth is not null))
+            Of("shape");
+        if (patch.Chart is { } chart) Of("chart").Chart = chart with
+        {
+            Categories = chart.Categories.ToList(),
+            Series = chart.Series.Select(series => series with { Values = series.Values.ToList() }).ToList(),
+        };
+        if (patch.EquationSource is { } source) Of("equation").Equation = source;
+        if (patch.EquationFontSize is { } size) Of("equation").EquationSize = size;
+        if (patch.EquationColor is { } color) Of("equation").EquationColor = color;
+        if (patch.Media is { } media) Of("media").Media = media with { };
+        SetTextFormat(id, patch, fn);
+        var format = slide.FormatOf(id);
+        format.Name = patch.Name ?? format.Name;
+        format.AltText = patch.AltText ?? format.AltText;
+        format.Hyperlink = patch.Hyperlink ?? format.Hyperlink;
+        format.Rotation = patch.Rotation ?? format.Rotation;
+        format.Preset = patch.ShapePreset ?? format.Preset;
+        format.Fill = patch.Fill ?? format.Fill;
+        format.Stroke = patch.Stroke ?? format.Stroke;
+        format.StrokeWidth = patch.StrokeWidth ?? format.StrokeWidth;
+    }
+
+    /// <summary>Keeps the paragraph settings of a title or point; a placed object has no words to set.</summary>
+    private void SetTextFormat(string id, ElementPatch patch, string fn)
+    {
+        if ((patch.Alignment ?? patch.VerticalAlignment ?? patch.ListStyle) is null) return;
+        if (patch.Alignment is not (null or "left" or "center" or "right" or "justify") || patch.VerticalAlignment is not (null or "top" or "center" or "bottom")
+            || patch.ListStyle is not (null or "none" or "bullet" or "numbered"))
+            throw Failure(SlidesErrorCode.InvalidPatch, "Choose an available text setting.", fn);
+        if (PlacedOf(id) is not null) throw Failure(SlidesErrorCode.TargetKindConflict, $"{id} has no words to set.", fn);
+        var format = ElementOf(id, fn).Slide.FormatOf(id);
+        format.Alignment = patch.Alignment ?? format.Alignment;
+        format.VerticalAlignment = patch.VerticalAlignment ?? format.VerticalAlignment;
+        format.ListStyle = patch.ListStyle ?? format.ListStyle;
+    }
+
     private void Select(EditCommand command)
     {
         switch (command.Op)
@@ -842,11 +1112,11 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                 break;
             case "selection.select_all":
                 var current = CurrentSlide();
-                _selected = [current.Id + "#title", .. current.Points.Select((_, point) => $"{current.Id}#point{point}")];
+                _selected = [current.Id + "#title", .. current.Points.Select((_, point) => $"{current.Id}#point{point}"), .. current.Elements.Select(element => element.Id)];
                 break;
             default:
                 var ids = command.Ids ?? (command.Id is { } single ? [single] : []);
-                foreach (var element in ids) _deck.SelectedIndex = _deck.Slides.IndexOf(ElementOf(element, command.Op).Slide);
+                foreach (var element in ids) _deck.SelectedIndex = _deck.Slides.IndexOf(SlideOfElement(element, command.Op));
                 _selected = command.Extending == true ? _selected.Union(ids).ToList() : ids.ToList();
                 break;
         }
@@ -944,7 +1214,8 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             Width = _deck.Width,
             Height = _deck.Height,
             Hidden = slide.Hidden,
-            Elements = display.Elements.Select(element => new SlideFrameElement
+            // A box drawn under a title's words belongs to the title, not an element of its own.
+            Elements = display.Elements.Where(element => element.Id == element.SourceId).Select(element => new SlideFrameElement
             {
                 Id = element.Id,
                 Frame = element.Frame,
@@ -1124,7 +1395,7 @@ public sealed class FakeSlidesDocument : ISlidesDocument
         var slide = SlideOf(slideId, fn);
         var frames = FakeDisplay.Slide(slide, _deck.Width, _deck.Height, _deck.Look ?? "", _revision, 1).Elements
             .ToDictionary(element => element.Id, element => element.Frame);
-        var elements = ids.Select(id => ElementOf(id, fn).Slide == slide
+        var elements = ids.Select(id => SlideOfElement(id, fn) == slide
             ? new MovableElement { Id = id, Frame = frames[id] }
             : throw Failure(SlidesErrorCode.TargetMissing, $"The slide has no element {id}.", fn)).ToList();
         var bounds = elements.Count == 0 ? new RectValue() : new RectValue
@@ -1175,10 +1446,11 @@ public sealed class FakeSlidesDocument : ISlidesDocument
             Revision = _revision,
             Frame = element.Frame,
             Text = text,
+            Alignment = paragraph.Alignment,
             VerticalAlignment = element.Text.VerticalAlignment,
             Runs = runs,
             Paragraphs = [new TextParagraphModel { Length = text.Length, Text = text, Bullet = paragraph.Bullet, MarginLeft = paragraph.MarginLeft, Indent = paragraph.Indent }],
-            ListStyle = paragraph.Bullet is null ? "none" : "bullet",
+            ListStyle = paragraph.Numbering is not null ? "numbered" : paragraph.Bullet is null ? "none" : "bullet",
             TypingRun = runs[0] with { Text = "" },
             Theme = new ThemeDefaults
             {
@@ -1194,7 +1466,7 @@ public sealed class FakeSlidesDocument : ISlidesDocument
     /// <summary>The slide of an element that may be moved; a locked one refuses.</summary>
     private FakeSlide Movable(string? id, string fn)
     {
-        var slide = ElementOf(id, fn).Slide;
+        var slide = SlideOfElement(id, fn);
         return slide.Locked.Contains(id!) ? throw Failure(SlidesErrorCode.InvalidSelection, $"{id} is locked.", fn) : slide;
     }
 
@@ -1245,6 +1517,29 @@ public sealed class FakeSlidesDocument : ISlidesDocument
         var index = _deck.IndexOf(slideId);
         return index >= 0 ? _deck.Slides[index] : throw Failure(SlidesErrorCode.NotFound, $"The deck has no slide {slideId}.", fn);
     }
+
+    /// <summary>The placed object an id names, with its slide; null when no slide holds it.</summary>
+    private (FakeSlide Slide, FakeElement Element)? PlacedOf(string? id)
+    {
+        foreach (var slide in _deck.Slides)
+            if (slide.Elements.Find(element => string.Equals(element.Id, id, StringComparison.OrdinalIgnoreCase)) is { } placed)
+                return (slide, placed);
+        return null;
+    }
+
+    /// <summary>The slide of any element: a placed object, a title or a point.</summary>
+    private FakeSlide SlideOfElement(string? id, string fn) => PlacedOf(id)?.Slide ?? ElementOf(id, fn).Slide;
+
+    /// <summary>The words of any element: a table's cells, an equation's source, a chart's title; a shape or clip has none.</summary>
+    private string TextOf(string id, string fn) => PlacedOf(id)?.Element is { } placed
+        ? placed.Kind switch
+        {
+            "table" => string.Join('\n', placed.Cells!.Select(row => string.Join('\t', row))),
+            "equation" => placed.Equation ?? "",
+            "chart" => placed.Chart!.Title,
+            _ => "",
+        }
+        : TextOf(ElementOf(id, fn));
 
     /// <summary>Element ids are the slide id with "#title" or "#point{n}"; the title gives point -1.</summary>
     private (FakeSlide Slide, int Point) ElementOf(string? elementId, string fn)
@@ -1322,12 +1617,44 @@ public sealed class FakeSlidesDocument : ISlidesDocument
         writer.WriteEndArray();
         if (elements is not null)
         {
+            // The transition and the builds, as the slide settings read them.
+            writer.WriteStartObject("transition");
+            writer.WriteString("kind", slide.TransitionKind);
+            writer.WriteNumber("duration", slide.TransitionDuration);
+            if (slide.AdvanceAfter is { } advanceAfter) writer.WriteNumber("advanceAfter", advanceAfter);
+            writer.WriteEndObject();
+            writer.WriteStartObject("editing");
+            writer.WritePropertyName("builds");
+            JsonSerializer.Serialize(writer, slide.Builds, SlidesJsonContext.Default.ListBuildValue);
+            writer.WriteEndObject();
             writer.WriteStartArray("elements");
-            foreach (var element in elements)
+            foreach (var element in elements.Where(element => element.Id == element.SourceId))
             {
+                var placed = slide.Elements.Find(item => item.Id == element.Id);
+                var format = slide.Formats.GetValueOrDefault(element.Id);
                 writer.WriteStartObject();
                 writer.WriteString("id", element.Id);
-                writer.WriteString("kind", element.Kind);
+                writer.WriteString("kind", placed?.Kind ?? element.Kind);
+                if (format?.Name is { } name) writer.WriteString("name", name);
+                if (placed?.AssetId is { } assetId) writer.WriteString("assetID", assetId);
+                if (element.Kind == "text" || placed?.Kind == "shape")
+                {
+                    // A title or point is a text box: a rectangle with no fill until one is given.
+                    writer.WriteStartObject("shape");
+                    writer.WriteString("preset", format?.Preset ?? "rect");
+                    if (format?.Fill is { } fill) WriteColor(writer, "fill", fill);
+                    if (format?.Stroke is { } stroke) WriteColor(writer, "stroke", stroke);
+                    writer.WriteNumber("strokeWidth", format?.StrokeWidth ?? 0);
+                    writer.WriteEndObject();
+                }
+                if (placed?.Cells is { } cells)
+                {
+                    writer.WriteStartObject("table");
+                    writer.WritePropertyName("rows");
+                    JsonSerializer.Serialize(writer, cells.Select(row => row.Select(words => new TableTextValue { Runs = [new EditTextRun { Text = words }] }).ToList()).ToList(),
+                        TableJsonContext.Default.ListListTableTextValue);
+                    writer.WriteEndObject();
+                }
                 writer.WriteStartObject("frame");
                 writer.WriteNumber("x", element.Frame.X);
                 writer.WriteNumber("y", element.Frame.Y);
@@ -1338,17 +1665,61 @@ public sealed class FakeSlidesDocument : ISlidesDocument
                 writer.WriteStartObject("editing");
                 writer.WriteBoolean("isLocked", element.Locked);
                 if (!element.Editable) writer.WriteString("placeholderRole", "decoration");
+                if (placed?.Media is { } media)
+                {
+                    writer.WritePropertyName("media");
+                    JsonSerializer.Serialize(writer, media, SlidesJsonContext.Default.MediaEditingValue);
+                }
+                if (placed?.Chart is { } chart)
+                {
+                    writer.WritePropertyName("chart");
+                    JsonSerializer.Serialize(writer, chart, SlidesJsonContext.Default.ChartDataValue);
+                }
+                if (placed?.Equation is { } equation)
+                {
+                    writer.WriteStartObject("equation");
+                    writer.WriteString("source", equation);
+                    writer.WriteEndObject();
+                }
                 writer.WriteEndObject();
                 if (element.Text is { } text)
                 {
+                    var value = string.Concat(text.Paragraphs.SelectMany(paragraph => paragraph.Runs).Select(run => run.Text));
                     writer.WriteStartObject("text");
-                    writer.WriteString("value", string.Concat(text.Paragraphs.SelectMany(paragraph => paragraph.Runs).Select(run => run.Text)));
+                    writer.WriteString("value", value);
+                    writer.WriteStartArray("runs");
+                    writer.WriteStartObject();
+                    writer.WriteString("text", value);
+                    writer.WriteEndObject();
+                    writer.WriteEndArray();
+                    writer.WriteEndObject();
+                }
+                if (element.Math is { } math)
+                {
+                    // An equation's one run carries its size and colour.
+                    writer.WriteStartObject("text");
+                    writer.WriteStartArray("runs");
+                    writer.WriteStartObject();
+                    writer.WriteString("text", math.Latex);
+                    writer.WriteNumber("fontSize", math.FontSize);
+                    WriteColor(writer, "color", math.Color);
+                    writer.WriteEndObject();
+                    writer.WriteEndArray();
                     writer.WriteEndObject();
                 }
                 writer.WriteEndObject();
             }
             writer.WriteEndArray();
         }
+        writer.WriteEndObject();
+    }
+
+    /// <summary>A colour as the authored data holds it: {"hex": …, "opacity": …}.</summary>
+    private static void WriteColor(Utf8JsonWriter writer, string name, ColorValue color)
+    {
+        writer.WriteStartObject(name);
+        writer.WriteString("hex", color.Hex);
+        writer.WriteNumber("opacity", color.Opacity);
         writer.WriteEndObject();
     }
 
