@@ -1,0 +1,215 @@
+using System.IO.Compression;
+using System.Text.Json;
+using System.Xml.Linq;
+using RALVALIA.Core.Slides;
+using RALVALIA.Core.Slides.Contracts;
+using RALVALIA.Core.Slides.Fakes;
+using RALVALIA.Presentation.Slides;
+using RALVALIA.Presentation.Slides.Services;
+
+namespace RALVALIA.Tests.PresentationSlides;
+
+/// <summary>The editing jobs over the stand-in core: inserting, formatting, tables, charts, equations, builds, export and auto-style.</summary>
+public sealed class SlidesStandInEditJobsTests
+{
+    private static async Task<(FakeSlidesCore Core, ISlidesDocument Document, SlidesEditorViewModel Editor, string SlideId)> OpenEditorAsync(Picker? picker = null)
+    {
+        var core = new FakeSlidesCore();
+        var document = await core.NewAsync(new NewDeckOptions { Title = "Lecture" });
+        var host = new SlidesTestHost();
+        var editor = new SlidesEditorViewModel(document, core, host, picker ?? new Picker(), host, host);
+        await editor.InitializeAsync();
+        Assert.False(editor.HasRecoveryError, editor.RecoveryError);
+        return (core, document, editor, editor.Summary.Slides[0].Id);
+    }
+
+    private static async Task<string> InsertAsync(SlidesEditorViewModel editor, Func<Task> insert)
+    {
+        await insert();
+        Assert.False(editor.HasRecoveryError, editor.RecoveryError);
+        return editor.Summary.Selection.PrimaryId!;
+    }
+
+    private static async Task<DisplayElement> DrawnAsync(ISlidesDocument document, string slideId, string id) =>
+        (await document.SlideDisplayListAsync(slideId)).Elements.Single(element => element.Id == id);
+
+    [Fact]
+    public async Task Inserted_objects_are_drawn_grouped_restacked_and_their_picture_replaced()
+    {
+        var picker = new Picker { Asset = Picture("first") };
+        var (core, document, editor, slide) = await OpenEditorAsync(picker);
+        using var _core = core;
+        var shape = await InsertAsync(editor, () => editor.InsertShapeCommand.ExecuteAsync("ellipse"));
+        var picture = await InsertAsync(editor, () => editor.InsertImageCommand.ExecuteAsync(null));
+        var first = (await DrawnAsync(document, slide, picture)).Image!.AssetId;
+
+        Assert.True(await editor.ApplyCanvasEditAsync(slide, new EditCommand { Op = "element.select", Ids = [shape, picture] }), editor.RecoveryError);
+        Assert.True(await editor.ApplyObjectCommandAsync("group"), editor.RecoveryError);
+        Assert.Equal((await DrawnAsync(document, slide, shape)).GroupId, (await DrawnAsync(document, slide, picture)).GroupId);
+        Assert.True(await editor.ApplyCanvasEditAsync(slide, new EditCommand { Op = "element.select", Ids = [picture] }), editor.RecoveryError);
+        Assert.True(await editor.ApplyObjectCommandAsync("order:back"), editor.RecoveryError);
+        var ids = (await document.SlideDisplayListAsync(slide)).Elements.Select(element => element.Id).ToList();
+        Assert.True(ids.IndexOf(picture) < ids.IndexOf(shape));
+
+        picker.Asset = Picture("second");
+        Assert.True(await editor.Inspector.ReplaceAsync(false), editor.RecoveryError);
+        Assert.NotEqual(first, (await DrawnAsync(document, slide, picture)).Image!.AssetId);
+    }
+
+    [Fact]
+    public async Task Centre_alignment_and_a_fill_on_the_title_read_back()
+    {
+        var (core, document, editor, slide) = await OpenEditorAsync();
+        using var _core = core;
+        var title = slide + "#title";
+        Assert.True(await editor.ApplyCanvasEditAsync(slide, new EditCommand { Op = "element.select", Ids = [title] }), editor.RecoveryError);
+
+        Assert.True(await editor.ApplyFormatAsync((await editor.ReadFormatSnapshotAsync())!, SlidesFormatProperty.Alignment, "center"), editor.RecoveryError);
+        Assert.True(await editor.ApplyAppearanceAsync((await editor.ReadAppearanceSnapshotAsync())!, SlidesAppearanceProperty.Fill,
+            """{"hex":"FFD23F","opacity":1}"""), editor.RecoveryError);
+
+        Assert.Equal("center", (await editor.ReadFormatSnapshotAsync())!.Alignment);
+        Assert.Equal("FFD23F", (await editor.ReadAppearanceSnapshotAsync())!.Fill!.Hex);
+        var drawn = (await document.SlideDisplayListAsync(slide)).Elements.Where(element => element.SourceId == title).ToList();
+        Assert.Equal("FFD23F", drawn.Single(element => element.Paths is not null).Paths![0].Fill!.Color!.Hex);
+        Assert.Equal("center", drawn.Single(element => element.Text is not null).Text!.Paragraphs[0].Alignment);
+    }
+
+    [Fact]
+    public async Task A_table_cell_typed_in_the_table_editor_reads_back()
+    {
+        var (core, document, editor, slide) = await OpenEditorAsync();
+        using var _core = core;
+        var table = await InsertAsync(editor, () => editor.InsertTableCommand.ExecuteAsync(null));
+        var snapshot = await editor.ReadTableSnapshotAsync();
+        Assert.NotNull(snapshot);
+
+        Assert.True(editor.StageTableCell(snapshot, new SlidesTableAddress(0, 1), new TableTextValue { Runs = [new EditTextRun { Text = "Cost" }] }));
+        Assert.True(await editor.CommitTableDraftAsync(), editor.RecoveryError);
+
+        var cell = (await DrawnAsync(document, slide, table)).Table!.Cells.Single(item => (item.Row, item.Column) == (0, 1));
+        Assert.Equal("Cost", cell.Text.Paragraphs[0].Runs[0].Text);
+        Assert.Equal("Cost", (await editor.ReadTableSnapshotAsync())!.Cell(new SlidesTableAddress(0, 1)).Runs[0].Text);
+    }
+
+    [Fact]
+    public async Task A_chart_value_edited_in_the_chart_editor_is_drawn()
+    {
+        var (core, document, editor, slide) = await OpenEditorAsync();
+        using var _core = core;
+        var chart = await InsertAsync(editor, () => editor.InsertChartCommand.ExecuteAsync(null));
+
+        Assert.True(await editor.ApplyChartAsync((await editor.ReadChartSnapshotAsync())!, SlidesChartProperty.CellValue, "12", categoryIndex: 1, seriesIndex: 0),
+            editor.RecoveryError);
+
+        Assert.Equal(12, (await DrawnAsync(document, slide, chart)).Chart!.Series[0].Values[1]);
+    }
+
+    [Fact]
+    public async Task An_equation_source_written_in_the_equation_editor_is_drawn()
+    {
+        var (core, document, editor, slide) = await OpenEditorAsync();
+        using var _core = core;
+        var equation = await InsertAsync(editor, () => editor.InsertEquationCommand.ExecuteAsync(null));
+
+        Assert.True(await editor.ApplyEquationAsync((await editor.ReadEquationSnapshotAsync())!, SlidesEquationProperty.Source, @"\frac{a}{b}"),
+            editor.RecoveryError);
+
+        Assert.Equal(@"\frac{a}{b}", (await DrawnAsync(document, slide, equation)).Math!.Latex);
+    }
+
+    [Fact]
+    public async Task A_transition_and_a_build_are_kept_and_listed_back()
+    {
+        var (core, document, editor, _) = await OpenEditorAsync();
+        using var _core = core;
+        var shape = await InsertAsync(editor, () => editor.InsertShapeCommand.ExecuteAsync("rect"));
+        var settings = await editor.ReadSlideAppearanceSnapshotAsync();
+        Assert.Contains(settings!.Targets, target => target.Id == shape);
+
+        Assert.True(await editor.ApplySlideAppearanceAsync(settings, SlidesSlideAppearanceProperty.Transition,
+            """{"transitionKind":"fade","transitionDuration":1.5}"""), editor.RecoveryError);
+        var build = new BuildValue { Id = Guid.NewGuid().ToString("D"), ElementID = shape, Effect = "fly" };
+        Assert.True(await editor.ApplySlideAppearanceAsync((await editor.ReadSlideAppearanceSnapshotAsync())!, SlidesSlideAppearanceProperty.Builds,
+            JsonSerializer.Serialize(new EditCommand { Builds = [build] }, SlidesJsonContext.Default.EditCommand)), editor.RecoveryError);
+
+        var read = await editor.ReadSlideAppearanceSnapshotAsync();
+        Assert.Equal(("fade", 1.5), (read!.TransitionKind, read.TransitionDuration));
+        Assert.Equal(shape, Assert.Single((await document.PresentPlanAsync()).Builds).ElementId);
+        Assert.Equal("fly", Assert.Single(editor.Builds.Builds).Effect);
+    }
+
+    [Fact]
+    public async Task Export_writes_a_PowerPoint_package_with_each_slide_and_its_title()
+    {
+        var picker = new Picker { ExportPath = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pptx") };
+        var (core, document, editor, _) = await OpenEditorAsync(picker);
+        using var _core = core;
+        await editor.Filmstrip.AddSlideCommand.ExecuteAsync(null);
+        try
+        {
+            await editor.ExportPowerPointCommand.ExecuteAsync(null);
+            Assert.False(editor.HasRecoveryError, editor.RecoveryError);
+
+            using var package = ZipFile.OpenRead(picker.ExportPath);
+            XNamespace p = "http://schemas.openxmlformats.org/presentationml/2006/main", a = "http://schemas.openxmlformats.org/drawingml/2006/main";
+            XDocument Part(string name) => XDocument.Load(package.GetEntry(name)!.Open());
+            var slides = Part("ppt/presentation.xml").Descendants(p + "sldId").ToList();
+            var titles = (await document.DeckSummaryAsync()).Slides.Select(slide => slide.Title).ToList();
+            Assert.Equal(titles.Count, slides.Count);
+            Assert.Equal(titles, titles.Select((_, index) => Part($"ppt/slides/slide{index + 1}.xml").Descendants(a + "t").First().Value));
+        }
+        finally { File.Delete(picker.ExportPath); }
+    }
+
+    [Fact]
+    public async Task Auto_style_gives_a_second_shape_the_muted_colour_once_the_accent_is_spent()
+    {
+        var (core, document, editor, slide) = await OpenEditorAsync();
+        using var _core = core;
+        var first = await InsertAsync(editor, () => editor.InsertShapeCommand.ExecuteAsync("rect"));
+        var look = (await document.LooksListAsync()).Looks[0];
+        var neighbours = (await document.SlideDisplayListAsync(slide)).Elements
+            .Where(element => element.Paths?.FirstOrDefault()?.Fill?.Color is not null)
+            .Select(element => new AutoStyleNeighbor
+            {
+                Kind = "shape", ElementId = element.Id, Frame = element.Frame,
+                Properties = new() { ["fill"] = AutoStyleValue.FromColor(Color(element.Paths![0].Fill!.Color!.Hex)) },
+            }).ToList();
+
+        var decided = await new SlidesAutoStyleService(core).DecideAsync(new AutoStyleRequest
+        {
+            Context = new AutoStyleContext
+            {
+                Kind = "shape", Neighbors = neighbours,
+                Palette = new AutoStylePalette { Id = look.Id, Accent = Color(look.Accent.Hex), Background = Color(look.Background.Hex), Foreground = Color(look.Foreground.Hex) },
+            },
+        });
+
+        Assert.Contains(neighbours, neighbour => neighbour.ElementId == first);
+        Assert.Contains("accent.budget", decided.RuleIds);
+        Assert.NotEqual(JsonSerializer.Serialize(Color(look.Accent.Hex)), decided.Values["fill"].Value.GetRawText());
+        Assert.Equal(look.Id, decided.Ownership.PaletteId);
+    }
+
+    private static AutoStyleColor Color(string hex) => new()
+    {
+        Red = Convert.ToInt32(hex[..2], 16) / 255.0, Green = Convert.ToInt32(hex[2..4], 16) / 255.0, Blue = Convert.ToInt32(hex[4..6], 16) / 255.0,
+    };
+
+    private static AssetAddRequest Picture(string name) => new()
+    {
+        Name = name + ".png", MimeType = "image/png", Bytes = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(name)),
+    };
+
+    /// <summary>A file picker that hands out the picture and the export path a test sets.</summary>
+    private sealed class Picker : ISlidesFilePicker
+    {
+        public AssetAddRequest? Asset { get; set; }
+        public string ExportPath { get; set; } = "";
+        public Task<string?> OpenAsync() => Task.FromResult<string?>(null);
+        public Task<string?> SaveAsync(string title) => Task.FromResult<string?>(null);
+        public Task<string?> ExportAsync(string title, SlidesExportFormat format) => Task.FromResult<string?>(ExportPath);
+        public Task<AssetAddRequest?> PickAssetAsync(bool media) => Task.FromResult(Asset);
+    }
+}
