@@ -57,6 +57,24 @@ public sealed class SlidesStandInEditJobsTests
     }
 
     [Fact]
+    public async Task A_duplicated_slide_keeps_its_placed_object_and_a_delete_takes_only_the_copy()
+    {
+        var (core, document, editor, slide) = await OpenEditorAsync();
+        using var _core = core;
+        var shape = await InsertAsync(editor, () => editor.InsertShapeCommand.ExecuteAsync("triangle"));
+
+        Assert.True(await editor.Filmstrip.ApplyContextAsync(slide, SlideContextAction.Duplicate), editor.RecoveryError);
+        var copy = editor.Summary.Slides.Single(item => item.Id != slide).Id;
+        var copied = (await document.SlideDisplayListAsync(copy)).Elements.Single(element => element.Paths is not null && element.Editable).Id;
+        Assert.NotEqual(shape, copied);
+        Assert.True(await editor.ApplyCanvasEditAsync(copy, new EditCommand { Op = "element.select", Ids = [copied] }), editor.RecoveryError);
+        Assert.True(await editor.ApplyObjectCommandAsync("delete"), editor.RecoveryError);
+
+        Assert.DoesNotContain((await document.SlideDisplayListAsync(copy)).Elements, element => element.Id == copied);
+        Assert.Contains((await document.SlideDisplayListAsync(slide)).Elements, element => element.Id == shape);
+    }
+
+    [Fact]
     public async Task Centre_alignment_and_a_fill_on_the_title_read_back()
     {
         var (core, document, editor, slide) = await OpenEditorAsync();

@@ -424,6 +424,9 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
             {
                 throw Failure(SlidesErrorCode.ClipboardInvalid, "The clipboard holds no slides.", "clip.paste");
             }
+            // A picture pasted within its own deck finds its asset again.
+            foreach (var placed in slides.SelectMany(slide => slide.Elements).Where(placed => placed.AssetId is not null))
+                placed.MimeType = _assets.GetValueOrDefault(placed.AssetId!)?.MimeType ?? "";
             var at = Math.Clamp((request.AfterIndex ?? _deck.SelectedIndex) + 1, 0, _deck.Slides.Count);
             _deck.Slides.InsertRange(at, slides);
             _deck.SelectedIndex = at;
@@ -806,10 +809,10 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
             case "element.order":
             {
                 // The placed objects stack over the title and points; order moves them among themselves.
-                var ids = command.Ids ?? _selected;
-                var placed = ids.Select(id => PlacedOf(id) ?? throw Failure(SlidesErrorCode.InvalidSelection,
-                    "The title and points stay under the slide's objects; only placed objects change order.", op)).ToList();
-                var slide = placed.Count > 0 ? placed[0].Slide : CurrentSlide();
+                var placed = (command.Ids ?? _selected).Select(PlacedOf).OfType<(FakeSlide Slide, FakeElement Element)>().ToList();
+                if (placed.Count == 0)
+                    throw Failure(SlidesErrorCode.InvalidSelection, "The title and points stay under the slide's objects; select an object to move it.", op);
+                var slide = placed[0].Slide;
                 var moving = placed.Select(item => item.Element).ToHashSet();
                 var stack = slide.Elements;
                 switch (command.Order)
@@ -954,6 +957,8 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
             {
                 var ids = command.Ids ?? (command.Id is { } one ? [one] : _selected);
                 List<string> made = [];
+                var elements = ids.Where(id => PlacedOf(id) is null).Select(id => ElementOf(id, op))
+                    .OrderByDescending(item => item.Point).ToList();
                 foreach (var (slide, placed) in ids.Select(PlacedOf).OfType<(FakeSlide Slide, FakeElement Element)>().ToList())
                 {
                     if (op == "element.delete")
@@ -973,8 +978,6 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
                     slide.Elements.Add(copy);
                     made.Add(copy.Id);
                 }
-                var elements = ids.Where(id => PlacedOf(id) is null).Select(id => ElementOf(id, op))
-                    .OrderByDescending(item => item.Point).ToList();
                 foreach (var (slide, point) in elements)
                 {
                     if (op == "element.delete")
@@ -1059,7 +1062,7 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
     private void SetFormat(FakeSlide slide, string id, ElementPatch patch, string fn)
     {
         var placed = PlacedOf(id)?.Element;
-        FakeElement Of(params string[] kinds) => placed is not null && kinds.Contains(placed.Kind)
+        FakeElement Of(string kind) => placed?.Kind == kind
             ? placed : throw Failure(SlidesErrorCode.TargetKindConflict, $"{id} has no such setting.", fn);
         if (patch.ShapePreset is not (null or "rect" or "roundRect" or "ellipse" or "triangle" or "rightArrow" or "line"))
             throw Failure(SlidesErrorCode.InvalidPatch, $"There is no shape '{patch.ShapePreset}'.", fn);
@@ -1736,8 +1739,63 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
             };
             if (item.TryGetProperty(names[5], out var points))
                 slide.Points.AddRange(points.EnumerateArray().Select(point => point.GetString() ?? ""));
+            if (item.TryGetProperty("elements", out var elements)) ReadElements(item, elements, slide);
             return slide;
         }).ToList();
+
+    /// <summary>
+    /// The transition, builds, placed objects and formats of a slide as the clipboard writes them;
+    /// the title and points themselves come from the slide's own fields.
+    /// </summary>
+    private static void ReadElements(JsonElement item, JsonElement elements, FakeSlide slide)
+    {
+        var context = SlidesJsonContext.Default;
+        if (item.TryGetProperty("transition", out var transition))
+        {
+            slide.TransitionKind = transition.GetProperty("kind").GetString() ?? "none";
+            slide.TransitionDuration = transition.GetProperty("duration").GetDouble();
+            slide.AdvanceAfter = transition.TryGetProperty("advanceAfter", out var after) ? after.GetDouble() : null;
+        }
+        if (item.TryGetProperty("editing", out var authored) && authored.TryGetProperty("builds", out var builds))
+            slide.Builds.AddRange(builds.Deserialize(context.ListBuildValue) ?? []);
+        foreach (var element in elements.EnumerateArray())
+        {
+            var id = element.GetProperty("id").GetString() ?? "";
+            var kind = element.GetProperty("kind").GetString();
+            var editing = element.GetProperty("editing");
+            if (editing.GetProperty("isLocked").GetBoolean()) slide.Locked.Add(id);
+            if (element.TryGetProperty("name", out var name)) slide.FormatOf(id).Name = name.GetString();
+            if (element.TryGetProperty("shape", out var shape))
+            {
+                var format = slide.FormatOf(id);
+                format.Preset = shape.GetProperty("preset").GetString();
+                format.Fill = shape.TryGetProperty("fill", out var fill) ? fill.Deserialize(context.ColorValue) : null;
+                format.Stroke = shape.TryGetProperty("stroke", out var stroke) ? stroke.Deserialize(context.ColorValue) : null;
+                format.StrokeWidth = shape.GetProperty("strokeWidth").GetDouble();
+            }
+            if (kind is not ("shape" or "image" or "media" or "table" or "chart" or "equation")) continue;
+            var placed = new FakeElement
+            {
+                Id = id, Kind = kind, Frame = element.GetProperty("frame").Deserialize(context.RectValue) ?? new RectValue(),
+                AssetId = element.TryGetProperty("assetID", out var asset) ? asset.GetString() : null,
+                Media = editing.TryGetProperty("media", out var media) ? media.Deserialize(context.MediaEditingValue) : null,
+                Chart = editing.TryGetProperty("chart", out var chart) ? chart.Deserialize(context.ChartDataValue) : null,
+                Equation = editing.TryGetProperty("equation", out var equation) ? equation.GetProperty("source").GetString() : null,
+                Cells = element.TryGetProperty("table", out var table)
+                    ? table.GetProperty("rows").Deserialize(TableJsonContext.Default.ListListTableTextValue)?
+                        .Select(row => row.Select(cell => string.Concat(cell.Runs.Select(run => run.Text))).ToList()).ToList()
+                    : null,
+            };
+            if (kind == "equation")
+            {
+                // An equation's one run carries its size and colour.
+                var run = element.GetProperty("text").GetProperty("runs")[0];
+                placed.EquationSize = run.GetProperty("fontSize").GetDouble();
+                placed.EquationColor = run.GetProperty("color").Deserialize(context.ColorValue);
+            }
+            slide.Elements.Add(placed);
+        }
+    }
 
     private static SlidesException Failure(SlidesErrorCode code, string message, string fn) =>
         new(code, message, null, SlidesStatus.Rejected, fn);
