@@ -6,9 +6,10 @@ namespace RALVALIA.Core.Slides.Fakes;
 /// <summary>
 /// An in-memory stand-in for the native slides document (<see cref="NativeSlidesDocument"/>), for
 /// consumers' tests and for running without <c>ralvalia_engine</c>. It keeps a deck — slides, their
-/// title and point elements, the talk, the selection and a revision — and answers every function
-/// <see cref="FakeSlidesCore.InfoAsync"/> lists from that state. It lays nothing out and parses no
-/// file; a save writes the deck as the JSON <see cref="FakeSlidesCore.OpenRecoveryCopyAsync"/> reads.
+/// title and point elements and the objects placed on them, the talk, the selection and a revision —
+/// and answers every function <see cref="FakeSlidesCore.InfoAsync"/> lists from that state. It lays
+/// nothing out and parses no file; a save writes the deck as the JSON
+/// <see cref="FakeSlidesCore.OpenRecoveryCopyAsync"/> reads, an export a plain PowerPoint copy.
 /// </summary>
 public sealed partial class FakeSlidesDocument : ISlidesDocument
 {
