@@ -4,22 +4,13 @@ using RALVALIA.Core.Slides.Contracts;
 namespace RALVALIA.Core.Slides.Fakes;
 
 /// <summary>
-/// Ink saved onto slides while annotating, by slide id: each save is one path element, named
-/// "{slide id}#ink{n}", that <see cref="FakeDisplay.Slide"/> draws after the slide's points. It
-/// stands beside the deck, not in it, so the deck's undo, copies and saved file leave it out.
+/// Ink saved onto a slide while annotating: one placed "ink" element that
+/// <see cref="FakeDisplay.Slide"/> draws as a path over the slide's points.
 /// </summary>
 internal static class FakeSavedInk
 {
-    private static readonly Dictionary<string, List<DisplayElement>> Saved = new(StringComparer.OrdinalIgnoreCase);
-
-    /// <summary>Copies of the slide's saved ink elements, oldest first.</summary>
-    public static List<DisplayElement> Of(string slideId)
-    {
-        lock (Saved) return Saved.TryGetValue(slideId, out var ink) ? ink.Select(element => element with { }).ToList() : [];
-    }
-
-    /// <summary>Saves the marks as one element framed on their bounds, a stroke per mark; returns its id.</summary>
-    public static string Add(string slideId, IReadOnlyList<AnnotationMark> marks)
+    /// <summary>The marks as one element framed on their bounds, a stroke per mark.</summary>
+    public static FakeElement ElementOf(IReadOnlyList<AnnotationMark> marks)
     {
         // A sticky note or stamp has no path of its own, so its outline stands for it.
         var strokes = marks.Select(mark => (mark, Points: mark.Paths.SelectMany(path => path.Points).ToList() is { Count: > 0 } points ? points :
@@ -30,11 +21,9 @@ internal static class FakeSavedInk
         ])).ToList();
         var left = strokes.Min(stroke => stroke.Points.Min(point => point.X));
         var top = strokes.Min(stroke => stroke.Points.Min(point => point.Y));
-        var element = new DisplayElement
+        return new FakeElement
         {
-            Kind = "path",
-            Name = "Ink",
-            Editable = false,
+            Kind = "ink",
             Frame = new RectValue
             {
                 X = left,
@@ -43,7 +32,7 @@ internal static class FakeSavedInk
                 Height = Math.Max(1, strokes.Max(stroke => stroke.Points.Max(point => point.Y)) - top),
             },
             // Each stroke in the element's own coordinates, as the look's accent is drawn.
-            Paths = strokes.Select(stroke => new DisplayPath
+            Ink = strokes.Select(stroke => new DisplayPath
             {
                 // A dot is a line to itself, so it still draws.
                 D = "M " + string.Join(" L ", (stroke.Points.Count > 1 ? stroke.Points : [stroke.Points[0], stroke.Points[0]]).Select(point =>
@@ -62,12 +51,5 @@ internal static class FakeSavedInk
                 },
             }).ToList(),
         };
-        lock (Saved)
-        {
-            if (!Saved.TryGetValue(slideId, out var ink)) Saved[slideId] = ink = [];
-            element.Id = element.SourceId = FakeText.Invariant($"{slideId}#ink{ink.Count}");
-            ink.Add(element);
-            return element.Id;
-        }
     }
 }

@@ -10,8 +10,8 @@ namespace RALVALIA.Core.Slides.Fakes;
 /// slide keeps its marks, playful effects and authored answer regions; a visit (enter) names the
 /// slide and generation every other call must match, or the call is answered not accepted. Marks
 /// are kept as drawn (no shape recognition, no snapping to text); an unpinned mark fades out and
-/// a timed snapshot drops it once faded. Saving puts the marks on the slide as one ink element
-/// (<see cref="FakeSavedInk"/>).
+/// a timed snapshot drops it once faded. Saving puts the marks on the slide as one placed ink
+/// element (<see cref="FakeSavedInk"/>), an edit the deck's undo takes back.
 /// </summary>
 public sealed partial class FakeSlidesDocument
 {
@@ -176,7 +176,12 @@ public sealed partial class FakeSlidesDocument
             var marks = ink.Marks.Where(mark => chosen?.Contains(mark.Id) ?? true).ToList();
             if (marks.Count > 0)
             {
-                saved.Add(FakeSavedInk.Add(slide.Id, marks));
+                // Saving is an edit of the deck, undone with it.
+                var element = FakeSavedInk.ElementOf(marks);
+                _undo.Push((_deck.Clone(), "Save Ink"));
+                _redo.Clear();
+                slide.Elements.Add(element);
+                saved.Add(element.Id);
                 ink.Marks = ink.Marks.Except(marks).ToList();
                 ink.Undo.Clear();
                 _dirty = true;
