@@ -150,4 +150,6 @@ public sealed class LookCardItem : ObservableObject
     /// </summary>
     public string AccessibleState => IsSelected ? "Selected" : IsCurrent ? "Current look" : "";
     public string AccessibleHint => "Press Done to restyle every slide in this look.";
+    /// <summary>The card's name in the talk composer, where a look is chosen for the slides to be made.</summary>
+    public string ComposerName => Name + " look";
 }
