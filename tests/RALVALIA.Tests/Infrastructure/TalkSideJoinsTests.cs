@@ -86,9 +86,10 @@ public sealed class TalkSideJoinsTests
         finally { home.Remove(); }
     }
 
-    /// <summary>The script editor with its learn-words banner, as App.Launch builds it, over a temp logs folder.</summary>
+    /// <summary>The script editor with its learn-words banner, as App.Launch builds it, over a temp logs folder;
+    /// its timers are held, so no timed refresh overtakes the one the test awaits.</summary>
     private static ScriptEditorViewModel Editor(Home home, string logsFolder) =>
-        new(home.Scripts, home.Text, TimeProvider.System, a => a(),
+        new(home.Scripts, home.Text, new RALVALIA.Tests.PresentationSlides.SlidesStandInLiveJobsTests.HeldTime(), a => a(),
             learnWords: new LearnWordsService(home, new LearnedWordsStore(Path.Combine(home.Folder, "learned-words.json")),
                 new LearnWordsScriptStore(Path.Combine(home.Folder, "learn-words"))),
             troubleWords: new TroubleWordHistory(logsFolder),

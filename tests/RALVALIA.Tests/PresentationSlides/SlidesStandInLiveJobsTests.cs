@@ -107,7 +107,7 @@ public sealed class SlidesStandInLiveJobsTests
     }
 
     /// <summary>A clock whose timers wait until the test lets them fire.</summary>
-    private sealed class HeldTime : TimeProvider
+    internal sealed class HeldTime : TimeProvider
     {
         private readonly List<HeldTimer> _timers = [];
 
