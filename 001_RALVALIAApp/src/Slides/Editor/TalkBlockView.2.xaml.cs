@@ -48,6 +48,7 @@ public sealed partial class TalkBlockView : UserControl
         _block = DataContext as TalkBlockViewModel;
         if (_block is null) return;
         Bind(_block);
+        SlideChip.IsChecked = _block.IsSelected;
         // The first load prefers the block's pending text, so typing that has not been committed
         // survives re-templating.
         LoadWords(initial: true);
@@ -126,6 +127,8 @@ public sealed partial class TalkBlockView : UserControl
     private void OnBlockChanged(object? sender, PropertyChangedEventArgs args)
     {
         if (args.PropertyName is "Text" or "" or null) LoadWords();
+        // Set here rather than bound: a ToggleButton's own click would drop a one-way IsChecked binding.
+        if (args.PropertyName is "IsSelected" or "" or null) SlideChip.IsChecked = _block?.IsSelected == true;
         if (_block?.FocusRequested ?? false)
         {
             // Focus is posted rather than applied directly, because the editor may not accept
@@ -199,6 +202,9 @@ public sealed partial class TalkBlockView : UserControl
         _block = null;
         await block.CommitTypingAsync();
     }
+
+    // The click's own toggle is undone; the chip shows IsSelected once the selection lands.
+    private void OnChipClick(object sender, RoutedEventArgs args) => SlideChip.IsChecked = _block?.IsSelected == true;
 
     private void OnChipEntered(object sender, PointerRoutedEventArgs args) => _block?.SetHovered(true);
     private void OnChipExited(object sender, PointerRoutedEventArgs args) => _block?.SetHovered(false);
