@@ -37,9 +37,9 @@ public static class MockTextServices
                 }),
                 "script.tricky_spots" => TrickySpots(String(request, "content")),
                 "editor.ranges" => Ranges(String(request, "paragraph")),
-                "markup.emphasis" => Edit(request, "**", "**"),
-                "markup.note" => Edit(request, "[", "]"),
-                "markup.aside" => Edit(request, "(", ")"),
+                "markup.emphasis" => Edit(request, (text, start, length) => ScriptMarkup.Toggle(text, start, length, "**", "**")),
+                "markup.note" => Edit(request, (text, start, length) => ScriptMarkup.Toggle(text, start, length, "[", "]")),
+                "markup.aside" => Edit(request, ScriptMarkup.ToggleAside),
                 "row.title" => Answer(w => w.WriteString("text", TextRules.RowTitle(String(request, "title"), String(request, "content")))),
                 "row.preview" => Answer(w => w.WriteString("text", TextRules.RowPreview(String(request, "content")))),
                 "title.edited" => Answer(w => w.WriteString("limited", TextRules.TitleEdited(String(request, "old"), String(request, "new")))),
@@ -175,10 +175,10 @@ public static class MockTextServices
     }
 
     // A JSON null answer is "no edit".
-    private static string Edit(JsonElement request, string open, string close)
+    private static string Edit(JsonElement request, Func<string, int, int, MarkupChange?> toggle)
     {
         var selection = request.GetProperty("sel");
-        if (ScriptMarkup.Toggle(String(request, "text"), selection[0].GetInt32(), selection[1].GetInt32(), open, close) is not { } change)
+        if (toggle(String(request, "text"), selection[0].GetInt32(), selection[1].GetInt32()) is not { } change)
             return "null";
         return Answer(w =>
         {

@@ -14,16 +14,22 @@ internal sealed record MarkupChange((int Start, int Length) Range, string Replac
 /// <summary>
 /// The script markup the editor writes and the prompter reads, each inside one line: <c>**words**</c> (or
 /// <c>__words__</c>) is emphasis, shown bold; <c>*words*</c> (or <c>_words_</c>) is emphasis shown slanted;
-/// <c>[words]</c> is a note and <c>(words)</c> an aside. Notes and asides are not read aloud, emphasis markers
-/// and a heading's <c>#</c> marks are not words.
+/// <c>[words]</c> is a note and a short <c>(words)</c> an aside. Notes and asides are not read aloud, emphasis
+/// markers and a heading's <c>#</c> marks are not words; a longer parenthesis is read.
 /// </summary>
 internal static partial class ScriptMarkup
 {
     /// <summary>The most words the prompter follows at once (the editor's StageWordLimit).</summary>
     internal const int StageWordLimit = 15000;
 
-    [GeneratedRegex(@"\[[^\]\n]*\]|\([^()\n]*\)", RegexOptions.CultureInvariant)]
+    [GeneratedRegex(@"\[[^\]\n]*\]", RegexOptions.CultureInvariant)]
     private static partial Regex NotePattern();
+
+    // An aside is a delivery cue: up to 40 characters in parentheses, followed by a space, the end or
+    // punctuation. The same rule as Core's DesignedSlideWriter.ParenCuePattern (QuickDeck's spoken text),
+    // mirrored here because that one is private to Core.
+    [GeneratedRegex(@"\((?:[^()\n]{0,40})\)(?=\s|$|[.,;:!?])", RegexOptions.CultureInvariant)]
+    private static partial Regex AsidePattern();
 
     [GeneratedRegex(@"(\*\*|__)(?=\S)([^\n]+?)(?<=\S)\1", RegexOptions.CultureInvariant)]
     private static partial Regex BoldPattern();
@@ -73,6 +79,14 @@ internal static partial class ScriptMarkup
             reading.Notes.Add((note.Index, note.Length));
             reading.Set(note.Index, note.Length, Kind.Silent);
         }
+        // Notes go first, as in DesignedSlideWriter.Spoken: a parenthesis inside a note is silent with it, and a
+        // note just after a cue counts as the space that ends the cue.
+        foreach (Match aside in AsidePattern().Matches(NotePattern().Replace(text, note => new string(' ', note.Length))))
+        {
+            reading.Notes.Add((aside.Index, aside.Length));
+            reading.Set(aside.Index, aside.Length, Kind.Silent);
+        }
+        reading.Notes.Sort();
         foreach (Match marks in HeadingMarks().Matches(text)) reading.Set(marks.Index, marks.Length, Kind.Silent);
         foreach (Match bold in BoldPattern().Matches(text))
         {
@@ -173,6 +187,18 @@ internal static partial class ScriptMarkup
             return new MarkupChange((from, selected.Length), inner, (from, inner.Length));
         }
         return new MarkupChange((from, selected.Length), open + selected + close, (from + open.Length, selected.Length));
+    }
+
+    /// <summary>
+    /// Toggles an aside; a wrap is made only where it reads as one, so a selection the aside rule would read
+    /// aloud (too long, or touching a letter after it) makes no edit.
+    /// </summary>
+    internal static MarkupChange? ToggleAside(string text, int start, int length)
+    {
+        var change = Toggle(text, start, length, "(", ")");
+        if (change is null || change.Replacement.Length < change.Range.Length) return change;
+        var marked = text.Remove(change.Range.Start, change.Range.Length).Insert(change.Range.Start, change.Replacement);
+        return Read(marked).Notes.Contains((change.Range.Start, change.Replacement.Length)) ? change : null;
     }
 
     /// <summary>Words inside emphasis, bold or slanted.</summary>

@@ -103,13 +103,13 @@ public sealed class TextJobsTests
             using var editor = Editor(home);
             editor.ShowScript(library.SelectedId);
 
-            // What the editor box does on Ctrl+B over "speak": apply the edit, restyle, hand the text on.
-            const string line = "Please speak slowly.";
-            var edit = Text.Emphasis(line, 7, 5)!;
-            var marked = line.Remove(edit.Range.Start, edit.Range.Length).Insert(edit.Range.Start, edit.Replacement);
+            // Ctrl+B over "speak": the edit the editor box applies, the text it hands on and the bold it styles.
+            var edit = Text.Emphasis("Please speak slowly.", 7, 5)!;
+            Assert.Equal((new Utf16Range(7, 5), "**speak**", new Utf16Range(9, 5)), (edit.Range, edit.Replacement, edit.SelectionAfter));
+            const string marked = "Please **speak** slowly.";
             editor.ContentEdited(marked);
-            Assert.Equal("Please **speak** slowly.", home.Scripts.Scripts.Single().Content);
-            Assert.Equal("speak", marked.Substring(Assert.Single(Text.Ranges(marked).BoldInner).Start, 5));
+            Assert.Equal(marked, home.Scripts.Scripts.Single().Content);
+            Assert.Equal(new Utf16Range(9, 5), Assert.Single(Text.Ranges(marked).BoldInner));
 
             var paragraph = string.Join(' ', Enumerable.Repeat("word", 100));
             editor.ContentEdited(string.Join("\n\n", Enumerable.Repeat(paragraph, 160)));
@@ -121,6 +121,29 @@ public sealed class TextJobsTests
             Assert.Equal(2, parts.Count);
             Assert.Equal(3, home.Scripts.Scripts.Count);
             Assert.Equal(parts[0].Title, home.Scripts.Scripts.Single(script => script.Id == first).Title);
+        }
+        finally { home.Remove(); }
+    }
+
+    [Fact]
+    public async Task A_short_aside_is_silent_and_a_long_parenthesis_is_read()
+    {
+        var home = new Home();
+        try
+        {
+            using var library = Library(home);
+            await library.LoadAsync();
+            library.NewScript();
+            using var editor = Editor(home);
+            editor.ShowScript(library.SelectedId);
+            editor.ContentEdited("Thank you (smile) for coming. (We began this project three years ago with two people.)");
+            var measured = new TaskCompletionSource();
+            editor.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(editor.DurationText)) measured.TrySetResult(); };
+            await measured.Task.WaitAsync(TimeSpan.FromSeconds(10));
+
+            Assert.Equal(EditorMeta.WordsText(14, System.Globalization.CultureInfo.CurrentCulture), editor.WordsText);
+            var script = home.Scripts.Scripts.Single();
+            Assert.Equal("Thank you for coming. (We began this project three years ago with two people.)", Text.StageText(script.Content, script.TitleForStage));
         }
         finally { home.Remove(); }
     }
