@@ -1,11 +1,14 @@
 using System.Net;
+using Microsoft.Extensions.Logging.Abstractions;
 using RALVALIA.Core.Library;
 using RALVALIA.Core.Licensing;
 using RALVALIA.Core.Reading;
 using RALVALIA.Core.Session;
 using RALVALIA.Core.Settings;
+using RALVALIA.Core.Setup;
 using RALVALIA.Engine;
 using RALVALIA.Engine.Win32;
+using RALVALIA.Infrastructure.Engine;
 using RALVALIA.Presentation;
 
 namespace RALVALIA.Tests.Presentation;
@@ -291,13 +294,22 @@ public sealed class PresentationJobsTests
         var home = new Home();
         try
         {
-            var page = new GeneralViewModel(home.Settings);
+            // Built as the App builds it: over the speech model service of the engine host.
+            using var engine = new EngineHost(home.Folder, home.Settings, home, a => a(), NullLogger<EngineHost>.Instance,
+                cacheFolder: Path.Combine(home.Folder, "cache"));
+            using var tiers = new ModelTierService(engine, home.Settings, new LightModelStore(home.Folder, engine.LightSource),
+                new ModelTierRecordFile(Path.Combine(home.Folder, "model-tier.json")), "2.1.0", new HttpClient(), a => a(),
+                NullLogger<ModelTierService>.Instance);
+            var page = new GeneralViewModel(home.Settings, tiers);
             page.ShowInNotificationArea = false;
             page.ThemeIndex = (int)ThemeChoice.Dark;
+            page.SpeechModelIndex = (int)ModelTierPreference.Standard;
 
             var reread = new SettingsStore(Path.Combine(home.Folder, "settings.json")).Current;
             Assert.False(reread.ShowInNotificationArea);
             Assert.Equal(ThemeChoice.Dark, reread.Theme);
+            Assert.Equal(ModelTierPreference.Standard, reread.SpeechModel);
+            Assert.False(tiers.Current.NeedsLightModel);
         }
         finally { home.Remove(); }
     }
