@@ -1,6 +1,5 @@
 using System.Reflection;
 using RALVALIA.Core.Diagnostics;
-using RALVALIA.Infrastructure.Updates;
 
 namespace RALVALIA.Infrastructure.Diagnostics;
 
@@ -12,11 +11,17 @@ namespace RALVALIA.Infrastructure.Diagnostics;
 public static class CrashReportChannel
 {
     /// <summary>Null when the build set none of them or CrashReportEndpoint refuses them; then nothing is sent.</summary>
-    public static CrashReportEndpoint? Endpoint => EndpointOf(typeof(CrashReportChannel).Assembly);
+    public static CrashReportEndpoint? Endpoint => CrashReportEndpoint.Create(
+        Metadata("RalvaliaCrashReportSlotUrl"),
+        Metadata("RalvaliaCrashReportUploadHost"),
+        Metadata("RalvaliaCrashReportAppToken"));
 
-    /// <summary>The endpoint the given assembly's metadata names, by the rules of <see cref="Endpoint"/>.</summary>
-    internal static CrashReportEndpoint? EndpointOf(Assembly assembly) => CrashReportEndpoint.Create(
-        UpdateChannel.Metadata("RalvaliaCrashReportSlotUrl", assembly),
-        UpdateChannel.Metadata("RalvaliaCrashReportUploadHost", assembly),
-        UpdateChannel.Metadata("RalvaliaCrashReportAppToken", assembly));
+    /// <summary>
+    /// Reads an assembly-level metadata value. Returns null when the key is absent; the first match
+    /// wins if duplicated.
+    /// </summary>
+    private static string? Metadata(string key) =>
+        typeof(CrashReportChannel).Assembly
+            .GetCustomAttributes<AssemblyMetadataAttribute>()
+            .FirstOrDefault(attribute => attribute.Key == key)?.Value;
 }

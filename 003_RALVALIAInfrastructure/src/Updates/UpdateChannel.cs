@@ -19,11 +19,11 @@ public static class UpdateChannel
     public static string? InternalDataFolder => null;
 
     /// <summary>
-    /// Reads an assembly-level metadata value, of this assembly unless another is named. Returns
-    /// null when the key is absent; the first match wins if duplicated.
+    /// Reads an assembly-level metadata value. Returns null when the key is absent; the first match
+    /// wins if duplicated.
     /// </summary>
-    internal static string? Metadata(string key, Assembly? assembly = null) =>
-        (assembly ?? typeof(UpdateChannel).Assembly)
+    private static string? Metadata(string key) =>
+        typeof(UpdateChannel).Assembly
             .GetCustomAttributes<AssemblyMetadataAttribute>()
             .FirstOrDefault(attribute => attribute.Key == key)?.Value;
 
@@ -32,14 +32,10 @@ public static class UpdateChannel
     public static IReadOnlyList<byte[]> InternalUpdateKeys => Array.Empty<byte[]>();
     /// <summary>
     /// Null unless the metadata holds an absolute URL that UpdateManifest accepts. Loopback URLs
-    /// are never allowed here, because AllowLoopback is false. A build sets the metadata from its
-    /// RalvaliaUpdateFeedUrl property.
+    /// are never allowed here, because AllowLoopback is false.
     /// </summary>
-    public static Uri? Feed => FeedOf(typeof(UpdateChannel).Assembly);
-
-    /// <summary>The feed the given assembly's metadata names, by the rules of <see cref="Feed"/>.</summary>
-    internal static Uri? FeedOf(Assembly assembly) =>
-        Uri.TryCreate(Metadata("RalvaliaUpdateFeedUrl", assembly), UriKind.Absolute, out var uri)
+    public static Uri? Feed =>
+        Uri.TryCreate(Metadata("RalvaliaUpdateFeedUrl"), UriKind.Absolute, out var uri)
         && UpdateManifest.IsAllowedUrl(uri, AllowLoopback)
             ? uri
             : null;

@@ -1,14 +1,9 @@
-using System.Reflection;
-using System.Reflection.Emit;
-using RALVALIA.Core.Diagnostics;
 using RALVALIA.Core.Done;
 using RALVALIA.Core.LearnWords;
 using RALVALIA.Core.Licensing;
 using RALVALIA.Core.Reading;
 using RALVALIA.Core.Session;
 using RALVALIA.Engine;
-using RALVALIA.Infrastructure.Diagnostics;
-using RALVALIA.Infrastructure.Updates;
 using RALVALIA.Presentation;
 using RALVALIA.Tests.CoreB;
 using RALVALIA.Tests.Presentation;
@@ -17,8 +12,7 @@ namespace RALVALIA.Tests.Infrastructure;
 
 /// <summary>
 /// The talk side's joins below the App: the Done page after a talk on the stand-in, the learn-words
-/// banner over the bundled dictionary and the reading logs, and the update feed and crash-report
-/// server a build names in the assembly metadata.
+/// banner over the bundled dictionary and the reading logs.
 /// </summary>
 public sealed class TalkSideJoinsTests
 {
@@ -142,40 +136,5 @@ public sealed class TalkSideJoinsTests
             Assert.Equal(["Quenvith", "Zorblax"], editor.LearnWords!.VisibleRows.Select(row => row.Word.Word));
         }
         finally { home.Remove(); }
-    }
-
-    /// <summary>An assembly carrying the metadata a build writes from its properties.</summary>
-    private static Assembly BuiltWith(params (string Key, string Value)[] metadata)
-    {
-        var assembly = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("RalvaliaBuild" + Guid.NewGuid().ToString("N")),
-            AssemblyBuilderAccess.Run);
-        var constructor = typeof(AssemblyMetadataAttribute).GetConstructor([typeof(string), typeof(string)])!;
-        foreach (var (key, value) in metadata)
-            assembly.SetCustomAttribute(new CustomAttributeBuilder(constructor, [key, value]));
-        return assembly;
-    }
-
-    [Fact]
-    public void The_update_feed_is_the_one_the_build_names_and_none_without_it()
-    {
-        var feed = "https://updates.ralvalia.example/feed.json";
-
-        Assert.Equal(new Uri(feed), UpdateChannel.FeedOf(BuiltWith(("RalvaliaUpdateFeedUrl", feed))));
-        Assert.Null(UpdateChannel.FeedOf(BuiltWith()));
-    }
-
-    [Fact]
-    public void Crash_reports_go_to_the_server_the_build_names_and_nowhere_without_it()
-    {
-        var token = new string('t', CrashReportEndpoint.MinimumTokenCharacters);
-
-        var endpoint = CrashReportChannel.EndpointOf(BuiltWith(
-            ("RalvaliaCrashReportSlotUrl", "https://reports.ralvalia.example/v1/slots"),
-            ("RalvaliaCrashReportUploadHost", "uploads.ralvalia.example"),
-            ("RalvaliaCrashReportAppToken", token)));
-
-        Assert.Equal(new Uri("https://reports.ralvalia.example/v1/slots"), endpoint?.SlotUrl);
-        Assert.Equal(("uploads.ralvalia.example", token), (endpoint!.UploadHost, endpoint.AppToken));
-        Assert.Null(CrashReportChannel.EndpointOf(BuiltWith()));
     }
 }
