@@ -396,7 +396,7 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
     public Task<bool> KeepRehearsalAsync(IEnumerable<RehearsalValue> results)
     {
         _rehearsalResults = [.. results];
-        return RunAsync(() => { Panes.ShowDetails(); return Task.CompletedTask; }, withSnapshot: true, refresh: true);
+        return ShowDetailsAsync();
     }
 
     public async Task PresentFromSlideAsync(int slideIndex)

@@ -395,14 +395,13 @@ public sealed class SlidesHomeViewModel : ObservableObject, IDisposable
 				".sayaslides", StringComparison.OrdinalIgnoreCase);
 			await _navigator.ShowEditorAsync(owned, imported ? opened.Report : null);
 			// The editor now owns the document; a later failure must not dispose it. Showing it
-			// may close this page, so the review and the recents entry no longer follow its
-			// lifetime.
+			// may close this page; the review and the recents entry go ahead even then.
 			owned = null;
 			if (imported)
 				await _navigator.ShowImportReviewAsync(opened.Document, opened.Report);
 			// Remembered only after the editor opened, so a failed open never enters the recents
 			// list.
-			await _recents.RememberAsync(path, cancellationToken: CancellationToken.None);
+			await _recents.RememberAsync(path);
 		}
 		catch (SlidesException error) when (error.Code is SlidesErrorCode.KeynoteGuideRequired)
 		{

@@ -670,11 +670,11 @@ public sealed partial class SlidesEditorPage : UserControl, ISlidesPreviewOwner
         SlidesToolbarMenuItem.FromCommand("Share & Record…", editor.ViewPaneCommand, SlidesShellPane.Exhibit),
         SlidesToolbarMenuItem.Heading("Insert"),
         new SlidesToolbarMenuItem("Text", editor.InsertTextFromMenuAsync, editor.InsertTextCommand.CanExecute(null), "Add a text box (T)"),
-        new SlidesToolbarMenuItem("Image…", () => editor.InsertImageCommand.ExecuteAsync(null), editor.InsertImageCommand.CanExecute(null), "Add a picture from a file"),
-        new SlidesToolbarMenuItem("Media…", () => editor.InsertMediaCommand.ExecuteAsync(null), editor.InsertMediaCommand.CanExecute(null), "Add a video or sound from a file"),
-        new SlidesToolbarMenuItem("Table", () => editor.InsertTableCommand.ExecuteAsync(null), editor.InsertTableCommand.CanExecute(null), "Add a table"),
-        new SlidesToolbarMenuItem("Chart", () => editor.InsertChartCommand.ExecuteAsync(null), editor.InsertChartCommand.CanExecute(null), "Add a chart"),
-        new SlidesToolbarMenuItem("Equation", () => editor.InsertEquationCommand.ExecuteAsync(null), editor.InsertEquationCommand.CanExecute(null), "Add an equation")
+        SlidesToolbarMenuItem.FromCommand("Image…", editor.InsertImageCommand, null, "Add a picture from a file"),
+        SlidesToolbarMenuItem.FromCommand("Media…", editor.InsertMediaCommand, null, "Add a video or sound from a file"),
+        SlidesToolbarMenuItem.FromCommand("Table", editor.InsertTableCommand, null, "Add a table"),
+        SlidesToolbarMenuItem.FromCommand("Chart", editor.InsertChartCommand, null, "Add a chart"),
+        SlidesToolbarMenuItem.FromCommand("Equation", editor.InsertEquationCommand, null, "Add an equation")
     ];
 
     static SlidesToolbarMenuItem[] ArrangeItems(SlidesEditorViewModel editor) => [

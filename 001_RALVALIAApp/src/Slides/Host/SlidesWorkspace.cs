@@ -296,7 +296,7 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
         _frame.Content = new Grid
         {
             RowDefinitions = { new RowDefinition { Height = GridLength.Auto }, new RowDefinition() },
-            Children = { new SmartSlidesFallbackNotice(SmartSlidesFallbackNotice.MessageFor(reason)), page },
+            Children = { new SmartSlidesFallbackNotice(SmartSlidesCopy.Fallback(reason)), page },
         };
     }
 
@@ -407,6 +407,7 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
     /// <summary>Binds RALVALIA Camera to the show that started; it publishes the audience's picture only while the show is live.</summary>
     private void AttachCamera()
     {
+        if (!Camera.IsSupported) return;
         _cameraFeed ??= new RalvaliaCameraFeed(_present.Presenter, _displays, new RecordSlideRasterizer(_renderer));
         _cameraFeed.BindShare(_record.Share, _record.Recorder);
         Camera.Attach(_present.Presenter, _cameraFeed);
