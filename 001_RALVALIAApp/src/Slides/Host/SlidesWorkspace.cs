@@ -1,8 +1,6 @@
 using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
-using Microsoft.UI.Xaml.Controls.Primitives;
-using Microsoft.UI.Xaml.Data;
 using RALVALIA.App.Platform;
 using RALVALIA.App.Slides.Composer;
 using RALVALIA.App.Slides.Editor;
@@ -65,6 +63,7 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
     private SlidesEditorViewModel? _editor;
     private object? _page;
     private ContentDialog? _looks;
+    private ContentDialog? _review;
     private bool _presenting;
 
     /// <summary>The slides engine library stands beside the app, where NativeSlidesCore loads it from.</summary>
@@ -323,32 +322,30 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
         SetDocument(document);
         var review = new ImportReviewViewModel(document, _core, this, _shell, report);
         _page = review;
-        if (_layers.XamlRoot is { } root)
-            await new ImportReviewDialog { DataContext = review, XamlRoot = root }.ShowAsync();
+        if (_layers.XamlRoot is not { } root) return;
+        _review = new ImportReviewDialog { DataContext = review, XamlRoot = root, Renderer = _renderer };
+        try { await _review.ShowAsync(); }
+        finally { _review = null; }
     }
 
-    public Task CloseReviewAsync(ISlidesDocument document, string? focusSlideId = null) => ShowEditorAsync(document);
+    public Task CloseReviewAsync(ISlidesDocument document, string? focusSlideId = null)
+    {
+        _review?.Hide();
+        return ShowEditorAsync(document);
+    }
 
     public async Task ShowLooksAsync(ISlidesDocument document)
     {
         if (_layers.XamlRoot is not { } root || _looks is not null) return;
         using var looks = new LookPickerViewModel(document, this);
-        var grid = new GridView { ItemsSource = looks.Looks, DisplayMemberPath = nameof(LookCardItem.Name) };
-        grid.SetBinding(Selector.SelectedItemProperty, new Binding { Source = looks, Path = new PropertyPath(nameof(looks.SelectedLook)), Mode = BindingMode.TwoWay });
-        _looks = new ContentDialog
-        {
-            XamlRoot = root,
-            Title = "Choose a Look",
-            Content = grid,
-            PrimaryButtonText = "Done",
-            PrimaryButtonCommand = looks.DoneCommand,
-            CloseButtonText = "Cancel",
-            CloseButtonCommand = looks.CancelCommand,
-        };
+        var dialog = new LookPickerDialog { XamlRoot = root, Renderer = _renderer, DataContext = looks };
+        _looks = dialog;
         await looks.InitializeAsync();
-        try { await _looks.ShowAsync(); }
+        try { await dialog.ShowAsync(); }
         finally { _looks = null; }
-        if (_editor is { } editor) await editor.RefreshAsync();
+        // The picker's "Choose Another Design…" hands over to the design flow once it has closed.
+        if (dialog.ChoseAnotherDesign) await ChooseDesignAsync(document);
+        else if (_editor is { } editor) await editor.RefreshAsync();
     }
 
     public Task CloseLooksAsync()
@@ -431,7 +428,7 @@ internal sealed class SlidesWorkspace : ISlidesNavigator, IDisposable
 
     private Task ShowShellPaneAsync(ISlidesDocument document, SlidesShellPane pane) =>
         pane == SlidesShellPane.Design
-            ? ChooseDesignAsync(document)
+            ? ShowLooksAsync(document)
             : SlidesNote.ShowAsync(pane.ToString(), $"{pane} is not in this build of RALVALIA Slides yet.");
 
     /// <summary>
