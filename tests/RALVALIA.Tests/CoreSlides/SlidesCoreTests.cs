@@ -50,7 +50,8 @@ public sealed class SlidesCoreTests
         var snapshot = await CurrentSlideSnapshotReader.ReadAsync(document);
         Assert.Equal(added.NewSlideId, snapshot.SlideId);
         var frames = await AuthoredSlideFramesReader.ReadAsync(document, added.NewSlideId!);
-        Assert.Contains(frames.Elements, element => element.Id == added.NewSlideId + "#title" && element.SupportsInlineText);
+        var title = display.Elements.Single(element => element.Text?.Paragraphs.Any(p => p.Runs.Any(run => run.Text == "Results")) == true).Id;
+        Assert.Contains(frames.Elements, element => element.Id == title && element.SupportsInlineText);
 
         var undone = await document.EditUndoAsync();
         Assert.True(undone.CanRedo);

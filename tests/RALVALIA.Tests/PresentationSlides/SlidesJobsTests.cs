@@ -98,10 +98,11 @@ public sealed class SlidesJobsTests
         var (core, document, editor, _) = await OpenEditorAsync();
         using var _core = core;
         var slide = editor.Summary.Slides[0].Id;
-        await document.EditApplyAsync(new EditCommand { Op = "element.select", Id = slide + "#title" });
+        var title = (await document.SlideDisplayListAsync(slide)).Elements.Single(element => element.Kind == "text" && element.Name == "Welcome").Id;
+        await document.EditApplyAsync(new EditCommand { Op = "element.select", Id = title });
         await editor.RefreshAsync();
-        var session = await editor.BeginCanvasTextAsync(slide, slide + "#title");
-        Assert.True(editor.StageCanvasText(session!, new SetTextModelRequest { Id = slide + "#title", Runs = [new EditTextRun { Text = "Typed" }] }));
+        var session = await editor.BeginCanvasTextAsync(slide, title);
+        Assert.True(editor.StageCanvasText(session!, new SetTextModelRequest { Id = title, Runs = [new EditTextRun { Text = "Typed" }] }));
         Assert.True(await editor.FinishCanvasTextAsync(session!), editor.RecoveryError);
         Assert.Equal("Typed", editor.Summary.Slides[0].Title);
 

@@ -33,6 +33,20 @@ public sealed class SlidesStandInEditJobsTests
     private static async Task<DisplayElement> DrawnAsync(ISlidesDocument document, string slideId, string id) =>
         (await document.SlideDisplayListAsync(slideId)).Elements.Single(element => element.Id == id);
 
+    /// <summary>The id the new deck's slide draws its title under.</summary>
+    private static async Task<string> TitleAsync(ISlidesDocument document, string slideId) =>
+        (await document.SlideDisplayListAsync(slideId)).Elements.Single(element => element.Kind == "text" && element.Name == "Welcome").Id;
+
+    /// <summary>The Tags the App's slide settings inspector sends, from the items of one of its controls.</summary>
+    private static List<string> InspectorTags(string control)
+    {
+        var folder = AppContext.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(folder, "001_RALVALIAApp"))) folder = Path.GetDirectoryName(folder)!;
+        XNamespace x = "http://schemas.microsoft.com/winfx/2006/xaml";
+        return XDocument.Load(Path.Combine(folder, "001_RALVALIAApp/src/Slides/Editor/SlidesSlideAppearanceInspector.xaml")).Descendants()
+            .Single(element => (string?)element.Attribute(x + "Name") == control).Descendants().Select(element => (string?)element.Attribute("Tag")).OfType<string>().ToList();
+    }
+
     [Fact]
     public async Task Inserted_objects_are_drawn_grouped_restacked_and_their_picture_replaced()
     {
@@ -79,7 +93,7 @@ public sealed class SlidesStandInEditJobsTests
     {
         var (core, document, editor, slide) = await OpenEditorAsync();
         using var _core = core;
-        var title = slide + "#title";
+        var title = await TitleAsync(document, slide);
         Assert.True(await editor.ApplyCanvasEditAsync(slide, new EditCommand { Op = "element.select", Ids = [title] }), editor.RecoveryError);
 
         Assert.True(await editor.ApplyFormatAsync((await editor.ReadFormatSnapshotAsync())!, SlidesFormatProperty.Alignment, "center"), editor.RecoveryError);
@@ -111,6 +125,25 @@ public sealed class SlidesStandInEditJobsTests
     }
 
     [Fact]
+    public async Task A_row_inserted_and_cells_merged_in_a_table_read_back_and_are_drawn()
+    {
+        var (core, document, editor, slide) = await OpenEditorAsync();
+        using var _core = core;
+        var table = await InsertAsync(editor, () => editor.InsertTableCommand.ExecuteAsync(null));
+
+        // As the inspector's Insert row below and the canvas menu's Merge Cells send them.
+        Assert.True(await editor.ApplyTableAsync((await editor.ReadTableSnapshotAsync())!,
+            new TableApplyRequest { Operation = "insert_rows", Index = 1, Count = 1 }), editor.RecoveryError);
+        Assert.True(await editor.ApplyTableAsync((await editor.ReadTableSnapshotAsync())!,
+            new TableApplyRequest { Operation = "merge", Range = new TableRangeValue { EndColumn = 1 } }), editor.RecoveryError);
+
+        var snapshot = (await editor.ReadTableSnapshotAsync())!;
+        Assert.Equal((4, 3), (snapshot.RowCount, snapshot.ColumnCount));
+        Assert.Equal(2, snapshot.Display.Cells.Single(cell => (cell.Row, cell.Column) == (0, 0)).ColumnSpan);
+        Assert.Equal(4, (await DrawnAsync(document, slide, table)).Table!.RowHeights.Count);
+    }
+
+    [Fact]
     public async Task A_chart_value_edited_in_the_chart_editor_is_drawn()
     {
         var (core, document, editor, slide) = await OpenEditorAsync();
@@ -137,24 +170,27 @@ public sealed class SlidesStandInEditJobsTests
     }
 
     [Fact]
-    public async Task A_transition_and_a_build_are_kept_and_listed_back()
+    public async Task Transitions_and_builds_on_the_title_chosen_with_the_inspectors_values_are_kept_and_read_back()
     {
-        var (core, document, editor, _) = await OpenEditorAsync();
+        var (core, document, editor, slide) = await OpenEditorAsync();
         using var _core = core;
-        var shape = await InsertAsync(editor, () => editor.InsertShapeCommand.ExecuteAsync("rect"));
-        var settings = await editor.ReadSlideAppearanceSnapshotAsync();
-        Assert.Contains(settings!.Targets, target => target.Id == shape);
+        var title = await TitleAsync(document, slide);
+        Assert.Contains((await editor.ReadSlideAppearanceSnapshotAsync())!.Targets, target => target.Id == title);
 
-        Assert.True(await editor.ApplySlideAppearanceAsync(settings, SlidesSlideAppearanceProperty.Transition,
-            """{"transitionKind":"fade","transitionDuration":1.5}"""), editor.RecoveryError);
-        var build = new BuildValue { Id = Guid.NewGuid().ToString("D"), ElementID = shape, Effect = "fly" };
+        // Each kind as the inspector's combo box and tiles send it, read back as it selects them.
+        foreach (var kind in InspectorTags("TransitionKindField").Concat(InspectorTags("TransitionTiles")))
+        {
+            Assert.True(await editor.ApplySlideAppearanceAsync((await editor.ReadSlideAppearanceSnapshotAsync())!, SlidesSlideAppearanceProperty.Transition,
+                $$"""{"transitionKind":"{{kind}}","transitionDuration":1.5}"""), editor.RecoveryError);
+            Assert.Equal(kind, (await editor.ReadSlideAppearanceSnapshotAsync())!.TransitionKind, ignoreCase: true);
+        }
+        var effects = InspectorTags("BuildEffectField");
+        var builds = effects.Select(effect => new BuildValue { Id = Guid.NewGuid().ToString("D"), ElementID = title, Effect = effect }).ToList();
         Assert.True(await editor.ApplySlideAppearanceAsync((await editor.ReadSlideAppearanceSnapshotAsync())!, SlidesSlideAppearanceProperty.Builds,
-            JsonSerializer.Serialize(new EditCommand { Builds = [build] }, SlidesJsonContext.Default.EditCommand)), editor.RecoveryError);
+            JsonSerializer.Serialize(new EditCommand { Builds = builds }, SlidesJsonContext.Default.EditCommand)), editor.RecoveryError);
 
-        var read = await editor.ReadSlideAppearanceSnapshotAsync();
-        Assert.Equal(("fade", 1.5), (read!.TransitionKind, read.TransitionDuration));
-        Assert.Equal(shape, Assert.Single((await document.PresentPlanAsync()).Builds).ElementId);
-        Assert.Equal("fly", Assert.Single(editor.Builds.Builds).Effect);
+        Assert.Equal(effects, editor.Builds.Builds.Select(build => build.Effect));
+        Assert.All((await document.PresentPlanAsync()).Builds, build => Assert.Equal(title, build.ElementId));
     }
 
     [Fact]
@@ -187,8 +223,9 @@ public sealed class SlidesStandInEditJobsTests
         using var _core = core;
         var first = await InsertAsync(editor, () => editor.InsertShapeCommand.ExecuteAsync("rect"));
         var look = (await document.LooksListAsync()).Looks[0];
+        // The objects the author placed; the look's own accent bar is decoration.
         var neighbours = (await document.SlideDisplayListAsync(slide)).Elements
-            .Where(element => element.Paths?.FirstOrDefault()?.Fill?.Color is not null)
+            .Where(element => element.Editable && element.Paths?.FirstOrDefault()?.Fill?.Color is not null)
             .Select(element => new AutoStyleNeighbor
             {
                 Kind = "shape", ElementId = element.Id, Frame = element.Frame,
@@ -206,7 +243,7 @@ public sealed class SlidesStandInEditJobsTests
 
         Assert.Contains(neighbours, neighbour => neighbour.ElementId == first);
         Assert.Contains("accent.budget", decided.RuleIds);
-        Assert.NotEqual(JsonSerializer.Serialize(Color(look.Accent.Hex)), decided.Values["fill"].Value.GetRawText());
+        Assert.NotEqual(AutoStyleValue.FromColor(Color(look.Accent.Hex)).Value.GetRawText(), decided.Values["fill"].Value.GetRawText());
         Assert.Equal(look.Id, decided.Ownership.PaletteId);
     }
 

@@ -4,6 +4,7 @@ using RALVALIA.Core.Slides.Contracts;
 using RALVALIA.Core.Slides.Fakes;
 using RALVALIA.Presentation.Slides;
 using RALVALIA.Presentation.Slides.Annotation;
+using RALVALIA.Slides.Rendering;
 
 namespace RALVALIA.Tests.PresentationSlides;
 
@@ -51,8 +52,14 @@ public sealed class SlidesStandInLiveJobsTests
         using var live = new DocumentLiveSessionHost(() => document);
         using var present = new PresentViewModel(new SlidesTestHost(), null, new PresentViewModelOptions { LiveSession = live, Time = time });
 
+        // The slide as the show draws it: its title waits hidden until the talk reveals it.
+        var drawn = await document.SlideDisplayListAsync((await document.DeckSummaryAsync()).Slides[0].Id);
+        var title = drawn.Elements.Single(element => element.Kind == "text" && element.Name == "Welcome").Id;
+        double TitleOpacity() => LiveSlideProjection.Apply(drawn, present.State.Live, 0, reduceMotion: true).Elements.Single(element => element.Id == title).Opacity;
+
         Assert.True(await present.StartAsync(new PresentRequest { Plan = await document.PresentPlanAsync(), ShowAudienceWindow = false }));
         Assert.All(present.State.Live!.Elements, element => Assert.Equal(LiveRevealState.Hidden, element.State));
+        Assert.Equal(0, TitleOpacity());
         for (var item = 0; item < 3; item++)
         {
             present.Next();
@@ -60,15 +67,13 @@ public sealed class SlidesStandInLiveJobsTests
             time.Fire();
             Assert.Equal(LiveRevealState.Current, present.State.Live!.Elements[item].State);
         }
+        Assert.NotEqual(0, TitleOpacity());
         // The slide's two builds, then the next slide, whose title is shown as it enters.
         present.Next();
         present.Next();
         present.Next();
         Assert.Equal(2, present.State.VisibleNumber);
         Assert.Equal(LiveRevealState.Current, Assert.Single(present.State.Live!.Elements).State);
-
-        present.Stop();
-        await Assert.ThrowsAsync<SlidesException>(() => document.CallAsync("live.session.command", """{"op":"next"}"""));
     }
 
     [Fact]

@@ -1,11 +1,15 @@
+using System.Collections.ObjectModel;
+
 namespace RALVALIA.Core.Slides.Fakes;
 
 internal sealed class FakeSlide
 {
-    public string Id { get; set; } = Guid.NewGuid().ToString("D").ToUpperInvariant();
+    public string Id { get; set; } = NewId();
     public string Title { get; set; } = "Untitled slide";
+    /// <summary>The id the title is drawn and looked up under, a GUID as a placed object's.</summary>
+    public string TitleId { get; set; } = NewId();
     public string Script { get; set; } = "";
-    public List<string> Points { get; } = new();
+    public FakePoints Points { get; } = new();
     public bool Hidden { get; set; }
     public string? BackgroundHex { get; set; }
     public double? TargetSeconds { get; set; }
@@ -33,7 +37,8 @@ internal sealed class FakeSlide
     {
         var clone = new FakeSlide
         {
-            Id = newId ? Guid.NewGuid().ToString("D").ToUpperInvariant() : Id,
+            Id = newId ? NewId() : Id,
+            TitleId = newId ? NewId() : TitleId,
             Title = Title,
             Script = Script,
             Hidden = Hidden,
@@ -43,12 +48,16 @@ internal sealed class FakeSlide
             TransitionDuration = TransitionDuration,
             AdvanceAfter = AdvanceAfter,
         };
-        // A new slide gives its placed objects new ids too, so an id names one element in the deck.
-        var renamed = Elements.ToDictionary(element => element.Id, element => newId ? Guid.NewGuid().ToString("D").ToUpperInvariant() : element.Id);
-        string Map(string id) => renamed.TryGetValue(id, out var mapped) ? mapped : id.Replace(Id, clone.Id);
+        // A new slide gives its title, points and placed objects new ids too, so an id names one
+        // element in the deck.
         clone.Points.AddRange(Points);
+        if (!newId) clone.Points.KeepIds(Points.Ids);
+        var renamed = Elements.ToDictionary(element => element.Id, element => newId ? NewId() : element.Id);
+        renamed[TitleId] = clone.TitleId;
+        for (var point = 0; point < Points.Count; point++) renamed[Points.Ids[point]] = clone.Points.Ids[point];
+        string Map(string id) => renamed.GetValueOrDefault(id, id);
         clone.Cues.AddRange(Cues.Select(cue => cue with { Choices = cue.Choices.ToList() }));
-        clone.Live.AddRange(Live.Select(item => item with { Id = item.Id.Replace(Id, clone.Id), ElementId = Map(item.ElementId) }));
+        clone.Live.AddRange(Live.Select(item => item with { Id = Map(item.Id), ElementId = Map(item.ElementId) }));
         foreach (var (id, frame) in Frames) clone.Frames[Map(id)] = frame with { };
         clone.Locked.UnionWith(Locked.Select(Map));
         clone.Elements.AddRange(Elements.Select(element => element.Clone(renamed[element.Id])));
@@ -63,6 +72,46 @@ internal sealed class FakeSlide
 
     /// <summary>The format of an element, made when it is first changed.</summary>
     public FakeFormat FormatOf(string id) => Formats.TryGetValue(id, out var format) ? format : Formats[id] = new FakeFormat();
+
+    public static string NewId() => Guid.NewGuid().ToString("D").ToUpperInvariant();
+}
+
+/// <summary>A slide's points, each kept with the GUID id it is drawn and looked up under; a point's id moves with it.</summary>
+internal sealed class FakePoints : Collection<string>
+{
+    private readonly List<string> _ids = new();
+
+    public IReadOnlyList<string> Ids => _ids;
+
+    public void AddRange(IEnumerable<string> points)
+    {
+        foreach (var point in points) Add(point);
+    }
+
+    /// <summary>The points take the given ids, one a point in order, as a copy of the same slide keeps them.</summary>
+    public void KeepIds(IEnumerable<string> ids)
+    {
+        _ids.Clear();
+        _ids.AddRange(ids);
+    }
+
+    protected override void InsertItem(int index, string item)
+    {
+        _ids.Insert(index, FakeSlide.NewId());
+        base.InsertItem(index, item);
+    }
+
+    protected override void RemoveItem(int index)
+    {
+        _ids.RemoveAt(index);
+        base.RemoveItem(index);
+    }
+
+    protected override void ClearItems()
+    {
+        _ids.Clear();
+        base.ClearItems();
+    }
 }
 
 /// <summary>
@@ -81,8 +130,8 @@ internal sealed class FakeElement
     public string? AssetId { get; set; }
     public string MimeType { get; set; } = "";
     public Contracts.MediaEditingValue? Media { get; set; }
-    /// <summary>Table: the words of each cell, row by row.</summary>
-    public List<List<string>>? Cells { get; set; }
+    /// <summary>Table: its cells, sizes, merges and style.</summary>
+    public FakeTable? Table { get; set; }
     public Contracts.ChartDataValue? Chart { get; set; }
     /// <summary>Equation: its LaTeX source, size and colour.</summary>
     public string? Equation { get; set; }
@@ -99,7 +148,7 @@ internal sealed class FakeElement
         AssetId = AssetId,
         MimeType = MimeType,
         Media = Media is null ? null : Media with { },
-        Cells = Cells?.Select(row => row.ToList()).ToList(),
+        Table = Table?.Clone(),
         Chart = Chart is null ? null : Chart with
         {
             Categories = Chart.Categories.ToList(),

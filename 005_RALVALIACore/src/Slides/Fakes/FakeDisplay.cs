@@ -17,10 +17,10 @@ internal static class FakeDisplay
         // Z increases in insertion order, so the accent sits under the title and the title under
         // the points.
         list.Elements.Add(Accent(slide.Id, look.Accent, z++));
-        list.Elements.Add(Text(slide.Id + "#title", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 96, Width = width - 192, Height = 120 },
+        list.Elements.Add(Text(slide.TitleId, new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 96, Width = width - 192, Height = 120 },
             slide.Title, 56, bold: true, italic: false, look.Foreground, bullet: null, z++));
         for (var point = 0; point < slide.Points.Count; point++)
-            list.Elements.Add(Text($"{slide.Id}#point{point}", new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 250 + point * 76, Width = width - 192, Height = 64 },
+            list.Elements.Add(Text(slide.Points.Ids[point], new global::RALVALIA.Core.Slides.Contracts.RectValue { X = 96, Y = 250 + point * 76, Width = width - 192, Height = 64 },
                 slide.Points[point], 32, bold: false, italic: false, look.Foreground, bullet: "•", z++));
         // The placed objects stand over the title and points, back to front.
         foreach (var placed in slide.Elements)
@@ -137,20 +137,8 @@ internal static class FakeDisplay
                 };
                 break;
             case "table":
-                var cells = placed.Cells ?? [];
-                var columns = cells.Count == 0 ? 0 : cells[0].Count;
                 element.Kind = "table";
-                element.Table = new DisplayTable
-                {
-                    ColumnWidths = Enumerable.Repeat(frame.Width / Math.Max(1, columns), columns).ToList(),
-                    RowHeights = Enumerable.Repeat(frame.Height / Math.Max(1, cells.Count), cells.Count).ToList(),
-                    Cells = cells.SelectMany((row, rowIndex) => row.Select((words, column) => new DisplayTableCell
-                    {
-                        Row = rowIndex, Column = column, IsHeader = rowIndex == 0,
-                        Text = new DisplayText { Paragraphs = [new DisplayParagraph { Runs = [new DisplayRun { Text = words, FontSize = 20, Bold = rowIndex == 0,
-                            Color = new global::RALVALIA.Core.Slides.Contracts.ColorValue { Hex = foregroundHex } }] }] },
-                    })).ToList(),
-                };
+                element.Table = Table(placed.Table!, frame, placed.Table!.Style, accentHex, foregroundHex);
                 break;
             case "chart":
                 var chart = placed.Chart!;
@@ -178,6 +166,58 @@ internal static class FakeDisplay
                 break;
         }
         return element;
+    }
+
+    /// <summary>
+    /// A table as drawn in its frame in a style: a merged range is one cell spanning the others; the
+    /// header row is bold and takes the accent as strongly as the style's preset says, banded rows
+    /// and columns a wash of it; a cell's own fill, padding, edges and words' look stand over the style.
+    /// </summary>
+    public static DisplayTable Table(FakeTable table, RectValue frame, TableStyleValue style, string accentHex, string foregroundHex)
+    {
+        var (across, down) = (table.ColumnWidths.Sum(), table.RowHeights.Sum());
+        var strength = style.Preset switch { "light" => 0.2, "medium" => 0.5, "dark" => 1.0, _ => 0.0 };
+        DisplayTableCell Cell(FakeTableCell cell, int row, int column)
+        {
+            var merge = table.Merges.Find(range => (range.StartRow, range.StartColumn) == (row, column));
+            var header = cell.Format.Header ?? (style.HeaderRow != false && row == 0);
+            var strong = header || style.FirstColumn == true && column == 0 || style.TotalRow == true && row == table.Rows.Count - 1;
+            var banded = style.Preset != "none" && (style.BandedRows == true && row % 2 == 1 || style.BandedColumns == true && column % 2 == 1);
+            var wash = header ? strength : banded ? 0.1 : 0;
+            var fill = cell.Format.Fill ?? (wash > 0 ? new global::RALVALIA.Core.Slides.Contracts.ColorValue { Hex = accentHex, Opacity = wash } : null);
+            return new DisplayTableCell
+            {
+                Row = row, Column = column, IsHeader = header,
+                RowSpan = merge is null ? 1 : merge.EndRow - row + 1, ColumnSpan = merge is null ? 1 : merge.EndColumn - column + 1,
+                Fill = fill is null ? null : new DisplayFill { Kind = "solid", Color = fill },
+                Insets = cell.Format.Padding ?? new InsetsValue(),
+                Borders = cell.Format.Edges?.Select(edge => new DisplayTableBorder
+                {
+                    Edge = edge, Width = cell.Format.BorderWidth ?? 1, Dash = cell.Format.BorderDash ?? "solid",
+                    Color = cell.Format.BorderColor ?? new global::RALVALIA.Core.Slides.Contracts.ColorValue { Hex = "BFBFBF" },
+                }).ToList(),
+                Text = new DisplayText
+                {
+                    VerticalAlignment = cell.Text.VerticalAlignment,
+                    Paragraphs = [new DisplayParagraph { Alignment = cell.Text.Alignment, Runs = cell.Text.Runs.Select(run => new DisplayRun
+                    {
+                        Text = run.Text, FontFamily = run.FontFamily ?? "Helvetica Neue", FontSize = run.FontSize ?? 20, Bold = run.Bold ?? strong,
+                        Italic = run.Italic == true, Underline = run.Underline == true,
+                        Color = run.Color ?? new global::RALVALIA.Core.Slides.Contracts.ColorValue { Hex = foregroundHex },
+                    }).ToList() }],
+                },
+            };
+        }
+        return new DisplayTable
+        {
+            ColumnWidths = table.ColumnWidths.Select(size => size * frame.Width / across).ToList(),
+            RowHeights = table.RowHeights.Select(size => size * frame.Height / down).ToList(),
+            // The cells a merge covers are drawn under its first cell, so they are left out.
+            Cells = table.Rows.SelectMany((cells, row) => cells.Select((cell, column) => (cell, row, column)))
+                .Where(item => !table.Merges.Any(range => range.StartRow <= item.row && item.row <= range.EndRow && range.StartColumn <= item.column
+                    && item.column <= range.EndColumn && (range.StartRow, range.StartColumn) != (item.row, item.column)))
+                .Select(item => Cell(item.cell, item.row, item.column)).ToList(),
+        };
     }
 
     /// <summary>The settings an inspector changed, laid on the element as drawn.</summary>

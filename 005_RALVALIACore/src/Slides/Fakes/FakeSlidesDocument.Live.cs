@@ -275,7 +275,7 @@ public sealed partial class FakeSlidesDocument
 
     /// <summary>
     /// The live and annotation wires name slides, elements and items by GUID; an id of this fake
-    /// that is not one ("…#title", "…#point0") maps to the same GUID every time.
+    /// that is not one (a decoration such as "…#accent", a revision) maps to the same GUID every time.
     /// </summary>
     private static string GuidOf(string id) => (Guid.TryParse(id, out var guid) ? guid
         : new Guid(System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(id)).AsSpan(0, 16))).ToString("D");

@@ -451,7 +451,7 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
         }
         var slide = CurrentSlide();
         slide.Points.AddRange(texts);
-        _selected = texts.Select((_, index) => $"{slide.Id}#point{slide.Points.Count - texts.Count + index}").ToList();
+        _selected = slide.Points.Ids.TakeLast(texts.Count).ToList();
         return new ClipPasteResult { Revision = _revision, NewElementIds = _selected.ToList() };
     }
 
@@ -605,25 +605,31 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
                 var suggestion = JsonSerializer.Deserialize(requestJson, QuickDeck.QuickDeckJsonContext.Default.QuickDeckAcceptSuggestionRequest);
                 throw Failure(SlidesErrorCode.TargetMissing, $"The presentation has no suggestion {suggestion?.SuggestionId}.", fn);
             case "table.apply":
-            case "table.preview":
-            case "table.copy":
-                // A table keeps the words of its cells and no styles, so it is written a cell at a
-                // time through the table.set_cell edit, which the editor falls back to when
-                // table.apply is refused; a style preview or a range copy is refused as unavailable.
-                using (var table = JsonDocument.Parse(requestJson))
+                var edit = JsonSerializer.Deserialize(requestJson, TableJsonContext.Default.TableApplyRequest) ?? new TableApplyRequest();
+                return JsonSerializer.Serialize(await Mutate(fn, "Table", () =>
                 {
-                    var id = table.RootElement.TryGetProperty("id", out var value) ? value.GetString() : null;
-                    await Read(() =>
-                    {
-                        // An id that names no element is missing; one that names another element is no table.
-                        if (PlacedOf(id)?.Element.Cells is not null) return true;
-                        SlideOfElement(id, fn);
-                        throw Failure(SlidesErrorCode.TargetKindConflict, $"{id} is not a table.", fn);
-                    }, cancellationToken).ConfigureAwait(false);
-                    throw fn == "table.apply"
-                        ? Failure(SlidesErrorCode.UnsupportedOperation, "The fake edits a table a cell at a time, through table.set_cell.", fn)
-                        : Failure(SlidesErrorCode.Unsupported, "The fake keeps no table styles or ranges.", fn);
-                }
+                    var (slide, placed) = TableOf(edit.Id, fn);
+                    // The rows and columns are measured in the frame as it stands; the frame follows them after the change.
+                    var frame = slide.Frames.GetValueOrDefault(placed.Id) ?? placed.Frame;
+                    placed.Table!.Fit(frame.Width, frame.Height);
+                    placed.Table.Apply(edit, fn);
+                    slide.Frames[placed.Id] = frame with { Width = placed.Table.ColumnWidths.Sum(), Height = placed.Table.RowHeights.Sum() };
+                    return Result(true, null, []);
+                }, cancellationToken).ConfigureAwait(false), context.EditResult);
+            case "table.preview":
+                // The table drawn in the style given over its own, which it does not keep.
+                var preview = JsonSerializer.Deserialize(requestJson, TableJsonContext.Default.TablePreviewRequest) ?? new TablePreviewRequest();
+                return JsonSerializer.Serialize(await Read(() =>
+                {
+                    var (slide, placed) = TableOf(preview.Id, fn);
+                    var look = FakeLooks.Find(_deck.Look);
+                    return FakeDisplay.Table(placed.Table!, slide.Frames.GetValueOrDefault(placed.Id) ?? placed.Frame, placed.Table!.Over(preview.Style),
+                        look.Accent, look.Foreground);
+                }, cancellationToken).ConfigureAwait(false), context.DisplayTable);
+            case "table.copy":
+                var copy = JsonSerializer.Deserialize(requestJson, TableJsonContext.Default.TableCopyRequest) ?? new TableCopyRequest();
+                return JsonSerializer.Serialize(await Read(() => TableOf(copy.Id, fn).Element.Table!.Copy(copy.Range, fn), cancellationToken)
+                    .ConfigureAwait(false), TableJsonContext.Default.TableClipboardValue);
             default:
                 if ((await TryCallLiveAsync(fn, requestJson, cancellationToken).ConfigureAwait(false)
                     ?? await TryCallAnnotationAsync(fn, requestJson, cancellationToken).ConfigureAwait(false)) is { } answer)
@@ -720,7 +726,7 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
             {
                 var slide = Target();
                 slide.Points.Add(command.Text ?? "");
-                var id = $"{slide.Id}#point{slide.Points.Count - 1}";
+                var id = slide.Points.Ids[^1];
                 _selected = [id];
                 return (null, [id]);
             }
@@ -846,11 +852,10 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
             }
             case "table.set_cell":
             {
-                var (_, placed) = PlacedOf(command.Id) ?? throw Failure(SlidesErrorCode.TargetMissing, $"The slide has no element {command.Id}.", op);
-                var cells = placed.Cells ?? throw Failure(SlidesErrorCode.TargetKindConflict, $"{command.Id} is not a table.", op);
-                if (command.Row is not int row || command.Column is not int column || row < 0 || row >= cells.Count || column < 0 || column >= cells[row].Count)
-                    throw Failure(SlidesErrorCode.OutOfRange, "The table has no such cell.", op);
-                cells[row][column] = command.Runs is { } runs ? string.Concat(runs.Select(run => run.Text)) : command.Text ?? "";
+                var table = TableOf(command.Id, op).Element.Table!;
+                var cell = command.Row is int row && command.Column is int column && row >= 0 && column >= 0 && row < table.Rows.Count && column < table.Rows[0].Count
+                    ? table.Rows[row][column] : throw Failure(SlidesErrorCode.OutOfRange, "The table has no such cell.", op);
+                table.Rows[row][column] = cell with { Text = cell.Text with { Runs = command.Runs ?? [new EditTextRun { Text = command.Text ?? "" }] } };
                 return (null, []);
             }
             case "slide.transition":
@@ -993,7 +998,7 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
                     else if (point >= 0)
                     {
                         slide.Points.Add(slide.Points[point]);
-                        made.Add($"{slide.Id}#point{slide.Points.Count - 1}");
+                        made.Add(slide.Points.Ids[^1]);
                     }
                 }
                 _selected = op == "element.delete" ? [] : made;
@@ -1037,8 +1042,7 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
                 if (placed.Kind == "media") placed.Media = new MediaEditingValue();
                 break;
             case "table":
-                placed.Cells = Enumerable.Range(0, Math.Clamp(command.Rows ?? 3, 1, 1000))
-                    .Select(_ => Enumerable.Repeat("", Math.Clamp(command.Columns ?? 3, 1, 256)).ToList()).ToList();
+                placed.Table = FakeTable.Empty(Math.Clamp(command.Rows ?? 3, 1, 1000), Math.Clamp(command.Columns ?? 3, 1, 256), width, height);
                 break;
             case "chart":
                 placed.Chart = new ChartDataValue
@@ -1120,7 +1124,7 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
                 break;
             case "selection.select_all":
                 var current = CurrentSlide();
-                _selected = [current.Id + "#title", .. current.Points.Select((_, point) => $"{current.Id}#point{point}"), .. current.Elements.Select(element => element.Id)];
+                _selected = [current.TitleId, .. current.Points.Ids, .. current.Elements.Select(element => element.Id)];
                 break;
             default:
                 var ids = command.Ids ?? (command.Id is { } single ? [single] : []);
@@ -1328,7 +1332,7 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
 
     /// <summary>The title and points enter at slide entry unless an anchor is kept for them; effects follow.</summary>
     private static IEnumerable<LiveStoryChip> ChipsOf(FakeSlide slide) =>
-        new[] { (Id: slide.Id + "#title", Text: slide.Title) }.Concat(slide.Points.Select((point, index) => (Id: $"{slide.Id}#point{index}", Text: point)))
+        new[] { (Id: slide.TitleId, Text: slide.Title) }.Concat(slide.Points.Select((point, index) => (Id: slide.Points.Ids[index], Text: point)))
             .Select((element, order) => slide.Live.FirstOrDefault(item => item.EffectId is null && item.ElementId == element.Id) is { } kept
                 ? kept with { Label = element.Text }
                 : new LiveStoryChip { Id = element.Id, ElementId = element.Id, Label = element.Text, Order = order })
@@ -1535,6 +1539,14 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
         return null;
     }
 
+    /// <summary>The table an id names, with its slide; an id that names no element is missing, one that names another element is no table.</summary>
+    private (FakeSlide Slide, FakeElement Element) TableOf(string? id, string fn)
+    {
+        if (PlacedOf(id) is { Element.Table: not null } table) return table;
+        SlideOfElement(id, fn);
+        throw Failure(SlidesErrorCode.TargetKindConflict, $"{id} is not a table.", fn);
+    }
+
     /// <summary>The slide of any element: a placed object, a title or a point.</summary>
     private FakeSlide SlideOfElement(string? id, string fn) => PlacedOf(id)?.Slide ?? ElementOf(id, fn).Slide;
 
@@ -1542,25 +1554,21 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
     private string TextOf(string id, string fn) => PlacedOf(id)?.Element is { } placed
         ? placed.Kind switch
         {
-            "table" => string.Join('\n', placed.Cells!.Select(row => string.Join('\t', row))),
+            "table" => placed.Table!.Text,
             "equation" => placed.Equation ?? "",
             "chart" => placed.Chart!.Title,
             _ => "",
         }
         : TextOf(ElementOf(id, fn));
 
-    /// <summary>Element ids are the slide id with "#title" or "#point{n}"; the title gives point -1.</summary>
+    /// <summary>The title or point an id names, with its slide; the title gives point -1.</summary>
     private (FakeSlide Slide, int Point) ElementOf(string? elementId, string fn)
     {
-        var cut = elementId?.LastIndexOf('#') ?? -1;
-        if (cut > 0)
+        foreach (var slide in _deck.Slides)
         {
-            var slide = SlideOf(elementId![..cut], fn);
-            var part = elementId[(cut + 1)..];
-            if (part == "title") return (slide, -1);
-            if (part.StartsWith("point", StringComparison.Ordinal) && int.TryParse(part[5..], out var point)
-                && point >= 0 && point < slide.Points.Count)
-                return (slide, point);
+            if (string.Equals(slide.TitleId, elementId, StringComparison.OrdinalIgnoreCase)) return (slide, -1);
+            var point = slide.Points.Ids.ToList().FindIndex(id => string.Equals(id, elementId, StringComparison.OrdinalIgnoreCase));
+            if (point >= 0) return (slide, point);
         }
         throw Failure(SlidesErrorCode.TargetMissing, $"The slide has no element {elementId}.", fn);
     }
@@ -1655,13 +1663,11 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
                     writer.WriteNumber("strokeWidth", format?.StrokeWidth ?? 0);
                     writer.WriteEndObject();
                 }
-                if (placed?.Cells is { } cells)
+                if (placed?.Table is { } table)
                 {
-                    writer.WriteStartObject("table");
-                    writer.WritePropertyName("rows");
-                    JsonSerializer.Serialize(writer, cells.Select(row => row.Select(words => new TableTextValue { Runs = [new EditTextRun { Text = words }] }).ToList()).ToList(),
-                        TableJsonContext.Default.ListListTableTextValue);
-                    writer.WriteEndObject();
+                    // A table's authored form is its whole range as a copy holds it: words, sizes, formats, merges and style.
+                    writer.WritePropertyName("table");
+                    JsonSerializer.Serialize(writer, table.Copy(null, "clip.copy"), TableJsonContext.Default.TableClipboardValue);
                 }
                 writer.WriteStartObject("frame");
                 writer.WriteNumber("x", element.Frame.X);
@@ -1763,6 +1769,14 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
         }
         if (item.TryGetProperty("editing", out var authored) && authored.TryGetProperty("builds", out var builds))
             slide.Builds.AddRange(builds.Deserialize(context.ListBuildValue) ?? []);
+        // The title and points are the slide's text elements, in order, and keep their ids.
+        var texts = elements.EnumerateArray().Where(element => element.GetProperty("kind").GetString() == "text")
+            .Select(element => element.GetProperty("id").GetString() ?? "").ToList();
+        if (texts.Count == slide.Points.Count + 1)
+        {
+            slide.TitleId = texts[0];
+            slide.Points.KeepIds(texts.Skip(1));
+        }
         foreach (var element in elements.EnumerateArray())
         {
             var id = element.GetProperty("id").GetString() ?? "";
@@ -1779,17 +1793,16 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
                 format.StrokeWidth = shape.GetProperty("strokeWidth").GetDouble();
             }
             if (kind is not ("shape" or "image" or "media" or "table" or "chart" or "equation")) continue;
+            var frame = element.GetProperty("frame").Deserialize(context.RectValue) ?? new RectValue();
             var placed = new FakeElement
             {
-                Id = id, Kind = kind, Frame = element.GetProperty("frame").Deserialize(context.RectValue) ?? new RectValue(),
+                Id = id, Kind = kind, Frame = frame,
                 AssetId = element.TryGetProperty("assetID", out var asset) ? asset.GetString() : null,
                 Media = editing.TryGetProperty("media", out var media) ? media.Deserialize(context.MediaEditingValue) : null,
                 Chart = editing.TryGetProperty("chart", out var chart) ? chart.Deserialize(context.ChartDataValue) : null,
                 Equation = editing.TryGetProperty("equation", out var equation) ? equation.GetProperty("source").GetString() : null,
-                Cells = element.TryGetProperty("table", out var table)
-                    ? table.GetProperty("rows").Deserialize(TableJsonContext.Default.ListListTableTextValue)?
-                        .Select(row => row.Select(cell => string.Concat(cell.Runs.Select(run => run.Text))).ToList()).ToList()
-                    : null,
+                Table = element.TryGetProperty("table", out var table)
+                    ? FakeTable.From(table.Deserialize(TableJsonContext.Default.TableClipboardValue)!, frame.Width, frame.Height) : null,
             };
             if (kind == "equation")
             {
@@ -1802,7 +1815,7 @@ public sealed partial class FakeSlidesDocument : ISlidesDocument
         }
     }
 
-    private static SlidesException Failure(SlidesErrorCode code, string message, string fn) =>
+    internal static SlidesException Failure(SlidesErrorCode code, string message, string fn) =>
         new(code, message, null, SlidesStatus.Rejected, fn);
 
     // -- Calls -----------------------------------------------------------------
