@@ -192,6 +192,7 @@ internal sealed partial class PracticeSheet
         room = PracticeRoom.Listening;
         if (active)
         {
+            opened = System.Diagnostics.Stopwatch.GetTimestamp();
             PostAfterOpenAsync();
         }
         PresentMicrophone();
