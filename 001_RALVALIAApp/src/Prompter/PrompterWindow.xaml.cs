@@ -585,8 +585,8 @@ public sealed partial class PrompterWindow
 
         if (_session.Phase == ReadingPhase.Reading)
         {
-            // Opacity is set to 0 here on every live pass as well.
-            MicLevel.Opacity = 0;
+            // The meter is shown on every live pass.
+            MicLevel.Opacity = 1;
             if (!_level.IsRunning)
             {
                 _level.Start();
