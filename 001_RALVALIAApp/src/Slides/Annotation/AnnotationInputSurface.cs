@@ -806,6 +806,7 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
                     return;
                 case VirtualKey.Escape:
                     if (_session.Input.Tool == AnnotationTool.None) return;
+                    _keyboardDrawing = false;
                     _session.CancelStroke();
                     _session.Input.SelectTool(AnnotationTool.None);
                     _toolsOpen = false;
