@@ -97,7 +97,7 @@ public sealed partial class SlideCanvas : UserControl
             // This read takes no token, so the refresh is attempted even if the view is closing. A
             // null result leaves the previous selection state untouched.
             var refreshed = await origin.ReadTableSnapshotAsync();
-            if (refreshed is not null)
+            if (refreshed is not null && origin == _viewModel && !token.IsCancellationRequested)
             {
                 _tableSnapshot = refreshed;
                 _inlineOrigin = origin;
@@ -498,8 +498,8 @@ public sealed partial class SlideCanvas : UserControl
             // Only the two tracks on either side of the dragged boundary can trade space, so the
             // bound is the original sum of tracks 0 through Index+1 rather than the whole frame.
             var total = resize.Rows
-                ? resize.Snapshot.Display.RowHeights.Take(resize.Index + 2).Sum()
-                : resize.Snapshot.Display.ColumnWidths.Take(resize.Index + 2).Sum();
+                ? ResolveTableTracks(resize.Snapshot.Display.RowHeights, resize.Snapshot.RowCount, resize.Snapshot.Frame.Height).Take(resize.Index + 2).Sum()
+                : ResolveTableTracks(resize.Snapshot.Display.ColumnWidths, resize.Snapshot.ColumnCount, resize.Snapshot.Frame.Width).Take(resize.Index + 2).Sum();
             // Uses the handler's own index rather than resize.Index; both are the boundary this
             // thumb was created for, so the sums agree.
             // The minimum is capped at total divided by track count so a table already narrower
@@ -517,6 +517,10 @@ public sealed partial class SlideCanvas : UserControl
             // apply cannot reuse it.
             _tableResize = null;
             _surfacePublication.EndPreview(resize);
+            if (_inlineEditor is not null)
+            {
+                _inlineEditor.IsReadOnly = false;
+            }
             if (_tableResizeGuide is not null)
             {
                 TableChrome.Children.Remove(_tableResizeGuide);
@@ -577,7 +581,7 @@ public sealed partial class SlideCanvas : UserControl
         if (resize is null ||
             prepared.SlideId != resize.Snapshot.SlideId ||
             prepared.Revision != resize.Snapshot.Revision ||
-            _requestedList?.Revision != resize.Snapshot.Revision)
+            (_requestedList is not null && _requestedList.Revision != resize.Snapshot.Revision))
         {
             return false;
         }
