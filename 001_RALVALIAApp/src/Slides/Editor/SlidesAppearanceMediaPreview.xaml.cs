@@ -233,6 +233,11 @@ public sealed partial class SlidesAppearanceMediaPreview : UserControl
             Status.Text = "";
             return true;
         }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or COMException or ArgumentException or OperationCanceledException || _closed && ex is ObjectDisposedException)
+        {
+            if (!_closed) Status.Text = _editor.RecoveryError ?? "The trim could not be saved. Try again.";
+            return false;
+        }
         finally
         {
             _writing = false;
