@@ -666,6 +666,7 @@ public sealed partial class InspectorPane : UserControl
         _refreshControls.Add(() =>
         {
             weight.SelectedItem = ProjectedWeight();
+            size.Value = (model.TextModel?.Runs.FirstOrDefault() ?? model.TextModel?.TypingRun)?.FontSize ?? 28;
             if (align is not null) align.SelectedItem = Capitalize(model.TextModel?.Alignment ?? "left");
             if (list is not null) list.SelectedItem = model.TextModel?.ListStyle == "bullet" ? "Bullets" : model.TextModel?.ListStyle == "numbered" ? "Numbers" : "None";
             if (vertical is not null) vertical.SelectedItem = model.TextModel?.VerticalAlignment == "center" ? "Middle" : model.TextModel?.VerticalAlignment == "bottom" ? "Bottom" : "Top";
