@@ -669,7 +669,7 @@ internal sealed class PresenterWindow : Window
         catch (Exception exception) when (exception is OperationCanceledException or InvalidOperationException)
         {
             // Clearing the key lets the next state change with this slide retry the load.
-            _key = "";
+            if (key == _key) _key = "";
         }
     }
 
