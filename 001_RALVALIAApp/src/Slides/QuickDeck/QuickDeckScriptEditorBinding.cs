@@ -383,7 +383,7 @@ internal sealed partial class QuickDeckScriptEditorBinding : IDisposable
             // tracked in fresh so every failing path can dispose it.
             var document = existing?.Document ?? await _workspace.QuickDeckCore.NewAsync(
                         cancellationToken: cancel.Token);
-            fresh = document;
+            fresh = existing is null ? document : null;
             if (!SourceStillUnchanged())
             {
                 if (IsCurrent(epoch, cancel))
