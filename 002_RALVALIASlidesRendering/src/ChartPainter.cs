@@ -164,13 +164,17 @@ internal static class ChartPainter
         {
             double value = minimum + (maximum - minimum) * tick / 4d;
             float y = Y(value);
+            // Horizontal bars carry values along the bottom edge instead of the left edge.
+            float tickX = plot.Left + (float)(Fraction(value) * plot.Width);
             TextPainter.DrawString(
                 canvas,
                 context,
                 FormatTick(value),
                 font * 0.72,
                 labelColor,
-                new SKRect(bounds.Left, y - 6, bounds.Left + 39, y - 6 + 16),
+                isBar && horizontal
+                    ? new SKRect(tickX - 19, plot.Bottom + 6, tickX + 20, plot.Bottom + 6 + 16)
+                    : new SKRect(bounds.Left, y - 6, bounds.Left + 39, y - 6 + 16),
                 "Helvetica Neue",
                 "left");
         }
@@ -286,7 +290,9 @@ internal static class ChartPainter
             }
         }
 
-        // At most 24 category labels are drawn, each clipped to its slot minus 3 units.
+        // At most 24 category labels are drawn, each clipped to its slot minus 3 units. Horizontal
+        // bars put them in the left margin beside their rows.
+        float categoryRow = plot.Height / count;
         for (int index = 0; index < Math.Min(24, chart.Categories.Count); index += 1)
             TextPainter.DrawString(
                 canvas,
@@ -294,7 +300,9 @@ internal static class ChartPainter
                 chart.Categories[index],
                 font * 0.72,
                 labelColor,
-                new SKRect(plot.Left + index * slotWidth, plot.Bottom + 6, plot.Left + index * slotWidth + Math.Max(1, slotWidth - 3), plot.Bottom + 6 + 18),
+                isBar && horizontal
+                    ? new SKRect(bounds.Left, plot.Top + categoryRow * (count - 1 - index + 0.5f) - 9, bounds.Left + 39, plot.Top + categoryRow * (count - 1 - index + 0.5f) + 9)
+                    : new SKRect(plot.Left + index * slotWidth, plot.Bottom + 6, plot.Left + index * slotWidth + Math.Max(1, slotWidth - 3), plot.Bottom + 6 + 18),
                 "Helvetica Neue",
                 "left");
 
