@@ -286,6 +286,7 @@ internal static class TextLayoutEngine
         var lineStartChar = 0;
         var lineEndChar = 0;                 // one past the last character of the line, trailing spaces included
         var lineSpaces = 0;
+        var lineTrailSpaces = 0;             // spaces after the line's last visible character
 
         void Finish(bool hard)
         {
@@ -319,7 +320,7 @@ internal static class TextLayoutEngine
             ApplyMetrics(line, lineStyles, paragraph, lineSpacingReduction);
 
             // A line that ends the paragraph or is ended by a forced break is not justified.
-            Align(line, paragraph.Alignment, lineStart, limit, lineSpaces, hard,
+            Align(line, paragraph.Alignment, lineStart, limit, lineSpaces - lineTrailSpaces, hard,
                 hasMarker: marker is not null && lineIsFirst);
             lines.Add(line);
         }
@@ -336,6 +337,7 @@ internal static class TextLayoutEngine
             lineStartChar = startChar;
             lineEndChar = startChar;
             lineSpaces = 0;
+            lineTrailSpaces = 0;
         }
 
         // Appends pieces to the current line and advances the pen by their advance.
@@ -359,6 +361,7 @@ internal static class TextLayoutEngine
             contentEnd = x - trail;
             lineEndChar = endChar;
             lineSpaces += spaces;
+            lineTrailSpaces = spaces;
             lineHasContent = true;
         }
 
@@ -788,6 +791,14 @@ internal static class TextLayoutEngine
         var rebuilt = new List<TextFragment>();
         double added = 0;
 
+        // Spaces after the line's last visible character keep their natural width.
+        var allText = string.Concat(line.Fragments.Select(fragment => fragment.Text));
+        var interior = allText.Count(IsSpace);
+        for (var end = allText.Length - 1; end >= 0 && IsSpace(allText[end]); end--)
+        {
+            interior--;
+        }
+
         foreach (var fragment in line.Fragments)
         {
             double cursor = fragment.X + added;
@@ -817,8 +828,9 @@ internal static class TextLayoutEngine
                 if (IsSpace(character))
                 {
                     FlushWord();
-                    cursor += fragment.Style.Measure(character.ToString(), false) + extraPerSpace;
-                    added += extraPerSpace;
+                    var grow = interior-- > 0 ? extraPerSpace : 0.0;
+                    cursor += fragment.Style.Measure(character.ToString(), false) + grow;
+                    added += grow;
                     wordStart = cursor;
                 }
                 else
