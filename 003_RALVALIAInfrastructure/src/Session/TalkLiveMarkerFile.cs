@@ -83,8 +83,10 @@ public sealed partial class TalkLiveMarkerFile : ITalkMarkerStore, IDisposable
         _queue.CompleteAdding();
         // The wait is bounded at two seconds; a writer still busy after that is abandoned as a
         // background thread.
-        _writer.Join(TimeSpan.FromSeconds(2));
-        _queue.Dispose();
+        if (_writer.Join(TimeSpan.FromSeconds(2)))
+        {
+            _queue.Dispose();
+        }
     }
 
     private bool Enqueue(Action work)
