@@ -221,7 +221,7 @@ internal static partial class ImageFacts
     private static double? Length(string attributes, string name)
     {
         var match = System.Text.RegularExpressions.Regex.Match(attributes,
-            name + "\\s*=\\s*[\"']\\s*([0-9.]+)\\s*(px|pt|mm|cm|in)?\\s*[\"']",
+            "(?<![\\w:-])" + name + "\\s*=\\s*[\"']\\s*([0-9.]+)\\s*(px|pt|mm|cm|in)?\\s*[\"']",
             System.Text.RegularExpressions.RegexOptions.IgnoreCase |
             System.Text.RegularExpressions.RegexOptions.CultureInvariant);
         if (!match.Success) return null;
