@@ -203,7 +203,7 @@ public sealed class PdfImport : IPdfImport
                 var scanner = document.Structure.TokenScanner;
                 if (!document.Structure.Catalog.CatalogDictionary.TryGet(NameToken.Create("PageLabels"), scanner, out DictionaryToken? tree) || tree is null) return null;
                 var result = new PageLabels();
-                Collect(tree, scanner, result._ranges, 0);
+                Collect(tree, scanner, result._ranges, new HashSet<IndirectReference>(), 0);
                 if (result._ranges.Count == 0) return null;
                 result._ranges.Sort((a, b) => a.Page.CompareTo(b.Page));
                 return result;
@@ -233,7 +233,7 @@ public sealed class PdfImport : IPdfImport
         }
 
         private static void Collect(DictionaryToken node, UglyToad.PdfPig.Tokenization.Scanner.IPdfTokenScanner scanner,
-            List<(int, string, string, int)> ranges, int depth)
+            List<(int, string, string, int)> ranges, HashSet<IndirectReference> visited, int depth)
         {
             // The depth limit stops deep or cyclic Kids chains from recursing without end; nodes
             // deeper than 16 levels are skipped.
@@ -252,7 +252,8 @@ public sealed class PdfImport : IPdfImport
                 }
             if (node.TryGet(NameToken.Create("Kids"), scanner, out ArrayToken? kids) && kids is not null)
                 foreach (var child in kids.Data)
-                    if (Resolve(child, scanner) is DictionaryToken childNode) Collect(childNode, scanner, ranges, depth + 1);
+                    if ((child is not IndirectReferenceToken reference || visited.Add(reference.Data))
+                        && Resolve(child, scanner) is DictionaryToken childNode) Collect(childNode, scanner, ranges, visited, depth + 1);
         }
 
         private static UglyToad.PdfPig.Tokens.IToken? Resolve(UglyToad.PdfPig.Tokens.IToken? token, UglyToad.PdfPig.Tokenization.Scanner.IPdfTokenScanner scanner)
