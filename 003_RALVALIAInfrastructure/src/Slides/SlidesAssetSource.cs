@@ -53,6 +53,10 @@ public sealed class SlidesAssetSource : ISlideAssetSource
     /// </summary>
     private readonly Dictionary<string, long> _absent = new(StringComparer.OrdinalIgnoreCase);
     private long _held;
+    /// <summary>
+    /// Raised by Clear; a background fetch begun under an earlier value does not store its bytes.
+    /// </summary>
+    private long _generation;
 
     /// <summary>
     /// maxBytes is a soft bound: pinned entries and the front entry are never evicted, so
@@ -109,6 +113,7 @@ public sealed class SlidesAssetSource : ISlideAssetSource
 
     private void FetchForPaint(string assetId, ISlidesDocument document, Action repaint)
     {
+        long generation;
         lock (_gate)
         {
             // TickCount64 is monotonic, so a clock change cannot shorten or stretch the retry
@@ -121,6 +126,7 @@ public sealed class SlidesAssetSource : ISlideAssetSource
 
             if (_fetching.TryGetValue(assetId, out var repaints)) { repaints.Add(repaint); return; }
             _fetching[assetId] = [repaint];
+            generation = _generation;
         }
 
         // The document captured here is the one current at request time, so a later reload does
@@ -128,12 +134,21 @@ public sealed class SlidesAssetSource : ISlideAssetSource
         _ = Task.Run(async () =>
         {
             bool stored = false;
+            bool stale;
             Action[] repaints;
             try
             {
                 var asset = await document.AssetBytesAsync(assetId).ConfigureAwait(false);
-                Store(assetId, Decode(asset));
-                stored = true;
+                var bytes = Decode(asset);
+                lock (_gate)
+                {
+                    // A fetch begun before a Clear belongs to the previous document and is not stored.
+                    if (generation == _generation)
+                    {
+                        Store(assetId, bytes);
+                        stored = true;
+                    }
+                }
             }
             catch (Exception ex) when (ex is SlidesException or ObjectDisposedException or FormatException)
             {
@@ -144,7 +159,8 @@ public sealed class SlidesAssetSource : ISlideAssetSource
             {
                 // Only failures are recorded as absent; a success clears nothing here because a
                 // stored id is found by TryGet before this method is reached.
-                if (!stored)
+                stale = generation != _generation;
+                if (!stored && !stale)
                 {
                     _absent[assetId] = Environment.TickCount64;
                 }
@@ -155,8 +171,9 @@ public sealed class SlidesAssetSource : ISlideAssetSource
                     ? [.. pending]
                     : [];
             }
-            // After a failure no repaint runs, since the picture would still be missing.
-            if (stored) PaintScope.Invoke(repaints);
+            // After a failure no repaint runs, since the picture would still be missing; a fetch
+            // outdated by a Clear still repaints, so the paint asks the current document.
+            if (stored || stale) PaintScope.Invoke(repaints);
         });
     }
 
@@ -310,6 +327,7 @@ public sealed class SlidesAssetSource : ISlideAssetSource
             _order.Clear();
             _absent.Clear();
             _held = 0;
+            _generation++;
         }
     }
 
