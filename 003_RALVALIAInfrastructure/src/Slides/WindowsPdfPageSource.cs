@@ -88,6 +88,7 @@ public sealed partial class WindowsPdfPageSource : IPdfPageSource, IDisposable
 
     public void Dispose()
     {
+        lock (_renderLock)
         lock (_gate)
         {
             _disposed = true;
