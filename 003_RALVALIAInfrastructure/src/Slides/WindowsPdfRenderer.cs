@@ -15,6 +15,8 @@ namespace RALVALIA.Infrastructure.Slides;
 internal sealed class WindowsPdfRenderer : IDisposable
 {
     private readonly PdfDocument _document;
+    // Kept open for the document's lifetime, since pages are read from it when rendered.
+    private InMemoryRandomAccessStream? _stream;
     /// <summary>
     /// Windows.Data.Pdf sizes are in DIPs at 96 per inch, PDF points at 72, so one point is 4/3
     /// DIP.
@@ -30,14 +32,14 @@ internal sealed class WindowsPdfRenderer : IDisposable
 
     public static WindowsPdfRenderer Open(byte[] pdf)
     {
-        using var stream = new InMemoryRandomAccessStream();
+        var stream = new InMemoryRandomAccessStream();
         // The WinRT async calls are waited on synchronously; callers already run either off the UI
         // thread or outside a paint.
         stream.WriteAsync(pdf.AsBuffer()).AsTask().GetAwaiter().GetResult();
         // The stream is rewound after writing, or loading would start reading at its end.
         stream.Seek(0);
         var document = PdfDocument.LoadFromStreamAsync(stream).AsTask().GetAwaiter().GetResult();
-        return new WindowsPdfRenderer(document);
+        return new WindowsPdfRenderer(document) { _stream = stream };
     }
 
     /// <summary>Visible size in points, so the caller can
@@ -83,6 +85,7 @@ internal sealed class WindowsPdfRenderer : IDisposable
 
     public void Dispose()
     {
+        _stream?.Dispose();
     }
 
     /// <summary>
