@@ -36,7 +36,9 @@ public sealed partial class NativeEngineV0 : IEngine
         try { parsed = EngineJson.ParseEvent(MemoryMarshal.CreateReadOnlySpanFromNullTerminated(eventJson)); }
         catch (Exception ex) when (ex is System.Text.Json.JsonException or InvalidOperationException or FormatException)
         { parsed = new EngineError(-1, ex.Message); }
-        if (parsed is not null) engine.EventRaised?.Invoke(parsed);
+        // A throwing subscriber must not let its exception escape into native code.
+        try { if (parsed is not null) engine.EventRaised?.Invoke(parsed); }
+        catch (Exception) { }
     }
 
     [LibraryImport(Library, StringMarshalling = StringMarshalling.Utf8)]
