@@ -777,6 +777,8 @@ public sealed partial class NativeEngineV1 : IEngine, IDisposable, ITakeStartEng
             }
         }
 
+        try
+        {
         EngineEvent evt = (*ev).Kind switch
         {
             // The cause is carried in the event's json (absent on a 1.1-era event): no
@@ -806,6 +808,13 @@ public sealed partial class NativeEngineV1 : IEngine, IDisposable, ITakeStartEng
         // Handlers run on the native callback thread, synchronously; a slow handler delays the
         // engine's event delivery.
         eng.EventRaised?.Invoke(evt);
+        }
+        catch (Exception e)
+        {
+            // Nothing may unwind back into native code from this callback, so the failure is traced and the event dropped.
+            eng._trace?.WriteLine(string.Create(
+                CultureInfo.InvariantCulture, $"{Stopwatch.GetTimestamp()} event handler failed: {e}"));
+        }
     }
 
     private static void Check(int status)
