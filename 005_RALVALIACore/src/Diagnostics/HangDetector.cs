@@ -140,6 +140,12 @@ public sealed class HangDetector
                 // at 2.0 gives 3.4 s at now = 5.4.
                 ended = Make(HangEventKind.Stall, answered ?? (now - open.SentAt), open);
             }
+            else if (answered is { } stallGap && stallGap >= Thresholds.StallSeconds)
+            {
+                // Answered past the stall threshold before any tick opened the episode.
+                ended = Make(HangEventKind.Stall, stallGap,
+                    new OpenStall(0, declared, context));
+            }
             else if (answered is { } hitchGap &&
                      hitchGap >= Thresholds.HitchSeconds &&
                      hitchGap < Thresholds.StallSeconds)
