@@ -30,7 +30,7 @@ public sealed class FarDisplay
         Presentation = new FarPresentation(schedule);
         _skips = new FollowedSkipRecord(count => FollowedSkipConfirmed?.Invoke(count));
         _tap = new(() => PlaceShown, () => SendClick(FarClickOrigin.Pointer));
-        _access = new(() => Presentation.Band, DisplayWords, () => PlaceShown, () => SendClick(FarClickOrigin.AccessKey));
+        _access = new(() => Presentation.Band is null ? null : (int?)StartWord, DisplayWords, () => PlaceShown, () => SendClick(FarClickOrigin.AccessKey));
         Presentation.Changed += OnPresentationChanged;
         session.FarReceived += OnFar;
         session.CursorApplied += OnCursor;
@@ -252,7 +252,7 @@ public sealed class FarDisplay
         // The band counts only once fully faded in; during a fade the skip is computed as if no
         // band were shown.
         var skip = SwapContinuity.MainSkip(TakeStart, _session.Progress.Cursor, Presentation.Opacity == 1 ? Presentation.Band : null, Presentation.ChainStart, Presentation.Direction == FarDirection.Ahead, Presentation.JumpOff, Presentation.LandedSkip);
-        if (skip != MainSkip) { MainSkip = skip; MainSkipChanged?.Invoke(); }
+        if (skip != MainSkip) { MainSkip = skip; MainSkipChanged?.Invoke(); CompareMainSkip(); }
     }
     private void Notify() => Changed?.Invoke();
     private void SendClick(FarClickOrigin origin)
