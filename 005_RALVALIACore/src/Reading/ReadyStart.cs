@@ -271,6 +271,8 @@ public sealed class ReadyStart : IDisposable
     /// </summary>
     public void SuspendForRepair()
     {
+        // Audio is already proven while the cue shows; its timer ends the start.
+        if (ShowsCue) return;
         // Drops the current audio wait; its late reports are ignored by the bump below.
         StopAudioWait();
         _generation++;
