@@ -134,6 +134,7 @@ public sealed record ElementPatch(
     string? Key1, double? Adj1, string? Key2, double? Adj2, double[]? Adjustments,
     string? Fill, string? Stroke, double? StrokeWidth)
 {
+    public double? Z { get; set; }
     /// <summary>
     /// Each _includes_ flag marks whether the matching member was present in the patch, so a null
     /// value can mean "clear it" rather than "leave it unchanged". Without the flag the two cases
