@@ -135,8 +135,8 @@ public sealed class SmartSlidesClient
             writer.WriteStartObject();
             writer.WriteNumber("v", 1);
             writer.WriteString("paragraph", paragraph);
-            // The request asks for prompt "B1", while Parse accepts only a reply carrying prompt
-            // "C2".
+            // The request asks for prompt "B1", and Parse accepts only a reply carrying that same
+            // prompt.
             writer.WriteString("prompt", "B1");
             writer.WriteNumber("variant", variant);
             writer.WriteString("client", _appVersion);
@@ -239,7 +239,7 @@ public sealed class SmartSlidesClient
         var model = root.GetProperty("model").GetString();
         var prompt = root.GetProperty("prompt").GetString();
         var rid = root.GetProperty("rid").GetString();
-        if (prompt != "C2" || !Identifier(model, 128) || !Identifier(rid, 64))
+        if (prompt != "B1" || !Identifier(model, 128) || !Identifier(rid, 64))
             return SmartSlidesReply.Failed(SmartSlidesFallback.InvalidOutput);
         return new(new SmartSlideResponse(
             version, root.GetProperty("title").GetString(), bullets.EnumerateArray().Select(value => value.GetString()).ToArray(),
