@@ -450,7 +450,7 @@ public sealed class AnnotationSession : IAnnotationFrameSource, IDisposable
                         // strokes are republished either way, because RemovePendingLocked may have
                         // just dropped one.
                         if(snapshot.Accepted)_sharedInk=snapshot.Ink;PublishInkLocked();
-                        if(snapshot.Accepted){_needsTick=snapshot.NeedsTick;_nextModelTick=snapshot.NextChangeTime??double.PositiveInfinity;}
+                        if(snapshot.Accepted){_needsTick=snapshot.NeedsTick;_nextModelTick=snapshot.NextChangeTime??double.PositiveInfinity;_failedEpoch=null;}
                         // When the model returns an effect list it replaces the local one, so
                         // optimistic local effects disappear once the model reports. An
                         // in-progress gesture reveal is added back so it stays visible until the
