@@ -33,6 +33,8 @@ public sealed partial class ImportReviewViewModel : ObservableObject, IDisposabl
     private string? _subline;
     private MatchResult? _match;
     private MatchResult? _coreMatch;
+    // The core answer that opened the current staging session, before any decide.
+    private MatchResult? _baseMatch;
     // The matchChoices the editor reports, grown from decide gestures.
     // Cleared back to none when a fresh core answer arrives.
     private IReadOnlyList<MatchChoice> _choices = [];
@@ -108,9 +110,9 @@ public sealed partial class ImportReviewViewModel : ObservableObject, IDisposabl
     public bool CanDecide => IsReady && IsMatched && !_applied && ReferenceEquals(_match, _coreMatch);
     public bool CanUndoLocally => IsReady && IsMatched && !_applied && _undone.Count > 0;
     public bool CanRedoLocally => IsReady && IsMatched && !_applied && _redone.Count > 0;
-    /// <summary>Either the core matching is still current, or staged decides recorded
-    /// matchChoices the core has not yet recomputed against.</summary>
-    private bool CanApplyMatch => ReferenceEquals(_match, _coreMatch) || _choices.Count > 0;
+    /// <summary>Either the core matching is still current, the session's first core answer is
+    /// shown again, or staged decides recorded matchChoices the core has not yet recomputed against.</summary>
+    private bool CanApplyMatch => ReferenceEquals(_match, _coreMatch) || ReferenceEquals(_match, _baseMatch) || _choices.Count > 0;
 
     /// <summary>
     /// Every async step bumps _generation and captures it. A continuation whose generation is no
@@ -236,6 +238,7 @@ public sealed partial class ImportReviewViewModel : ObservableObject, IDisposabl
         _undone.Clear();
         _redone.Clear();
         _coreMatch = result;
+        _baseMatch = result;
         PublishMatch(result);
         NotifyState();
     }
