@@ -350,6 +350,14 @@ public sealed partial class PresentViewModel : ObservableObject, IDisposable, IP
                 {
                     attached = false;
                 }
+                catch (OperationCanceledException)
+                {
+                    // A cancellation that belongs to this start tears down what it set up and then
+                    // propagates.
+                    if (token == _epoch)
+                        Stop();
+                    throw;
+                }
                 // A stop during the attach leaves an attached engine behind; it is detached in the
                 // else branch.
                 if (token == _epoch && _presenting)
