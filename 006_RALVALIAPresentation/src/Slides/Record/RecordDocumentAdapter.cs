@@ -15,6 +15,7 @@ public sealed class RecordDocumentAdapter : IRecordDeck, IDisposable
     private RecordFrameSource? _audienceFrames;
     private bool _hasVisibleSlides;
     private int _preparationEpoch;
+    private int _bindEpoch;
 
     public RecordDocumentAdapter(
         IPresenter presenter,
@@ -42,12 +43,14 @@ public sealed class RecordDocumentAdapter : IRecordDeck, IDisposable
     {
         ArgumentNullException.ThrowIfNull(document);
         // Flush pending talk edits before summarizing.
-        var token = ++_preparationEpoch;
+        var token = ++_bindEpoch;
+        _preparationEpoch++;
         // Flush pending talk edits before summarizing.
         await document.TalkFlushAsync().ConfigureAwait(true);
         var summary = await document.DeckSummaryAsync().ConfigureAwait(true);
         // A later bind wins: a slow summary must not overwrite the newer deck.
-        if (token != _preparationEpoch) return;
+        if (token != _bindEpoch) return;
+        _preparationEpoch++;
         _document = document;
         // Recording needs at least one slide that is not hidden.
         _hasVisibleSlides = summary.Slides.Any(slide => !slide.Hidden);
@@ -107,6 +110,7 @@ public sealed class RecordDocumentAdapter : IRecordDeck, IDisposable
         // This adapter releases only its frame sources; the document stays open.
         // Make an in-flight plan bind stale so it cannot attach frames after disposal.
         _preparationEpoch++;
+        _bindEpoch++;
         _audienceFrames?.Dispose();
         _frames?.Dispose();
         _audienceFrames = null;
