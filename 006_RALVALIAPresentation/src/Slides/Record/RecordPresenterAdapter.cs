@@ -14,11 +14,24 @@ public sealed class RecordPresenterAdapter : IPresenter
     private IPresenter _presenter;
     private Func<string> _planJson;
     private bool _ownsPresentation;
+    private bool _wasPresenting;
 
     public RecordPresenterAdapter(IPresenter presenter, Func<string> planJson)
     {
         _presenter = presenter;
         _planJson = planJson;
+        _wasPresenting = presenter.State.IsPresenting;
+        _presenter.StateChanged += OnPresenterStateChanged;
+    }
+
+    private void OnPresenterStateChanged(PresentState state)
+    {
+        if (_wasPresenting && !state.IsPresenting)
+        {
+            _ownsPresentation = false;
+        }
+
+        _wasPresenting = state.IsPresenting;
     }
 
     public PresentState State => _presenter.State;
@@ -43,9 +56,25 @@ public sealed class RecordPresenterAdapter : IPresenter
         // Set before awaiting the start, so Stop can end the presentation even while start is
         // still in progress.
         _ownsPresentation = true;
-        return await _presenter
-            .StartAsync(request with { PlanJson = _planJson() }, cancellationToken)
-            .ConfigureAwait(true);
+        bool started;
+        try
+        {
+            started = await _presenter
+                .StartAsync(request with { PlanJson = _planJson() }, cancellationToken)
+                .ConfigureAwait(true);
+        }
+        catch
+        {
+            _ownsPresentation = false;
+            throw;
+        }
+
+        if (!started)
+        {
+            _ownsPresentation = false;
+        }
+
+        return started;
     }
 
     public event Action<PresentState>? StateChanged
