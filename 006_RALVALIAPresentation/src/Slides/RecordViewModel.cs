@@ -360,6 +360,10 @@ public sealed class RecordViewModel : ObservableObject, IDisposable
         // cancelled during its start is still caught by the epoch instead of being left running.
         if (token != _epoch)
         {
+            if (presenterStarted)
+            {
+                _presenter.Stop();
+            }
             return;
         }
         if (!presenterStarted)
