@@ -21,11 +21,11 @@ public static class SlidesCanvasAccessibility
         var text = element.Text;
         if (text is not null)
         {
-            // Paragraphs are joined with newlines, so text whose runs are all empty still yields
-            // separators and counts as words when there are two or more paragraphs.
+            // Paragraphs are joined with newlines, so text whose runs are all empty yields only
+            // separators, which do not count as words.
             var words = string.Join("\n", text.Paragraphs.Select(
                 p => string.Concat(p.Runs.Select(r => r.Text))));
-            if (words.Length > 0)
+            if (words.Trim('\n').Length > 0)
             {
                 return words;
             }
