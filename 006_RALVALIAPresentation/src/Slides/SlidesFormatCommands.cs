@@ -423,6 +423,11 @@ public sealed class SlidesGestureCommit<T>
                             _applied = value;
                             _hasApplied = true;
                         }
+                        else if (!_hasLatest)
+                        {
+                            _latest = value;
+                            _hasLatest = true;
+                        }
                     }
                     // Completed in the finally block, so a commit that throws still releases the
                     // waiters, who then see false.
