@@ -226,7 +226,7 @@ public static class SlidesTableClipboard
         // the text tab-separated even when commas are allowed, so "a,b\tc" splits only at the tab.
         for (int i = 0; i < text.Length; i++)
         {
-            if (text[i] == '"')
+            if (text[i] == '"' && (quoted || i == 0 || text[i - 1] == delimiter))
             {
                 // A doubled quote inside a quoted cell is an escaped quote and must not toggle the
                 // quoted state, or delimiter detection would go out of step with the second pass.
