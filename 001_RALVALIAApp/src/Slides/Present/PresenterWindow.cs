@@ -649,7 +649,7 @@ internal sealed class PresenterWindow : Window
         catch (Exception exception) when (exception is OperationCanceledException or InvalidOperationException)
         {
             // On failure the key is cleared, so the next Apply tries again.
-            _nextKey = "";
+            if (slideId == _nextKey) _nextKey = "";
         }
     }
 
