@@ -1008,6 +1008,7 @@ public sealed partial class AnnotationInputSurface : Grid, IDisposable
 
     private void PutToolsAway()
     {
+        _keyboardDrawing = false;
         _session.CancelStroke();
         _session.Input.SelectTool(AnnotationTool.None);
         _toolsOpen = false;
