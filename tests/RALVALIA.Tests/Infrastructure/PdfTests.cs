@@ -28,6 +28,34 @@ public sealed class PdfTests
     }
 
     [Fact]
+    public async Task APageLabelNodeListedRepeatedlyInItsOwnKidsStillImports()
+    {
+        string[] objects =
+        [
+            "<< /Type /Catalog /Pages 2 0 R /PageLabels 4 0 R >>",
+            "<< /Type /Pages /Kids [3 0 R] /Count 1 >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 200 200] >>",
+            "<< /Nums [0 << /S /r >>] /Kids [4 0 R 4 0 R 4 0 R 4 0 R] >>",
+        ];
+        var pdf = new System.Text.StringBuilder("%PDF-1.4\n");
+        var offsets = new List<int>();
+        for (var index = 0; index < objects.Length; index++)
+        {
+            offsets.Add(pdf.Length);
+            pdf.Append($"{index + 1} 0 obj\n{objects[index]}\nendobj\n");
+        }
+        var xref = pdf.Length;
+        pdf.Append($"xref\n0 {objects.Length + 1}\n0000000000 65535 f \n");
+        foreach (var offset in offsets) pdf.Append($"{offset:D10} 00000 n \n");
+        pdf.Append($"trailer\n<< /Size {objects.Length + 1} /Root 1 0 R >>\nstartxref\n{xref}\n%%EOF\n");
+
+        var pages = await new PdfImport().ReadAsync(System.Text.Encoding.ASCII.GetBytes(pdf.ToString()), "labels.pdf")
+            .WaitAsync(TimeSpan.FromSeconds(20));
+
+        Assert.Equal("i", Assert.Single(pages.Pages).Label);
+    }
+
+    [Fact]
     public async Task BytesThatAreNoPdfAreRefusedAsInvalid()
     {
         var refusal = await Assert.ThrowsAsync<SlidesException>(() => new PdfImport().ReadAsync("not a pdf"u8.ToArray(), "x.pdf"));
