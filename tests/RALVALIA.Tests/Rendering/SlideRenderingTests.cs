@@ -71,6 +71,17 @@ public class SlideRenderingTests
     }
 
     [Fact]
+    public void JustifiedTextReachesTheRightEdgeOfItsFrame()
+    {
+        var text = Text(100, "aa bb cccccccccccc");
+        text.Text!.Paragraphs[0].Alignment = "justify";
+        using var bitmap = new SlideRenderer().RenderToBitmap(Slide(text), 200);
+
+        // The first line, "aa bb", is spread to the frame's right edge at x = 110; the last line is not.
+        Assert.InRange(Ink(bitmap).Right, 104, 110);
+    }
+
+    [Fact]
     public void MeasureBreaksLinesAtWordsWithinTheWidth()
     {
         const string text = "alpha beta gamma delta\nepsilon";
