@@ -56,6 +56,16 @@ public sealed class PdfTests
     }
 
     [Fact]
+    public void AnSvgIsSizedByItsWidthNotItsStrokeWidth()
+    {
+        var svg = "<svg xmlns=\"http://www.w3.org/2000/svg\" stroke-width=\"2\" width=\"300\" height=\"150\"></svg>"u8.ToArray();
+
+        var facts = ImageFacts.Read(svg);
+
+        Assert.Equal((300, 150), (facts.Width, facts.Height));
+    }
+
+    [Fact]
     public async Task BytesThatAreNoPdfAreRefusedAsInvalid()
     {
         var refusal = await Assert.ThrowsAsync<SlidesException>(() => new PdfImport().ReadAsync("not a pdf"u8.ToArray(), "x.pdf"));
