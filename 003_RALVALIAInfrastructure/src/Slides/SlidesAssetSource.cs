@@ -186,6 +186,8 @@ public sealed class SlidesAssetSource : ISlideAssetSource
     {
         var document = _document();
         if (document is null) return;
+        long generation;
+        lock (_gate) generation = _generation;
 
         foreach (var id in AssetIdsOf(list))
         {
@@ -196,7 +198,9 @@ public sealed class SlidesAssetSource : ISlideAssetSource
             try
             {
                 var asset = await document.AssetBytesAsync(id, cancellationToken).ConfigureAwait(false);
-                Store(id, Decode(asset));
+                var bytes = Decode(asset);
+                // A prefetch begun before a Clear belongs to the previous document and is not stored.
+                lock (_gate) if (generation == _generation) Store(id, bytes);
             }
             catch (Exception ex) when (ex is SlidesException or ObjectDisposedException or FormatException)
             {
