@@ -1,7 +1,10 @@
+using System.Net;
+using System.Text;
 using System.Text.Json;
 using RALVALIA.Core.Slides;
 using RALVALIA.Core.Slides.Contracts;
 using RALVALIA.Core.Slides.Fakes;
+using RALVALIA.Core.Slides.Smart;
 
 namespace RALVALIA.Tests.CoreSlides;
 
@@ -82,5 +85,36 @@ public sealed class SlidesCoreTests
         Assert.Equal(revision, document.Revision);
         Assert.False((await document.EditUndoAsync()).Changed);
         await Assert.ThrowsAsync<SlidesStateException>(() => AuthoredSlideFramesReader.ReadAsync(document, "another-slide"));
+    }
+
+    [Fact]
+    public async Task Smart_slides_turn_a_reply_to_the_requested_prompt_into_a_slide()
+    {
+        using var policy = new SmartSlidesAccessPolicy();
+        policy.SetFeatureEnabled(true);
+        policy.SetConsent(true);
+        using var http = new HttpClient(new EchoingWorker());
+        var service = new SmartSlidesService(policy, new SmartSlidesClient(http, "1.0"), () => "token");
+
+        var written = await service.WriteWithProvenanceAsync("Solar panels cut the energy bills of the whole school.");
+
+        Assert.NotNull(written);
+        Assert.Equal("Solar panels cut energy bills", written.Draft.Title);
+        Assert.Equal("B1", written.Provenance.PromptVersion);
+    }
+
+    /// <summary>A Worker that answers every request with one slide carrying the prompt it was asked for.</summary>
+    sealed class EchoingWorker : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancel)
+        {
+            using var asked = JsonDocument.Parse(await request.Content!.ReadAsStringAsync(cancel));
+            var reply = JsonSerializer.Serialize(new Dictionary<string, object>
+            {
+                ["v"] = 1, ["title"] = "Solar panels cut energy bills", ["bullets"] = new[] { "Solar panels cover the school", "Energy bills are cut" },
+                ["layout"] = "title-bullets", ["icon"] = "", ["model"] = "model-1", ["prompt"] = asked.RootElement.GetProperty("prompt").GetString()!, ["rid"] = "r1",
+            });
+            return new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(reply, Encoding.UTF8, "application/json") };
+        }
     }
 }
