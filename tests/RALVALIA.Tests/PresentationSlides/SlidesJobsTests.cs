@@ -3,6 +3,7 @@ using RALVALIA.Core.Slides.Contracts;
 using RALVALIA.Core.Slides.Fakes;
 using RALVALIA.Infrastructure.Slides;
 using RALVALIA.Presentation.Slides;
+using RALVALIA.Presentation.Slides.Record;
 using RALVALIA.Presentation.Slides.Recovery;
 
 namespace RALVALIA.Tests.PresentationSlides;
@@ -272,11 +273,49 @@ public sealed class SlidesJobsTests
         Assert.Equal(2, present.State.VisibleNumber);
     }
 
+    [Fact]
+    public async Task A_start_cancelled_while_voice_follow_attaches_ends_the_show()
+    {
+        using var core = new FakeSlidesCore();
+        using var document = await core.NewAsync(new NewDeckOptions { Title = "Lecture" });
+        await document.EditApplyAsync(new EditCommand { Op = "slide.add", Title = "Results" });
+        using var cancel = new CancellationTokenSource();
+        var host = new SlidesTestHost();
+        using var present = new PresentViewModel(host, new SyncHost { Attaching = cancel.Cancel });
+
+        var plan = await document.PresentPlanAsync();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => present.StartAsync(new PresentRequest { Plan = plan }, cancel.Token));
+        Assert.False(present.State.IsPresenting);
+        Assert.False(host.IsShown);
+    }
+
+    [Fact]
+    public async Task A_recording_whose_show_was_ended_leaves_the_next_presentation_running()
+    {
+        using var core = new FakeSlidesCore();
+        using var document = await core.NewAsync(new NewDeckOptions { Title = "Lecture" });
+        var plan = await document.PresentPlanAsync();
+        using var present = new PresentViewModel(new SlidesTestHost());
+        var recorded = new RecordPresenterAdapter(present, () => "");
+
+        Assert.True(await recorded.StartAsync(new PresentRequest { Plan = plan, ShowAudienceWindow = false }));
+        present.Stop();
+        Assert.True(await present.StartAsync(new PresentRequest { Plan = plan, ShowAudienceWindow = false }));
+        recorded.Stop();
+
+        Assert.True(present.State.IsPresenting);
+    }
+
     private sealed class SyncHost : ISlideSyncHost
     {
         public List<string> Commands { get; } = [];
         public event Action<string>? JsonEvent;
-        public Task<bool> AttachAsync(string talk, string planJson, CancellationToken cancellationToken = default) => Task.FromResult(true);
+        public Action? Attaching { get; init; }
+        public Task<bool> AttachAsync(string talk, string planJson, CancellationToken cancellationToken = default)
+        {
+            Attaching?.Invoke();
+            return cancellationToken.IsCancellationRequested ? Task.FromCanceled<bool>(cancellationToken) : Task.FromResult(true);
+        }
         public Task<SlideVoiceRefusal?> CheckVoiceAccessAsync(CancellationToken cancellationToken = default) => Task.FromResult<SlideVoiceRefusal?>(null);
         public bool Command(string commandJson) { Commands.Add(commandJson); return true; }
         public void Detach() { }

@@ -102,6 +102,39 @@ public sealed class SlidesStandInLiveJobsTests
         Assert.Equal(("path", 200d), (ink.Kind, ink.Frame.Y));
     }
 
+    [Fact]
+    public async Task Ink_fades_after_a_stroke_drawn_while_the_frame_was_busy_was_refused()
+    {
+        using var core = new FakeSlidesCore();
+        using var document = await core.NewAsync(new NewDeckOptions { Title = "Lecture" });
+        var slide = (await document.DeckSummaryAsync()).Slides[0].Id;
+        double now = 0;
+        using var session = new AnnotationSession(new NativeAnnotationModel(document), () => now);
+        var epoch = session.EnterSlide(slide, 1280, 720, AnnotationChangeReason.ViewResized);
+        session.Input.SelectTool(AnnotationTool.Pen);
+        await session.SynchronizeAsync();
+
+        // The frame for the first stroke is still being prepared while 32 more are drawn; the last waits over 32 and is refused.
+        var frame = new TaskCompletionSource();
+        session.PrepareFrameAsync = (_, _, _) => frame.Task;
+        var strokes = new List<Task>();
+        for (var stroke = 0; stroke < 33; stroke++)
+        {
+            Assert.True(session.TryBeginStroke(epoch, 1, AnnotationPointerKind.Pen, new AnnotationPoint(100, 10 + stroke)));
+            Assert.True(session.AppendStroke(epoch, 1, new AnnotationPoint(300, 10 + stroke)));
+            strokes.Add(session.EndStrokeAsync(epoch, 1));
+        }
+        await Assert.ThrowsAsync<InvalidOperationException>(() => strokes[32]);
+        frame.SetResult();
+        await Task.WhenAll(strokes.Take(32));
+        Assert.Equal(32, session.CaptureFrame(now).Ink.Marks.Count);
+
+        // Unpinned ink fades a few seconds after it is lifted.
+        now = 10;
+        await session.TickModelAsync();
+        Assert.Empty(session.CaptureFrame(now).Ink.Marks);
+    }
+
     private static async Task DrawAsync(AnnotationSession session, AnnotationSlideEpoch epoch, double y)
     {
         Assert.True(session.TryBeginStroke(epoch, 1, AnnotationPointerKind.Pen, new AnnotationPoint(100, y)));
