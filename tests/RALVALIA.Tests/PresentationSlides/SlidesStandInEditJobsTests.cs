@@ -108,6 +108,27 @@ public sealed class SlidesStandInEditJobsTests
     }
 
     [Fact]
+    public async Task A_fill_colour_whose_write_failed_is_written_when_the_colour_picker_closes()
+    {
+        var (core, document, editor, slide) = await OpenEditorAsync();
+        using var _core = core;
+        var title = await TitleAsync(document, slide);
+        Assert.True(await editor.ApplyCanvasEditAsync(slide, new EditCommand { Op = "element.select", Ids = [title] }), editor.RecoveryError);
+        var writes = 0;
+        // As the inspector's colour flyout commits a fill; the first write reports failure.
+        var gesture = new SlidesGestureCommit<ColorValue>(async color => ++writes > 1 &&
+            await editor.ApplyAppearanceAsync((await editor.ReadAppearanceSnapshotAsync())!, SlidesAppearanceProperty.Fill,
+                JsonSerializer.Serialize(new { hex = color.Hex, opacity = color.Opacity })), SlidesColorComparer.Instance);
+
+        gesture.Begin((await editor.ReadAppearanceSnapshotAsync())!.Fill ?? new ColorValue());
+        gesture.Stage(new ColorValue { Hex = "FFD23F", Opacity = 1 });
+        Assert.False(await gesture.CommitAsync());
+        Assert.True(await gesture.EndAsync(), editor.RecoveryError);
+
+        Assert.Equal("FFD23F", (await editor.ReadAppearanceSnapshotAsync())!.Fill!.Hex);
+    }
+
+    [Fact]
     public async Task A_table_cell_typed_in_the_table_editor_reads_back()
     {
         var (core, document, editor, slide) = await OpenEditorAsync();
