@@ -7,23 +7,23 @@ namespace RALVALIA.Presentation.Slides;
 
 public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposable
 {
-    private sealed partial class kx
+    private sealed partial class CanvasFramesCommitState
     {
-        internal async Task cjx()
+        internal async Task CommitAsync()
         {
             // Fails before any read when this gesture no longer belongs to this view model,
             // already finished, or the committed frames cover a different element set or hold an
             // invalid frame.
-            if (gesture.Owner != cju || gesture.Completed
+            if (gesture.Owner != owner || gesture.Completed
                 || !SameSelection(gesture.OriginalFrames.Keys, committed.Keys)
                 || committed.Values.Any(frame => !ValidCanvasFrame(frame)))
             {
                 throw CanvasPreparationFailure();
             }
 
-            var summary = await cju.ReadNativeSummaryAsync(cancellationToken);
-            cju.RequireCanvasSnapshot(summary, gesture.SlideId, gesture.Revision, gesture.SelectedIds, cancellationToken);
-            var movables = await cju.ReadCanvasMovableAsync(gesture.SlideId, gesture.SelectedIds, cancellationToken);
+            var summary = await owner.ReadNativeSummaryAsync(cancellationToken);
+            owner.RequireCanvasSnapshot(summary, gesture.SlideId, gesture.Revision, gesture.SelectedIds, cancellationToken);
+            var movables = await owner.ReadCanvasMovableAsync(gesture.SlideId, gesture.SelectedIds, cancellationToken);
             // Each movable element must still sit at the frame recorded when the drag began; any
             // outside move makes the commit fail.
             if (!SameSelection(gesture.OriginalFrames.Keys, movables.Ids)
@@ -34,33 +34,33 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
             // The summary is read again after the movable read, because the deck may change
             // between the two awaits; the revision and selection checks must hold right before the
             // edit is applied.
-            summary = await cju.ReadNativeSummaryAsync(cancellationToken);
-            cju.RequireCanvasSnapshot(summary, gesture.SlideId, gesture.Revision, gesture.SelectedIds, cancellationToken);
+            summary = await owner.ReadNativeSummaryAsync(cancellationToken);
+            owner.RequireCanvasSnapshot(summary, gesture.SlideId, gesture.Revision, gesture.SelectedIds, cancellationToken);
             // The edit is sent only when at least one frame moved, so a drag that ends where it
             // started applies no edit.
             if (committed.Any(pair => pair.Value != gesture.OriginalFrames[pair.Key]))
-                await cju._document.EditApplyAsync(new EditCommand { Op = "element.set_frames", Frames = committed }, cancellationToken);
+                await owner._document.EditApplyAsync(new EditCommand { Op = "element.set_frames", Frames = committed }, cancellationToken);
             // Completed is set only after the edit succeeds, so an exception above leaves the
             // gesture open and the completed check above rejects a second commit of it.
             gesture.Completed = true;
         }
     }
 
-    private sealed class lb
+    private sealed class CanvasTextBeginState
     {
-        public SlidesEditorViewModel cke;
+        public SlidesEditorViewModel owner;
         public CancellationToken cancellationToken;
         public string slideId;
         public string elementId;
         public SlidesCanvasTextSession session;
 
-        internal async Task ckg()
+        internal async Task BeginAsync()
         {
-            var summary = await cke.ReadNativeSummaryAsync(cancellationToken);
-            cke.RequireCurrentSlide(summary, slideId, cancellationToken);
+            var summary = await owner.ReadNativeSummaryAsync(cancellationToken);
+            owner.RequireCurrentSlide(summary, slideId, cancellationToken);
             if (!summary.Selection.ElementIds.Contains(elementId, StringComparer.Ordinal))
                 throw CanvasPreparationFailure();
-            var frames = await AuthoredSlideFramesReader.ReadAsync(cke._document, slideId, cancellationToken);
+            var frames = await AuthoredSlideFramesReader.ReadAsync(owner._document, slideId, cancellationToken);
             // The frames must come from the same revision as the summary, or the element found
             // below could be stale.
             if (frames.Revision != summary.Revision)
@@ -69,27 +69,27 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
             if (element?.SupportsInlineText == true)
             {
                 var request = JsonSerializer.Serialize(new TextModelRequest { Id = elementId }, SlidesJsonContext.Default.TextModelRequest);
-                var payload = await cke._document.CallAsync("element.text_model", request, cancellationToken);
+                var payload = await owner._document.CallAsync("element.text_model", request, cancellationToken);
                 var model = JsonSerializer.Deserialize<TextModel>(payload, SlidesJsonContext.Default.TextModel) ?? throw new JsonException("Missing slide text model.");
                 // The snapshot is checked again after the text model call, because the slide or
                 // selection may change while that call is awaited.
-                var after = await cke.ReadNativeSummaryAsync(cancellationToken);
-                cke.RequireCanvasSnapshot(after, slideId, summary.Revision, summary.Selection.ElementIds, cancellationToken);
+                var after = await owner.ReadNativeSummaryAsync(cancellationToken);
+                owner.RequireCanvasSnapshot(after, slideId, summary.Revision, summary.Selection.ElementIds, cancellationToken);
                 // Session metadata is committed only after its Core model still belongs to this snapshot.
                 if (model.Id != elementId || model.SlideIndex != summary.Selection.SlideIndex || model.Revision != summary.Revision)
                     throw CanvasPreparationFailure();
-                session = new SlidesCanvasTextSession(cke, slideId, model, element);
+                session = new SlidesCanvasTextSession(owner, slideId, model, element);
                 // A new session clears any draft, so text from an earlier session is never carried
                 // into this one.
-                cke._canvasTextSession = session;
-                cke._canvasTextDraft = null;
+                owner._canvasTextSession = session;
+                owner._canvasTextDraft = null;
             }
         }
     }
 
-    private sealed partial class lc
+    private sealed partial class TableSnapshotReadState
     {
-        public SlidesEditorViewModel cki;
+        public SlidesEditorViewModel owner;
         public CancellationToken cancellationToken;
         public SlidesTableSnapshot result;
     }

@@ -107,9 +107,9 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
     /// <summary>The editor whose operation the current flow runs inside.</summary>
     private static readonly AsyncLocal<SlidesEditorViewModel?> _running = new();
 
-    private sealed partial class kx
+    private sealed partial class CanvasFramesCommitState
     {
-        public SlidesEditorViewModel cju;
+        public SlidesEditorViewModel owner;
         public CancellationToken cancellationToken;
         public SlidesCanvasGesture gesture;
         public Dictionary<string, RectValue> committed;
