@@ -306,7 +306,7 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
         SlidesTableSnapshot? result = null;
         return await RunAsync(async () =>
         {
-            result = await LoadAsync(cancellationToken);
+            result = await LoadTableSnapshotAsync(cancellationToken);
         }, false, true, cancellationToken: cancellationToken) ? result : null;
     }
     private async Task<DisplayTable> ReadAuthoredTableProjectionAsync(

@@ -11,7 +11,7 @@ namespace RALVALIA.Presentation.Slides;
 
 public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposable
 {
-    public async Task<SlidesTableSnapshot?> LoadAsync(CancellationToken cancellationToken)
+    public async Task<SlidesTableSnapshot?> LoadTableSnapshotAsync(CancellationToken cancellationToken)
     {
         var source = await CurrentSlideSnapshotReader.ReadAsync(_document, cancellationToken);
         // Only a single selected element can be read as a table; no selection or a multi-selection
