@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace RALVALIA.Engine;
 
 /// <summary>
-/// Whole-machine thread policy for speech work (docs/66 §7). The client decides from
+/// Whole-machine thread policy for speech work. The client decides from
 /// facts it owns — hardware parallelism and command-line capability; the server receives
 /// the outcome as a configuration constant. A leftover burst worker must leave a core for
 /// the interactive paths on small machines and must not shrink healthy large hosts below
@@ -14,7 +14,7 @@ public static class EngineThreadPolicy
     /// <summary>
     /// Injects the policy into a take's configuration text. An explicit value already in
     /// the configuration wins; the rest of the document passes through untouched
-    /// (placement knobs, server-local paths — never client-set, docs/52).
+    /// (placement knobs, server-local paths — never client-set).
     /// </summary>
     /// <param name="create">The local configuration, or null.</param>
     /// <param name="effectiveProcessorCount">
@@ -53,7 +53,7 @@ public static class EngineThreadPolicy
 /// <summary>
 /// The grammar token a far search HONORED — the kind the server put on its far band
 /// (<c>handshake-protocol-v1.md</c>) — as a wire-stable lowercase word for the stats
-/// summary (docs/86): wire vocabulary, never a log string.
+/// summary: wire vocabulary, never a log string.
 /// </summary>
 public static class FarClickOriginWire
 {
@@ -73,7 +73,7 @@ public static class FarClickOriginWire
 /// One parsed far band: a localized highlight the server produced from the client's live
 /// words. Far bands carry no line/col or PTS (<c>handshake-protocol-v1.md</c>); the
 /// client's span of record resolves itself, and — only when the two narrators both
-/// connected — <c>offset</c> learns its recovery coefficient from PTS (docs/70).
+/// connected — <c>offset</c> learns its recovery coefficient from PTS.
 /// <c>target</c> and <c>direction</c> accompany a search band.
 /// </summary>
 public sealed record FarBand(

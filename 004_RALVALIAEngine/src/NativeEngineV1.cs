@@ -546,7 +546,7 @@ public sealed partial class NativeEngineV1 : IEngine, IDisposable, ITakeStartEng
     public void Resume() => Resume(ResumeCause.User);
 
     /// <inheritdoc />
-    /// <remarks>Rides <c>ralvalia_engine_command</c> — prerequisite #2 made 1.2 an ADDITIVE
+    /// <remarks>Rides <c>ralvalia_engine_command</c> — 1.2 came as an ADDITIVE
     /// change, so a host built against 1.1 reads <c>-2</c> ("Absent export") and must fall
     /// back to the flags it has always had. Ungated, like <see cref="FarClick"/>.</remarks>
     public void Pause(PauseCause cause) => CommandIfSupported(EngineCommands.Pause(cause));

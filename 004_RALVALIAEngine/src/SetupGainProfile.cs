@@ -6,7 +6,7 @@ namespace RALVALIA.Engine;
 /// The take-start setup gain briefing: the measured block percentile ladder of the input
 /// the take is about to use (pinned device or default), so the server can size its
 /// VAD/ASR onset gain before what took three seconds to measure is spent staring at a
-/// level meter (docs/67 gain/calibration, 1.5.3). The client hears the same device at the
+/// level meter. The client hears the same device at the
 /// same gain, so the values are directly comparable. Dropping the field is the
 /// compatibility move for a server that predates it.
 /// </summary>

@@ -8,13 +8,13 @@ namespace RALVALIA.Engine;
 /// unexplained practice take is an accuracy score the person never asked for.
 /// </summary>
 /// <param name="InputDevice">
-/// Only when explicitly chosen (docs/67 D1). Null lets the server fall back to the
+/// Only when explicitly chosen. Null lets the server fall back to the
 /// persisted pin and then the system default.
 /// </param>
 /// <remarks>
 /// Carries only what starting a take needs. The device pickers live beside it on the
 /// port, not here: listing a device is not starting a take, and neither is wiring
-/// microphone permission (docs/67 D1/D4; the speech client's pickers, docs/38 §3.3) —
+/// microphone permission —
 /// answering one on this record would grant something the caller never asked for.
 /// </remarks>
 public sealed record TakeStart(
@@ -53,7 +53,7 @@ public sealed record TakeStart(
 }
 
 /// <summary>
-/// The wholesale bulk calibration window (docs/67, docs/52 §5.4). It needs only the
+/// The wholesale bulk calibration window. It needs only the
 /// calibration capability alongside its leisure gate; it is not a take.
 /// </summary>
 public interface ICalibrationEngine

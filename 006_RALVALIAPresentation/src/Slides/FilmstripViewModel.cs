@@ -569,14 +569,14 @@ public sealed partial class FilmstripViewModel : ObservableObject
         _editor.ApplySlideContextAsync(slideId, action, cancellationToken);
 
     // The filmstrip and the canvas keep Present and Present From in sync
-    // from the deck summary (Contract C4) — one rule, one engine answer.
+    // from the deck summary — one rule, one engine answer.
     // An unknown slide is never presentable from, so both menu entries
     // hide together.
     public bool CanPresentFrom(string slideId) =>
         _slides.FirstOrDefault(s => s.Id == slideId) is { } slide
         && _editor.CanPresentFromSlide(slide.Index);
 
-    // Present from the right-clicked slide (Contract C3) — the same whole
+    // Present from the right-clicked slide — the same whole
     // gesture as the canvas command. False when the slide no longer
     // exists: the menu only names slides the last summary carried.
     public async Task<bool> PresentFromAsync(string slideId)
