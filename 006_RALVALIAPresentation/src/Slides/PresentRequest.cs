@@ -1,4 +1,4 @@
-using S = RALVALIA.Core.Slides.Contracts;
+using RALVALIA.Core.Slides.Contracts;
 
 namespace RALVALIA.Presentation.Slides;
 
@@ -8,7 +8,7 @@ namespace RALVALIA.Presentation.Slides;
 /// </summary>
 public sealed record PresentRequest
 {
-    public required S.PresentPlan Plan { get; init; }
+    public required PresentPlan Plan { get; init; }
     public string DeckTitle { get; init; } = "";
     /// <summary>
     /// Defaults to -1 rather than 0, so a negative index is the marker for no chosen start slide.
@@ -40,5 +40,5 @@ public sealed record PresentViewModelOptions
     public TimeSpan EngineAnswerWait { get; init; } = TimeSpan.FromMilliseconds(300);
     public ISlideLiveSessionHost? LiveSession { get; init; }
     public Func<bool> ReduceMotion { get; init; } = () => false;
-    public Func<S.ColorValue?> LiveFocusColor { get; init; } = () => null;
+    public Func<ColorValue?> LiveFocusColor { get; init; } = () => null;
 }
