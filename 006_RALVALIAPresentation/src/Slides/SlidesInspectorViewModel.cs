@@ -88,10 +88,10 @@ public sealed class SlidesInspectorViewModel : ObservableObject
         var slide = summary.Slides.FirstOrDefault(s => s.Index == summary.Selection.SlideIndex);
         // A display list for another slide is ignored so that stale elements never show against
         // the current slide.
-        var display2 = display is not null && SameId(display.SlideId, slide?.Id) ? display : null;
-        var selected = display2?.Elements.FirstOrDefault(e => e.Editable && e.SourceId.Length > 0 && SameId(e.SourceId, summary.Selection.PrimaryId));
+        var slideDisplay = display is not null && SameId(display.SlideId, slide?.Id) ? display : null;
+        var selected = slideDisplay?.Elements.FirstOrDefault(e => e.Editable && e.SourceId.Length > 0 && SameId(e.SourceId, summary.Selection.PrimaryId));
         TextModel? text = null;
-        if (selected is not null && display2!.Elements.Any(e => SameId(e.SourceId, selected.SourceId) && e.Text is not null))
+        if (selected is not null && slideDisplay!.Elements.Any(e => SameId(e.SourceId, selected.SourceId) && e.Text is not null))
         {
             try
             {
@@ -107,7 +107,7 @@ public sealed class SlidesInspectorViewModel : ObservableObject
         // State is replaced only after the awaited call, so a failed fetch leaves the previous
         // state whole.
         _summary = summary;
-        _display = display2;
+        _display = slideDisplay;
         _movable = movable;
         _facts = facts;
         _text = text;
