@@ -252,5 +252,5 @@ public static class WindowsBuildRules
     public static uint? MicaFallbackArgb(bool micaSupported, bool dark, bool highContrast)
         => micaSupported || highContrast
             ? null
-            : (uint?)(dark ? 0xFF202020u : 0xFFF3F3F3u);
+            : (dark ? 0xFF202020u : 0xFFF3F3F3u);
 }

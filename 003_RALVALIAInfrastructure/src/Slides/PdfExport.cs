@@ -77,7 +77,7 @@ public sealed class PdfExport : IPdfExport
                 cancellationToken.ThrowIfCancellationRequested();
                 // A single-page slide passes no click step, which asks for the slide in its
                 // default state rather than a specific build stage.
-                DisplayList list = await document.SlideDisplayListAsync(slide.Id, buildStep: steps <= 1 ? null : (int?)step, cancellationToken: cancellationToken).ConfigureAwait(false);
+                DisplayList list = await document.SlideDisplayListAsync(slide.Id, buildStep: steps <= 1 ? null : step, cancellationToken: cancellationToken).ConfigureAwait(false);
                 SKCanvas canvas = pdf.BeginPage(width, height);
                 drawSlide(canvas, list, 1f);
                 AddLinks(canvas, list);

@@ -120,7 +120,7 @@ namespace RALVALIA.Presentation.LearnWords
             // Rows are reused only when the token hash is unchanged, so typed feedback and saved
             // spellings survive a reload of the same text.
             var previous = _script?.TokensSha == script?.TokensSha
-                ? (IReadOnlyList<LearnWordRow>)Rows
+                ? Rows
                 : Array.Empty<LearnWordRow>();
 
             _script = script;

@@ -118,6 +118,6 @@ namespace RALVALIA.Presentation.Slides
         public static RecordNote? NoteForDrops(int videoFrames, int audioBuffers)
             => videoFrames >= 30 || audioBuffers >= 5
                 ? RecordNote.FramesSkipped
-                : (RecordNote?)null;
+                : null;
     }
 }

@@ -27,7 +27,7 @@ public static class RecordDisk
         // first.
         for (var depth = 0; depth < 5 && current is not null; current = current.InnerException, depth++)
         {
-            var code = unchecked((int)current.HResult);
+            var code = current.HResult;
             // Either code counts, and the first match at any level wins.
             if (code is ErrorHandleDiskFull or ErrorDiskFull)
             {

@@ -420,7 +420,7 @@ internal sealed class RecordingTake : IDisposable
         var device = Interlocked.Exchange(ref _mic, null);
         if (device is null) return;
         device.Stop();
-        ((IDisposable)device).Dispose();
+        device.Dispose();
     }
 
     /// <summary>Frees everything without writing a trailer: stops both threads and the microphone,
