@@ -334,7 +334,7 @@ public sealed partial class LibraryViewModel : ObservableObject, IDisposable
 
         return new DeletePrompt(
             id,
-            Copy912.MoveToTrashTitle(RowTitleOf(script)),
+            ScriptCopy.MoveToTrashTitle(RowTitleOf(script)),
             FullName(script) + "\nYou can undo this, or put it back from Recently Deleted within 30 days.");
     }
 
@@ -405,7 +405,7 @@ public sealed partial class LibraryViewModel : ObservableObject, IDisposable
     /// <summary>Shows the named offer for <see cref="UndoTime"/>, replacing any earlier offer's lifetime.</summary>
     private void OfferUndo(Guid id, string name)
     {
-        UndoOffer = new TrashUndoOffer(id, Copy912.MovedToTrash(name));
+        UndoOffer = new TrashUndoOffer(id, ScriptCopy.MovedToTrash(name));
         // Disposing the old timer may not stop a callback that was already posted. The generation
         // check lets only the newest offer clear itself.
         int generation = ++_undoGeneration;
@@ -693,7 +693,7 @@ public sealed partial class LibraryViewModel : ObservableObject, IDisposable
         // "Today" is judged in the clock's local zone for both times. For example, a script made
         // late last night shows date and time, while one made this morning shows time only.
         bool today = created.Date == TimeZoneInfo.ConvertTime(_clock.GetUtcNow(), zone).Date;
-        return Copy912.EmptyScriptMadeAt(created.ToString(today ? "t" : "g", CultureInfo.CurrentCulture));
+        return ScriptCopy.EmptyScriptMadeAt(created.ToString(today ? "t" : "g", CultureInfo.CurrentCulture));
     }
 
     private void RunDurations()

@@ -527,7 +527,7 @@ public sealed partial class ScriptEditorViewModel : ObservableObject, IDisposabl
         _lastStats = stats;
         _stageWords = stageWords;
         WordsText = EditorMeta.WordsText(stats.Words, System.Globalization.CultureInfo.CurrentCulture);
-        DurationText = stats.Duration.Text.Length == 0 ? "" : "· " + RALVALIA.Core.Copy.Copy912.EstimatedDuration(stats.Duration.Text);
+        DurationText = stats.Duration.Text.Length == 0 ? "" : "· " + RALVALIA.Core.Copy.ScriptCopy.EstimatedDuration(stats.Duration.Text);
         Outline = stats.Outline;
         DocumentTools = EditorMeta.DocumentToolRows(stats, IsLocked);
         UpdateAttention(stats);

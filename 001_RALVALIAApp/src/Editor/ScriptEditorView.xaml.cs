@@ -308,10 +308,10 @@ public sealed partial class ScriptEditorView : UserControl
             return;
         }
         this.PaceButton.Visibility = this.ViewModel.HasScript ? Visibility.Visible : Visibility.Collapsed;
-        // When there is no script id, or no stored target, the target is null. Copy912 then gets
+        // When there is no script id, or no stored target, the target is null. ScriptCopy then gets
         // null, and the chevron is hidden.
         var target = this.ViewModel.ScriptId is { } id ? this._pace.Store.Target(id) : null;
-        var text = Copy912.MetaLineTarget(target);
+        var text = ScriptCopy.MetaLineTarget(target);
         this.PaceButtonText.Text = text;
         this.PaceChevron.Visibility = target is null ? Visibility.Collapsed : Visibility.Visible;
         AutomationProperties.SetName(this.PaceButton, text);

@@ -318,7 +318,7 @@ public sealed partial class LibrarySidebar : UserControl
         {
             var item = new MenuFlyoutItem
             {
-                Text = Copy912.RecentlyDeletedItem(entry.Name, entry.TrashedAt),
+                Text = ScriptCopy.RecentlyDeletedItem(entry.Name, entry.TrashedAt),
             };
             item.Click += (_, _) => viewModel.PutBack(entry.Id);
             recent.Items.Add(item);
@@ -351,7 +351,7 @@ public sealed partial class LibrarySidebar : UserControl
                 RequestedTheme = (XamlRoot.Content as FrameworkElement)?.RequestedTheme
                     ?? ElementTheme.Default,
                 Title = "Empty RALVALIA’s Trash?",
-                Content = Copy912.EmptyTrashMessage(viewModel.Trash.Entries.Count),
+                Content = ScriptCopy.EmptyTrashMessage(viewModel.Trash.Entries.Count),
                 PrimaryButtonText = "Empty Trash",
                 PrimaryButtonStyle = (Style)Resources["DestructiveButtonStyle"],
                 CloseButtonText = "Cancel",

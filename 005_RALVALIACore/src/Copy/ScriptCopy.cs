@@ -6,7 +6,7 @@ namespace RALVALIA.Core.Copy;
 /// <summary>
 /// User-facing text for starting the prompter, script durations and the script trash.
 /// </summary>
-public static class Copy912
+public static class ScriptCopy
 {
     public const string StartPrompter = "Start Prompter";
     public const string StartPrompterAutomationName = "Start prompter";
