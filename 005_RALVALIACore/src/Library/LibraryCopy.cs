@@ -2,7 +2,7 @@ namespace RALVALIA.Core.Library;
 
 /// <summary>
 /// The Library's fixed strings, owned in Core so a shell may never invent a label and
-/// tests may pin the exact words (R1).
+/// tests may pin the exact words.
 /// </summary>
 /// <remarks>
 /// These are the product words of the Library: the search well's placeholder, the
@@ -44,25 +44,25 @@ public static class LibraryCopy
     /// <summary>The preview shown for a script with no text.</summary>
     public const string EmptyScriptPreview = "Empty script";
 
-    /// <summary>Script row menu words (R1): pin, duplicate, delete.</summary>
+    /// <summary>Script row menu words: pin, duplicate, delete.</summary>
     public const string Pin = "Pin";
 
-    /// <summary>Script row menu words (R1).</summary>
+    /// <summary>Script row menu words.</summary>
     public const string Unpin = "Unpin";
 
-    /// <summary>Script row menu words (R1).</summary>
+    /// <summary>Script row menu words.</summary>
     public const string Duplicate = "Duplicate";
 
     /// <summary>Script row menu word: opens a rehearsal of a script.</summary>
     public const string PracticeRun = "Practice Run";
 
-    /// <summary>Script row menu words (R1).</summary>
+    /// <summary>Script row menu words.</summary>
     public const string Delete = "Delete";
 
-    /// <summary>Cancel for destructive confirmation (R1).</summary>
+    /// <summary>Cancel for destructive confirmation.</summary>
     public const string Cancel = "Cancel";
 
-    /// <summary>Inline rename affordance on the editor title (R1).</summary>
+    /// <summary>Inline rename affordance on the editor title.</summary>
     public const string Rename = "Rename";
 
     /// <summary>Shown for an action that is not available yet.</summary>
