@@ -53,7 +53,7 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
 
     public event EventHandler<SlidesChangedEventArgs>? Changed;
 
-    /// <summary>Chapter 91 §5.2/§5.4. When set (by the app, at open) and it returns
+    /// <summary>When set (by the app, at open) and it returns
     /// true — the reader Tier, i.e. no ambient lawful token — every mutating function
     /// this document sends is refused BEFORE the native driver is entered, as a
     /// recoverable <see cref="SlidesStateException"/>. The refusal names "Pro",
@@ -92,13 +92,13 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
             : null;
 
     /// <summary>Canonical <c>deck.summary</c> result on the dedicated Slides write
-    /// context. It reports counts, native document identity, and revision only (Chapter 82 §7/§8).
+    /// context. It reports counts, native document identity, and revision only.
     /// </summary>
     public Task<DeckSummary> DeckSummaryAsync(CancellationToken cancellationToken = default) =>
         Typed<EmptyRequest, DeckSummary>("deck.summary", None,
             SlidesJsonContext.Default.EmptyRequest, SlidesJsonContext.Default.DeckSummary, static r => r.Revision, raise: false, cancellationToken: cancellationToken);
 
-    /// <summary>One slide's native render scene (Chapter 44 §9.5) in scene coordinates; <paramref name="buildStep"/> omitted = the complete state.</summary>
+    /// <summary>One slide's native render scene in scene coordinates; <paramref name="buildStep"/> omitted = the complete state.</summary>
     public Task<DisplayList> SlideDisplayListAsync(string slideId, double scale = 1.0, int? buildStep = null, CancellationToken cancellationToken = default) =>
         Typed<SlideDisplayRequest, DisplayList>("slide.display_list", new SlideDisplayRequest { SlideId = slideId, Scale = scale, BuildStep = buildStep },
             SlidesJsonContext.Default.SlideDisplayRequest, SlidesJsonContext.Default.DisplayList, static r => r.Revision, raise: false, cancellationToken: cancellationToken);
@@ -112,37 +112,37 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
             SlideFramesJsonContext.Default.SlideFramesRequest, SlideFramesJsonContext.Default.SlideFrames,
             static r => r.Revision, raise: false, cancellationToken: cancellationToken);
 
-    /// <summary>Talk-tab projection (Chapter 75 §6/§8).</summary>
+    /// <summary>Talk-tab projection.</summary>
     public Task<TalkProjection> TalkProjectionAsync(CancellationToken cancellationToken = default) =>
         Typed<EmptyRequest, TalkProjection>("talk.projection", None,
             SlidesJsonContext.Default.EmptyRequest, SlidesJsonContext.Default.TalkProjection, static r => r.Revision, raise: false, cancellationToken: cancellationToken);
 
     /// <summary>HTML-bearing talk edit route already committed by the live native
-    /// <c>talk.read_write</c> document; exact revision is required by the request (Chapter 75 §6; Chapter 114 §116).</summary>
+    /// <c>talk.read_write</c> document; exact revision is required by the request.</summary>
     public Task<RevisionResult> TalkEditAsync(TalkEditRequest request, CancellationToken cancellationToken = default) =>
         Typed<TalkEditRequest, RevisionResult>("talk.edit", request,
             SlidesJsonContext.Default.TalkEditRequest, SlidesJsonContext.Default.RevisionResult, static r => r.Revision, raise: true, cancellationToken: cancellationToken);
 
     /// <summary>Retry/compensate deferred talk-plain persistence on the same native document
-    /// and revision sequence; failure is reported without changing the loaded deck (Chapter 75 §9.2).</summary>
+    /// and revision sequence; failure is reported without changing the loaded deck.</summary>
     public Task<RevisionResult> TalkFlushAsync(CancellationToken cancellationToken = default) =>
         Typed<EmptyRequest, RevisionResult>("talk.flush", None,
             SlidesJsonContext.Default.EmptyRequest, SlidesJsonContext.Default.RevisionResult, static r => r.Revision, raise: true, cancellationToken: cancellationToken);
 
-    /// <summary>Apply one structured edit or inverse on the locked native path; lawful result may contain memory-only frames (Chapter 76 §5; Chapter 91 §6).
+    /// <summary>Apply one structured edit or inverse on the locked native path; lawful result may contain memory-only frames.
     /// Selection-only operations (<c>edit.apply</c> select, <c>clear</c>, <c>select_all</c>)
     /// return <see cref="EditResult.Revision"/> = the unchanged current revision and do
-    /// not change it (Chapter 104 §6.1).</summary>
+    /// not change it.</summary>
     public Task<EditResult> EditApplyAsync(EditCommand command, CancellationToken cancellationToken = default) =>
         Typed<EditApplyRequest, EditResult>("edit.apply", new EditApplyRequest { Command = command },
             SlidesJsonContext.Default.EditApplyRequest, SlidesJsonContext.Default.EditResult, static r => r.Revision, raise: true, cancellationToken: cancellationToken);
 
-    /// <summary>Undo the current locked native edit inverse; memory-only graph only (Chapter 76 §5.3).</summary>
+    /// <summary>Undo the current locked native edit inverse; memory-only graph only.</summary>
     public Task<EditResult> EditUndoAsync(CancellationToken cancellationToken = default) =>
         Typed<EmptyRequest, EditResult>("edit.undo", None,
             SlidesJsonContext.Default.EmptyRequest, SlidesJsonContext.Default.EditResult, static r => r.Revision, raise: true, cancellationToken: cancellationToken);
 
-    /// <summary>Redo the native memory-only edit inverse; graph remains session-local (Chapter 76 §5.3).</summary>
+    /// <summary>Redo the native memory-only edit inverse; graph remains session-local.</summary>
     public Task<EditResult> EditRedoAsync(CancellationToken cancellationToken = default) =>
         Typed<EmptyRequest, EditResult>("edit.redo", None,
             SlidesJsonContext.Default.EmptyRequest, SlidesJsonContext.Default.EditResult, static r => r.Revision, raise: true, cancellationToken: cancellationToken);
@@ -207,7 +207,7 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
         Typed<ClipPasteRequest, ClipPasteResult>("clip.paste", request, SlidesJsonContext.Default.ClipPasteRequest, SlidesJsonContext.Default.ClipPasteResult, static r => r.Revision, raise: true, cancellationToken: cancellationToken);
 
     /// <summary>Stored bytes of a deck asset. The reply is the one path that may be large;
-    /// <see cref="AssetBytes.Base64"/> is STANDARD, UNPADDED base64 (Chapter 73 §4), decoded
+    /// <see cref="AssetBytes.Base64"/> is STANDARD, UNPADDED base64, decoded
     /// on the worker so the caller never stalls on a 4/3-size copy. Order-safe and reorderable.</summary>
     public Task<AssetBytes> AssetBytesAsync(string assetId, CancellationToken cancellationToken = default) =>
         Typed<AssetRequest, AssetBytes>("asset.bytes", new AssetRequest { AssetId = assetId },
@@ -215,7 +215,7 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
 
     /// <summary>
     /// Register an asset. <paramref name="request"/>'s <see cref="AssetAddRequest.Bytes"/>
-    /// carries STANDARD base64 of the FILE BYTES (Chapter 73 §9; the name avoids the prohibited route);
+    /// carries STANDARD base64 of the FILE BYTES (the name avoids the prohibited route);
     /// leave it null and send <see cref="AssetAddRequest.Path"/> for a file. The
     /// serialise/base64 work happens on the Slides write context. Undoable;
     /// revision advances on a per-asset basis inside the transaction.
@@ -223,10 +223,10 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
     /// <remarks>
     /// A decoded image asset retains its encoded source plus exact same-size up to eight symmetry states,
     /// every full-size mask/shadow/visibility alpha, derived preview state, and checksum-backed recovery entries,
-    /// so exact rotation and accessibility remain native (Chapters 38 §6.2, 38 §11.2-§11.5, 109 §7.1).
+    /// so exact rotation and accessibility remain native.
     /// </remarks>
     /// <exception cref="RALVALIA.Engine.SlidesNativeException"><c>CAPACITY_EXCEEDED</c> when the
-    /// deck or this asset is at its pinned limit (Chapter 104 §11); oversize → <c>INVALID_REQUEST</c>.</exception>
+    /// deck or this asset is at its pinned limit; oversize → <c>INVALID_REQUEST</c>.</exception>
     public Task<AssetAdded> AssetAddAsync(AssetAddRequest request, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(request);
@@ -249,7 +249,7 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
 
     /// <summary>
     /// Save to a path on the Slides write thread. Qt's calling thread never
-    /// waits for the native save (Chapter 76 §9).
+    /// waits for the native save.
     /// </summary>
     public Task SaveAsync(string path, CancellationToken cancellationToken = default)
     {
@@ -283,7 +283,7 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
 
     /// <summary>
     /// Export the current canonical deck to PPTX on the Slides write thread without blocking
-    /// the caller (Chapter 104 §8). This native checkpoint exports the loaded canonical deck;
+    /// the caller. This native checkpoint exports the loaded canonical deck;
     /// it fails if materialized frames are stale, and never accepts a theme override.
     /// </summary>
     /// <param name="path">Destination .pptx file path.</param>
@@ -375,7 +375,7 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
 
     /// <summary>
     /// Dispose on the write thread. Qt's thread never blocks on Free; the UI observes completion separately.
-    /// Accepted callers queued before Free fail as closed; later callers receive ObjectDisposedException (Chapter 76 §9).
+    /// Accepted callers queued before Free fail as closed; later callers receive ObjectDisposedException.
     /// </summary>
     public ValueTask DisposeAsync()
     {
@@ -436,7 +436,7 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
             {
                 return direct;
             }
-            // Chapter 77 §4 places revision/changed/usage under `edit`. A changed:false
+            // The reply places revision/changed/usage under `edit`. A changed:false
             // reply (a no-op select) still nests an `edit` object carrying the unchanged
             // `revision` key — picking it up here just re-observes the same value (Observe
             // treats a non-greater revision as a no-op).
@@ -450,7 +450,7 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
         }
     }
 
-    /// <summary>The body-level revision every reply exposes (Chapter 76 §9.4): a JSON
+    /// <summary>The body-level revision every reply exposes: a JSON
     /// number inside <c>int64</c> range. Everything else answered no.</summary>
     private static long? ReadRevision(JsonElement value) =>
         value.TryGetProperty("revision", out var revision) && revision.ValueKind == JsonValueKind.Number
@@ -483,7 +483,7 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
         catch (Exception exception)
         {
             // The document's revision is already observed. An observer failure is reported
-            // from the pool context; async void continuations are never used (Chapter 80 §5.3).
+            // from the pool context; async void continuations are never used.
             ThreadPool.QueueUserWorkItem(static error => ExceptionDispatchInfo.Capture((Exception)error!).Throw(), exception);
         }
     }
@@ -521,7 +521,7 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
     /// <paramref name="resultInfo"/> are <b>mandatory</b>: there is deliberately NO
     /// inferring overload, because reflection-inferred contracts are refused by this
     /// component's native-AOT build and, for a search result, silently drop an element's
-    /// trailing median-LAB fields (Chapter 76 §7; Chapter 104 §5).
+    /// trailing median-LAB fields.
     /// <paramref name="fn"/> identifies the function for diagnostics and post-success
     /// revision observation (replies report revision inside <c>edit</c>/<c>changed</c>).
     /// </summary>
