@@ -42,7 +42,7 @@ public static class DonePageRules
             started == 0 || started > nowNanos) { return now; }
         // Example: started 2_000_000_000 ns and now 5_000_000_000 ns give 3 s, so the end date is
         // now minus three seconds.
-        var elapsed = (double)(nowNanos - started) / 1_000_000_000.0;
+        var elapsed = (nowNanos - started) / 1_000_000_000.0;
         return now.AddSeconds(-elapsed);
     }
 

@@ -35,7 +35,7 @@ public sealed class ReadingProgress
 
     /// <summary>The first word the current hearing cue reaches, or null when there is none at or after the cursor.</summary>
     public int? HearingCueWord => _ranges[(int)HeardChannel.HearingCue] is [{ } span, ..] && span.First >= Cursor && span.First < WordCount
-        ? span.First : (int?)null;
+        ? span.First : null;
 
     /// <summary>
     /// The caption's emphasis at <paramref name="word"/>. Words before the cursor are read, then

@@ -85,7 +85,7 @@ public sealed class NativeSlidesCore : ISlidesCore, IDisposable
         // The request is encoded on the caller's thread; the answer bytes are decoded as UTF-8 on
         // the core worker without any contract check.
         var body = Encoding.UTF8.GetBytes(requestJson);
-        return OnCoreWorker(() => Encoding.UTF8.GetString(Translate(() => SlidesNativeCore.Call((SlidesDocHandle?)null, fn, body))), cancellationToken);
+        return OnCoreWorker(() => Encoding.UTF8.GetString(Translate(() => SlidesNativeCore.Call(null, fn, body))), cancellationToken);
     }
 
     public async Task<ISlidesDocument> NewAsync(NewDeckOptions? options = null, CancellationToken cancellationToken = default)
@@ -275,7 +275,7 @@ public sealed class NativeSlidesCore : ISlidesCore, IDisposable
         var body = JsonSerializer.SerializeToUtf8Bytes(request, requestInfo);
         return OnCoreWorker(() =>
         {
-            var answer = Translate(() => SlidesNativeCore.Call((SlidesDocHandle?)null, fn, body));
+            var answer = Translate(() => SlidesNativeCore.Call(null, fn, body));
             try
             {
                 // A JSON null answer is treated like unreadable JSON, so callers never receive a

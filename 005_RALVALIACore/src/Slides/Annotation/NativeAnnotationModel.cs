@@ -473,7 +473,7 @@ public sealed class NativeAnnotationModel :
             if (accepted) epoch = replyEpoch;
             bool needsTick = Boolean(root, "needsTick");
             double? nextChangeTime = root.TryGetProperty("nextChangeTime", out _)
-                ? Number(root, "nextChangeTime") : (double?)null;
+                ? Number(root, "nextChangeTime") : null;
             // needsTick is only valid with a non-negative nextChangeTime. Idle scheduling then
             // always has a deadline to wake at.
             Require(!needsTick || nextChangeTime is >= 0,
@@ -684,7 +684,7 @@ public sealed class NativeAnnotationModel :
         // startedAt.
         Require(duration >= 0 && duration <= 3.4, "Effect duration exceeds the shared limit.");
         double progress = Number(value, "progress"), startedAt = Number(value, "startedAt");
-        double? finishedAt = value.TryGetProperty("finishedAt", out _) ? Number(value, "finishedAt") : (double?)null;
+        double? finishedAt = value.TryGetProperty("finishedAt", out _) ? Number(value, "finishedAt") : null;
         Require(progress is >= 0.0 and <= 1.0 && startedAt >= 0 && (finishedAt is null || finishedAt >= startedAt),
                 "Invalid shared effect timing.");
         return new(

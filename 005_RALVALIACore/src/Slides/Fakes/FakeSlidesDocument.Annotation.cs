@@ -203,7 +203,7 @@ public sealed partial class FakeSlidesDocument
     /// <summary>A slide as the audience or the next-slide preview sees it, at the build step asked for.</summary>
     private string DisplayOf(string slideId, JsonElement request) =>
         JsonSerializer.Serialize(FakeDisplay.Slide(SlideOf(slideId, "annotation.display_list"), _deck.Width, _deck.Height, _deck.Look ?? "", _revision, 1,
-            request.TryGetProperty("buildStep", out var step) ? step.GetInt32() : (int?)null), SlidesJsonContext.Default.DisplayList);
+            request.TryGetProperty("buildStep", out var step) ? step.GetInt32() : null), SlidesJsonContext.Default.DisplayList);
 
     /// <summary>An answer region: the slide's elements it hides, with its region and the slide's authored regions.</summary>
     private string UnderlayOf(string slideId, JsonElement underlay)
