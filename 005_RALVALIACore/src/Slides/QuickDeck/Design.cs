@@ -279,7 +279,7 @@ sealed class Design (string paragraph, SlideDraft quick) {
         }
         // Fewer than two points is not a list, and more than four does not fit the layout. Either
         // way there is no slide.
-        if (points.Count is < 2 or > 4) {
+        if (points.Count is < MinPoints or > MaxPoints) {
             return null;
         }
         return new SlideDraft {
@@ -419,7 +419,7 @@ sealed class Design (string paragraph, SlideDraft quick) {
             var detail = detailWords is null ? null : Render(Cut(detailWords, PointWords));
             points.Add(new DraftPoint { Text = Render(head), Detail = detail });
         }
-        if (points.Count is < 2 or > 4) {
+        if (points.Count is < MinPoints or > MaxPoints) {
             return null;
         }
         return new SlideDraft {
@@ -562,7 +562,7 @@ sealed class Design (string paragraph, SlideDraft quick) {
 
         // The heading must come from the first sentence and have 2 to 7 content words. It must not
         // end on a link word, contain a figure or a page mention, or start in the first person.
-        if (first.Sentence != 0 || head.Count(DesignedSlideWriter.HasContent) is < 2 or > 7
+        if (first.Sentence != 0 || head.Count(DesignedSlideWriter.HasContent) is < 2 or > TitleWords
             || EndsDangling(head) || IsPronounOnly(head) || MeaningCount(head) < 2
             || MentionsPage(head) || head.Any(w => w.Any(char.IsDigit))
             || FirstPersonStarts.Contains(DesignedSlideWriter.Key(head[0])))
@@ -623,7 +623,7 @@ sealed class Design (string paragraph, SlideDraft quick) {
             }
             points.Add(new DraftPoint { Text = text, Detail = detail });
         }
-        if (points.Count is < 2 or > 4) {
+        if (points.Count is < MinPoints or > MaxPoints) {
             return null;
         }
         return new SlideDraft {
@@ -797,7 +797,7 @@ sealed class Design (string paragraph, SlideDraft quick) {
         }
         var subject = WithoutTrailingLinks(words[..cut]);
         var count = subject.Count(DesignedSlideWriter.HasContent);
-        if (count is < 2 or > 7 || EndsDangling(subject) || subject.Any(w => w.Any(char.IsDigit)) || IsPronounOnly(subject)) {
+        if (count is < 2 or > TitleWords || EndsDangling(subject) || subject.Any(w => w.Any(char.IsDigit)) || IsPronounOnly(subject)) {
             return null;
         }
         return subject;
@@ -819,7 +819,7 @@ sealed class Design (string paragraph, SlideDraft quick) {
                 continue;
             }
             var clause = FirstClause(words);
-            if (clause.Count(DesignedSlideWriter.HasContent) is >= 2 and <= 7
+            if (clause.Count(DesignedSlideWriter.HasContent) is >= 2 and <= TitleWords
                 && !EndsDangling(clause) && !MentionsPage(clause) && !clause.Any(w => w.Any(char.IsDigit)))
             {
                 return Render(clause);
