@@ -25,8 +25,8 @@ public static class DonePageRules
         var day = pattern.IndexOf('d', StringComparison.Ordinal);
         var monthFirst = month < day;
         var weekday = local.ToString("dddd", culture);
-        var date0 = local.ToString(pattern, culture);
-        return $"{clean} · {weekday}{(monthFirst ? "," : "")} {date0}";
+        var monthDay = local.ToString(pattern, culture);
+        return $"{clean} · {weekday}{(monthFirst ? "," : "")} {monthDay}";
     }
 
     /// Wall-clock time of the request, found by removing the monotonic time

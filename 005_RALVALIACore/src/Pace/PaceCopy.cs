@@ -39,12 +39,12 @@ public static class PaceCopy
         // Rounds half away from zero, so 89.5 s reads "= 1 min 30 s" and 59.5 s reads "= 1 min".
         var rounded = (long)Math.Round(seconds, MidpointRounding.AwayFromZero);
         var minutes = rounded / 60;
-        var seconds2 = rounded % 60;
+        var remainder = rounded % 60;
         // A whole minute drops the seconds part: 420 s gives "= 7 min", 450 s gives "= 7 min 30
         // s".
-        return seconds2 == 0
+        return remainder == 0
             ? FormattableString.Invariant($"= {minutes} min")
-            : FormattableString.Invariant($"= {minutes} min {seconds2} s");
+            : FormattableString.Invariant($"= {minutes} min {remainder} s");
     }
 
     // The wording of an armed target.

@@ -37,13 +37,13 @@ public static class FullScreenBlock
         if (!double.IsFinite(strip) || strip <= 0) return null;
         // A missing, negative or non-finite region counts as none, which also leaves the
         // continuation free to show.
-        var region1 = double.IsFinite(region) && region > 0 ? region : 0;
-        var height1 = BlockHeight(strip, gap, region1);
+        var usableRegion = double.IsFinite(region) && region > 0 ? region : 0;
+        var blockHeight = BlockHeight(strip, gap, usableRegion);
         // Any input the reading layout cannot use makes the whole block null.
-        if (FullScreenReading.Make(width, height, safeTop, readingWidth, sourcePointSize, height1, pitch, inset, readingSlot, requestedPointSize) is not { } reading) return null;
+        if (FullScreenReading.Make(width, height, safeTop, readingWidth, sourcePointSize, blockHeight, pitch, inset, readingSlot, requestedPointSize) is not { } reading) return null;
         // The continuation's own row, counted down from the stage top at the captions' scale.
-        var continuationTop = region1 > 0 ? reading.StageTop + (strip + gap) * reading.Scale : 0;
-        return new FullScreenBlockLayout(reading, height1, continuationTop, region1, ShowsContinuation(reading.ContinuationHeight, region1));
+        var continuationTop = usableRegion > 0 ? reading.StageTop + (strip + gap) * reading.Scale : 0;
+        return new FullScreenBlockLayout(reading, blockHeight, continuationTop, usableRegion, ShowsContinuation(reading.ContinuationHeight, usableRegion));
     }
 }
 
@@ -113,8 +113,8 @@ public static class FullScreenReading
         if (!Positive(width) || !Positive(height) || !Positive(readingWidth) || !Positive(sourcePointSize) || !Positive(sourceHeight) || !Positive(sourcePitch) || !double.IsFinite(safeTop) || !double.IsFinite(sourceInset)) return null;
         // At a height of 900 with a 26-point source the default is 40 points. A 13-point source
         // halves it to 20.
-        var default1 = (height < 1100 ? 40.0 : 52.0) * sourcePointSize / RecommendedTextSize;
-        var size = double.IsFinite(requestedPointSize) && requestedPointSize > 0 ? requestedPointSize : default1;
+        var defaultSize = (height < 1100 ? 40.0 : 52.0) * sourcePointSize / RecommendedTextSize;
+        var size = double.IsFinite(requestedPointSize) && requestedPointSize > 0 ? requestedPointSize : defaultSize;
         // The scale is the size, clamped into [24, 96], over the source size. It is capped so the
         // scaled window fits the screen less 96. Size 40 over 26 gives 1.54, but on a 600-wide
         // screen with a 500-wide window it drops to 504 / 500 = 1.008.

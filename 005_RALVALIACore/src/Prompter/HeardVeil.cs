@@ -197,10 +197,10 @@ public static class HeardVeil
 
     private static uint Channel(uint backdrop, uint ink, double alpha, int shift)
     {
-        double channel0 = (backdrop >> shift) & 0xFF;
-        double channel1 = (ink >> shift) & 0xFF;
+        double backdropChannel = (backdrop >> shift) & 0xFF;
+        double inkChannel = (ink >> shift) & 0xFF;
         // Each 8-bit channel is interpolated and rounded half away from zero, so results stay
         // within 0–255.
-        return (uint)Math.Round(channel0 + (alpha * (channel1 - channel0)), MidpointRounding.AwayFromZero);
+        return (uint)Math.Round(backdropChannel + (alpha * (inkChannel - backdropChannel)), MidpointRounding.AwayFromZero);
     }
 }
