@@ -35,7 +35,7 @@ public static class LearnWordsLexicon {
 				if (fold.Length > 0) set.Add(fold);
 			}
 			return set;
-		} catch (Exception vex) when (vex is IOException or UnauthorizedAccessException) { return null; }
+		} catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { return null; }
 	}
 	/// <summary>
 	/// Read once, on first use; a failed verification stays null for the whole process.

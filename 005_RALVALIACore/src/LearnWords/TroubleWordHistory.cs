@@ -26,7 +26,7 @@ public sealed class TroubleWordHistory {
 			IReadOnlyList<TroubleCommitRow>? rows;
 			try {
 				rows = CommitRows(File.ReadLines(path), hashes, wordCount, doCheckCancelled);
-			} catch (Exception vex) when (vex is IOException or UnauthorizedAccessException or System.Security.SecurityException or NotSupportedException) { continue; }
+			} catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or System.Security.SecurityException or NotSupportedException) { continue; }
 			if (rows is { Count: > 0 }) {
 				sessions.Add(rows);
 				// Counts only journals that yielded rows, so ten empty matches do not use up the
@@ -46,15 +46,15 @@ public sealed class TroubleWordHistory {
 			foreach (string path in Directory.EnumerateFiles(folder))
 				if (Path.GetFileName(path).StartsWith("RALVALIA-sessions", StringComparison.Ordinal)
 						&& Path.GetExtension(path) == ".jsonl") {
-					var iodInfo = new FileInfo(path);
+					var info = new FileInfo(path);
 					// Oversized files are skipped by their length alone, before any read.
-					if (iodInfo.Length <= MaxFileBytes) entries.Add((path, iodInfo.LastWriteTimeUtc));
+					if (info.Length <= MaxFileBytes) entries.Add((path, info.LastWriteTimeUtc));
 				}
 			// Newest by last write time; for example 30 journals under the size cap yield the 24
 			// most recent.
 			return entries.OrderByDescending(entry => entry.Modified).Take(MaxFiles)
 					.Select(entry => entry.Path).ToArray();
-		} catch (Exception vex) when (vex is IOException or UnauthorizedAccessException
+		} catch (Exception exception) when (exception is IOException or UnauthorizedAccessException
 				or System.Security.SecurityException or NotSupportedException) { return Array.Empty<string>(); }
 	}
 	// A journal counts only when one of its script-start facts carries the word
@@ -67,10 +67,10 @@ public sealed class TroubleWordHistory {
 		// match and then for the commit rows.
 		var all = lines as IReadOnlyList<string> ?? lines.ToList();
 		if (!all.Any(line => KindOf(line) is string kind && Array.IndexOf(ScriptKinds, kind) >= 0
-				&& JsonDocument.Parse(line) is var iodDoc && iodDoc.RootElement.TryGetProperty("scriptWordCount", out var iodCount)
-				&& iodCount.ValueKind == JsonValueKind.Number && iodCount.GetInt32() == wordCount
-				&& iodDoc.RootElement.TryGetProperty("scriptHash", out var iodHash)
-				&& iodHash.ValueKind == JsonValueKind.String && hashes.Contains(iodHash.GetString()!)))
+				&& JsonDocument.Parse(line) is var document && document.RootElement.TryGetProperty("scriptWordCount", out var count)
+				&& count.ValueKind == JsonValueKind.Number && count.GetInt32() == wordCount
+				&& document.RootElement.TryGetProperty("scriptHash", out var hash)
+				&& hash.ValueKind == JsonValueKind.String && hashes.Contains(hash.GetString()!)))
 			return null;
 		var rows = new List<TroubleCommitRow>();
 		var numLines = 0;
@@ -90,10 +90,10 @@ public sealed class TroubleWordHistory {
 	/// </summary>
 	private static string? KindOf(string line) {
 		try {
-			using var iodDoc = JsonDocument.Parse(line);
-			return iodDoc.RootElement.ValueKind == JsonValueKind.Object
-					&& iodDoc.RootElement.TryGetProperty("kind", out var kd) && kd.ValueKind == JsonValueKind.String
-				? kd.GetString() : null;
+			using var document = JsonDocument.Parse(line);
+			return document.RootElement.ValueKind == JsonValueKind.Object
+					&& document.RootElement.TryGetProperty("kind", out var kindValue) && kindValue.ValueKind == JsonValueKind.String
+				? kindValue.GetString() : null;
 		} catch (JsonException) { return null; }
 	}
 	private string logsFolder;
