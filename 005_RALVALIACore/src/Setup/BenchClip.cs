@@ -71,8 +71,7 @@ public static class BenchClip
         var p = index % k;
         // For k = 120 the ramp climbs from −8000 at p = 0 to about +8000 at p = 60, then falls
         // back toward −8000.
-        var raw = p < k / 2 ? (-Amplitude + 32000 * p / k) : (3 * Amplitude - 32000 * p / k);
-        return raw;
+        return p < k / 2 ? (-Amplitude + 32000 * p / k) : (3 * Amplitude - 32000 * p / k);
     }
 
     // written to the temp folder, for a manual run
