@@ -42,7 +42,6 @@ public sealed class RecordDocumentAdapter : IRecordDeck, IDisposable
     public async Task BindAsync(ISlidesDocument document)
     {
         ArgumentNullException.ThrowIfNull(document);
-        // Flush pending talk edits before summarizing.
         var token = ++_bindEpoch;
         _preparationEpoch++;
         // Flush pending talk edits before summarizing.
