@@ -171,7 +171,8 @@ public sealed partial class SlidesEditorViewModel : ObservableObject, IDisposabl
         var valid = true;
         try { valid = BuildAppearanceMutation(snapshot, property, value) is not null; }
         catch (SlidesException) { }
-        // A value that builds no patch (no change) or an invalid value leaves no draft.
+        // A value that builds no patch (no change) leaves no draft; an invalid value is still
+        // staged, so its commit reports the error.
         _appearanceDraft = valid ? new SlidesAppearanceDraft(snapshot, property, value) : null;
         NotifyAppearanceDraft();
         return true;
