@@ -30,7 +30,7 @@ public sealed class FarDisplay
         Presentation = new FarPresentation(schedule);
         _skips = new FollowedSkipRecord(count => FollowedSkipConfirmed?.Invoke(count));
         _tap = new(() => PlaceShown, () => SendClick(FarClickOrigin.Pointer));
-        _access = new(() => Presentation.Band is null ? null : (int?)StartWord, DisplayWords, () => PlaceShown, () => SendClick(FarClickOrigin.AccessKey));
+        _access = new(() => Presentation.Band is null ? null : StartWord, DisplayWords, () => PlaceShown, () => SendClick(FarClickOrigin.AccessKey));
         Presentation.Changed += OnPresentationChanged;
         session.FarReceived += OnFar;
         session.CursorApplied += OnCursor;
