@@ -13,7 +13,7 @@ using Windows.Storage.Pickers;
 
 namespace RALVALIA.App.Shell;
 
-/// <summary>The one Home window body (SPEC §5.1): the live Library with Start/Stop, New/Import, Search, status bar,
+/// <summary>The one Home window body: the live Library with Start/Stop, New/Import, Search, status bar,
 /// the pre-use notices, the render-error line, the Safe-Mode banner, the update-consent block above the footer, and
 /// the device-tier notice. The workspace region is plain — no card, no padding, no header band.</summary>
 public sealed partial class HomeShell : UserControl
@@ -29,7 +29,7 @@ public sealed partial class HomeShell : UserControl
     private const int NoticeCap = 2;
 
     /// <summary>The titlebar's dragging strip — the Library region left of the actions, where the window is dragged
-    /// and where app chrome is painted whole (SPEC §4.6).</summary>
+    /// and where app chrome is painted whole.</summary>
     public UIElement TitleBarElement => TitleBarRegion;
 
     private SettingsStore? _settings;
@@ -81,7 +81,7 @@ public sealed partial class HomeShell : UserControl
     }
 
     /// <summary>The deferred update-consent block (undated/beta builds asking to check automatically) — shown above
-    /// the footer and never collides with a licensing prompt (SPEC §5.1(5)).</summary>
+    /// the footer and never collides with a licensing prompt.</summary>
     public void SetUpdateConsent(UIElement content) => UpdateConsentHost.Content = content;
 
     /// <summary>Host the editor view in the detail region.</summary>
@@ -91,7 +91,7 @@ public sealed partial class HomeShell : UserControl
         UpdateDetail();
     }
 
-    /// <summary>The titlebar Slides entry (SPEC §4.9) — a button with a word, never an icon alone.</summary>
+    /// <summary>The titlebar Slides entry — a button with a word, never an icon alone.</summary>
     public event EventHandler? SlidesRequested;
 
     /// <summary>
@@ -106,11 +106,11 @@ public sealed partial class HomeShell : UserControl
 
     private void OnSlidesClick(object sender, RoutedEventArgs e) => SlidesRequested?.Invoke(this, EventArgs.Empty);
 
-    /// <summary>Keyboard focus into the list (Home handoff, a11y.manual §6) — the search box never steals it.</summary>
+    /// <summary>Keyboard focus into the list (Home handoff) — the search box never steals it.</summary>
     public void FocusLibrary() => Sidebar.FocusList();
 
-    /// <summary>Keep the controls clear of a right caption-button region (Island mode; which beta builds have;
-    /// manual §4) — the grid is never clipped, the actions step inside.</summary>
+    /// <summary>Keep the controls clear of a right caption-button region (Island mode, which beta builds have)
+    /// — the grid is never clipped, the actions step inside.</summary>
     public void SetCaptionInset(double rightInset)
     {
         // The caption inset is added only to the right margins, so these rows stay clear of the
@@ -144,7 +144,7 @@ public sealed partial class HomeShell : UserControl
     }
 
     // Narrower only: the title column rail above sits on the same rail, so the two may
-    // never diverge (SPEC §4.6); the preference behind the window is never discarded.
+    // never diverge; the preference behind the window is never discarded.
     private void ApplySidebarWidth(double width)
     {
         // Both columns are reassigned only when the value differs. FitTitleBar runs on SizeChanged
@@ -172,7 +172,7 @@ public sealed partial class HomeShell : UserControl
         if (wordDrawn && SlidesWord.ActualWidth > 0) _slidesWordWidth = SlidesWord.ActualWidth + SlidesWord.Margin.Left;
 
         // The actions' own preferred width: grid centring cannot move either side, so
-        // the sidebar must yield before they can collide (SPEC §4.6, §4.4, a11y §6).
+        // the sidebar must yield before they can collide.
         double wordMargin = wordDrawn ? _slidesWordWidth : 0;
         // This is the actions' width without the Slides word. If DesiredSize is 300 while a
         // 50-wide word is drawn, actions is 250.
@@ -274,7 +274,7 @@ public sealed partial class HomeShell : UserControl
         }
     }
 
-    /// <summary>The Start control carries its meaning as a button, not a lamp alone (SPEC §9.3 #11).</summary>
+    /// <summary>The Start control carries its meaning as a button, not a lamp alone.</summary>
     private void ApplyStartStyle()
     {
         // While counting down, the Start button takes the record style. If the style key is
@@ -390,8 +390,8 @@ public sealed partial class HomeShell : UserControl
     }
 
     /// <summary>Restart RALVALIA — asks the window to quit through the one Quit decision both its close control and
-    /// this button go through (SPEC §3.6, beta.uiux §4.5), so a Talk that is recording or has unsaved work is
-    /// confirmed away first, and there is exactly one Quit primitive (beta.cleanup-prep §4.10).</summary>
+    /// this button go through, so a Talk that is recording or has unsaved work is
+    /// confirmed away first, and there is exactly one Quit primitive.</summary>
     private Button RestartButton()
     {
         var restart = new Button { Content = "Restart RALVALIA" };
@@ -400,7 +400,7 @@ public sealed partial class HomeShell : UserControl
         return restart;
     }
 
-    /// <summary>The show-more / show-less disclosure: a link, not a plain text button (SPEC §3.6, beta.uiux §4.6).</summary>
+    /// <summary>The show-more / show-less disclosure: a link, not a plain text button.</summary>
     private HyperlinkButton MakeDisclosure(string text, bool expand)
     {
         var button = new HyperlinkButton { Content = text, Padding = new Thickness(0) };
@@ -421,7 +421,7 @@ public sealed partial class HomeShell : UserControl
 
     // ---------------- file pickers ----------------
 
-    /// <summary>The standard file open; cancel leaves the Library untouched (SPEC §4.6).</summary>
+    /// <summary>The standard file open; cancel leaves the Library untouched.</summary>
     private async Task PickAndImportAsync()
     {
         // The import flow starts only after Attach has supplied the importer and the owner window,
@@ -492,7 +492,7 @@ public sealed partial class HomeShell : UserControl
             {
                 XamlRoot = XamlRoot,
                 // The one grey this selection ships: a child dialog parents to XamlRoot, not the window's
-                // RequestedTheme, so it needs the root element's theme for the selected grey to hold (§13).
+                // RequestedTheme, so it needs the root element's theme for the selected grey to hold.
                 RequestedTheme = (XamlRoot.Content as FrameworkElement)?.RequestedTheme ?? ElementTheme.Default,
                 Title = "RALVALIA couldn’t import this file",
                 Content = content,

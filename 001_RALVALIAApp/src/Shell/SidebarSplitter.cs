@@ -8,7 +8,7 @@ using Windows.System;
 namespace RALVALIA.App.Shell;
 
 /// <summary>
-/// A narrow interaction strip between two panes (§4): drag or arrow-key it to resize.
+/// A narrow interaction strip between two panes: drag or arrow-key it to resize.
 /// It carries no visual of its own; the surrounding panes' backgrounds show through.
 /// </summary>
 public sealed class SidebarSplitter : ContentControl

@@ -5,7 +5,7 @@ namespace RALVALIA.App.Shell;
 
 /// <summary>
 /// Rasterizes a <see cref="TrayGlyph"/> layout into the bitmap the notification
-/// area uses (§5.2, §9.3): the mark, then the optional status shape and eye,
+/// area uses: the mark, then the optional status shape and eye,
 /// each drawn in the given ink into its cell on a transparent square bitmap.
 /// At small heights the eye is drawn as a solid almond with a thin cleared slit.
 /// </summary>
