@@ -142,7 +142,7 @@ public sealed partial class ImageCache : IDisposable
             encoded.Dispose();
         if (raster is null)
             return null;
-        var shared = new SharedImage(raster, measureable: false);
+        var shared = new SharedImage(raster, proxy: false);
         lock (_gate)
         {
             // Work begun before a Clear is handed to the caller but not cached; the caller's lease
@@ -492,7 +492,7 @@ public sealed partial class ImageCache : IDisposable
         var height = Math.Max(
             1, (int)Math.Round(width * (double)naturalHeight / naturalWidth));
         var shared = new SharedImage(
-            Resample(decoded, width, height), measureable: true);
+            Resample(decoded, width, height), proxy: true);
         var key = ProxyKey(assetId, width);
         lock (_gate)
         {
@@ -528,7 +528,7 @@ public sealed partial class ImageCache : IDisposable
         var height = Math.Max(
             1, (int)Math.Round(width * (double)full.Height / full.Width));
         var shared = new SharedImage(
-            Resample(full, width, height), measureable: true);
+            Resample(full, width, height), proxy: true);
         lock (_gate)
         {
             if (generation != _generation)
@@ -631,7 +631,7 @@ public sealed partial class ImageCache : IDisposable
                     width,
                     height,
                     from?.IsFullyOpaque ?? SharedImage.ScanOpaque(image)),
-                measureable: false, exact: true);
+                proxy: false, exact: true);
             lock (_gate)
             {
                 if (generation != _generation)
@@ -710,7 +710,7 @@ public sealed partial class ImageCache : IDisposable
     private SharedImage KeepAsSource(
         string assetId, SKImage decoded, long generation)
     {
-        var shared = new SharedImage(decoded, measureable: true);
+        var shared = new SharedImage(decoded, proxy: true);
         lock (_gate)
         {
             if (generation != _generation)

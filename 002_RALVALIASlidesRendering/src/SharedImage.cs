@@ -12,11 +12,11 @@ public sealed class SharedImage : IDisposable
     private int _references = 1;
     private int _opaque = -1;
 
-    internal SharedImage(SKImage image, bool measureable = false, bool exact = false)
+    internal SharedImage(SKImage image, bool proxy = false, bool exact = false)
     {
         _image = image;
         // An exact image is also counted as a proxy.
-        IsProxy = measureable || exact;
+        IsProxy = proxy || exact;
         IsExact = exact;
     }
 
