@@ -802,14 +802,14 @@ public sealed partial class ImageCache : IDisposable
     /// </summary>
     private static SKImage? DecodeUpright(SKCodec codec, SKSizeI dimensions)
     {
-        var upright = new SKImageInfo(
+        var info = new SKImageInfo(
             dimensions.Width, dimensions.Height,
             SKColorType.Rgba8888,
             codec.Info.AlphaType == SKAlphaType.Opaque
                 ? SKAlphaType.Opaque
                 : SKAlphaType.Premul);
-        using var bitmap = new SKBitmap(upright);
-        if (codec.GetPixels(upright, bitmap.GetPixels()) != SKCodecResult.Success)
+        using var bitmap = new SKBitmap(info);
+        if (codec.GetPixels(info, bitmap.GetPixels()) != SKCodecResult.Success)
             return null;
 
         var pixelsWidth = dimensions.Width;
@@ -824,11 +824,11 @@ public sealed partial class ImageCache : IDisposable
 
         // Orientations 5–8 exchange the axes: the destination is H×W.
         var quarter = origin >= 5 && origin <= 8;
-        using var upright2 = new SKBitmap(new SKImageInfo(
+        using var upright = new SKBitmap(new SKImageInfo(
             quarter ? pixelsHeight : pixelsWidth,
             quarter ? pixelsWidth : pixelsHeight,
-            SKColorType.Rgba8888, upright.AlphaType));
-        using (var canvas = new SKCanvas(upright2))
+            SKColorType.Rgba8888, info.AlphaType));
+        using (var canvas = new SKCanvas(upright))
         using (var source = SKImage.FromBitmap(bitmap))
         using (var paint = new SKPaint { BlendMode = SKBlendMode.Src })
         {
@@ -849,8 +849,8 @@ public sealed partial class ImageCache : IDisposable
             canvas.DrawImage(
                 source, 0, 0, new SKSamplingOptions(SKFilterMode.Nearest, SKMipmapMode.None), paint);
         }
-        upright2.SetImmutable();
-        return SKImage.FromBitmap(upright2);
+        upright.SetImmutable();
+        return SKImage.FromBitmap(upright);
     }
 
     /// <summary>
