@@ -192,7 +192,7 @@ internal static class TrayGlyphRaster
         canvas.DrawLine(corner0, corner1, gap);
 
         // The corner line redrawn in ink, round-capped, inside the cleared band.
-        using var comb = new SKPaint
+        using var cornerLine = new SKPaint
         {
             IsAntialias = true,
             Color = ink,
@@ -200,6 +200,6 @@ internal static class TrayGlyphRaster
             StrokeWidth = stroke,
             StrokeCap = SKStrokeCap.Round,
         };
-        canvas.DrawLine(corner0, corner1, comb);
+        canvas.DrawLine(corner0, corner1, cornerLine);
     }
 }

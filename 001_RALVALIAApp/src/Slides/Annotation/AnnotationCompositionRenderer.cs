@@ -846,14 +846,14 @@ public sealed class AnnotationCompositionRenderer : IDisposable
                 // Spring-scaled marks scale their segments about the centre of the mark's bounds.
                 if (source.Kind == AnnotationMarkKind.Stamp)
                 {
-                    var staple = AnnotationVisualMath.MarkScale(
+                    var markScale = AnnotationVisualMath.MarkScale(
                         source, frame.Timestamp, frame.ReduceMotion);
                     var markCenter = new Vector2(
                         (float)(source.Bounds.X + source.Bounds.Width / 2),
                         (float)(source.Bounds.Y + source.Bounds.Height / 2));
                     for (var i = _markStarts[mark]; i < _markEnds[mark]; i++)
                     {
-                        _segments[i].SetTransform(staple, markCenter);
+                        _segments[i].SetTransform(markScale, markCenter);
                     }
                 }
                 // Fills are drawn only for marks with a filled path that are currently visible.

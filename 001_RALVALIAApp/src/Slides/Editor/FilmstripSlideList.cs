@@ -51,14 +51,14 @@ public sealed class FilmstripSlideList : ListView
     private sealed class FilmstripSlideListPeer(FilmstripSlideList owner)
         : ListViewAutomationPeer(owner), IValueProvider
     {
-        private readonly FilmstripSlideList cnv = owner;
+        private readonly FilmstripSlideList _owner = owner;
 
         /// <summary>
         /// The count is read-only to assistive tech, so SetValue always throws.
         /// </summary>
         public bool IsReadOnly => true;
 
-        public string Value => cnv.PickedSummary;
+        public string Value => _owner.PickedSummary;
 
         // ReSharper disable once UnusedParameter.Local
         public void SetValue(string value) => throw new ElementNotEnabledException();
