@@ -2,7 +2,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using RALVALIA.App.Slides.Home;
 using RALVALIA.Presentation.Slides;
-using RALVALIASlidesRendering = RALVALIA.Slides.Rendering.SlideRenderer;
+using RALVALIA.Slides.Rendering;
 
 namespace RALVALIA.App.Slides.Making;
 
@@ -13,17 +13,17 @@ public sealed partial class MakingSlidesPage : UserControl, ISlidesPreviewOwner
     /// A change of renderer is pushed to the page's preview hosts through the change callback.
     /// </summary>
     public static readonly DependencyProperty RendererProperty = DependencyProperty.Register(
-        nameof(Renderer), typeof(RALVALIASlidesRendering), typeof(MakingSlidesPage),
+        nameof(Renderer), typeof(SlideRenderer), typeof(MakingSlidesPage),
         new PropertyMetadata(null, OnRendererChanged));
 
-    public RALVALIASlidesRendering? Renderer
+    public SlideRenderer? Renderer
     {
-        get => (RALVALIASlidesRendering?)GetValue(RendererProperty);
+        get => (SlideRenderer?)GetValue(RendererProperty);
         set => SetValue(RendererProperty, value);
     }
 
     private static void OnRendererChanged(DependencyObject sender, DependencyPropertyChangedEventArgs args)
-        => SlidesPreviewHost.UpdateRenderers(sender, args.NewValue as RALVALIASlidesRendering);
+        => SlidesPreviewHost.UpdateRenderers(sender, args.NewValue as SlideRenderer);
 
     public MakingSlidesPage()
     {
