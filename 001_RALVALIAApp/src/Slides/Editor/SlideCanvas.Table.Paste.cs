@@ -23,13 +23,13 @@ namespace RALVALIA.App.Slides.Editor;
 
 public sealed partial class SlideCanvas
 {
+    /// <summary>Still the canvas's view model, with the view alive.</summary>
+    private bool IsCurrent(SlidesEditorViewModel origin) => ReferenceEquals(origin, _viewModel) && _viewLifetime is { IsCancellationRequested: false };
+
     /// <summary>
     /// Pastes either the native table format or plain text into the selected range, starting at its
     /// first row and column; bad input is reported to the user, not thrown.
     /// </summary>
-    /// <summary>Still the canvas's view model, with the view alive.</summary>
-    private bool IsCurrent(SlidesEditorViewModel origin) => ReferenceEquals(origin, _viewModel) && _viewLifetime is { IsCancellationRequested: false };
-
     private async Task TryPasteTableRangeAsync(DataPackageView data)
     {
         // Captures the view model, snapshot and range up front so the whole paste works against
