@@ -591,7 +591,7 @@ public sealed partial class FilmstripViewModel : ObservableObject
         return true;
     }
 
-    // Native whole-slide copy/paste (Plan A3b): duplicate through the same
+    // Native whole-slide copy/paste: duplicate through the same
     // editor transaction, never the element transform.
     public Task<bool> CopySlideAsync(string slideId, Func<ClipCopyResult, CancellationToken, Task<bool>> publish, CancellationToken cancellationToken = default) =>
         _editor.CopySlideAsync(slideId, publish, cancellationToken);
