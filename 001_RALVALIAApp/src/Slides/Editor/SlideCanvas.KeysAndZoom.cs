@@ -355,7 +355,7 @@ public sealed partial class SlideCanvas
         // The fitted view renders the whole slide with no region, so the cached tile is dropped
         // and the next zoom-in builds a fresh one.
         if (!zoomed) _tile = null;
-        RenderedSurface.SetView(layout.Scale, zoomed ? WantedRegion(layout) : (Rect?)null);
+        RenderedSurface.SetView(layout.Scale, zoomed ? WantedRegion(layout) : null);
         CanvasArea.Width = layout.ContentWidth;
         CanvasArea.Height = layout.ContentHeight;
         SurfaceRoot.Width = layout.SlideWidth;

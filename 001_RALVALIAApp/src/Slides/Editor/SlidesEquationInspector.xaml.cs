@@ -610,7 +610,7 @@ public sealed partial class SlidesEquationInspector : UserControl
             if (!ReferenceEquals(lifetime, this._viewLifetime) ||
                 !ReferenceEquals(readLifetime, this._readLifetime) ||
                 lifetime?.IsCancellationRequested != false) return;
-            var target = property == SlidesEquationProperty.Source ? (Control)this.SourceField
+            var target = property == SlidesEquationProperty.Source ? this.SourceField
                 : property == SlidesEquationProperty.Size ? this._numberInput ?? (Control)this.SizeField
                 : this.ColorField;
             if (target.IsLoaded && target.IsEnabled)

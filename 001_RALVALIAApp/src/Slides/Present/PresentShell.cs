@@ -78,7 +78,7 @@ public sealed class PresentShell : IDisposable
         var hookedOptions = effective with
         {
             MicrophoneAuthorized = options?.MicrophoneAuthorized
-                ?? (Func<bool>)(() => MicrophoneAccessProbe.Read() is not (MicrophoneAccess.Denied
+                ?? (() => MicrophoneAccessProbe.Read() is not (MicrophoneAccess.Denied
                     or MicrophoneAccess.Restricted)),
             LiveSession = options?.LiveSession ?? liveSession,
             ReduceMotion = () => !_uiSettings.AnimationsEnabled || (options?.ReduceMotion() ?? false),
