@@ -715,8 +715,7 @@ namespace RALVALIA.App.Slides.Editor
             if (_commitTask is { IsCompleted: false } activeCommit && !await activeCommit) return false;
             if (!ReferenceEquals(editor, _editor) || !ReferenceEquals(lifetime, _viewLifetime)) return false;
             // With no attached view a cancelled token is used, so no new write can start.
-            var drafted = editor is null || await editor.CommitChartDraftAsync(lifetime?.Token ?? new(true));
-            return drafted;
+            return editor is null || await editor.CommitChartDraftAsync(lifetime?.Token ?? new(true));
         }
 
         private async void OnStructureClick(object sender, RoutedEventArgs args)
