@@ -162,7 +162,7 @@ public sealed class RecordOverlay : UserControl, IDisposable
     };
     // The result card's miniature: the same renderer with nothing shown yet, so the
     // card appears at once and the picture arrives when the deck does.
-    readonly Grid _thumbnailHost = new() { Width = DefaultToastBottomInset, Height = 36 };
+    readonly Grid _thumbnailHost = new() { Width = SlidesResultToastView.PictureWidth, Height = SlidesResultToastView.PictureHeight };
     readonly Viewbox _thumbnailViewbox = new() { Stretch = Stretch.Uniform };
     RecordWindowChrome? _chrome;
     RecordPhase? _shownCard;
