@@ -30,7 +30,6 @@ using AutomationNotificationKind = Microsoft.UI.Xaml.Automation.Peers.Automation
 using AutomationNotificationProcessing = Microsoft.UI.Xaml.Automation.Peers.AutomationNotificationProcessing;
 using Binding = Microsoft.UI.Xaml.Data.Binding;
 using Color = Windows.UI.Color;
-using GlyphIcon = Microsoft.UI.Xaml.Controls.FontIcon;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
 using Point = Windows.Foundation.Point;
 using SlidesRecordCopy = RALVALIA.Presentation.Slides.Record.RecordSurfaceCopy;
@@ -564,7 +563,7 @@ public sealed class RecordOverlay : UserControl, IDisposable
             Spacing = 8,
             Children =
             {
-                new GlyphIcon { Glyph = "\uE70F", FontSize = 14 },
+                new FontIcon { Glyph = "\uE70F", FontSize = 14 },
                 new TextBlock { Text = "Mark" }
             }
         };
@@ -1084,7 +1083,7 @@ public sealed class RecordOverlay : UserControl, IDisposable
         _notices.Children.Clear();
         foreach (var problem in _flow.Notices)
         {
-            var glyph = new GlyphIcon
+            var glyph = new FontIcon
             {
                 Glyph = problem == RecordProblem.DiskLow ? "\uE7BA" : "\uE714",
                 Foreground = Palette(problem == RecordProblem.DiskLow ? "Amber" : "White"),
@@ -1144,7 +1143,7 @@ public sealed class RecordOverlay : UserControl, IDisposable
     {
         var button = new Button
         {
-            Content = new GlyphIcon { Glyph = "\uE8BB", FontSize = 10 },
+            Content = new FontIcon { Glyph = "\uE8BB", FontSize = 10 },
             Width = 24,
             Height = 24,
             MinWidth = 0,
@@ -1227,7 +1226,7 @@ public sealed class RecordOverlay : UserControl, IDisposable
                         ActionsBelow: false,
                         FileTag: "");
                     badge = ResultToastBadge.None;
-                    var glyph = new GlyphIcon
+                    var glyph = new FontIcon
                     {
                         Glyph = ProblemGlyph(problem),
                         FontSize = 17,
