@@ -7,7 +7,6 @@ using Microsoft.UI.Xaml.Input;
 using RALVALIA.App.Platform;
 using RALVALIA.Core.Slides.Contracts;
 using RALVALIA.Presentation.Slides;
-using GlyphKey = RALVALIA.Presentation.Slides.SlidesInspectorKind;
 
 namespace RALVALIA.App.Slides.Editor;
 
@@ -180,16 +179,16 @@ public sealed partial class SlidesFormatInspector
         HeaderIcon.Content = HeaderGlyph(kind);
     }
 
-    private static IconElement HeaderGlyph(GlyphKey kind) => kind switch
+    private static IconElement HeaderGlyph(SlidesInspectorKind kind) => kind switch
     {
-        GlyphKey.Text => new FontIcon { Glyph = "\uE8D2", FontSize = 18 },
-        GlyphKey.Image => new FontIcon { Glyph = "\uE91B", FontSize = 18 },
-        GlyphKey.Line => new FontIcon { Glyph = "\uF0E2", FontSize = 18 },
-        GlyphKey.Equation => new FontIcon { Glyph = "∑", FontFamily = new Microsoft.UI.Xaml.Media.FontFamily("Cambria Math"), FontSize = 18 },
-        GlyphKey.Chart => DrawnGlyph("M2,9 H5 V14 H2 Z M6.5,5 H9.5 V14 H6.5 Z M11,2 H14 V14 H11 Z"),
-        GlyphKey.Shape => DrawnGlyph(
+        SlidesInspectorKind.Text => new FontIcon { Glyph = "\uE8D2", FontSize = 18 },
+        SlidesInspectorKind.Image => new FontIcon { Glyph = "\uE91B", FontSize = 18 },
+        SlidesInspectorKind.Line => new FontIcon { Glyph = "\uF0E2", FontSize = 18 },
+        SlidesInspectorKind.Equation => new FontIcon { Glyph = "∑", FontFamily = new Microsoft.UI.Xaml.Media.FontFamily("Cambria Math"), FontSize = 18 },
+        SlidesInspectorKind.Chart => DrawnGlyph("M2,9 H5 V14 H2 Z M6.5,5 H9.5 V14 H6.5 Z M11,2 H14 V14 H11 Z"),
+        SlidesInspectorKind.Shape => DrawnGlyph(
             "M1,1 H9 V9 H1 Z M10.5,6 A4.5,4.5 0 1 1 10.49,6 Z"),
-        GlyphKey.Empty => DrawnGlyph(
+        SlidesInspectorKind.Empty => DrawnGlyph(
             "F0 M1,3 H15 V13 H1 Z M2.5,4.5 V11.5 H13.5 V4.5 Z"),
         _ => DrawnGlyph(
             "F0 M2,2 H14 V14 H2 Z M3.5,3.5 V12.5 H12.5 V3.5 Z")

@@ -10,7 +10,6 @@ using RALVALIA.App.Platform;
 using RALVALIA.Core.Slides.Contracts;
 using RALVALIA.Presentation.Slides;
 using Windows.UI.Core;
-using GlyphKey = RALVALIA.Presentation.Slides.SlidesInspectorKind;
 namespace RALVALIA.App.Slides.Editor;
 
 /// <summary>
@@ -51,7 +50,7 @@ public sealed partial class SlidesFormatInspector : UserControl
     private bool _finishingNudgeFocus;
     private bool _previewOpening;
     private string? _displayedSlideId;
-    private GlyphKey? _headerKind;
+    private SlidesInspectorKind? _headerKind;
 
     public SlidesFormatInspector()
     {
