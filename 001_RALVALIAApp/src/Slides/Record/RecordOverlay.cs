@@ -32,7 +32,6 @@ using Binding = Microsoft.UI.Xaml.Data.Binding;
 using Color = Windows.UI.Color;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
 using Point = Windows.Foundation.Point;
-using SlidesRecordCopy = RALVALIA.Presentation.Slides.Record.RecordSurfaceCopy;
 
 namespace RALVALIA.App.Slides.Record;
 
@@ -1100,7 +1099,7 @@ public sealed class RecordOverlay : UserControl, IDisposable
             var label = new TextBlock
             {
                 // The wording lives with the rest of the record copy.
-                Text = SlidesRecordCopy.NoticeText(problem),
+                Text = RecordSurfaceCopy.NoticeText(problem),
                 FontSize = 13,
                 Foreground = Palette("White"),
                 TextWrapping = TextWrapping.Wrap,
@@ -1218,9 +1217,9 @@ public sealed class RecordOverlay : UserControl, IDisposable
                     // A problem phase without a problem is treated as StartFailed.
                     var problem = phase.Problem ?? RecordProblem.StartFailed;
                     toast = new ResultToast(
-                        SlidesRecordCopy.Title(problem),
+                        RecordSurfaceCopy.Title(problem),
                         "",
-                        [SlidesRecordCopy.Message(problem)],
+                        [RecordSurfaceCopy.Message(problem)],
                         ProblemActions(problem, phase),
                         CanDismiss: true,
                         ActionsBelow: false,
@@ -1388,7 +1387,7 @@ public sealed class RecordOverlay : UserControl, IDisposable
         peer?.RaiseNotificationEvent(
             AutomationNotificationKind.ActionCompleted,
             AutomationNotificationProcessing.ImportantMostRecent,
-            SlidesRecordCopy.AnnouncementText(text), "RalvaliaRecord");
+            RecordSurfaceCopy.AnnouncementText(text), "RalvaliaRecord");
     }
 
     public void Dispose()
