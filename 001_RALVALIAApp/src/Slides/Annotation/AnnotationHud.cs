@@ -29,7 +29,7 @@ public sealed class AnnotationHud : UserControl
         HorizontalAlignment = HorizontalAlignment.Center,
     };
 
-    private readonly StackPanel _row2 = new()
+    private readonly StackPanel _colourRow = new()
     {
         Orientation = Orientation.Horizontal,
         Spacing = 4,
@@ -67,7 +67,7 @@ public sealed class AnnotationHud : UserControl
         AutomationProperties.SetName(this, "Annotation tools");
         AutomationProperties.SetAutomationId(this, "AnnotationHud");
 
-        var panel = new StackPanel { Spacing = 6, Children = { _row, _row2, _more, _hint } };
+        var panel = new StackPanel { Spacing = 6, Children = { _row, _colourRow, _more, _hint } };
 
         var card = new Border
         {
@@ -128,12 +128,12 @@ public sealed class AnnotationHud : UserControl
             var chosen = swatch;
             button.Click += (_, _) => ColorSelected?.Invoke(chosen.Color);
             _swatches.Add((swatch, button, dot));
-            _row2.Children.Add(button);
+            _colourRow.Children.Add(button);
         }
 
-        _row2.Children.Add(Gap());
+        _colourRow.Children.Add(Gap());
         Tile("\uE74E", "Save", "Save to Slide", "Save the marks to the slide · Ctrl+Shift+S",
-            () => SaveRequested?.Invoke(), _row2);
+            () => SaveRequested?.Invoke(), _colourRow);
 
         // The lambda needs the button it belongs to, so the variable is declared first and
         // assigned by Tile's return; the click can only run after the assignment.
@@ -144,9 +144,9 @@ public sealed class AnnotationHud : UserControl
             // it is open.
             _more.Visibility = _more.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
             AutomationProperties.SetItemStatus(more, _more.Visibility == Visibility.Visible ? "Open" : "");
-        }, _row2);
+        }, _colourRow);
         Tile("\uE711", "", "Put the tools away", "Put the tools away · Esc",
-            () => CloseRequested?.Invoke(), _row2);
+            () => CloseRequested?.Invoke(), _colourRow);
 
         AutomationProperties.SetName(_playful, "Enable playful tools");
         _more.Children.Add(_playful);
