@@ -1644,15 +1644,15 @@ public sealed class AnnotationCompositionRenderer : IDisposable
         if(geometry is not null && geometry.Quad is {Count:>=4}) origin=geometry.Quad[0];
         else origin=new(bounds.X,bounds.Y,1,0);
         var intended=origin;
-        var left2=_deckOffset.X+intended.X*scale;
-        var top2=_deckOffset.Y+intended.Y*scale;
-        if (Canvas.GetLeft(container) != left2)
+        var containerLeft=_deckOffset.X+intended.X*scale;
+        var containerTop=_deckOffset.Y+intended.Y*scale;
+        if (Canvas.GetLeft(container) != containerLeft)
         {
-            Canvas.SetLeft(container, left2);
+            Canvas.SetLeft(container, containerLeft);
         }
-        if (Canvas.GetTop(container) != top2)
+        if (Canvas.GetTop(container) != containerTop)
         {
-            Canvas.SetTop(container, top2);
+            Canvas.SetTop(container, containerTop);
         }
         var rect=new Windows.Foundation.Rect(0,0,Math.Max(1,bounds.Width),Math.Max(1,bounds.Height));
         if(_textClips[index].Rect!=rect)_textClips[index].Rect=rect;

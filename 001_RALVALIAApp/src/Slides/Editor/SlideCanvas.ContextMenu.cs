@@ -31,7 +31,7 @@ public sealed partial class SlideCanvas
     {
         // Context fields can change while awaiting, so the origin, element and slide are copied
         // here and every later check uses these copies.
-        var origin_ = _contextOrigin;
+        var origin = _contextOrigin;
         var sourceId = _contextSourceId;
         var slideId = _contextSlideId;
         var lifetime = _viewLifetime?.Token ?? new CancellationToken(canceled: true);
@@ -40,26 +40,26 @@ public sealed partial class SlideCanvas
         // run stale, so its results are dropped.
         var openingGeneration = ++_menuOpeningGeneration;
         // A pending nudge is finished before the enable checks so they see the moved element.
-        if (origin_ is not null && origin_.HasPendingCanvasNudge && !lifetime.IsCancellationRequested &&
-            origin_ == _viewModel)
-            await origin_.FinishCanvasNudgeAsync(lifetime);
+        if (origin is not null && origin.HasPendingCanvasNudge && !lifetime.IsCancellationRequested &&
+            origin == _viewModel)
+            await origin.FinishCanvasNudgeAsync(lifetime);
         // After the await, give up if the menu closed, reopened, the canvas is shutting down or
         // the view model changed.
         if (!_menuOpen || openingGeneration != _menuOpeningGeneration || lifetime.IsCancellationRequested ||
-            origin_ != _viewModel) return;
-        _contextMenu.Items.OfType<MenuFlyoutItem>().First(item => item.Text == "Group").IsEnabled = origin_ == _viewModel && !lifetime.IsCancellationRequested && CanGroup(sourceId);
-        _contextMenu.Items.OfType<MenuFlyoutItem>().First(item => item.Text == "Delete").IsEnabled = origin_ == _viewModel && !lifetime.IsCancellationRequested && CanDelete(sourceId);
-        var canDistribute = origin_ == _viewModel && !lifetime.IsCancellationRequested && CanDistribute(sourceId);
+            origin != _viewModel) return;
+        _contextMenu.Items.OfType<MenuFlyoutItem>().First(item => item.Text == "Group").IsEnabled = origin == _viewModel && !lifetime.IsCancellationRequested && CanGroup(sourceId);
+        _contextMenu.Items.OfType<MenuFlyoutItem>().First(item => item.Text == "Delete").IsEnabled = origin == _viewModel && !lifetime.IsCancellationRequested && CanDelete(sourceId);
+        var canDistribute = origin == _viewModel && !lifetime.IsCancellationRequested && CanDistribute(sourceId);
         foreach (var item in _contextMenu.Items.OfType<MenuFlyoutItem>().Where(item => item.Text is "Distribute horizontally" or "Distribute vertically"))
             item.IsEnabled = canDistribute;
         // Text availability is only asked for when the shown slide is still the one the menu was
         // opened on.
-        if (origin_ is null || slideId is null || origin_.DisplayList?.SlideId != slideId) return;
+        if (origin is null || slideId is null || origin.DisplayList?.SlideId != slideId) return;
         // Recording the revision lets a slide edit made during the text query cancel the result.
-        var revision = origin_.Summary.Revision;
-        var hasText = await origin_.ReadCanvasTextAvailabilityAsync(slideId, sourceId, lifetime);
+        var revision = origin.Summary.Revision;
+        var hasText = await origin.ReadCanvasTextAvailabilityAsync(slideId, sourceId, lifetime);
         if (!_menuOpen || openingGeneration != _menuOpeningGeneration || lifetime.IsCancellationRequested ||
-            origin_ != _viewModel || origin_.DisplayList?.SlideId != slideId || origin_.Summary.Revision != revision) return;
+            origin != _viewModel || origin.DisplayList?.SlideId != slideId || origin.Summary.Revision != revision) return;
         _contextEditItem.IsEnabled = hasText;
     }
     private void OnContextMenuClosed(object? sender, object ignored)
@@ -80,16 +80,16 @@ public sealed partial class SlideCanvas
     private bool IsContextElement(DisplayElement element) => element.SourceId == _contextSourceId;
     private async void OnContextMenuCopy(object? sender, RoutedEventArgs ignored)
     {
-        var origin_ = _contextOrigin;
+        var origin = _contextOrigin;
         var sourceId = _contextSourceId;
         var slideId = _contextSlideId;
         var lifetime = _viewLifetime?.Token ?? new CancellationToken(canceled: true);
         // Copy does nothing if the menu's view model is gone or replaced, or the canvas is
         // shutting down.
-        if (origin_ is null || slideId is null ||
-            lifetime.IsCancellationRequested || origin_ != _viewModel)
+        if (origin is null || slideId is null ||
+            lifetime.IsCancellationRequested || origin != _viewModel)
             return;
-        await origin_.CopyExternalAsync(slideId, sourceId, false,
+        await origin.CopyExternalAsync(slideId, sourceId, false,
             (exported, token) => SlidesNativeClipboard.PublishExternalAsync(exported, Renderer, token), lifetime);
     }
     private async void OnTableCellDoubleTapped(SlidesTableCellGeometry cell, DoubleTappedRoutedEventArgs args)
