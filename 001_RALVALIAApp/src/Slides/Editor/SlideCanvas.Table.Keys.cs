@@ -4,7 +4,6 @@ using RALVALIA.Core.Slides.Contracts;
 using RALVALIA.Presentation.Slides;
 using SkiaSharp;
 using SkiaSharp.Views.Windows;
-using Swc = Windows.UI.Core;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.System;
 using Microsoft.UI;
