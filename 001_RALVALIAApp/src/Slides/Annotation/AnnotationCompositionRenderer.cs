@@ -1643,9 +1643,8 @@ public sealed class AnnotationCompositionRenderer : IDisposable
         // top-left corner is used.
         if(geometry is not null && geometry.Quad is {Count:>=4}) origin=geometry.Quad[0];
         else origin=new(bounds.X,bounds.Y,1,0);
-        var intended=origin;
-        var containerLeft=_deckOffset.X+intended.X*scale;
-        var containerTop=_deckOffset.Y+intended.Y*scale;
+        var containerLeft=_deckOffset.X+origin.X*scale;
+        var containerTop=_deckOffset.Y+origin.Y*scale;
         if (Canvas.GetLeft(container) != containerLeft)
         {
             Canvas.SetLeft(container, containerLeft);
@@ -1662,10 +1661,10 @@ public sealed class AnnotationCompositionRenderer : IDisposable
         // text's x and y axes. This rotates or skews the text to fit the quad.
         if(geometry is not null && geometry.Quad is {Count:>=4} && geometry.Width>0&&geometry.Height>0)
         {
-            vx=(geometry.Quad[1].X-intended.X)/geometry.Width;
-            vy=(geometry.Quad[1].Y-intended.Y)/geometry.Width;
-            nx=(geometry.Quad[3].X-intended.X)/geometry.Height;
-            ny=(geometry.Quad[3].Y-intended.Y)/geometry.Height;
+            vx=(geometry.Quad[1].X-origin.X)/geometry.Width;
+            vy=(geometry.Quad[1].Y-origin.Y)/geometry.Width;
+            nx=(geometry.Quad[3].X-origin.X)/geometry.Height;
+            ny=(geometry.Quad[3].Y-origin.Y)/geometry.Height;
         }
         // Deck scale times spring scale. The translation keeps the box centre fixed while
         // springing.
