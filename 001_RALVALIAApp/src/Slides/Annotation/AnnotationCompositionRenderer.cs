@@ -1612,10 +1612,10 @@ public sealed class AnnotationCompositionRenderer : IDisposable
             _textBrushes[index].Color = fill;
         }
         var surroundingHalo = halo ?? default;
-        var halos = Windows.UI.Color.FromArgb(surroundingHalo.A, surroundingHalo.R, surroundingHalo.G, surroundingHalo.B);
-        if (_textHaloBrushes[index].Color != halos)
+        var haloFill = Windows.UI.Color.FromArgb(surroundingHalo.A, surroundingHalo.R, surroundingHalo.G, surroundingHalo.B);
+        if (_textHaloBrushes[index].Color != haloFill)
         {
-            _textHaloBrushes[index].Color = halos;
+            _textHaloBrushes[index].Color = haloFill;
         }
         for (var j = 0; j < HaloDirections.Length; j++)
         {
