@@ -327,11 +327,11 @@ public sealed partial class Filmstrip : UserControl
         {
             args.Handled = true;
             // Start and length stay null when the property is missing or is not an int.
-            int? start = properties.TryGetValue("RALVALIA.Slides.Words.Start", out object s) && s is int start0
-                ? start0
+            int? start = properties.TryGetValue("RALVALIA.Slides.Words.Start", out object s) && s is int draggedStart
+                ? draggedStart
                 : null;
-            int? length = properties.TryGetValue("RALVALIA.Slides.Words.Length", out object l) && l is int length0
-                ? length0
+            int? length = properties.TryGetValue("RALVALIA.Slides.Words.Length", out object l) && l is int draggedLength
+                ? draggedLength
                 : null;
             await viewModel.RelinkAsync(wordsSlide, start, length, target.Id);
         }
