@@ -48,9 +48,8 @@ public static class ProDonePage
         // Tile order is fixed: time, pace, words read, long pauses. Each tile is skipped when its
         // fact is absent, so the list may be empty.
         var tiles = new List<DoneTile>();
-        var time = DonePageRules.TimeTile(reviewDuration, finishDuration, targetSeconds);
-        if (time is { } time0)
-        { tiles.Add(new DoneTile(time0.Value, "Time", time0.Detail)); }
+        if (DonePageRules.TimeTile(reviewDuration, finishDuration, targetSeconds) is { } time)
+        { tiles.Add(new DoneTile(time.Value, "Time", time.Detail)); }
         if (WordsPerMinute(metrics?.EstimatedWords, metrics?.Duration) is { } wpm)
         {
             tiles.Add(new DoneTile(
@@ -58,9 +57,8 @@ public static class ProDonePage
                 "Words per minute",
                 "Estimated"));
         }
-        var words = SummaryTilesPage.WordsReadTile(wordsRead, wholeScript, culture);
-        if (words is { } words0)
-        { tiles.Add(new DoneTile(words0.Value, "Words read", words0.Detail)); }
+        if (SummaryTilesPage.WordsReadTile(wordsRead, wholeScript, culture) is { } words)
+        { tiles.Add(new DoneTile(words.Value, "Words read", words.Detail)); }
         // Negative pause counts are shown as zero; a null metrics record leaves the tile out.
         if (metrics?.LongPauses is { } pauses)
         {
