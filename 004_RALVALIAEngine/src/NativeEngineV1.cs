@@ -69,7 +69,7 @@ public sealed partial class NativeEngineV1 : IEngine, IDisposable, ITakeStartEng
     private bool _loadScript2Missing;
 
     /// <summary>The next take only: what the next <see cref="Start"/> configures the word
-    /// layer with (ADR 0018). Null means none was configured - the plain <c>ralvalia_engine_start</c> -
+    /// layer with. Null means none was configured - the plain <c>ralvalia_engine_start</c> -
     /// and once it has launched, the take owns it; a second <see cref="Start"/> without a new
     /// one hands the word layer back to the classic windows.</summary>
     private TakeStart? _nextStart;
@@ -275,7 +275,7 @@ public sealed partial class NativeEngineV1 : IEngine, IDisposable, ITakeStartEng
             return cached;
         }
 
-        // The engine holds one pristine per take (ADR 0018): a load while its word pass is up
+        // The engine holds one pristine per take: a load while its word pass is up
         // re-tokenises a half-prepared slot under the new words. A correction may have changed
         // the script since the table was loaded, so this is not a debug guard - fail loudly
         // instead of tokenising. The host reloads strictly between takes.
@@ -486,7 +486,7 @@ public sealed partial class NativeEngineV1 : IEngine, IDisposable, ITakeStartEng
         try
         {
             long launchStarted = Stopwatch.GetTimestamp();
-            // The script slot is per-take (ADR 0018): a start consumes the loaded table.
+            // The script slot is per-take: a start consumes the loaded table.
             var stripJson = Interlocked.Exchange(ref _nextStart, null)?.ToJson().ToJsonString();
             int launchStatus = stripJson is null
                 ? ralvalia_engine_start(_engine)
