@@ -32,7 +32,7 @@ public sealed record DisplayChartSeries
     public List<double?> Values { get; set; } = [];
     /// <summary>
     /// When <see cref="DisplayChart.Kind"/> is "pie" or "doughnut", each value gets its
-    /// own R2-cycled color. Leave null to use the default theme accent colors.
+    /// own cycled color. Leave null to use the default theme accent colors.
     /// For other chart kinds this single series color is applied to the whole series.
     /// </summary>
     public ColorValue? Color { get; set; }
