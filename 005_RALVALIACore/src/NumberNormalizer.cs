@@ -47,7 +47,7 @@ public static partial class NumberNormalizer
         {
             var prefix = m.Groups["pre"].Value;
             var currency = m.Groups["cur"].Value;
-            var neg2 = m.Groups["neg2"].Value;
+            var minusBeforeDigits = m.Groups["neg2"].Value;
             var num = m.Groups["dig"].Value.Replace(",", "");
 
             if (string.IsNullOrEmpty(num))
@@ -60,7 +60,7 @@ public static partial class NumberNormalizer
             var isExplicitNegative =
                 !string.IsNullOrEmpty(prefix)
                 || !string.IsNullOrEmpty(currency)
-                || !string.IsNullOrEmpty(neg2)
+                || !string.IsNullOrEmpty(minusBeforeDigits)
                 || m.Value.StartsWith('-')
                 || m.Value.StartsWith('−')
                 || m.Value.StartsWith('–');
