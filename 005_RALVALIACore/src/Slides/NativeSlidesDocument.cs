@@ -233,7 +233,7 @@ public sealed class NativeSlidesDocument : ISlidesDocument, IDisposable, IAsyncD
         ThrowIfDisposed();
 
         // Implausibly large base64 text is refused before worker entry without decoding it.
-        if (request.Bytes is { Length: > 166666666 })
+        if (request.Bytes is { Length: > SlidesRequestLimits.MaxJsonStringLength })
         {
             return Task.FromException<AssetAdded>(SlidesRequestLimits.AssetTooLargeFailure("asset.add"));
         }
