@@ -533,7 +533,7 @@ public sealed class FirstReadModel : IDisposable
         // Timer callbacks run on the clock's thread, so the tick is posted onto the UI context
         // every quarter second.
         _tick = _clock.CreateTimer(_ => _post(Tick),
-            null, TimeSpan.FromSeconds(0.25), TimeSpan.FromSeconds(0.25));
+            null, TimeSpan.FromSeconds(FirstReadStallRule.TickSeconds), TimeSpan.FromSeconds(FirstReadStallRule.TickSeconds));
         Notify();
     }
 
@@ -584,12 +584,12 @@ public sealed class FirstReadModel : IDisposable
             // The signal is read once per tick.
             var input = _take.Signal;
             // Signal is sampled once so IsArriving and VoicedShare describe the same moment.
-            bool sounding = FirstReadStallRule.Sounding(input.IsArriving(), input.VoicedShare(0.5, true));
-            _hintClock.Tick(0.25, sounding);
+            bool sounding = FirstReadStallRule.Sounding(input.IsArriving(), input.VoicedShare(FirstReadStallRule.SoundWindowSeconds, true));
+            _hintClock.Tick(FirstReadStallRule.TickSeconds, sounding);
             // With an end already scheduled by the last word, a stall must not end the reading a
             // second time.
             if (!_endScheduled
-                && _stallClock.Tick(0.25, sounding))
+                && _stallClock.Tick(FirstReadStallRule.TickSeconds, sounding))
             {
                 _endScheduled = true;
                 ReadingEnded(byStall: true);
