@@ -17,9 +17,9 @@ public static class GlobalShortcutRules
             (Vk.O, Mod.Control), (Vk.Return, Mod.Control),
             (Vk.OemComma, Mod.Control),
             (Vk.OemPlus, Mod.Control),
-            (107u, Mod.Control),
+            (ShortcutKeys.Add, Mod.Control),
             (Vk.OemMinus, Mod.Control),
-            (109u, Mod.Control),
+            (ShortcutKeys.Subtract, Mod.Control),
             // Alt+Enter
             (Vk.Return, Mod.Alt),
         ];
