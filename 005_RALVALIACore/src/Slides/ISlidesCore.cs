@@ -83,7 +83,7 @@ public interface ISlidesCore : IDisposable
         string path, CancellationToken cancellationToken = default)
         => Task.FromException<SlidesOpened>(new SlidesException(
             SlidesErrorCode.NotImplemented, "This core cannot open a recovery copy.", "notImplemented",
-            -100, "ralvalia_slides_open", null));
+            SlidesStatus.Rejected, "ralvalia_slides_open", null));
 }
 
 /// <summary>A document changed; redraw from the handle rather than asking it now.</summary>

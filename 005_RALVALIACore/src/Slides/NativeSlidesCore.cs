@@ -109,7 +109,7 @@ public sealed class NativeSlidesCore : ISlidesCore, IDisposable
             if (_pdfImport is null)
             {
                 throw new SlidesException(SlidesErrorCode.PdfNeedsHost,
-                    "PDF pages come from the host: this core has no PDF reader.", "pdfNeedsHost", -100, "ralvalia_slides_open");
+                    "PDF pages come from the host: this core has no PDF reader.", "pdfNeedsHost", SlidesStatus.Rejected, "ralvalia_slides_open");
             }
             // The host reads the pages; the document is then built from that data.
             var pages = await _pdfImport.ReadAsync(path, cancellationToken: cancellationToken).ConfigureAwait(false);

@@ -266,7 +266,7 @@ public sealed class FakeSlidesCore : ISlidesCore, IDisposable
                 // A .key file is always refused with export instructions; it is never read.
                 throw new SlidesException(SlidesErrorCode.KeynoteExportRequired,
                     "Open this deck in Keynote, then choose File → Export To → PowerPoint. Import the exported .pptx to keep supported objects editable. PDF export preserves page appearance, but its contents cannot be edited individually. Direct .key import is not available.",
-                    "keynoteExportRequired", -100, "ralvalia_slides_open");
+                    "keynoteExportRequired", SlidesStatus.Rejected, "ralvalia_slides_open");
 
             case ".pdf":
                 // A real PDF goes through the host's reader; without one,
@@ -281,7 +281,7 @@ public sealed class FakeSlidesCore : ISlidesCore, IDisposable
                 }
                 throw new SlidesException(SlidesErrorCode.PdfNeedsHost,
                     "A PDF is read by the host.", "pdfNeedsHost",
-                    -100, "ralvalia_slides_open");
+                    SlidesStatus.Rejected, "ralvalia_slides_open");
 
             case ".sayaslides":
             case ".pptx":
@@ -312,7 +312,7 @@ public sealed class FakeSlidesCore : ISlidesCore, IDisposable
             default:
                 throw new SlidesException(SlidesErrorCode.UnsupportedFormat,
                     $"Cannot import {(ext.Length > 0 ? ext : "this file")}. Choose a PowerPoint (.pptx), PDF, or RALVALIA Slides (.sayaslides) file.",
-                    "unsupportedFormat", -100, "ralvalia_slides_open");
+                    "unsupportedFormat", SlidesStatus.Rejected, "ralvalia_slides_open");
         }
     }
 
@@ -348,7 +348,7 @@ public sealed class FakeSlidesCore : ISlidesCore, IDisposable
             return Task.FromException<SlidesOpened>(new SlidesException(
                 SlidesErrorCode.InvalidDocument,
                 $"This is not a RALVALIA Slides deck: {e.Message}",
-                "invalidDocument", -100, "ralvalia_slides_open"));
+                "invalidDocument", SlidesStatus.Rejected, "ralvalia_slides_open"));
         }
 
         var report = new ImportReport { SourceFormat = "RALVALIA" };
