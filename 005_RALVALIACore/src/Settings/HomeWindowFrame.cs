@@ -93,7 +93,7 @@ public static class HomeWindowFrame
     public static double MinimumWidthFor(double compactActions) =>
         !double.IsFinite(compactActions) || compactActions <= 0
             ? MinimumWidth
-            : Math.Max(MinimumWidth, Math.Ceiling(240 + compactActions));
+            : Math.Max(MinimumWidth, Math.Ceiling(AppSettings.MinSidebarWidth + compactActions));
 
     /// <summary>
     /// The title bar's sections when the preferred sidebar fits together with
@@ -105,11 +105,11 @@ public static class HomeWindowFrame
         double preferredSidebar, double fullActions, double compactActions)
     {
         // The sidebar floor also appears in MinimumWidthFor; the two values must stay equal.
-        const double floor = 240;
+        const double floor = AppSettings.MinSidebarWidth;
         // A missing preferred width falls back to 264, and any width is held to 240 to 320.
         double sidebar = Math.Clamp(
-            double.IsFinite(preferredSidebar) ? preferredSidebar : 264,
-            floor, 320);
+            double.IsFinite(preferredSidebar) ? preferredSidebar : AppSettings.DefaultSidebarWidth,
+            floor, AppSettings.MaxSidebarWidth);
         // An unknown or zero window width shows the full layout instead of collapsing it.
         if (!double.IsFinite(windowWidth) || windowWidth <= 0)
             return new TitleBarFit(sidebar, true);
