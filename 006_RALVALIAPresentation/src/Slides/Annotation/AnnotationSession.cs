@@ -253,7 +253,7 @@ public sealed class AnnotationSession : IAnnotationFrameSource, IDisposable
                 || bounds.Width < 0 || bounds.Height < 0) throw new ArgumentOutOfRangeException(nameof(duration));
             var epoch = _epoch; double now = _clock();
             var effect = new AnnotationPlayfulEffect(Guid.NewGuid().ToString("N"), kind, bounds,
-                path ?? (IReadOnlyList<AnnotationPoint>)[new(bounds.X, bounds.Y), new(bounds.X + bounds.Width, bounds.Y + bounds.Height)],
+                path ?? [new(bounds.X, bounds.Y), new(bounds.X + bounds.Width, bounds.Y + bounds.Height)],
                 text?[..Math.Min(text.Length, 2048)], underlayKey, now, ReduceMotion ? 0 : Math.Min(duration, .6), ReduceMotion ? 1 : 0);
             if (_effects.Count == MaximumEffects)
             {
