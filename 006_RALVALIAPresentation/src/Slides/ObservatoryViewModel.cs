@@ -278,17 +278,17 @@ public static class PresenterWindowPlacement
         // The margin scales with DPI, e.g. scale 1.5 gives 12. It is capped at a quarter of the
         // smaller work side, so the width after margins stays at least half the work width.
         var margin = Math.Ceiling(8 * scale);
-        var margin0 = Math.Min(margin, Math.Floor(Math.Min(work.Width, work.Height) / 4));
-        var bottom = work.Y + work.Height - margin0;
+        var cappedMargin = Math.Min(margin, Math.Floor(Math.Min(work.Width, work.Height) / 4));
+        var bottom = work.Y + work.Height - cappedMargin;
         var avoid = strip != null && Intersects(work, strip);
         // When the strip overlaps the work area, the window starts a margin below the strip. It is
         // clamped so at least one pixel of height remains above the bottom margin.
-        var originY = avoid ? Math.Clamp(strip.Y + strip.Height + margin, work.Y + margin0, bottom - 1) : work.Y + margin0;
-        var width = Math.Min(Math.Max(1, preferred.Width), work.Width - 2 * margin0);
+        var originY = avoid ? Math.Clamp(strip.Y + strip.Height + margin, work.Y + cappedMargin, bottom - 1) : work.Y + cappedMargin;
+        var width = Math.Min(Math.Max(1, preferred.Width), work.Width - 2 * cappedMargin);
         var height = Math.Min(Math.Max(1, preferred.Height), bottom - originY);
         return new RectValue
         {
-            X = Math.Floor(Math.Clamp(preferred.X + (preferred.Width - width) / 2, work.X + margin0, work.X + work.Width - margin0 - width)),
+            X = Math.Floor(Math.Clamp(preferred.X + (preferred.Width - width) / 2, work.X + cappedMargin, work.X + work.Width - cappedMargin - width)),
             Y = avoid ? originY : Math.Clamp(preferred.Y, originY, bottom - height),
             Width = width,
             Height = height,
