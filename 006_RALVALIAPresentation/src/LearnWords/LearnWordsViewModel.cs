@@ -75,10 +75,10 @@ namespace RALVALIA.Presentation.LearnWords
         public IReadOnlyList<LearnWordRow> VisibleRows {
           get {
             // Focus words are folded the same way rows are, so raw editor text matches.
-            var hs = _focus.Select(LearnWordRules.Fold).ToHashSet(System.StringComparer.Ordinal);
+            var focusFolds = _focus.Select(LearnWordRules.Fold).ToHashSet(System.StringComparer.Ordinal);
             // OrderByDescending is stable, so focused rows move to the front and both groups keep
             // their prior order.
-            var prioritized = Rows.OrderByDescending(r => hs.Contains(r.Fold));
+            var prioritized = Rows.OrderByDescending(r => focusFolds.Contains(r.Fold));
             return ShowsAll ? prioritized.ToArray() : prioritized.Take(Cap).ToArray();
           }
         }
