@@ -191,8 +191,8 @@ public sealed class WindowRevealRule
             || (theme == Core.Settings.ThemeChoice.System && systemDark);
         // Mica is passed as unsupported so a solid colour is always returned; 0xFF202020 becomes
         // 0x202020.
-        return WindowsBuildRules.MicaFallbackArgb(micaSupported: false, dark, highContrast: false) is { } im
-            ? im & 0xFFFFFFu   // strip the alpha byte
+        return WindowsBuildRules.MicaFallbackArgb(micaSupported: false, dark, highContrast: false) is { } argb
+            ? argb & 0xFFFFFFu   // strip the alpha byte
             : null;
     }
 
