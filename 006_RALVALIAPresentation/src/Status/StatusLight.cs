@@ -72,13 +72,13 @@ public static class StatusLight
         if (inputs.GettingReady) return StatusLightState.Waiting;
 
         // How long the words behind this have been silent.
-        double h = inputs.WaitingSince.HasValue
+        double gap = inputs.WaitingSince.HasValue
             ? inputs.Now - inputs.WaitingSince.Value
             : 0;
 
         // At exactly RevealSeconds the light turns: since 10.0 and now 11.2 gives 1.2, which is
         // Waiting. With no WaitingSince the gap is 0, so it stays Following.
-        return h >= RevealSeconds
+        return gap >= RevealSeconds
             ? StatusLightState.Waiting
             : StatusLightState.Following;
     }
