@@ -166,8 +166,8 @@ internal static class ImagePainter
         if (crop == default && fits && bounds.Width > 0 && bounds.Height > 0 &&
             natural.Width > 0 && natural.Height > 0)
         {
-            float scale = bounds.Width / (float)natural.Width;
-            float scaleY = bounds.Height / (float)natural.Height;
+            float scale = bounds.Width / natural.Width;
+            float scaleY = bounds.Height / natural.Height;
             // Contain takes the smaller scale and cover the larger. For example, a 200x100 frame
             // with a 400x100 image gives scales 0.5 and 1: contain yields 200x50 and cover yields
             // 400x100, both centred on the frame.

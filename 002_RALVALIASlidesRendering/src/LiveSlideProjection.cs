@@ -87,7 +87,7 @@ public static class LiveSlideProjection
                 result = result with { Text = text with
                 {
                     Paragraphs = text.Paragraphs.Select((p, i) =>
-                        i >= paragraph && (long)i < (long)paragraph + (item.ParagraphLineCount ?? 1)
+                        i >= paragraph && i < (long)paragraph + (item.ParagraphLineCount ?? 1)
                             ? Tint(p, opacity) : p).ToList()
                 } };
             }
