@@ -214,7 +214,7 @@ public sealed partial class LibrarySidebar : UserControl
         {
             // The row's container can be missing when the row is virtualized or scrolled out, so
             // the menu then opens beside the list.
-            menu.ShowAt(List.ContainerFromItem(row) as FrameworkElement ?? (FrameworkElement)List);
+            menu.ShowAt(List.ContainerFromItem(row) as FrameworkElement ?? List);
         }
     }
 

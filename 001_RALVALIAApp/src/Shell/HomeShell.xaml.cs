@@ -159,7 +159,7 @@ public sealed partial class HomeShell : UserControl
 
     private void FitTitleBar()
     {
-        double width = ((FrameworkElement)Layout).ActualWidth;
+        double width = Layout.ActualWidth;
         // ActualWidth is 0 before the first layout pass, and fitting against it would collapse the
         // sidebar and the word.
         if (width <= 0) return;
