@@ -1125,8 +1125,7 @@ public sealed partial class PrompterWindow
     private void OnStageKeyUp(object sender, KeyRoutedEventArgs e)
     {
         // KeyUp settles the hold only for Esc, and only when a hold was running.
-        var action = default(EscapeHoldAction);
-        if (e.Key != VirtualKey.Escape || !_escape.KeyUp(out action))
+        if (e.Key != VirtualKey.Escape || !_escape.KeyUp(out var action))
         {
             return;
         }
@@ -1152,8 +1151,7 @@ public sealed partial class PrompterWindow
             _stopRequests.EscapeTapped(MainViewModel.StageOf(_session.Phase, false));
         }
 
-        var action = default(EscapeHoldAction);
-        if (_escape.KeyDown(isRepeat, EscapeHold.HoldsIn(_session.Phase), out action))
+        if (_escape.KeyDown(isRepeat, EscapeHold.HoldsIn(_session.Phase), out var action))
         {
             ApplyEscape(action);
             // The repeating tick is needed only while the hold is still building; a StopNow result
