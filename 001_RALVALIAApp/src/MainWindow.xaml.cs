@@ -65,7 +65,7 @@ public sealed partial class MainWindow : Window
 	private bool _asking;
 	private bool _saveBlocksShutdown;
 	private bool _practiceSheetOpen;
-	private double _minimumWidth = 640d;
+	private double _minimumWidth = HomeWindowFrame.MinimumWidth;
 	private QuickDeckScriptEditorBinding? _quickDeck;
 	private const string UnsavedQuitTitle = "RALVALIA couldn't save your changes";
 
@@ -439,7 +439,7 @@ public sealed partial class MainWindow : Window
 				var work = display.WorkArea;
 				var (cwidth, cheight) = HomeWindowFrame.Size(
 					bounds, HomeWindowFrame.IsKnownScale(monitorScale) ? monitorScale : scale,
-					_minimumWidth, 560, work.Width, work.Height);
+					_minimumWidth, HomeWindowFrame.MinimumHeight, work.Width, work.Height);
 				// The saved corner, kept within the current work area.
 				var (cx, cy) = HomeWindowFrame.Corner(
 					bounds.X, bounds.Y, cwidth, cheight,
@@ -462,7 +462,7 @@ public sealed partial class MainWindow : Window
 		// If the saved bounds fall on no present display, the window is sized for the primary
 		// monitor and not moved.
 		var primary = DisplayArea.GetFromWindowId(AppWindow.Id, DisplayAreaFallback.Primary);
-		var (pwidth, pheight) = HomeWindowFrame.Size(null, scale, _minimumWidth, 560,
+		var (pwidth, pheight) = HomeWindowFrame.Size(null, scale, _minimumWidth, HomeWindowFrame.MinimumHeight,
 			primary.WorkArea.Width, primary.WorkArea.Height);
 		AppWindow.Resize(new SizeInt32(pwidth, pheight));
 
@@ -479,7 +479,7 @@ public sealed partial class MainWindow : Window
 	private void ApplyMinimumSize()
 	{
 		// The shell's width never lowers the floor below 640 DIPs. The height floor is always 560.
-		_minimumWidth = Math.Max(640d, Home.MinimumWidth);
+		_minimumWidth = Math.Max(HomeWindowFrame.MinimumWidth, Home.MinimumWidth);
 		if (AppWindow.Presenter is not OverlappedPresenter presenter)
 		{
 			return;
@@ -487,7 +487,7 @@ public sealed partial class MainWindow : Window
 
 		var scale = NativeWindow.Scale(this);
 		var width = HomeWindowFrame.Physical(_minimumWidth, scale);
-		var height = HomeWindowFrame.Physical(560, scale);
+		var height = HomeWindowFrame.Physical(HomeWindowFrame.MinimumHeight, scale);
 
 		// Each presenter minimum is written only when its value differs.
 		if (presenter.PreferredMinimumWidth != width)
