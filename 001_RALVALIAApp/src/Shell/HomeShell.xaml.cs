@@ -123,14 +123,14 @@ public sealed partial class HomeShell : UserControl
     /// <summary>
     /// This matches the XAML column width of 264 until settings are applied.
     /// </summary>
-    private double _preferredSidebar = 264;
+    private double _preferredSidebar = AppSettings.DefaultSidebarWidth;
 
     private void SetSidebarWidth(double width)
     {
         // The requested width is held to 240–320 before it is stored, so a saved or dragged value
         // outside that range never reaches the grid. It is kept apart from the applied width so
         // that narrowing for the title bar never overwrites the preference.
-        _preferredSidebar = Math.Clamp(width, 240, 320);
+        _preferredSidebar = Math.Clamp(width, AppSettings.MinSidebarWidth, AppSettings.MaxSidebarWidth);
         ApplySidebarWidth(_preferredSidebar);
         FitTitleBar();
     }
