@@ -232,15 +232,15 @@ public sealed partial class DoneWindow : Window
         // UpdateLayout flushes pending changes from Render. Measuring at 600 wide with unbounded
         // height gives the full content height before any cap.
         Root.UpdateLayout();
-        Root.Measure(new Windows.Foundation.Size(600, double.PositiveInfinity));
+        Root.Measure(new Windows.Foundation.Size(DoneWindowRules.ContentWidth, double.PositiveInfinity));
         var height = Root.DesiredSize.Height;
 
         // Width first and full height second, so the frame is measured at the width it was just given.
-        var widthPx = (int)Math.Ceiling(600 * scale);
+        var widthPx = (int)Math.Ceiling(DoneWindowRules.ContentWidth * scale);
         // Resize to the final width first, at a provisional 220 DIP height, so the frame and
         // client sizes read next belong to the width the note will keep. Otherwise the chrome
         // would be measured at whatever width the window had before.
-        AppWindow.Resize(new SizeInt32(widthPx, (int)Math.Ceiling(220 * scale)));
+        AppWindow.Resize(new SizeInt32(widthPx, (int)Math.Ceiling(DoneWindowRules.MinimumContentHeight * scale)));
         // Chrome is outer size less client size, floored at zero. The client height alone is then
         // worked out in DIPs, and the chrome is added back in physical pixels.
         var chromeWidthPx = Math.Max(0, AppWindow.Size.Width - AppWindow.ClientSize.Width);
@@ -285,7 +285,7 @@ public sealed partial class DoneWindow : Window
         var size = AppWindow.Size;
         // The height stays between 220 DIP and the work area less 48 DIP, both in pixels. At scale
         // 1.5 on a 1040 px work area, that range is 330 to 968 px.
-        var heightPx = (int)Math.Min(area.Height - 48 * scale, Math.Max(220 * scale, size.Height + deficitPx));
+        var heightPx = (int)Math.Min(area.Height - 48 * scale, Math.Max(DoneWindowRules.MinimumContentHeight * scale, size.Height + deficitPx));
         // When the clamped height equals the current one, there is no resize. That avoids another
         // SizeChanged for no change.
         if (heightPx == size.Height) return;
