@@ -1154,7 +1154,7 @@ public sealed partial class PrompterWindow
         if (_escape.KeyDown(isRepeat, EscapeHold.HoldsIn(_session.Phase), out var action))
         {
             ApplyEscape(action);
-            // The repeating tick is needed only while the hold is still building; a StopNow result
+            // The repeating tick is needed only while the hold is still building; a Stop result
             // has already acted.
             if (_escape.IsHolding && action != EscapeHoldAction.Stop && !_escapeTick.IsRunning)
             {
