@@ -1,5 +1,4 @@
 namespace RALVALIA.App.Shell;
-using WM = TrayIconNative;
 
 internal sealed partial class TrayIcon
 {
@@ -13,7 +12,7 @@ internal sealed partial class TrayIcon
         _icon = icon;
         _tip = tip;
 
-        var instance = WM.GetModuleHandle(null);
+        var instance = TrayIconNative.GetModuleHandle(null);
         var windowClass = new WindowClassEx
         {
             Size = (uint)sizeof(WindowClassEx),
@@ -21,18 +20,18 @@ internal sealed partial class TrayIcon
             Instance = instance,
             ClassName = ClassName,
         };
-        if (WM.RegisterClassEx(ref windowClass) == 0
+        if (TrayIconNative.RegisterClassEx(ref windowClass) == 0
             && System.Runtime.InteropServices.Marshal.GetLastWin32Error() != ErrorClassAlreadyExists)
             return Fail();
 
         // A hidden top-level window, not a message-only one: only top-level windows receive the
         // TaskbarCreated broadcast after Explorer restarts.
-        _hwnd = WM.CreateWindowEx(0, ClassName, ClassName, 0, 0, 0, 0, 0, 0, 0, instance, 0);
+        _hwnd = TrayIconNative.CreateWindowEx(0, ClassName, ClassName, 0, 0, 0, 0, 0, 0, 0, instance, 0);
         if (_hwnd == 0) return Fail();
 
-        _taskbarCreated = WM.RegisterWindowMessage("TaskbarCreated");
+        _taskbarCreated = TrayIconNative.RegisterWindowMessage("TaskbarCreated");
         AppDomain.CurrentDomain.ProcessExit += OnProcessExit;
-        if (!TryAdd()) WM.SetTimer(_hwnd, RetryTimerId, RetryMilliseconds, 0);
+        if (!TryAdd()) TrayIconNative.SetTimer(_hwnd, RetryTimerId, RetryMilliseconds, 0);
         return true;
     }
 

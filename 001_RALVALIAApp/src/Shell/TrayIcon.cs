@@ -2,7 +2,6 @@ namespace RALVALIA.App.Shell;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using RALVALIA.Presentation.Status;
-using WM = TrayIconNative;
 
 /// <summary>The process's notification-area icon, hosted by a hidden window of its own class.
 /// It shows the current status icon and tooltip, re-adds itself when Explorer restarts, retries
@@ -80,12 +79,12 @@ internal sealed partial class TrayIcon : IDisposable
         if (!_added) return;
 
         var data = Data(0x86); // NIF_ICON | NIF_TIP | NIF_SHOWTIP
-        if (!WM.ShellNotifyIcon(1, ref data)) // NIM_MODIFY
+        if (!TrayIconNative.ShellNotifyIcon(1, ref data)) // NIM_MODIFY
             _added = false;
         // The timer is only started when a window exists, since SetTimer needs one to post
         // WM_TIMER to.
         if (!_added && _hwnd != 0)
-            WM.SetTimer(_hwnd, RetryTimerId, RetryMilliseconds, 0);
+            TrayIconNative.SetTimer(_hwnd, RetryTimerId, RetryMilliseconds, 0);
     }
 
     /// <summary>Hides or shows the icon through its state, so it keeps its place in the
@@ -98,7 +97,7 @@ internal sealed partial class TrayIcon : IDisposable
         if (!_added) return;
 
         var data = Data(0x08); // NIF_STATE
-        WM.ShellNotifyIcon(1, ref data); // NIM_MODIFY
+        TrayIconNative.ShellNotifyIcon(1, ref data); // NIM_MODIFY
     }
 
     /// <summary>Shows the context menu at the given screen point and returns the chosen item, or
@@ -112,25 +111,25 @@ internal sealed partial class TrayIcon : IDisposable
         if (_menuShowing || _hwnd == 0) return null;
         _menuShowing = true;
 
-        var menu = WM.CreatePopupMenu();
+        var menu = TrayIconNative.CreatePopupMenu();
         try
         {
             // Ids start at one because TrackPopupMenuEx returns zero when nothing is chosen.
             for (int i = 0; i < items.Count; i++) Append(menu, items[i], (uint)(i + 1));
 
-            WM.SetForegroundWindow(_hwnd); // or the menu won't close when the user clicks elsewhere
+            TrayIconNative.SetForegroundWindow(_hwnd); // or the menu won't close when the user clicks elsewhere
             // TPM_RETURNCMD | TPM_RIGHTBUTTON, plus TPM_BOTTOMALIGN in the lower half of the screen (SM_CYSCREEN)
-            uint align = 0x0102u | (y < WM.GetSystemMetrics(1) / 2 ? 0u : 0x0020u);
+            uint align = 0x0102u | (y < TrayIconNative.GetSystemMetrics(1) / 2 ? 0u : 0x0020u);
             // Blocks in a modal loop until the menu closes; the finally block then clears the
             // flag, even on an exception.
-            int command = WM.TrackPopupMenuEx(menu, align, x, y, _hwnd, 0);
-            WM.PostMessage(_hwnd, 0, 0, 0); // the documented companion: lets the next menu dismiss properly
+            int command = TrayIconNative.TrackPopupMenuEx(menu, align, x, y, _hwnd, 0);
+            TrayIconNative.PostMessage(_hwnd, 0, 0, 0); // the documented companion: lets the next menu dismiss properly
             // Any id outside 1..Count, including zero, maps to null.
             return command is > 0 && command <= items.Count ? items[command - 1] : null;
         }
         finally
         {
-            WM.DestroyMenu(menu);
+            TrayIconNative.DestroyMenu(menu);
             _menuShowing = false;
         }
     }
@@ -146,13 +145,13 @@ internal sealed partial class TrayIcon : IDisposable
         if (_hwnd != 0)
         {
             // The timer is stopped before the icon goes, or a late tick could add it back.
-            WM.KillTimer(_hwnd, RetryTimerId);
+            TrayIconNative.KillTimer(_hwnd, RetryTimerId);
             Remove();                          // while the window still exists
-            WM.DestroyWindow(_hwnd);
+            TrayIconNative.DestroyWindow(_hwnd);
             _hwnd = 0;
             // Unregistering only succeeds once the class has no windows, so it follows
             // DestroyWindow.
-            WM.UnregisterClass(ClassName, WM.GetModuleHandle(null));
+            TrayIconNative.UnregisterClass(ClassName, TrayIconNative.GetModuleHandle(null));
         }
 
         if (s_current == this) s_current = null;
@@ -163,11 +162,11 @@ internal sealed partial class TrayIcon : IDisposable
         switch (item.Kind)
         {
             case TrayItemKind.Separator:
-                WM.AppendMenu(menu, 0x0800, 0, null); // MF_SEPARATOR
+                TrayIconNative.AppendMenu(menu, 0x0800, 0, null); // MF_SEPARATOR
                 return;
             // Headers still get an id, but being disabled they can never be returned.
             case TrayItemKind.Header:
-                WM.AppendMenu(menu, 0x0003, id, item.Title); // MF_STRING | MF_GRAYED | MF_DISABLED
+                TrayIconNative.AppendMenu(menu, 0x0003, id, item.Title); // MF_STRING | MF_GRAYED | MF_DISABLED
                 return;
         }
 
@@ -176,7 +175,7 @@ internal sealed partial class TrayIcon : IDisposable
             | (item.Enabled ? 0u : 0x0003u)
             | (item.Checked ? 0x0008u : 0u);
         // The tab makes the note a right-aligned second column.
-        WM.AppendMenu(menu, flags, id, item.Note is null ? item.Title : $"{item.Title}\t{item.Note}");
+        TrayIconNative.AppendMenu(menu, flags, id, item.Note is null ? item.Title : $"{item.Title}\t{item.Note}");
     }
 
     /// <summary>Adds the icon, or modifies it when the shell already has it, then opts into
@@ -186,13 +185,13 @@ internal sealed partial class TrayIcon : IDisposable
         // The callback message is part of the add so clicks reach OnMessage from the first moment.
         var wanted = Data(0x8F); // NIF_MESSAGE | NIF_ICON | NIF_TIP | NIF_STATE | NIF_SHOWTIP
         // Adding fails when the shell already has this id, so a modify is tried before giving up.
-        if (!WM.ShellNotifyIcon(0, ref wanted) // NIM_ADD
-            && !WM.ShellNotifyIcon(1, ref wanted)) return false; // NIM_MODIFY
+        if (!TrayIconNative.ShellNotifyIcon(0, ref wanted) // NIM_ADD
+            && !TrayIconNative.ShellNotifyIcon(1, ref wanted)) return false; // NIM_MODIFY
 
         // Version 4 changes the callback layout that OnMessage decodes: anchor in wParam, event in
         // the low word of lParam.
         wanted.Version = 4;
-        WM.ShellNotifyIcon(4, ref wanted); // NIM_SETVERSION
+        TrayIconNative.ShellNotifyIcon(4, ref wanted); // NIM_SETVERSION
         _added = true;
         return true;
     }
@@ -201,7 +200,7 @@ internal sealed partial class TrayIcon : IDisposable
     {
         if (!_added) return;
         var gone = Data(0);
-        WM.ShellNotifyIcon(2, ref gone); // NIM_DELETE
+        TrayIconNative.ShellNotifyIcon(2, ref gone); // NIM_DELETE
         _added = false;
     }
 
@@ -211,7 +210,7 @@ internal sealed partial class TrayIcon : IDisposable
     {
         if (!_added || _hwnd == 0) return;
         var gone = Data(0);
-        WM.ShellNotifyIcon(2, ref gone); // NIM_DELETE
+        TrayIconNative.ShellNotifyIcon(2, ref gone); // NIM_DELETE
     }
 
     private nint OnMessage(nint hwnd, uint message, nint wParam, nint lParam)
@@ -237,7 +236,7 @@ internal sealed partial class TrayIcon : IDisposable
             // state and add again, falling back to the retry timer.
             _added = false;
             _retries = 0;
-            if (!TryAdd()) WM.SetTimer(_hwnd, RetryTimerId, RetryMilliseconds, 0);
+            if (!TryAdd()) TrayIconNative.SetTimer(_hwnd, RetryTimerId, RetryMilliseconds, 0);
             return 0;
         }
 
@@ -247,7 +246,7 @@ internal sealed partial class TrayIcon : IDisposable
                 if (wParam == (nint)RetryTimerId)
                 {
                     // Stops on success or after 20 failed ticks, about 60 seconds at 3000 ms each.
-                    if (TryAdd() || ++_retries >= RetryLimit) WM.KillTimer(_hwnd, RetryTimerId);
+                    if (TryAdd() || ++_retries >= RetryLimit) TrayIconNative.KillTimer(_hwnd, RetryTimerId);
                     return 0;
                 }
                 break;
@@ -260,7 +259,7 @@ internal sealed partial class TrayIcon : IDisposable
                 break;
         }
 
-        return WM.DefWindowProc(hwnd, message, wParam, lParam);
+        return TrayIconNative.DefWindowProc(hwnd, message, wParam, lParam);
     }
 
     /// <summary>The window procedure of the shared class; it forwards to the live instance.</summary>
@@ -275,6 +274,6 @@ internal sealed partial class TrayIcon : IDisposable
                 return owner.OnMessage(hwnd, message, wParam, lParam);
         }
         catch (Exception) { /* a proc that throws takes the message loop down with it */ }
-        return WM.DefWindowProc(hwnd, message, wParam, lParam);
+        return TrayIconNative.DefWindowProc(hwnd, message, wParam, lParam);
     }
 }

@@ -3,8 +3,6 @@ using Microsoft.Win32;
 using RALVALIA.Presentation.Status;
 using SkiaSharp;
 
-using WM = TrayIconNative;
-
 /// <summary>The tray icon's images, one per status shape and eye state, rendered at the
 /// system's small-icon size in an ink that stays visible on the taskbar. Icons replaced by a
 /// refresh are kept until the caller destroys them, since the shell may still show them.</summary>
@@ -15,7 +13,7 @@ internal sealed class TrayIconImages : IDisposable
     /// </summary>
     public TrayIconImages()
     {
-        Side = WM.IconSide();
+        Side = TrayIconNative.IconSide();
         Ink = CurrentInk();
     }
 
@@ -38,9 +36,9 @@ internal sealed class TrayIconImages : IDisposable
     /// white on a dark one.</summary>
     public static SKColor CurrentInk()
     {
-        if (WM.IsHighContrast())
+        if (TrayIconNative.IsHighContrast())
         {
-            uint color = WM.GetSysColor(18); // COLOR_BTNTEXT, as 0x00BBGGRR
+            uint color = TrayIconNative.GetSysColor(18); // COLOR_BTNTEXT, as 0x00BBGGRR
             // COLORREF keeps red in the low byte, so the bytes are swapped into SKColor's RGB
             // order.
             return new SKColor((byte)(color & 0xFF), (byte)((color >> 8) & 0xFF), (byte)((color >> 16) & 0xFF));
@@ -52,7 +50,7 @@ internal sealed class TrayIconImages : IDisposable
     /// and rendered anew on demand. True when something changed.</summary>
     public bool Refresh()
     {
-        int wanted = WM.IconSide();
+        int wanted = TrayIconNative.IconSide();
         var ink = CurrentInk();
         if (wanted == Side && ink == Ink) return false;
         Side = wanted;
@@ -75,7 +73,7 @@ internal sealed class TrayIconImages : IDisposable
     public void DestroyRetired()
     {
         foreach (var icon in _retired)
-            WM.DestroyIcon(icon);
+            TrayIconNative.DestroyIcon(icon);
 
         _retired.Clear();
     }
@@ -100,7 +98,7 @@ internal sealed class TrayIconImages : IDisposable
     {
         if (_disposed) return;
         _disposed = true;
-        foreach (var handle in _icons.Values) WM.DestroyIcon(handle);
+        foreach (var handle in _icons.Values) TrayIconNative.DestroyIcon(handle);
         _icons.Clear();
         DestroyRetired();
     }
@@ -121,7 +119,7 @@ internal sealed class TrayIconImages : IDisposable
             BitCount = 32,
         };
 
-        var color = WM.CreateDIBSection(0, ref header, 0, out nint bits, 0, 0);
+        var color = TrayIconNative.CreateDIBSection(0, ref header, 0, out nint bits, 0, 0);
         if (color == 0 || bits == 0) return 0;
 
         // Assumes the bitmap is side by side with 4 bytes per pixel; a different size or format
@@ -134,13 +132,13 @@ internal sealed class TrayIconImages : IDisposable
         byte[] scan = new byte[mask];           // all zero: the alpha channel decides
         fixed (byte* p = scan)
         {
-            var maskBitmap = WM.CreateBitmap(side, side, 1, 1, p);
+            var maskBitmap = TrayIconNative.CreateBitmap(side, side, 1, 1, p);
             var info = new IconInfo { IsIcon = 1, MaskBitmap = maskBitmap, ColorBitmap = color };
-            var icon = WM.CreateIconIndirect(ref info);
+            var icon = TrayIconNative.CreateIconIndirect(ref info);
             // CreateIconIndirect copies both bitmaps, so they are deleted whether or not the icon
             // was created.
-            WM.DeleteObject(color);
-            if (maskBitmap != 0) WM.DeleteObject(maskBitmap);
+            TrayIconNative.DeleteObject(color);
+            if (maskBitmap != 0) TrayIconNative.DeleteObject(maskBitmap);
             return icon;
         }
     }
