@@ -430,7 +430,7 @@ namespace RALVALIA.App.Prompter
             _ticks = new Rectangle[Math.Max(0, _blocks.Length - 1)];
             for (var i = 0; i < _ticks.Length; i++)
             {
-                _ticks[i] = new Rectangle { Width = 12, Height = 2, RadiusX = 1, RadiusY = 1, Fill = _tickBrush };
+                _ticks[i] = new Rectangle { Width = StripMetrics.ParagraphTickWidth, Height = StripMetrics.ParagraphTickHeight, RadiusX = 1, RadiusY = 1, Fill = _tickBrush };
                 _tickLayer.Children.Add(_ticks[i]);
             }
 
@@ -527,7 +527,7 @@ namespace RALVALIA.App.Prompter
 
             // The non-zero spacing is kept as it stands; paragraphs otherwise sit flush, with each
             // row on the pitch.
-            Column.Spacing = 0.01;
+            Column.Spacing = StripMetrics.ParagraphHairline;
 
             Layout();
         }
@@ -776,7 +776,7 @@ namespace RALVALIA.App.Prompter
                     continue;
                 }
 
-                Canvas.SetLeft(_ticks[i], 6);
+                Canvas.SetLeft(_ticks[i], StripMetrics.ParagraphTickInset);
                 // The tick is 2 epx high, so an offset of 1 centres it on the line centre.
                 Canvas.SetTop(_ticks[i], centres[first] - 1);
             }
@@ -784,7 +784,7 @@ namespace RALVALIA.App.Prompter
 
         private void UpdateTickColour()
         {
-            _tickBrush.Color = _highContrast ? _grayText : _palette.BlendText(0.45);
+            _tickBrush.Color = _highContrast ? _grayText : _palette.BlendText(StripMetrics.ParagraphTickOpacity);
         }
 
         private double ReadingLineTop() => ReadingSlot * Pitch;
@@ -1202,7 +1202,7 @@ namespace RALVALIA.App.Prompter
                     : HeardVeil.FadeOutLevel(_levelFrom[word], _levelTo[word], elapsed);
 
                 // Once the fade's time is up it lands exactly on its target.
-                if (elapsed >= (rising ? 0.15 : 0.35))
+                if (elapsed >= (rising ? HeardVeil.FadeInSeconds : HeardVeil.FadeOutSeconds))
                 {
                     level = _levelTo[word];
                     _fade[word] = FadeNone;

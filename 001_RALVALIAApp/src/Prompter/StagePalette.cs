@@ -69,7 +69,7 @@ internal readonly record struct StagePalette(
     }
 
     /// <summary>The accent at a low blend into the backdrop.</summary>
-    public Color Wash => Blend(Accent, 0.18);
+    public Color Wash => Blend(Accent, HeardVeil.HearingWashAlpha);
 
     /// <summary>Text ink blended onto the backdrop.</summary>
     public Color BlendText(double alpha) => Blend(Text, alpha);
