@@ -140,7 +140,7 @@ public sealed partial class DoneWindow : Window
         Subtitle.Visibility = page.Subtitle is null ? Visibility.Collapsed : Visibility.Visible;
 
         // One-line layouts use narrower tiles so that they fit the 600 px width.
-        _tileMinWidth = page.Layout == DoneLayout.Free ? 120 : 160;
+        _tileMinWidth = page.Layout == DoneLayout.Free ? DoneWindowRules.FreeTileMinWidth : ProDonePage.TileMinWidth;
         // The item list is rebuilt on every render, so updated pages replace the tiles wholesale.
         Tiles.ItemsSource = page.Tiles.Select((tile, index) => DoneTileItem.Of(tile, index, _tileMinWidth)).ToList();
         Tiles.Visibility = page.Tiles.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
