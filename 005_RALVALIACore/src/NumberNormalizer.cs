@@ -59,7 +59,6 @@ public static partial class NumberNormalizer
 
             var isExplicitNegative =
                 !string.IsNullOrEmpty(prefix)
-                || !string.IsNullOrEmpty(currency)
                 || !string.IsNullOrEmpty(minusBeforeDigits)
                 || m.Value.StartsWith('-')
                 || m.Value.StartsWith('−')

@@ -1,4 +1,5 @@
 using System.Globalization;
+using RALVALIA.Core;
 using RALVALIA.Core.Done;
 using RALVALIA.Core.LearnWords;
 using RALVALIA.Core.Session;
@@ -83,5 +84,12 @@ public sealed class RuleTests
         Assert.Equal("K", bound.Shortcut!.Key);
         Assert.Equal(GlobalShortcutClashKind.StandardWindows,
             GlobalShortcutRules.Refusal(new GlobalShortcut(0x73, 1, "F4"), _ => false));
+    }
+
+    [Fact]
+    public void A_sum_after_a_currency_sign_stays_positive_for_matching_and_a_spoken_minus_marks_it()
+    {
+        Assert.Equal("I paid $5 today", NumberNormalizer.NormalizeForMatching("I paid $5 today"));
+        Assert.Equal("I paid - $5 today", NumberNormalizer.NormalizeForMatching("I paid minus $5 today"));
     }
 }
